@@ -1,0 +1,647 @@
+/*
+ * Builds a launcher theme package from a game client's skin archive and writes it to an output
+ * folder. Dung drives the whole process. It reads every archive entry into memory with DocZip and
+ * loads a colour palette with DocMauXml. DoKhung then finds each palette colour's bounding box on
+ * the map image, matching colours through the optimal assignment in GanToiUu. VeLaiLongNut
+ * repaints the round-button images before they are saved. Each placement uses the frame found on
+ * the image, or a fixed rectangle when LayKhung finds no usable frame. Finally the JSON
+ * description is written and the folder is read back.
+ */
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+using Localization;
+
+namespace SolleRia;
+
+// Dựng gói giao diện từ skin gốc của game: số đo các khung dò từ điểm ảnh của ảnh nền
+// (so với bảng màu lấy từ mainuni.xml), nút tròn được vẽ lại, rồi ghi ảnh, âm thanh và tệp mô tả.
+public static class DungTuSkinGoc
+{
+    public const string ZipSkin = "patcher\\skin\\2016LUNCHER输出.zip";
+    public const string XmlSkin = "patcher\\skin\\mainuni.xml";
+    public const string AmThanh = "patcher\\skin\\sounds\\click.wav";
+
+    // Thư mục chứa tệp skin gốc: chính thư mục Client, hoặc thư mục con / thư mục anh em của nó.
+    public static string TimGocSkin(string client)
+    {
+        // Returns the first candidate folder that contains the archive file Strings.cI(), or null.
+        // The candidates are checked in this order: the client folder itself, its Strings.ch()
+        // subfolder, then the Strings.ch() folder beside it.
+        if (string.IsNullOrEmpty(client)) return null;
+        // The trailing backslash is trimmed first, so GetDirectoryName yields the parent folder
+        // and not the folder itself.
+        var cha = Path.GetDirectoryName(Path.GetFullPath(client).TrimEnd('\\'));
+        foreach (var dir in new[] { client, Path.Combine(client, Strings.ch()), cha == null ? null : Path.Combine(cha, Strings.ch()) })
+            if (dir != null && File.Exists(Path.Combine(dir, Strings.cI()))) return dir;
+        return null;
+    }
+
+    // Bảng màu dự phòng của các khung trên ảnh nền; mainuni.xml ghi đè nếu đọc được.
+    static readonly Dictionary<string, Color> MauMainuniLamDuPhong = new()
+    {
+        { Strings.Dk(), Color.FromArgb(22, 22, 22) }, { Strings.DL(), Color.FromArgb(209, 207, 58) },
+        { Strings.DK(), Color.FromArgb(33, 33, 33) }, { Strings.Dj(), Color.FromArgb(44, 44, 44) },
+        { Strings.cW(), Color.FromArgb(128, 0, 0) }, { Strings.Db(), Color.FromArgb(192, 192, 192) },
+        { Strings.DC(), Color.FromArgb(128, 128, 128) }, { Strings.Dc(), Color.FromArgb(128, 0, 128) },
+        { Strings.DD(), Color.FromArgb(0, 0, 255) }, { Strings.cz(), Color.FromArgb(128, 0, 255) },
+        { Strings.Da(), Color.FromArgb(0, 64, 128) }, { Strings.DA(), Color.FromArgb(0, 128, 255) },
+        { Strings.DB(), Color.FromArgb(128, 128, 255) }, { Strings.Df(), Color.FromArgb(20, 20, 20) },
+        { Strings.DG(), Color.FromArgb(0, 0, 0) }, { Strings.Do(), Color.FromArgb(255, 0, 0) },
+        { Strings.DN(), Color.FromArgb(128, 128, 64) }, { Strings.DM(), Color.FromArgb(0, 128, 0) },
+    };
+
+    // Id của dãy 8 nút.
+    static readonly string[] MoCau =
+        [Strings.bi(),
+        Strings.bH(),
+        Strings.ap(),
+        Strings.bJ(),
+        Strings.Bx(),
+        Strings.bK(),
+        Strings.bk(),
+        Strings.bh()];
+
+    /// <summary>
+    /// Everything is written under ra. Images go to the Strings.Cg() subfolder and sound to the
+    /// Strings.Dp() subfolder, and the description is written last. The return value is the package
+    /// read back from ra, not the object built here. A missing archive image stops the whole build
+    /// with FileNotFoundException.
+    /// </summary>
+    public static GoiGiaoDien Dung(string client, string ra, string manifest, string tepCa)
+    {
+        // Ảnh gốc đọc từ tệp nén trong thư mục Client và giải mã trong bộ nhớ.
+        var goi = DocZip(Path.Combine(client, Strings.cI()));
+        // Decodes an archive entry into a fresh Bitmap that the caller must dispose. Entry lookup
+        // ignores case because of how DocZip keys the dictionary.
+        Bitmap bm(string n) => goi.TryGetValue(n, out var b) ? GoiGiaoDien.AnhDiemAnh(b) : throw new FileNotFoundException(Strings.kA() + n);
+        // Copies an entry's raw bytes unchanged into the output image folder and returns the
+        // reference stored in the description. An unknown name throws KeyNotFoundException here
+        // rather than the FileNotFoundException that bm throws.
+        string anh(string n)
+        {
+            File.WriteAllBytes(Path.Combine(ra, Strings.Cg(), n), goi[n]);
+            return Strings.ka() + n;
+        }
+
+        // This must run before the first call to anh or to map.Save, since both write into this
+        // folder.
+        Directory.CreateDirectory(Path.Combine(ra, Strings.Cg()));
+
+        // Số đo các khung lấy từ ảnh nền của game.
+        Dictionary<string, Rectangle> khung;
+        // Frames are measured on the Strings.ci() image. The palette comes from the client's XML,
+        // or the built-in colours when that XML cannot be read.
+        using (var map = bm(Strings.ci()))
+            khung = DoKhung(map, DocMauXml(Path.Combine(client, Strings.cJ())));
+
+        Size kt;
+        // The window takes its size from the Strings.cj() background image, and that same image
+        // becomes the window background.
+        using (var lunch = bm(Strings.cj()))
+            kt = lunch.Size;
+        var ctl = new GoiGiaoDien
+        {
+            PhienBan = 1,
+            Ten = Strings.cK(),
+            MayChu = new MayChuGd { Manifest = manifest ?? Strings.C(), Ca = Strings.ck() },
+            CuaSo = new CuaSoGd
+            {
+                TieuDe = Strings.cL(),
+                Rong = kt.Width,
+                Cao = kt.Height,
+                Nen = anh(Strings.cj()),
+                DongKhiVaoGame = true,
+            },
+            Phong = new PhongGd { Ten = Strings.cl(), Co = 13 },
+        };
+
+        ctl.BangMau[Strings.Bd()] = Strings.cM();
+        ctl.BangMau[Strings.Cr()] = Strings.cm();
+        ctl.BangMau[Strings.Ci()] = Strings.cN();
+        ctl.BangMau[Strings.Co()] = Strings.cn();
+        ctl.BangMau[Strings.Cy()] = Strings.cO();
+        ctl.LienKet.Add(new LienKetGd { Name = Strings.co(), Url = Strings.C() });
+        ctl.BangChu[Strings.Bc()] = Strings.cP();
+        ctl.BangChu[Strings.Ck()] = Strings.cp();
+        ctl.BangChu[Strings.CK()] = Strings.cQ();
+
+        // Ảnh các trạng thái của nút tròn: vẽ lại lòng nút rồi ghi ra PNG; ảnh đầu tiên
+        // còn làm biểu tượng cửa sổ 64x64.
+        string[][] quê =
+        [
+            [Strings.cq(), Strings.cR()],
+            [Strings.cr(), Strings.cS()],
+            [Strings.cs(), Strings.cT()],
+            [Strings.ct(), Strings.cU()],
+        ];
+        // xe comes from the first state image only. sN ends up as the size of the last state image
+        // processed, so all four states are assumed to share one size and one inner circle.
+        var xe = Rectangle.Empty;   // lòng nút tròn, nơi đặt chữ
+        var sN = Size.Empty;      // kích thước ảnh nút tròn
+        foreach (var q in quê)
+            using (var map = bm(q[0] + Strings.cu()))
+            {
+                // The bitmap is repainted in place, so the PNG saved below is the repainted
+                // version.
+                var b = VeLaiLongNut(map);
+                if (xe.IsEmpty) xe = b;
+                sN = map.Size;
+                map.Save(Path.Combine(ra, Strings.Cg(), q[1] + Strings.cu()), System.Drawing.Imaging.ImageFormat.Png);
+                if (q[1] == Strings.cR())
+                    using (var icGoc = new Bitmap(64, 64))
+                    {
+                        using (var g2 = Graphics.FromImage(icGoc))
+                        {
+                            g2.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                            // The icon source is the inner text square grown by 6 px on each side.
+                            // For a 62x62 square that gives a 74x74 crop, which is scaled down to
+                            // 64x64.
+                            g2.DrawImage(map, new Rectangle(0, 0, 64, 64), Rectangle.Inflate(b, 6, 6), GraphicsUnit.Pixel);
+                            icGoc.Save(Path.Combine(ra, Strings.Cg(), Strings.cV()), System.Drawing.Imaging.ImageFormat.Png);
+                            ctl.CuaSo.BieuTuong = Strings.cv();
+                        }
+                    }
+            }
+
+        // Nút tròn đặt giữa ô của nó trên ảnh nền.
+        var linhOK = LayKhung(khung, Strings.cW(), new Rectangle(993, 568, 172, 195));
+        var kTK = sN;
+        // This centres the button image in the frame, and integer division rounds toward zero. For
+        // example, a 150x150 image in the fallback 172x195 frame lands at (993+11, 568+22), which
+        // is (1004, 590).
+        var sokTK = new Rectangle(linhOK.X + (linhOK.Width - kTK.Width) / 2, linhOK.Y + (linhOK.Height - kTK.Height) / 2, kTK.Width, kTK.Height);
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.Bc(), Loai = Strings.CF(), X = sokTK.X, Y = sokTK.Y, Rong = sokTK.Width, Height = sokTK.Height,
+            Image = new ButtonImages { Thuong = Strings.cw(), Tro = Strings.cX(), Bam = Strings.cx(), Tat = Strings.cY() },
+            FontSize = 21, Bold = true,
+            TextColor = Strings.cy(),
+            VienChu = Strings.cZ(),
+            VungChu = [xe.X, xe.Y, xe.Width, xe.Height],   // chữ nằm trong lòng nút
+        });
+        // dòng chữ nhỏ neo ngay dưới đáy nút tròn
+        ctl.Vung.Add(new VungGd { Id = Strings.bg(), Loai = Strings.Bd(), X = sokTK.X - 20, Y = sokTK.Bottom - 2, Rong = sokTK.Width + 40, Height = 20, Can = Strings.Cj(), FontSize = 12.5f, TextColor = Strings.Cr() });
+        string[] daoHao =
+        [
+            Strings.cz(),
+            Strings.DA(),
+            Strings.Da(),
+            Strings.DB(),
+            Strings.Db(),
+            Strings.DC(),
+            Strings.Dc(),
+            Strings.DD(),
+        ];
+        // Ô của dãy nút dò từ chính ảnh nền, xếp từ trái sang phải
+        var tất = daoHao.Where(khung.ContainsKey).Select(n => khung[n]).OrderBy(r => r.X).ToList();
+        // Only a full match of all eight frames is used. If even one frame is missing, all eight
+        // switch to the fixed grid, for example i=3 gives X=302+3*89=569. Either way the list has
+        // eight entries, which matches MoCau.Length in the loop below.
+        if (tất.Count != daoHao.Length)   // không dò đủ 8 ô → dùng tọa độ cố định
+            tất = Enumerable.Range(0, 8).Select(i => new Rectangle(302 + i * 89, 374, 89, 37)).ToList();
+        // All eight buttons share one image set, so each state image is written to the output only
+        // once.
+        var anhN = new ButtonImages { Thuong = anh(Strings.Dd()), Tro = anh(Strings.DE()), Bam = anh(Strings.De()), Tat = anh(Strings.DF()) };
+        for (var i = 0; i < MoCau.Length; i++)
+        {
+            // Button i takes the i-th frame counted from the left. An 88x39 button in an 89x37
+            // cell gets offsets (1/2=0, -2/2=-1), so it sits one pixel above the cell's top edge.
+            var r = tất[i];
+            ctl.Vung.Add(new VungGd
+            {
+                Id = MoCau[i],
+                Loai = Strings.CF(),
+                X = r.X + (r.Width - 88) / 2,
+                Y = r.Y + (r.Height - 39) / 2,
+                Rong = 88,
+                Height = 39,
+                Image = anhN,
+                FontSize = 13.5f,
+                Bold = true,
+                TextColor = Strings.Ci()
+            });
+        }
+        // Both small buttons are a fixed 44x43. With the fallback rOK of 39x44, X becomes
+        // 1037+(-5/2)=1037-2=1035 and Y becomes 322+(1/2)=322.
+        var rOK = LayKhung(khung, Strings.Df(), new Rectangle(1037, 322, 39, 44));
+        var rDA = LayKhung(khung, Strings.DG(), new Rectangle(1076, 303, 42, 48));
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.bj(),
+            Loai = Strings.CF(),
+            X = rOK.X + (rOK.Width - 44) / 2,
+            Y = rOK.Y + (rOK.Height - 43) / 2,
+            Rong = 44,
+            Height = 43,
+            Image = new ButtonImages { Thuong = anh(Strings.Dg()), Tro = anh(Strings.DH()), Bam = anh(Strings.Dh()) },
+        });
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.bL(),
+            Loai = Strings.CF(),
+            X = rDA.X + (rDA.Width - 44) / 2,
+            Y = rDA.Y + (rDA.Height - 43) / 2,
+            Rong = 44,
+            Height = 43,
+            Image = new ButtonImages { Thuong = anh(Strings.DI()), Tro = anh(Strings.Di()), Bam = anh(Strings.DJ()) },
+        });
+
+        var Ft = LayKhung(khung, Strings.Dj(), new Rectangle(353, 617, 450, 19));
+        var FG = LayKhung(khung, Strings.DK(), new Rectangle(353, 636, 450, 18));
+        var FP = LayKhung(khung, Strings.Dk(), new Rectangle(803, 617, 130, 19));
+        var FQ = LayKhung(khung, Strings.DL(), new Rectangle(803, 636, 130, 18));
+        // The two left text lines extend 40 px to the left of their frames. The upper one also
+        // starts one pixel higher, so both gain 2 px of height.
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.CP(),
+            Loai = Strings.Bd(),
+            X = Ft.X - 40,
+            Y = Ft.Y - 1,
+            Rong = Ft.Width + 40,
+            Height = Ft.Height + 2,
+            Can = Strings.CT(),
+            FontSize = 13.5f,
+            Bold = true
+        });
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.Cp(),
+            Loai = Strings.Bd(),
+            X = FG.X - 40,
+            Y = FG.Y,
+            Rong = FG.Width + 40,
+            Height = FG.Height + 2,
+            Can = Strings.CT(),
+            FontSize = 12.5f,
+            TextColor = Strings.Cr()
+        });
+        // The two right text lines keep their frames' left edge and extend 20 px to the right.
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.CQ(),
+            Loai = Strings.Bd(),
+            X = FP.X,
+            Y = FP.Y - 1,
+            Rong = FP.Width + 20,
+            Height = FP.Height + 2,
+            Can = Strings.Cz(),
+            FontSize = 12.5f,
+            TextColor = Strings.Cr()
+        });
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.Cq(),
+            Loai = Strings.Bd(),
+            X = FQ.X,
+            Y = FQ.Y,
+            Rong = FQ.Width + 20,
+            Height = FQ.Height + 2,
+            Can = Strings.Cz(),
+            FontSize = 12f,
+            TextColor = Strings.Dl()
+        });
+
+        // hai ảnh dải chữ, đặt giữa khung của chúng
+        foreach (var h in new[] { new[] { Strings.DM(), Strings.CU(), Strings.Dm() }, new[] { Strings.DN(), Strings.Dn(), Strings.DO() } })
+        {
+            // h holds the frame key, the area id and the image name. The fallback rectangle is
+            // chosen by the frame key, so only the first key uses the first rectangle.
+            var r = LayKhung(khung, h[0], h[0] == Strings.DM() ? new Rectangle(312, 664, 649, 35) : new Rectangle(297, 703, 683, 32));
+            Size d;
+            // The image is decoded only to read its size. Its raw bytes are written separately by
+            // anh below.
+            using (var p = bm(h[2]))
+                d = p.Size;
+            ctl.Vung.Add(new VungGd
+            {
+                Id = h[1],
+                Loai = Strings.Cf(),
+                X = r.X + (r.Width - d.Width) / 2,
+                Y = r.Y + (r.Height - d.Height) / 2,
+                Rong = d.Width,
+                Height = d.Height,
+                Image = new ButtonImages { Day = anh(h[2]) }
+            });
+        }
+
+        // tin tức: ô chữ bên trái, cột rộng RN bên phải
+        var lt = LayKhung(khung, Strings.Do(), new Rectangle(328, 428, 665, 185));
+        // The text box gets the frame width minus the column width minus 8, and the column is
+        // aligned to the frame's right edge. With the fallback 665 px width, the text box is 461
+        // px wide (328 to 789) and the column is 196 px wide (797 to 993), leaving an 8 px gap.
+        const int RN = 196;
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.BC(),
+            Loai = Strings.BC(),
+            X = lt.X,
+            Y = lt.Y,
+            Rong = lt.Width - RN - 8,
+            Height = lt.Height,
+            FontSize = 13
+        });
+        ctl.Vung.Add(new VungGd
+        {
+            Id = Strings.CG(),
+            Loai = Strings.CG(),
+            X = lt.Right - RN,
+            Y = lt.Y,
+            Rong = RN,
+            Height = lt.Height,
+            FontSize = 13
+        });
+
+        // âm thanh khi bấm, nếu skin gốc có
+        var amThanhGoc = Path.Combine(client, Strings.DP());
+        // The sound reference is set only when the file was copied, so the description never
+        // points to a sound that is absent.
+        if (File.Exists(amThanhGoc))
+        {
+            Directory.CreateDirectory(Path.Combine(ra, Strings.Dp()));
+            File.Copy(amThanhGoc, Path.Combine(ra, Strings.Dp(), Strings.DQ()), true);
+            ctl.CuaSo.AmThanhBam = Strings.Dq();
+        }
+
+        // The file is copied under the name Strings.ck(), the same name the server section refers
+        // to through Ca. Existing files are overwritten.
+        if (!string.IsNullOrEmpty(tepCa) && File.Exists(tepCa)) File.Copy(tepCa, Path.Combine(ra, Strings.ck()), true);
+        // The description is written last, after every image and file it refers to is already in
+        // ra.
+        File.WriteAllBytes(Path.Combine(ra, Strings.DR()), ctl.Json());
+        return GoiGiaoDien.DocThuMuc(ra);
+    }
+
+    /// <summary>
+    /// The detected frame is used only if it exists and is wider and taller than 2 px. Otherwise
+    /// the given fallback rectangle d is returned.
+    /// </summary>
+    static Rectangle LayKhung(Dictionary<string, Rectangle> b, string c, Rectangle d) =>
+        b.TryGetValue(c, out var r) && r.Width > 2 && r.Height > 2 ? r : d;
+
+    // Đọc toàn bộ entry khác rỗng của tệp nén vào bộ nhớ, khóa theo tên (không phân biệt hoa thường).
+    static Dictionary<string, byte[]> DocZip(string b)
+    {
+        // Entries are keyed by file name alone, without their folder path. When two entries share
+        // a name, the later entry overwrites the earlier one.
+        var bo = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        using var ar = ZipFile.OpenRead(b);
+        foreach (var ee in ar.Entries)
+        {
+            // Zero-length entries are skipped, and folder entries have zero length, so they are
+            // skipped too.
+            if (ee.Length == 0) continue;
+            using var es = ee.Open();
+            using MemoryStream ms = new();
+            es.CopyTo(ms);
+            bo[ee.Name] = ms.ToArray();
+        }
+        return bo;
+    }
+
+    public static Dictionary<string, Color> DocMauXml(string xml)
+    {
+        // The built-in palette is copied first, so keys the XML does not mention keep their
+        // fallback colour.
+        var bm = new Dictionary<string, Color>(MauMainuniLamDuPhong);
+        try
+        {
+            // Only the first element named Strings.Dr() under the root whose Strings.DS()
+            // attribute equals Strings.Kz() is used. If there is none, the fallback palette is
+            // returned unchanged.
+            var el = XDocument.Load(xml).Root?.Elements(Strings.Dr()).FirstOrDefault(x => (string?)x.Attribute(Strings.DS()) == Strings.Kz());
+            if (el is null) return bm;
+            foreach (var x in el.Descendants())
+            {
+                var ha = (string?)x.Attribute(Strings.DS());
+                var vas = (string?)x.Attribute(Strings.Ds());
+                if (ha is null || vas is null) continue;
+                // A non-numeric part throws, and so does a number outside 0–255 in FromArgb.
+                // Either ends the loop through the catch below, keeping the colours read before
+                // that point. Keys not in the fallback palette are added and become extra rows in
+                // DoKhung.
+                var mpV = vas.Split(',').Select(v => int.Parse(v.Trim())).ToArray();
+                // Only values with exactly three parts are accepted. Any other count skips that
+                // element without stopping the loop.
+                if (mpV.Length == 3) bm[ha] = Color.FromArgb(mpV[0], mpV[1], mpV[2]);
+            }
+        } catch { }
+        return bm;
+    }
+
+    public static Dictionary<string, Rectangle> DoKhung(Bitmap map, Dictionary<string, Color> mau)
+    {
+        // Với mỗi màu RGB trên ảnh: số điểm ảnh và khung bao (trái, trên, phải, dưới).
+        var hg = new Dictionary<int, int[]>();
+        // Format32bppArgb stores each pixel in memory as B, G, R, A, which is why the byte offsets
+        // below are +2 for red and +0 for blue.
+        var du = map.LockBits(new Rectangle(0, 0, map.Width, map.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        try
+        {
+            var mpZ = new byte[du.Stride];
+            for (var y = 0; y < map.Height; y++)
+            {
+                System.Runtime.InteropServices.Marshal.Copy(du.Scan0 + y * du.Stride, mpZ, 0, du.Stride);
+                for (var x = 0; x < map.Width; x++)
+                {
+                    // The key packs R<<16 | G<<8 | B and ignores alpha, so pixels that differ only
+                    // in transparency count as the same colour.
+                    var give = mpZ[x * 4 + 2] << 16 | mpZ[x * 4 + 1] << 8 | mpZ[x * 4];
+                    // The value is [count, minX, minY, maxX, maxY] over every pixel of that colour
+                    // anywhere in the image. A stray pixel far away therefore stretches the box.
+                    if (!hg.TryGetValue(give, out var v)) hg[give] = v = [0, x, y, x, y];
+                    v[0]++;
+                    if (x < v[1]) v[1] = x;
+                    if (y < v[2]) v[2] = y;
+                    if (x > v[3]) v[3] = x;
+                    if (y > v[4]) v[4] = y;
+                }
+            }
+        } finally { map.UnlockBits(du); }
+
+        // Ghép mỗi màu của bảng với một màu trên ảnh (lệch mỗi kênh tối đa 12) bằng phép gán
+        // tối ưu; các cột thêm cho phép một màu không có khung.
+        var a = hg.Where(mpK => mpK.Value[0] >= 20).ToList();
+        // There is one row per palette key. The columns are the image colours with at least 20
+        // pixels, followed by n dummy columns, so z ≥ n as GanToiUu requires.
+        var ak = mau.Keys.ToList();
+        var n = ak.Count;
+        var z = a.Count + n;
+        var cap = new int[n, z];
+        for (var i = 0; i < n; i++)
+            for (var j = 0; j < z; j++)
+            {
+                // A dummy column costs 10000, so every row can always be assigned somewhere
+                // without claiming a real colour.
+                if (j >= a.Count) { cap[i, j] = 10000; continue; }
+                var give = a[j].Key;
+                var giz = Math.Abs((give >> 16 & 0xff) - mau[ak[i]].R)
+                        + Math.Abs((give >> 8 & 0xff) - mau[ak[i]].G)
+                        + Math.Abs((give & 0xff) - mau[ak[i]].B);
+                // Colours more than 12 apart on any single channel cost 100000, which is worse
+                // than a dummy. A close match costs at most 36, so it always beats a dummy. For
+                // example, palette (128,0,0) against (120,5,0) costs 13, while against (141,0,0)
+                // it is rejected.
+                cap[i, j] = Math.Abs((give >> 16 & 0xff) - mau[ak[i]].R) > 12 || Math.Abs((give >> 8 & 0xff) - mau[ak[i]].G) > 12 || Math.Abs((give & 0xff) - mau[ak[i]].B) > 12
+                    ? 100000 : giz;
+            }
+        // Because the matching is one-to-one, two palette entries can never claim the same image
+        // colour, even if both are within tolerance.
+        var gan = GanToiUu(cap, n, z);
+        var ab = new Dictionary<string, Rectangle>();
+        for (var i = 0; i < n; i++)
+        {
+            var j = gan[i];
+            // Rows left on a dummy column, or on a rejected colour, get no frame at all. LayKhung
+            // then falls back to its default rectangle.
+            if (j < 0 || cap[i, j] >= 10000) continue;
+            var v = a[j].Value;
+            // Adding 1 makes right and bottom exclusive, so pixels spanning x 10–19 give a width
+            // of 10.
+            ab[ak[i]] = Rectangle.FromLTRB(v[1], v[2], v[3] + 1, v[4] + 1);
+        }
+        return ab;
+    }
+
+    // Phép gán chi phí nhỏ nhất (thuật toán Hungary) cho ma trận c hàng x d cột, c <= d;
+    // trả về cột được gán cho từng hàng.
+    static int[] GanToiUu(int[,] b, int c, int d)
+    {
+        // e and f are the row and column potentials. g maps each column to its assigned row
+        // (1-based, 0 meaning free), with g[0] holding the row being inserted. h records the
+        // previous column on the shortest path.
+        var e = new int[c + 1];
+        var f = new int[d + 1];
+        var g = new int[d + 1];
+        var h = new int[d + 1];
+        for (var i = 1; i <= c; i++)
+        {
+            // Each outer pass adds row i by searching for an augmenting path that starts at
+            // virtual column 0.
+            g[0] = i;
+            var j = 0;
+            // go holds the smallest reduced cost found so far to reach each column. int.MaxValue/4
+            // leaves headroom so that adding or subtracting potentials cannot overflow.
+            var go = Enumerable.Repeat(int.MaxValue / 4, d + 1).ToArray();
+            var k = new bool[d + 1];
+            do
+            {
+                k[j] = true;
+                var l = g[j];
+                var m = int.MaxValue / 4;
+                var p = 0;
+                for (var q = 1; q <= d; q++)
+                {
+                    if (k[q]) continue;
+                    // This is the reduced cost of the edge from row l to column q under the
+                    // current potentials. The matrix is indexed from 0, while the potentials are
+                    // indexed from 1.
+                    var r = b[l - 1, q - 1] - e[l] - f[q];
+                    if (r < go[q]) { go[q] = r; h[q] = j; }
+                    if (go[q] < m) { m = go[q]; p = q; }
+                }
+                // Shifting the potentials by the minimum m keeps every reduced cost non-negative
+                // and makes column p tight. The search stops once it reaches a free column.
+                for (var s = 0; s <= d; s++)
+                    if (k[s]) { e[g[s]] += m; f[s] -= m; }
+                    else go[s] -= m;
+                j = p;
+            } while (g[j] != 0);
+            // Walks back along h from the free column, moving each row one step along the path,
+            // which grows the matching by one row.
+            do { var t = h[j]; g[j] = g[t]; j = t; } while (j != 0);
+        }
+        var gt = Enumerable.Repeat(-1, c).ToArray();
+        // The matching is converted to a 0-based column for each row. A row left unmatched keeps
+        // -1, which DoKhung skips.
+        for (var q = 1; q <= d; q++) if (g[q] > 0) gt[g[q] - 1] = q - 1;
+        return gt;
+    }
+
+    // Vẽ lại lòng nút tròn trên ảnh; trả về ô vuông bên trong lòng nút để đặt chữ.
+    public static Rectangle VeLaiLongNut(Bitmap b)
+    {
+        // The search for the opaque disc starts at the image centre. If the centre pixel is not
+        // opaque, both spans stay at zero and the whole-image rectangle is returned.
+        var ma = b.Height / 2;
+        var dsa = b.Width / 2;
+        bool tag(int x, int y) => b.GetPixel(x, y).A >= 250;   // điểm ảnh gần như đục
+
+        // Dò bề ngang và bề dọc của phần đục quanh tâm ảnh
+        var l = dsa;
+        while (l > 0 && tag(l - 1, ma)) l--;
+        var rRng = dsa;
+        while (rRng < b.Width - 1 && tag(rRng + 1, ma)) rRng++;
+        // cx is the middle of the opaque run along the centre row. The vertical run is then
+        // measured along that column, so an off-centre disc is still found.
+        var cx = (l + rRng) / 2;
+
+        var t = ma;
+        while (t > 0 && tag(cx, t - 1)) t--;
+        var bt = ma;
+        while (bt < b.Height - 1 && tag(cx, bt + 1)) bt++;
+        var cy = (t + bt) / 2;
+
+        // The radius is half the shorter span. Spans of 79 and 79 give r=39.5, p2=36.5, and a
+        // returned square of 2*31=62 px.
+        var r = Math.Min(rRng - l, bt - t) / 2f;
+        // In this case the bitmap is returned untouched, and the caller uses the whole image both
+        // as the text area and as the icon source.
+        if (r < 10) return new Rectangle(0, 0, b.Width, b.Height);   // không thấy nút tròn: dùng cả ảnh
+
+        // Màu lòng nút: trung bình các điểm đủ sáng trên vòng tròn sát mép trong
+        var mp = new List<Color>();
+        // Takes 72 samples, one every 5 degrees, on a circle 6 px inside the rim.
+        for (var k = 0; k < 72; k++)
+        {
+            var ag = k * Math.PI / 36;
+            var ir = b.GetPixel((int)(cx + (r - 6) * Math.Cos(ag)), (int)(cy + (r - 6) * Math.Sin(ag)));
+            // Only samples with weighted brightness above 95 are kept, so dark rim or shadow
+            // pixels do not darken the fill colour.
+            if (0.3 * ir.R + 0.59 * ir.G + 0.11 * ir.B > 95) mp.Add(ir);
+        }
+        if (mp.Count == 0) mp.Add(Color.FromArgb(120, 200, 210));
+        var mau = Color.FromArgb((int)mp.Average(p => p.R), (int)mp.Average(p => p.G), (int)mp.Average(p => p.B));
+        // Blends each channel toward 255 by the given fraction. For example, R=100 at 0.62 gives
+        // 100+155*0.62, which is 196.
+        static Color lamSang(Color c, double mbm) => Color.FromArgb((int)(c.R + (255 - c.R) * mbm), (int)(c.G + (255 - c.G) * mbm), (int)(c.B + (255 - c.B) * mbm));
+        var p2 = r - 3;
+        using var g = Graphics.FromImage(b);
+        using var ml = new System.Drawing.Drawing2D.GraphicsPath();
+        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        ml.AddEllipse(cx - p2, cy - p2, p2 * 2, p2 * 2);
+        // The disc is redrawn 3 px inside the measured radius, so the original outer rim stays
+        // visible.
+        using (var brush = new System.Drawing.Drawing2D.PathGradientBrush(ml))             // tô chuyển sắc, tâm sáng lệch lên trái
+        {
+            brush.CenterColor = lamSang(mau, 0.62);
+            brush.SurroundColors = new[] { mau };
+            // The bright centre is shifted up and left by 20% and 25% of the radius.
+            brush.CenterPoint = new PointF(cx - p2 * 0.2f, cy - p2 * 0.25f);
+            g.FillPath(brush, ml);
+        }
+        using (var ii = new System.Drawing.Drawing2D.GraphicsPath())       // vệt sáng phía trên
+        {
+            // The highlight covers the upper part of the disc. It fades from alpha 120 white at
+            // the top to fully transparent, following the 90-degree gradient.
+            var mi = new RectangleF(cx - p2 * 0.62f, cy - p2 * 0.9f, p2 * 1.24f, p2 * 0.78f);
+            ii.AddEllipse(mi);
+            using var hl = new System.Drawing.Drawing2D.LinearGradientBrush(mi,
+                Color.FromArgb(120, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), 90f);
+            g.FillPath(hl, ii);
+        }
+        // The outline uses the fill colour darkened to 45% at alpha 150, drawn on the same circle
+        // as the fill.
+        using (var pen = new Pen(Color.FromArgb(150, (int)(mau.R * 0.45), (int)(mau.G * 0.45), (int)(mau.B * 0.45)), 1.6f))
+            g.DrawEllipse(pen, cx - p2, cy - p2, p2 * 2, p2 * 2);
+
+        // The text square's half-side is 0.86 of the redrawn radius, truncated to whole pixels and
+        // centred on (cx, cy).
+        var rr = (int)(p2 * 0.86f);
+        return new Rectangle(cx - rr, cy - rr, rr * 2, rr * 2);
+    }
+}

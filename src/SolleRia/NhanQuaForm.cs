@@ -1,0 +1,304 @@
+/*
+ * The dialog takes the player through a sign-in panel and then a logged-in panel with two tabs:
+ * one claims a gift code for a chosen character, the other opens the top-up portal. A successful
+ * sign-in loads the character list and starts a portal-status check in the background. The top-up
+ * tab becomes visible only after that check reports Open. Every network step disables the controls
+ * through TatNut and re-enables them afterwards. API errors go through BaoLoi, which returns to
+ * the sign-in panel when the session is gone. One cancellation source stops the background-image
+ * fetch and the portal check when the form closes, and a logout follows.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+namespace SolleRia;
+
+/// <summary>
+/// Nhận quà bằng mã cho nhân vật của tài khoản game.
+/// </summary>
+public sealed class NhanQuaForm : HopThoaiLC {
+    /// <summary>
+    /// Width shared by the client area and all four panels.
+    /// </summary>
+    private const int Rong = 428;
+    private readonly QuaTang quaTang;
+    private readonly TrangThaiCai trangThai;
+    private readonly TopUpPage napQb;
+    /// <summary>
+    /// Shows a URL with a title and returns false when it could not; when null, NapVao always ends
+    /// with the not-opened message.
+    /// </summary>
+    private readonly Func<string, string, bool>? hienThi;
+    private readonly Panel trangDangNhap = LC(Rong, new Padding(0, 18, 0, 14));
+    private readonly Panel trangVatPham = LC(Rong, new Padding(0, 18, 0, 14), false);
+    private readonly Panel trangAnh = LC(Rong, new Padding(0, 16, 0, 14), false);
+    private readonly Panel trangChuyen = LC(Rong, new Padding(0, 16, 0, 14), false);
+    private readonly TextBox oTen = O(Ca, "Nhập tên Loginserver");
+    private readonly TextBox oMatKhau = O(CoMk, "Nhập mật khẩu", pass: true);
+    private readonly TextBox oMa = O(Ca, "Nhập mã nhận quà");
+    private readonly TextBox oNhat = O(CoNhieuDong, "Nhật ký trao quà sẽ hiện tại đây", ghiOnly: true);
+    private readonly CheckBox nhoTen = C("Nhớ tên đăng nhập ở máy này", false);
+    private readonly ComboBox cbNhanVat = Cb();
+    private readonly Label lbTB;
+    private readonly Label lbXin;
+    private readonly Label lbNap;
+    private readonly Label lbNapGhi;
+    private readonly NutGame muaTrong;
+    private readonly NutGame muaKhoay;
+    private readonly NutGame muaAnh;
+    private readonly NutGame muaChuyen;
+    private readonly NutGame tabAnh;
+    private readonly NutGame tabChuyen;
+    private readonly NutGame napVaoGame = new(Localization.Strings.ln());
+    /// <summary>
+    /// Cancelled in OnFormClosed so the portal check and background fetch stop with the form; both
+    /// return silently on cancellation.
+    /// </summary>
+    private readonly CancellationTokenSource huy = new();
+    /// <summary>
+    /// Starts at DateTime.MinValue, so the first 60-second comparison in SetLoggedInView always
+    /// triggers a check.
+    /// </summary>
+    private DateTime lanPingCuoi;
+
+    /// <summary>
+    /// Lets callers await the background fetch; it stays null until NapAnh runs, and it hides the
+    /// base member of the same name.
+    /// </summary>
+    internal new Task<ServerBackground.BackgroundResult>? HasBackground { get; private set; }
+    internal Task<bool>? LoginCheckTask { get; private set; }
+    /// <summary>
+    /// Starts as Dang, so TatNut and CapNhatCamNap keep the top-up button disabled until a check
+    /// reports Open.
+    /// </summary>
+    internal TopUpPage.TrangThai CurrentPortalStatus { get; private set; } = TopUpPage.TrangThai.Dang;
+
+    public NhanQuaForm(QuaTang quaTang, TrangThaiCai trangThai, TopUpPage napQb, Func<string, string, bool>? hienThi, ServerBackground? anhNen = null) {
+        this.quaTang = quaTang;
+        this.trangThai = trangThai;
+        this.napQb = napQb;
+        this.hienThi = hienThi;
+        lbTB = TaoNhan(UiPackage.Chu(Localization.Strings.lr()));
+        lbXin = TaoNhan("");
+        lbNap = TaoNhan("");
+        lbNapGhi = TaoNhan("");
+        muaTrong = new(UiPackage.Chu(Localization.Strings.lj()));
+        muaKhoay = new(UiPackage.Chu(Localization.Strings.ll()));
+        muaAnh = new(UiPackage.Chu(Localization.Strings.lm()));
+        muaChuyen = new(UiPackage.Chu(Localization.Strings.ln()));
+        tabAnh = new(UiPackage.Chu(Localization.Strings.lB()));
+        tabChuyen = new(UiPackage.Chu(Localization.Strings.lC()));
+        ClientSize = new Size(Rong, 430);
+        // The background is fetched only when a ServerBackground is supplied.
+        if (anhNen is not null) Load += async (_, _) => await NapAnh(anhNen);
+        // Puts the cursor straight in the password box when the name field already has text.
+        Shown += (_, _) => (oTen.Text.Length > 0 ? oMatKhau : oTen).Focus();
+        tabChuyen.Visible = false;
+        trangAnh.Visible = false;
+        trangChuyen.Visible = false;
+        AcceptButton = muaTrong;
+        muaTrong.Click += async (_, _) => await ThuDangNhap();
+        muaKhoay.Click += async (_, _) => await ThuNhanQua();
+        muaAnh.Click += async (_, _) => await NapNhanVat();
+        // Returns to the sign-in panel only after the logout call completes.
+        muaChuyen.Click += async (_, _) => { await quaTang.DangXuat(); VeDangNhap(); };
+        tabAnh.Click += (_, _) => SetLoggedInView(false);
+        tabChuyen.Click += (_, _) => SetLoggedInView(true);
+        napVaoGame.Click += async (_, _) => await NapVao();
+    }
+
+    private Label TaoNhan(string chu) => new() { Text = chu, AutoSize = true, Font = PhongDam, ForeColor = UiPackage.Mau(Localization.Strings.Ci(), Localization.Strings.Bd()), BackColor = Color.Transparent };
+
+    /// <summary>Bat/tat nut luc dang giao tiep.</summary>
+    private void TatNut(bool dang) {
+        UseWaitCursor = dang;
+        foreach (Control k in new Control[] { muaTrong, muaKhoay, muaAnh, muaChuyen, oTen, oMatKhau, oMa, cbNhanVat, tabAnh, tabChuyen }) k.Enabled = !dang;
+        // The top-up button needs both an idle form and Open status, so ending a call never
+        // enables it while the portal is closed or unchecked.
+        napVaoGame.Enabled = !dang && CurrentPortalStatus == TopUpPage.TrangThai.Open;
+    }
+    private void VeDangNhap() {
+        trangVatPham.Visible = false;
+        trangDangNhap.Visible = true;
+        AcceptButton = muaTrong;
+        oMatKhau.Focus();
+    }
+    /// <summary>
+    /// chuyen true shows the top-up tab and makes Enter press napVaoGame instead of the claim
+    /// button. Opening that tab 90 seconds after the last check starts a new check; opening it
+    /// after 30 seconds does not.
+    /// </summary>
+    internal void SetLoggedInView(bool chuyen) {
+        tabAnh.Chon = !chuyen;
+        tabChuyen.Chon = chuyen;
+        trangAnh.Visible = !chuyen;
+        trangChuyen.Visible = chuyen;
+        AcceptButton = chuyen ? napVaoGame : muaKhoay;
+        lbXin.Text = Localization.Strings.C();
+        if (chuyen) {
+            if ((DateTime.UtcNow - lanPingCuoi).TotalSeconds > 60) _ = NapNapQb();
+        }
+    }
+    private async Task ThuDangNhap() {
+        string ten = oTen.Text.Trim();
+        // Only the name is trimmed; the password is checked and sent as typed.
+        if (ten.Length == 0 || oMatKhau.Text.Length == 0) { lbXin.Text = UiPackage.Chu(Localization.Strings.mb()); return; }
+        TatNut(true);
+        lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cx(), Localization.Strings.Bd());
+        lbXin.Text = UiPackage.Chu(Localization.Strings.mC());
+        try {
+            await quaTang.DangNhap(ten, oMatKhau.Text);
+            oMatKhau.Text = Localization.Strings.C();
+            // When the box is unchecked the stored account becomes null, so a previously
+            // remembered name is forgotten on this login.
+            trangThai.TaiKhoan = nhoTen.Checked ? ten : null;
+            // A failed save is ignored so the login still completes.
+            try { trangThai.Luu(); } catch (Exception) { }
+            lbXin.Text = Localization.Strings.C();
+            lbTB.Text = UiPackage.Chu(Localization.Strings.mc(), quaTang.TaiKhoan!);
+            trangDangNhap.Visible = false; trangVatPham.Visible = true;
+            SetLoggedInView(false);
+            // The portal check runs unawaited alongside the character load.
+            _ = NapNapQb();
+            await NapNhanVat();
+        } catch (LoiApi e) { lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cu(), Localization.Strings.Bd()); lbXin.Text = e.Message; }
+        finally { TatNut(false); }
+    }
+    private async Task NapNhanVat() {
+        TatNut(true);
+        try {
+            List<NhanVat> ds = await quaTang.DanhSachNhanVat();
+            // The list is rebuilt each time and the first character is preselected; an empty
+            // result leaves nothing selected and shows the no-characters message.
+            cbNhanVat.Items.Clear();
+            foreach (NhanVat nv in ds) cbNhanVat.Items.Add(nv);
+            if (cbNhanVat.Items.Count > 0) cbNhanVat.SelectedIndex = 0;
+            lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cx(), Localization.Strings.Bd());
+            lbXin.Text = ds.Count == 0 ? UiPackage.Chu(Localization.Strings.mH()) : Localization.Strings.C();
+            // The code box gets focus only while the gift tab is showing.
+            if (trangAnh.Visible) oMa.Focus();
+        } catch (LoiApi e) { BaoLoi(e); }
+        finally { TatNut(false); }
+    }
+
+    private async Task ThuNhanQua() {
+        // The character is checked before the code, so with both missing only the character
+        // message appears.
+        if (cbNhanVat.SelectedItem is not NhanVat nv) { lbXin.Text = UiPackage.Chu(Localization.Strings.mD()); return; }
+        if (oMa.Text.Trim().Length == 0) { lbXin.Text = UiPackage.Chu(Localization.Strings.md()); return; }
+        TatNut(true);
+        lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cx(), Localization.Strings.Bd());
+        lbXin.Text = UiPackage.Chu(Localization.Strings.mE());
+        try {
+            RewardResult kq = await quaTang.ExchangeGift(nv.Id, oMa.Text);
+            // Replaces the previous log with the server message followed by one MoTaVatPham line
+            // per item, separated by Localization.Strings.aX().
+            oNhat.Text = $"{kq.ThongBao}{Localization.Strings.aX()}{string.Join(Localization.Strings.aX(), kq.VatPham.Select(f => MoTaVatPham(f)))}{Localization.Strings.aX()}";
+            lbXin.ForeColor = UiPackage.Mau(Localization.Strings.BW(), Localization.Strings.Bd());
+            lbXin.Text = UiPackage.Chu(Localization.Strings.me(), nv.Name);
+            // The code is reset only after success, so a rejected code stays in the box for
+            // editing.
+            oMa.Text = Localization.Strings.C();
+        } catch (LoiApi e) { BaoLoi(e); }
+        finally { TatNut(false); }
+    }
+    private void BaoLoi(LoiApi e) {
+        lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cu(), Localization.Strings.Bd());
+        lbXin.Text = e.Message;
+        // An error that leaves DaDangNhap false means the session is gone, so the sign-in panel is
+        // shown again.
+        if (!quaTang.DaDangNhap) VeDangNhap();
+    }
+    private async Task NapNapQb() {
+        // The timestamp is set before the call, so another tab switch within 60 seconds starts no
+        // second check even if this one fails.
+        lanPingCuoi = DateTime.UtcNow;
+        bool mo;
+        try {
+            LoginCheckTask = quaTang.NapTrangThai(huy.Token);
+            mo = await LoginCheckTask;
+        } catch (OperationCanceledException) { return; } catch (ObjectDisposedException) { return; }
+        catch (LoiApi e) { if (!IsDisposed) BaoLoi(e); return; }
+        // The form may have closed while the check was awaited.
+        if (IsDisposed) return;
+        CurrentPortalStatus = mo ? TopUpPage.TrangThai.Open : TopUpPage.TrangThai.Dong;
+        CapNhatCamNap();
+    }
+    private void CapNhatCamNap() {
+        bool mo = CurrentPortalStatus == TopUpPage.TrangThai.Open;
+        tabChuyen.Visible = mo;
+        lbNap.Text = UiPackage.Chu(Localization.Strings.kL());
+        lbNap.ForeColor = UiPackage.Mau(Localization.Strings.BW(), Localization.Strings.Bd());
+        lbNapGhi.Text = UiPackage.Chu(Localization.Strings.kl());
+        lbNapGhi.ForeColor = UiPackage.Mau(Localization.Strings.Cx(), Localization.Strings.Bd());
+        napVaoGame.Enabled = mo && !UseWaitCursor;
+        // A portal that closes while its tab is showing switches the view back to the gift tab.
+        if (!mo && trangChuyen.Visible) SetLoggedInView(false);
+    }
+    private async Task NapVao() {
+        // Guards against Enter reaching napVaoGame while the portal is not Open.
+        if (CurrentPortalStatus != TopUpPage.TrangThai.Open) return;
+        TatNut(true);
+        lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cx(), Localization.Strings.Bd());
+        lbXin.Text = UiPackage.Chu(Localization.Strings.mF());
+        TopUpResult kq;
+        try {
+            kq = await quaTang.Activate();
+        } catch (LoiApi e) { TatNut(false); BaoLoi(e); return; }
+        TatNut(false);
+        if (IsDisposed) return;
+        // A closed answer updates the status, hides the tab, and shows the server's message or a
+        // fallback when that message is blank.
+        if (!kq.IsOpen) {
+            CurrentPortalStatus = TopUpPage.TrangThai.Dong; CapNhatCamNap();
+            lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Br(), Localization.Strings.Bd());
+            lbXin.Text = string.IsNullOrWhiteSpace(kq.ThongBao) ? UiPackage.Chu(Localization.Strings.mf()) : kq.ThongBao;
+            return;
+        }
+        // The returned URL must pass Game.ChoPhepWeb against Game.MayChoPhep; a null result means
+        // it was refused and nothing is opened.
+        string? duongDan = napQb?.ResolveOpenUrl(kq.Url, u => Game.ChoPhepWeb(u, Game.MayChoPhep));
+        if (duongDan is null) { lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cu(), Localization.Strings.Bd()); lbXin.Text = UiPackage.Chu(Localization.Strings.mG()); return; }
+        lbXin.Text = Localization.Strings.C();
+        if (hienThi is null || !hienThi(duongDan, UiPackage.Chu(Localization.Strings.mg()))) {
+            lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cu(), Localization.Strings.Bd());
+            // Game.LyDoKhongMo supplies the reason when it is set; otherwise a generic message is
+            // shown.
+            lbXin.Text = Game.LyDoKhongMo ?? UiPackage.Chu(Localization.Strings.GZ());
+        }
+    }
+    private async Task NapAnh(ServerBackground anhNen) {
+        ServerBackground.BackgroundResult kq;
+        try {
+            // Runs the fetch off the UI thread and keeps the task in HasBackground for outside
+            // callers.
+            HasBackground = Task.Run(() => anhNen.Hoi(huy.Token));
+            kq = await HasBackground;
+        } catch (OperationCanceledException) { return; }
+        catch (Exception e) when (e is ObjectDisposedException or IOException or HttpRequestException or InvalidOperationException) { return; }
+        // If the form closed meanwhile, the image is disposed here because nothing else will take
+        // it.
+        if (IsDisposed || huy.IsCancellationRequested) { kq.Anh?.Dispose(); return; }
+        // Moi sets the new image and KhongCo clears the background; any other state leaves the
+        // current background unchanged.
+        if (kq.TrangThai == ServerBackground.TrangThai.Moi) DatNenMayChu(kq.Anh);
+        else if (kq.TrangThai == ServerBackground.TrangThai.KhongCo) DatNenMayChu(null);
+    }
+    protected override void OnFormClosed(FormClosedEventArgs e) {
+        // Cancels first so pending checks and fetches see the token before the form is torn down.
+        huy.Cancel();
+        base.OnFormClosed(e);
+        // Waits at most 3 seconds for the logout and ignores any failure so closing always
+        // finishes.
+        try { quaTang.DangXuat().Wait(3000); } catch (Exception) { }
+    }
+    /// <summary>
+    /// Formats one granted item from its name and quantity.
+    /// </summary>
+    private string MoTaVatPham(VatPhamQua f) => UiPackage.Chu(Localization.Strings.kM(), f.Name, f.SoLuong);
+}
