@@ -83,9 +83,8 @@ public sealed class SoKiemTep
             if (so == null) return new SoKiemTep();
             // Rebuilt so that lookups ignore case whatever dictionary the deserializer produced,
             // with null entries dropped.
-            so.Muc = new Dictionary<string, Dong>(
-                (so.Muc ?? new Dictionary<string, Dong>()).Where(p => p.Value != null),
-                StringComparer.OrdinalIgnoreCase);
+            so.Muc = (so.Muc ?? new Dictionary<string, Dong>()).Where(p => p.Value != null)
+                .ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
             return so;
         }
         catch (Exception) { return new SoKiemTep(); }

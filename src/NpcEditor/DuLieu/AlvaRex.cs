@@ -24,6 +24,7 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using BrotliStream = BrotliSharpLib.BrotliStream;
 
 namespace NpcEditor.DuLieu
 {
@@ -490,17 +491,7 @@ namespace Api
         }
         static byte[] CompressBrotli(byte[] data)
         {
-            using (var encoder = new BrotliEncoder(BrotliQuality, BrotliWindow)) using (var ms = new MemoryStream())
-            {
-                var buffer = new byte[1024 * 1024];
-                ReadOnlySpan<byte> rest = data;
-                OperationStatus status;
-                // Each call encodes with the final-block flag set. When the 1 MiB buffer fills,
-                // the status is not Done and the loop continues with the unconsumed rest.
-                do { status = encoder.Compress(rest, buffer, out int consumed, out int written, true); ms.Write(buffer, 0, written); rest = rest.Slice(consumed); }
-                while (status != OperationStatus.Done);
-                return ms.ToArray();
-            }
+            return BrotliSharpLib.Brotli.CompressBuffer(data, 0, data.Length, BrotliQuality, BrotliWindow);
         }
         /// <summary>
         /// Expects input positioned just past the header. Data is first decrypted with the
