@@ -9,6 +9,10 @@
  *   ET()  returns a blank 64x64 icon as base64 (Api/AppIcon.cs, `new Icon(ms, 64, 64)`): missing art.
  *   hU() "h_u", hu() "hu", hV() "h_v", hv() "hv" : ThamSo.Doc compares them with an argument after
  *         ToLowerInvariant(), so they are lower-case and apart from one another.
+ *   gG()  returns "\"" : ThamSo.BaoThamSo opens each quoted argument with it, and the restart line
+ *         is split again by the command-line rules, which need the quote.
+ *   EK()  returns "N" : a Guid.ToString format (LicenseGuard.WriteKeyFile, KiemTepGame.Phien), which
+ *         accepts only a format letter.
  */
 using SolleRia;
 
@@ -161,7 +165,7 @@ internal static class Strings
     internal static string Dx() => "Dx";
     internal static string Dy() => "Dy";
     internal static string E() => "E";
-    internal static string EK() => "EK";
+    internal static string EK() => "N";
     internal static string EP() => "EP";
     internal static string EQ() => "EQ";
     internal static string ER() => "ER";
@@ -596,7 +600,7 @@ internal static class Strings
     internal static string fy() => "fy";
     internal static string fz() => "fz";
     internal static string g() => "g";
-    internal static string gG() => "gG";
+    internal static string gG() => "\"";
     internal static string gH() => "gH";
     internal static string gI() => "gI";
     internal static string gJ() => "gJ";

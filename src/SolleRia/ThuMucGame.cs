@@ -118,11 +118,11 @@ namespace SolleRia
             // Rejects empty segments (from a//b or a trailing slash), . and .., invalid file-name
             // characters, and segments ending in a space or dot.
             if (tpl.Any(p => p.Length == 0 || p == "." || p == ".." || p.IndexOfAny(cam) >= 0 || p.EndsWith(" ") || p.EndsWith("."))) return null;
-            string thuMucGoc = Path.GetFullPath(goc).TrimEnd('\\');
+            string thuMucGoc = Path.GetFullPath(goc).TrimEnd('\\', '/');
             string duong = Path.GetFullPath(Path.Combine(thuMucGoc, chuan));
             // The separator in the prefix keeps the result strictly inside the root, so for root
             // C:\Game a path resolving to C:\GameX is refused.
-            if (!duong.StartsWith(thuMucGoc + "\\", StringComparison.OrdinalIgnoreCase)) return null;
+            if (!duong.StartsWith(thuMucGoc + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
             return duong;
         }
     }
