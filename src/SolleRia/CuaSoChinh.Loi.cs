@@ -1,0 +1,242 @@
+/*
+ * Core of the main window: the state the other parts read and write, the constructor, the layered
+ * style and timers, mouse dispatch over the keys the drawing code records in hitRegions, the
+ * language menu and the session queue that runs ReleaseSession for the selected server one at a
+ * time. Steps of the launch and update paths that a later issue fills are kept thin here.
+ */
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Api;
+using Localization;
+using Timer = System.Windows.Forms.Timer;
+
+namespace SolleRia;
+
+public sealed partial class CuaSoChinh : Form
+{
+    private GoiGiaoDien UiText, pendingPackage;
+    private readonly ThuMucGame GameFolder;
+    private readonly TrangThaiCai InstallState;
+    private readonly ThamSo launchSettings;
+    private readonly string LauncherPath;
+    private ReleaseManifest CurrentBuild;
+    private TrangThaiMayChu serverState = new();
+    private LichSuBanVa BuildHistory;
+    private DayDu UpdatePlan;
+    private ServerEntry currentServer;
+    private HttpClient httpClient;
+    private Uri BaseUri, apiUri, DownloadUri;
+    private LocalizedText StatusText, MainText, DetailText, FallbackText, OverrideText, pendingTask, launchTask, noticeText;
+    private static string currentRegionId;
+    private string ButtonText = Strings.Cu(), focusedKey, pressedKey, errorText, pendingLanguage, rateLimitMessage;
+    private readonly List<KeyValuePair<LocalizedText, LocalizedText>> LogEntries = new();
+    private List<FeedItem> extraItems = new();
+    private readonly List<FeedItem> newsItems = new();
+    private readonly List<KeyValuePair<Rectangle, string>> hitRegions = new();
+    private readonly Dictionary<string, Font> fontCache = new();
+    private TienDo progress;
+    private double fallbackProgress = -1d;
+    private bool HasDownload, IsUpdating, NetworkChecked, NetworkBlocked, IsRetrying, IsClosing, isRefreshing, isBusy, isFinished, isPaused, cancelRequested, checkScheduled, connected, hasPendingUpdate, PendingRefresh;
+    private KetQuaThuMang networkResult;
+    private CancellationTokenSource Cancellation, UpdateCancellation, operationCancel, loadCancel = new();
+    private int newsIndex, contentHeight, RetryCount, GianTinGmMs = 30000;
+    private float scrollOffset, scale = 1f;
+    private long cooldownUntilTicks, rateLimitUntilTicks;
+    private DateTime LastRefreshUtc;
+    private Bitmap backBuffer;
+    private VungGd languageRegion;
+    private KiemTepGame gameCheck;
+    private GameSession currentSession;
+    private readonly Timer refreshTimer = new() { Interval = 60000 }, animationTimer = new() { Interval = 40 };
+    private Task queue = Task.CompletedTask;
+    /// <summary>Told of each text drawn, with its region id (tests and tools hook it).</summary>
+    internal static Action<string, string, Font, Rectangle, bool> DialogShower;
+
+    public CuaSoChinh(ThamSo thamSo, ThuMucGame game, GoiGiaoDien goi, string exePath, List<string> notes)
+    {
+        launchSettings = thamSo; GameFolder = game; UiText = goi; LauncherPath = exePath;
+        InstallState = TrangThaiCai.Doc(game.TepTrangThai);
+        foreach (var n in notes ?? new List<string>()) LogEntries.Add(MakePair(null, n));
+        FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen;
+        Text = goi.Chu(Strings.CR()); Icon = AppIcon.LoadIcon();
+        ClientSize = new Size((int)(goi.KichThuoc.Width * scale), (int)(goi.KichThuoc.Height * scale));
+        MainText = LocalizedText.Theo(Strings.Be());
+        refreshTimer.Tick += (s, e) => RefreshServerStatusAsync();
+        animationTimer.Tick += OnActivatedReload;
+    }
+
+    /// <summary>The saved language when the skin offers it, else the skin's first language.</summary>
+    public static string NgonNguLucMo(TrangThaiCai tt, GoiGiaoDien goi)
+    {
+        string nn = NgonNgu.ChuanHoa(tt?.NgonNgu);
+        return nn != null && goi.CacNgonNgu().Contains(nn) ? nn : goi.NgonNguDau();
+    }
+
+    protected override CreateParams CreateParams { get { var cp = base.CreateParams; cp.ExStyle |= 0x80000; return cp; } }
+
+    protected override void OnFormClosed(FormClosedEventArgs e) { refreshTimer.Stop(); animationTimer.Stop(); StopSubscription(); loadCancel.Cancel(); base.OnFormClosed(e); }
+
+    /// <summary>Redraws now on the UI thread; from another thread it only marks the view dirty.</summary>
+    private void RefreshView() { if (InvokeRequired) { MarkDirty(); return; } isRefreshing = false; SaveScreenshot(); }
+
+    private string KeyAt(Point p) { var q = new Point((int)(p.X / scale), (int)(p.Y / scale)); for (int i = hitRegions.Count - 1; i >= 0; i--) if (hitRegions[i].Key.Contains(q)) return hitRegions[i].Value; return null; }
+
+    protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); var k = KeyAt(e.Location); if (k != focusedKey) { focusedKey = k; Cursor = k == null || k == Strings.ay() ? Cursors.Default : Cursors.Hand; MarkDirty(); } }
+    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); focusedKey = null; MarkDirty(); }
+
+    protected override void OnMouseDown(MouseEventArgs e)
+    {
+        base.OnMouseDown(e);
+        if (e.Button != MouseButtons.Left) return;
+        pressedKey = KeyAt(e.Location);
+        if (pressedKey == null || pressedKey == Strings.ay()) NativeWindowMethods.StartWindowDrag(this); else MarkDirty();
+    }
+
+    protected override void OnMouseUp(MouseEventArgs e)
+    {
+        base.OnMouseUp(e);
+        var k = pressedKey; pressedKey = null; MarkDirty();
+        if (k != null && k == KeyAt(e.Location)) { PlaySound(); Bam(k); }
+    }
+
+    protected override void OnMouseWheel(MouseEventArgs e)
+    {
+        base.OnMouseWheel(e);
+        var vung = KhungBam(Strings.ay());
+        if (vung == null || !vung.Value.Contains(e.X, e.Y)) return;
+        scrollOffset = Math.Max(0, Math.Min(Math.Max(0, contentHeight - vung.Value.Height), scrollOffset - e.Delta / 4f));
+        MarkDirty();
+    }
+
+    /// <summary>Runs what a click on the region with hit key k does.</summary>
+    internal void Bam(string k)
+    {
+        string nut = k.StartsWith(Strings.aZ(), StringComparison.Ordinal) ? k.Substring(Strings.aZ().Length) : null;
+        if (nut == Strings.Bc()) { if (ShowProgress) NutChinh(); }
+        else if (nut == Strings.bj()) WindowState = FormWindowState.Minimized;
+        else if (nut == Strings.bL()) Close();
+        else if (nut == Strings.bK()) ShowRepairOptions();
+        else if (nut == Strings.bk()) { using var f = new CaiDatDoHoaForm(UiText, GameFolder); f.ShowDialog(this); }
+        else if (nut == Strings.bh()) ShowLinkMenu();
+        else if (nut == Strings.bH()) ShowRewardForm();
+        else if (nut != null) { var l = UiText.LienKet.FirstOrDefault(x => x.Name == nut && HasUrlLink(x)); if (l != null) OpenLink(l.Url, l.Name); }
+        else if (k == Strings.BG()) ShowLanguageMenu();
+        else if (k == Strings.BB()) OpenLink(KenhVa.Noi(BaseUri, CurrentBuild?.LienKet?.ThongBao)?.AbsoluteUri, UiText.Chu(Strings.CZ()));
+        else if (k == Strings.Cs()) OpenLink(KenhVa.Noi(BaseUri, CurrentBuild?.LienKet?.DangKy)?.AbsoluteUri, UiText.Chu(Strings.bg()));
+        else if (k == Strings.Ba()) ReconnectIfNeeded();
+        else if (So(k, Strings.Bb()) is int n) OpenLink(UrlTinBam(n), newsItems[n].TieuDe);
+        else if (So(k, Strings.BA()) is int i) SelectServer(i);
+        else if (So(k, Strings.az()) is int j && CurrentBuild?.MayChu is { } ds) Game.GhiMayChuAsync(GameFolder, ds, ds.DanhSach[j], 3).ContinueWith(_ => MarkDirty());
+    }
+
+    private static int? So(string k, string dau) => k.StartsWith(dau, StringComparison.Ordinal) && int.TryParse(k.Substring(dau.Length), out int n) ? n : null;
+
+    /// <summary>Install or update when needed, else start the game.</summary>
+    private void NutChinh()
+    {
+        if (!GameFolder.CoGame || NeedsUpdate()) RunUpdateAsync(LocalizedText.Theo(Strings.Bc()), RunUpdateAsync, BuildResultText, false);
+        else LaunchGame();
+    }
+
+    private void ShowLanguageMenu()
+    {
+        var menu = new ContextMenuStrip();
+        foreach (var nn in UiText.CacNgonNgu()) menu.Items.Add(NgonNgu.ButtonName(nn), null, (s, e) => DoiNgonNgu(nn)).Enabled = nn != NgonNgu.Hien;
+        var r = KhungBam(Strings.BG()) ?? Rectangle.Empty;
+        menu.Show(this, new Point((int)(r.Left * scale), (int)(r.Bottom * scale)));
+    }
+
+    /// <summary>Switches the language, saves it and redraws every text in it.</summary>
+    internal void DoiNgonNgu(string nn)
+    {
+        NgonNgu.Dat(nn);
+        InstallState.NgonNgu = NgonNgu.Hien;
+        try { InstallState.Luu(); } catch (Exception) { }
+        CurrentBuild?.ApDungNgonNgu(NgonNgu.Hien);
+        Text = UiText.Chu(Strings.CR());
+        GhiCfgNgonNgu();
+        RefreshView();
+    }
+
+    /// <summary>Runs ReleaseSession after any earlier one; a stale run stops at its generation check.</summary>
+    private async Task ProcessQueueAsync()
+    {
+        var truoc = queue; var xong = new TaskCompletionSource<bool>(); queue = xong.Task;
+        try { await truoc; await ReleaseSession(); } catch (Exception) { } finally { xong.SetResult(true); }
+    }
+
+    private ButtonState State => StatusText != null ? ButtonState.Slot0 : CurrentBuild == null ? ButtonState.Slot1
+        : !GameFolder.CoGame ? ButtonState.Slot3 : NeedsUpdate() ? ButtonState.Slot4 : gameCheck != null ? ButtonState.Slot5 : ButtonState.Slot2;
+    private bool ShowProgress => StatusText == null && CurrentBuild != null && !isBusy;
+    private int GetInstalledBuild() => InstallState.PhienBanClient;
+    private int MandatoryBuild() => Math.Max(InstallState.BanBatBuoc, CurrentBuild?.BanBatBuocMoiNhat ?? 0);
+    private bool NeedsUpdate() => CurrentBuild != null && GetInstalledBuild() < CurrentBuild.PhienBan;
+    private bool MustUpdate() => GetInstalledBuild() < MandatoryBuild();
+    private bool HasServerIssue() => serverState != null && (serverState.MayChu == Strings.Bw() || serverState.MayChu == Strings.BX());
+    private bool CanPlay() => !string.IsNullOrWhiteSpace(CurrentBuild?.LienKet?.DangKy);
+    private bool HasUrlLink(LienKetGd l) => !string.IsNullOrWhiteSpace(l?.Url);
+    private bool IsSelectedMachine(ServerEntry m) => m.MaHieuLuc == InstallState.MayDangChon;
+    private static string NewsTitle(FeedItem f) => f.TieuDe;
+    private static string ReportStatus(FileReport r) => r.DuongDan;
+    private static KeyValuePair<LocalizedText, LocalizedText> MakePair(LocalizedText a, LocalizedText b) => new(a, b);
+    private static string Timestamp() => DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+    private string NormalizePath(string s) => s?.Replace(GameFolder.Goc, ".");
+    private static string TranslateError(Exception ex) => ex.Message + ErrorCodes.DescribeException(ex);
+    private static string JoinProcessNames(IEnumerable<Game.TienTrinhGame> ds) => string.Join(", ", ds);
+    private List<Game.TienTrinhGame> ListGameProcesses() => Game.TienTrinh(GameFolder);
+    private static int NhipTheoTrangThai(TrangThaiMayChu tt, bool noi) => noi ? 300000 : tt?.MayChu == Strings.Bw() ? 30000 : 120000;
+    private Uri GetNoticeUri() => KenhVa.Noi(BaseUri, CurrentBuild?.LienKet?.ThongBao);
+    private string GetMachineCode() => MachineId.GetOrCreateMachineId(InstallState);
+    private string ReadSavedId() => InstallState.MaMay;
+    private LocalizedText DeletedFilesText(KetQuaCapNhat kq) => kq.DaXoa > 0 ? LocalizedText.FromParts(Strings.BK(), kq.DaXoa) : Strings.C();
+    private static KetQuaCapNhat DeduplicateErrors(KetQuaCapNhat kq) { var d = kq.Loi.Distinct().ToList(); kq.Loi.Clear(); kq.Loi.AddRange(d); return kq; }
+    private void AddFileEntries(UpdateHelper.ScanResult kq) { foreach (var l in kq.cgu) LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()), l)); }
+    private string GhiCfgNgonNgu() { return CfgNgonNgu.WriteElementFile(GameFolder, NgonNgu.Hien) ? NgonNgu.Hien : null; }
+    private void ShowStatusDialog() => HopThoaiLC.Bao(this, UiText, Text, noticeText?.ToString());
+    private void ShowCooldownDialog() => HopThoaiLC.Bao(this, UiText, Text, UiText.Chu(Strings.aU()));
+    private void ShowNotice(string ma) => HopThoaiLC.Bao(this, UiText, Text, ma);
+    private void ApplyUiPackage(GoiGiaoDien g) { if (g == null) return; UiText = g; backBuffer = null; fontCache.Clear(); RefreshView(); }
+
+    private void RefreshIfDue()
+    {
+        if (!PendingRefresh || StatusText != null || IsDisposed) return;
+        PendingRefresh = false; LastRefreshUtc = DateTime.UtcNow;
+        RefreshServerStatusAsync();
+    }
+
+    private void ResetState() { currentSession = null; pendingLanguage = null; launchTask = null; scrollOffset = 0; cooldownUntilTicks = rateLimitUntilTicks = 0; rateLimitMessage = null; }
+
+    private void StartSubscription() { UpdateCancellation?.Cancel(); UpdateCancellation = new CancellationTokenSource(); }
+    private void StopSubscription() { UpdateCancellation?.Cancel(); UpdateCancellation = null; connected = false; }
+    private void OnSubscriptionStatus(CancellationTokenSource cts, bool noi) { if (cts.IsCancellationRequested) return; connected = noi; MarkDirty(); }
+    private void OnServerEvent(CancellationTokenSource cts, TinSuKien t) { if (cts.IsCancellationRequested) return; LogEntries.Add(MakePair(t.Loai, t.DuLieu)); ScheduleThrottledCheck(); MarkDirty(); }
+    private void SyncInstalledVersion() { if (!GameFolder.CoGame && InstallState.PhienBanClient != 0) { InstallState.PhienBanClient = 0; try { InstallState.Luu(); } catch (Exception) { } } }
+
+    // Launch and update path: filled by later issues.
+    private void TryStartUpdate() { if (CurrentBuild != null) RunUpdateAsync(LocalizedText.Theo(Strings.Bc()), RunUpdateAsync, BuildResultText, false); }
+    private LocalizedText BuildUpdateNotice(KetQuaCapNhat kq) => BuildResultText(kq);
+    private void ShowWindowsChanGame(uint ma, int? sac, string khoa) { if (HopThoaiLC.Hoi(this, UiText, UiText.Chu(khoa), UiText.Chu(khoa, ma, sac))) WindowsChanGame.OpenSettingsPage(); }
+    private void HandleApiError(LoiApi loi) => HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.aN()), ErrorCodes.FormatError(loi.Code, loi.Message));
+    private void ApplyApiResponse(LoiApi loi) => HandleApiError(loi);
+    private void HandleLaunchResult(GameSession phien, string tieuDe) => HopThoaiLC.Bao(this, UiText, tieuDe, UiText.Chu(Strings.aU()));
+    private QuaTang GetSession(string diaChi, ChungChiGhim ghim, bool dung, bool moi) => null;
+    private ServerEntry FindOwnerSource(Uri nguon, out Uri chu) { chu = null; return null; }
+    private bool OpenWebFilter(Uri u) => Game.ChoPhepWeb(u, Game.MayChoPhep);
+
+    /// <summary>The release server that the game's chosen-server file names, else the first.</summary>
+    private Server PickServer(PhanMayChu ds)
+    {
+        if (ds?.DanhSach == null || ds.DanhSach.Count == 0) return null;
+        var may = KiemMang.MayGame(GameFolder, null);
+        return ds.DanhSach.FirstOrDefault(s => s.Ip == may.Key && s.Cong == may.Value) ?? ds.DanhSach.FirstOrDefault(IsCurrentServer) ?? ds.DanhSach[0];
+    }
+}
+
+/// <summary>One row of the feed; rows with a Url are clickable.</summary>
+public sealed class FeedItem
+{
+    public string TieuDe, NoiDung, Mau, Url;
+    public FeedItem(string tieuDe, string noiDung, string mau, string url = null) { TieuDe = tieuDe; NoiDung = noiDung; Mau = mau; Url = url; }
+}
