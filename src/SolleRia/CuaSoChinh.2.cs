@@ -43,7 +43,7 @@ public sealed partial class CuaSoChinh : Form
         // middle, begins no more than one box height below its bottom, and has a left edge within
         // three heights. Example: Top 100, Height 20 means the neighbour's Top must be 110 to 140
         // and its Left within 60 px.
-        if (vungKe != null && IsRegionShown(vungKe)
+        if (vungKe != null && IsRegionVisible(vungKe)
             && vungKe.Khung.Top >= khung.Top + khung.Height / 2
             && vungKe.Khung.Top - khung.Bottom <= khung.Height
             && Math.Abs(vungKe.Khung.Left - khung.Left) <= khung.Height * 3)
@@ -207,7 +207,7 @@ public sealed partial class CuaSoChinh : Form
         // Notes of the pending build appear only when an update is needed and the notes are not
         // blank.
         if (NeedsUpdate() && !string.IsNullOrWhiteSpace(CurrentBuild.GhiChuHien))
-            ds.Add(new FeedItem(UiText.Chu(Strings.CV(), new object[] { FormatBuild(CurrentBuild.PhienBan) })
+            ds.Add(new FeedItem(UiText.Chu(Strings.CV(), new object[] { BoardNumbering.Cua(CurrentBuild.PhienBan, CurrentBuild, BuildHistory) })
                 + NgayGio(CurrentBuild.PhatHanhLuc), CurrentBuild.GhiChuHien, Strings.Co()));
         if (BuildHistory?.Ban != null)
         {
@@ -430,7 +430,7 @@ public sealed partial class CuaSoChinh : Form
             return;
         }
         // Selection comes from SelectServer and is compared by reference in each row.
-        Server dangChon = SelectServer();
+        Server dangChon = PickServer(CurrentBuild.MayChu);
         int cao = (int)Math.Max(24, coChu * 2.1f);
         for (int y = khung.Y + 38, i = 0; i < may.Count && y + cao <= khung.Bottom - 4; i++, y += cao)
         {
@@ -619,11 +619,11 @@ public sealed partial class CuaSoChinh : Form
         // the deleted-files text, and the trailing part.
         return LocalizedText.FromParts(new object[]
         {
-            MakeText(Strings.cF(), new object[] { FormatBuild(CurrentBuild.PhienBan) }),
+            LocalizedText.Theo(Strings.cF(), new object[] { BoardNumbering.Cua(CurrentBuild.PhienBan, CurrentBuild, BuildHistory) }),
             Strings.BK(),
             ketQua.ByteTai > 0L
-                ? MakeText(Strings.cG(), new object[] { BoCapNhat.KichChu(ketQua.ByteTai), ketQua.DaAp, ketQua.DungSan })
-                : MakeText(Strings.cf(), new object[] { ketQua.DaAp, ketQua.DungSan }),
+                ? LocalizedText.Theo(Strings.cG(), new object[] { BoCapNhat.KichChu(ketQua.ByteTai), ketQua.DaAp, ketQua.DungSan })
+                : LocalizedText.Theo(Strings.cf(), new object[] { ketQua.DaAp, ketQua.DungSan }),
             DeletedFilesText(ketQua),
             Strings.e()
         });
@@ -631,7 +631,7 @@ public sealed partial class CuaSoChinh : Form
 
     private LocalizedText BuildFailureText(KetQuaCapNhat ketQua)
     {
-        return MakeText(Strings.cg(), new object[] { ketQua.DaAp });
+        return LocalizedText.Theo(Strings.cg(), new object[] { ketQua.DaAp });
     }
 
     private UpdateHelper.ScanResult GetUpdateHandle()

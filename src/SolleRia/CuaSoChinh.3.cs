@@ -119,10 +119,10 @@ public sealed partial class CuaSoChinh : Form
                         // The errors are copied once, so the delegate text and the dialog format
                         // the same snapshot every time they are evaluated.
                         List<string> errors = result.Loi.ToList();
-                        LogEntries.Add(MakePair(MakeText(Strings.JZ()), LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null) + ErrorCodes.FormatErrors(errors))));
+                        LogEntries.Add(MakePair(LocalizedText.Theo(Strings.JZ()), LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null) + ErrorCodes.FormatErrors(errors))));
                         StatusText = null;
                         RefreshView();
-                        MainText = MakeText(Strings.HT(), MakeText(Strings.jI(), title), Strings.jD());
+                        MainText = LocalizedText.Theo(Strings.HT(), LocalizedText.Theo(Strings.jI(), title), Strings.jD());
                         ButtonText = Strings.Cu();
                         HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.jI(), title), UiText.Chu(Strings.ji(), ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null) + ErrorCodes.FormatErrors(errors)));
                     }
@@ -131,9 +131,9 @@ public sealed partial class CuaSoChinh : Form
                 }
                 catch (GameDangMoException ex)
                 {
-                    // The updater runs again whenever CountFilesAsync returns zero or more. A
+                    // The updater runs again whenever ConfirmGameListAsync returns zero or more. A
                     // negative result clears the status and leaves the loop.
-                    if (await CountFilesAsync(ex.Message) < 0)
+                    if (await ConfirmGameListAsync(ex.Message) < 0)
                     {
                         StatusText = null;
                         RefreshView();
@@ -146,7 +146,7 @@ public sealed partial class CuaSoChinh : Form
         {
             StatusText = null;
             RefreshView();
-            MainText = MakeText(Strings.jJ(), LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null)));
+            MainText = LocalizedText.Theo(Strings.jJ(), LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null)));
             ButtonText = Strings.Br();
             // A stored errorText replaces the generic cancelled message. It is cleared first, so
             // it is shown only once, in a dialog.
@@ -163,7 +163,7 @@ public sealed partial class CuaSoChinh : Form
         {
             StatusText = null;
             RefreshView();
-            MainText = MakeText(Strings.jj(), title, LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null) + ErrorCodes.FormatErrors(BoTaiGame.LayToanBoLoi(ex))));
+            MainText = LocalizedText.Theo(Strings.jj(), title, LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null) + ErrorCodes.FormatErrors(BoTaiGame.LayToanBoLoi(ex))));
             ButtonText = Strings.Cu();
         }
         finally
@@ -185,7 +185,7 @@ public sealed partial class CuaSoChinh : Form
             }
             else
             {
-                LoadNewsInternal();
+                RunStartupAsync();
                 RefreshIfDue();
             }
         }
@@ -205,7 +205,7 @@ public sealed partial class CuaSoChinh : Form
             while (!check.IsCompleted)
             {
                 shown = Math.Max(shown, checker.PhanTram);
-                a(shown);
+                SetFileCheckProgress(shown);
                 await Task.WhenAny(check, Task.Delay(120));
             }
 
@@ -251,7 +251,7 @@ public sealed partial class CuaSoChinh : Form
         DownloadUri = KenhVa.Noi(BaseUri, string.IsNullOrWhiteSpace(CurrentBuild?.BoCai) ? Strings.jK() : CurrentBuild.BoCai);
         if (DownloadUri == null)
         {
-            FallbackText = MakeText(Strings.jk());
+            FallbackText = LocalizedText.Theo(Strings.jk());
             return null;
         }
 
@@ -275,7 +275,7 @@ public sealed partial class CuaSoChinh : Form
 
             // On failure the previous UpdatePlan is still returned below, with FallbackText
             // describing the error.
-            FallbackText = MakeText(Strings.jL(), TranslateError(ex));
+            FallbackText = LocalizedText.Theo(Strings.jL(), TranslateError(ex));
         }
 
         RefreshView();

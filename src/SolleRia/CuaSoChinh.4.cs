@@ -120,8 +120,8 @@ namespace SolleRia
 
                 // The ticket is written only when the server the request went to passes
                 // IsOnWhitelist.
-                if (info != null && !string.IsNullOrWhiteSpace(info.Ticket) && IsOnWhitelist(serverUri))
-                    WriteEntry(info.Ticket.Trim());
+                if (info != null && !string.IsNullOrWhiteSpace(info.Ticket) && LicenseGuard.IsFromSource(serverUri))
+                    LicenseGuard.WriteKeyFile(info.Ticket.Trim());
                 if (info != null && info.CamCapNhat)
                     ShowNotice(info.MaNgan);
             }
@@ -169,7 +169,7 @@ namespace SolleRia
             // A newer generation or a closed window discards this check.
             if (generation != newsIndex || IsDisposed)
                 return;
-            await ApplyBuildAsync(generation);
+            await LoadNewsAsync(generation);
         }
 
         /// <summary>

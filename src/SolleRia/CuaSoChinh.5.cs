@@ -36,15 +36,15 @@ public sealed partial class CuaSoChinh : Form
         Game.MayChoPhep = null;
         AuthSession.Clear();
         var pinning = UiText.GhimCua(server, out var pinName);
-        var serverText = HasMultipleServers() ? MakeText(Strings.jR(), NgonNgu.MachineName(server.ToString())) : MakeText(Strings.jq());
-        var hintText = MakeText(Strings.HT(), MakeText(Strings.jr()), Strings.jS());
+        var serverText = HasMultipleServers() ? LocalizedText.Theo(Strings.jR(), NgonNgu.MachineName(server.ToString())) : LocalizedText.Theo(Strings.jq());
+        var hintText = LocalizedText.Theo(Strings.HT(), LocalizedText.Theo(Strings.jr()), Strings.jS());
         // A problem exists when there is no manifest address or no pin. With several servers, the
         // message puts the server text before the hint.
         var problem = BaseUri == null || pinning == null ? HasMultipleServers() ? LocalizedText.FromParts(serverText, hintText) : hintText : null;
         if (problem is not null)
         {
             IsUpdating = true;
-            var entry = MakePair(MakeText(Strings.BE()), MakeText(GameFolder.CoGame ? Strings.jT() : Strings.js(), problem));
+            var entry = MakePair(LocalizedText.Theo(Strings.BE()), LocalizedText.Theo(GameFolder.CoGame ? Strings.jT() : Strings.js(), problem));
             // An equal entry is not added again, so repeated restarts with the same problem leave
             // a single log line.
             if (!LogEntries.Contains(entry))
@@ -52,12 +52,12 @@ public sealed partial class CuaSoChinh : Form
                 LogEntries.Add(entry);
             }
             RefreshView();
-            await WaitForTickAsync(generation);
+            await CheckNetworkAsync(generation);
         }
         else
         {
             var client = KenhVa.TaoHttp(pinning, null);
-            ConnectAsync(httpClient);
+            DisposeClientWhenIdle(httpClient);
             httpClient = client;
             var validityCode = server.MaHieuLuc;
             var isDefault = string.Equals(validityCode, UiText.MayChu.MayMacDinh().MaHieuLuc, StringComparison.Ordinal);
@@ -68,15 +68,15 @@ public sealed partial class CuaSoChinh : Form
             try
             {
                 // Each source that fails adds an error line to the local list. Those lines reach
-                // ExtraEntries only if this generation is still current.
+                // LogEntries only if this generation is still current.
                 var (manifestUri, manifest) = await KenhVa.DocManifest(client, manifestUris,
-                    (source, error, next) => manifestErrors.Add(MakePair(MakeText(Strings.jU()), MakeText(Strings.ju(), Timestamp(), NormalizePath(error.Message)))),
+                    (source, error, next) => manifestErrors.Add(MakePair(LocalizedText.Theo(Strings.jU()), LocalizedText.Theo(Strings.ju(), Timestamp(), NormalizePath(error.Message)))),
                     CancellationToken.None);
                 if (generation != newsIndex) // Chưa xử lý? (nếu yg != thh) → dừng lại.
                 {
                     return;
                 }
-                ExtraEntries.AddRange(manifestErrors);
+                LogEntries.AddRange(manifestErrors);
 
                 BaseUri = manifestUri;
                 CurrentBuild = manifest;
@@ -87,14 +87,14 @@ public sealed partial class CuaSoChinh : Form
                 {
                     return;
                 }
-                ExtraEntries.AddRange(manifestErrors);
+                LogEntries.AddRange(manifestErrors);
                 IsUpdating = true;
                 var signatureError = SignatureWindowException.Find(error);
                 // If a signature error appears in the exception, its text is built on demand in
                 // the current UI language; otherwise any earlier override is cleared.
                 OverrideText = signatureError != null ? LocalizedText.FromDelegate(() => signatureError.Gi(GameFolder.GiaoDien)) : null;
                 RefreshView();
-                await WaitForTickAsync(generation);
+                await CheckNetworkAsync(generation);
                 return;
             }
 
@@ -159,10 +159,10 @@ public sealed partial class CuaSoChinh : Form
             // The API address is derived from the answering manifest address, the build and the
             // server's own Api value.
             apiUri = MachineId.DiaChiApi(BaseUri, CurrentBuild, currentServer?.Api);
-            DownloadAsync(Strings.ER(), null, null, null);
+            RefreshMachineInfoAsync(Strings.ER(), null, null, null);
 
             // Outside the root folder, a confirmed action ends session setup here.
-            if (!GameFolder.LaThuMucGoc && await ConfirmActionAsync())
+            if (!GameFolder.LaThuMucGoc && await UpdateLauncherAsync())
             {
                 return;
             }
@@ -176,7 +176,7 @@ public sealed partial class CuaSoChinh : Form
             // loaded instead.
             if (!GameFolder.CoGame)
             {
-                await FetchDayDuAsync();
+                await LoadFullManifestAsync();
             }
             else
             {
@@ -190,20 +190,20 @@ public sealed partial class CuaSoChinh : Form
 
             // The refresh and the server check run at the same time, and both must finish before
             // the generation is checked again.
-            await Task.WhenAll(RefreshAsync(), CheckServerAsync());
+            await Task.WhenAll(RefreshServerStatusAsync(), LoadHistoryAsync());
 
             if (generation != newsIndex)
             {
                 return;
             }
 
-            WaitForBuildAsync(generation);
-            ApplyBuildAsync(generation);
+            LoadServerNotesAsync(generation);
+            LoadNewsAsync(generation);
             StartSubscription();
             SyncInstalledVersion();
             if (!GameFolder.LaThuMucGoc)
             {
-                await LoadNewsInternal();
+                await RunStartupAsync();
             }
 
             if (generation != newsIndex)
@@ -222,7 +222,7 @@ public sealed partial class CuaSoChinh : Form
         {
             foreach (var item in new BoCapNhat(GameFolder, null, null).KhoiPhucGoiDo())
             {
-                LogEntries.Add(MakePair(MakeText(Strings.jt()), (LocalizedText)item));
+                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jt()), (LocalizedText)item));
             }
         }
 
@@ -232,7 +232,7 @@ public sealed partial class CuaSoChinh : Form
         }
 
         GhiCfgNgonNgu();
-        await PrepareLaunchAsync();
+        await ScanGameFolderAsync();
         PickServer();
         await ProcessQueueAsync();
     }
@@ -254,7 +254,7 @@ public sealed partial class CuaSoChinh : Form
         isPaused = true;
         try
         {
-            var plan = UpdatePlan ?? await FetchDayDuAsync();
+            var plan = UpdatePlan ?? await LoadFullManifestAsync();
             // The conditions are tested again because they may have changed during the await.
             if (plan == null || plan.PhienBan != CurrentBuild.PhienBan || loadCancel.IsCancellationRequested || StatusText != null
                 || gameCheck != null)
@@ -270,7 +270,7 @@ public sealed partial class CuaSoChinh : Form
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
-            ExtraEntries.Add(MakePair(MakeText(Strings.jU()), MakeText(Strings.ju(), Timestamp(), NormalizePath(e.Message))));
+            LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()), LocalizedText.Theo(Strings.ju(), Timestamp(), NormalizePath(e.Message))));
         }
         finally
         {
@@ -314,9 +314,9 @@ public sealed partial class CuaSoChinh : Form
         isFinished = true;
         // The flag is set and the recheck cancelled before waiting, so the wait ends sooner.
         operationCancel?.Cancel();
-        if (!await WaitForGameCheckAsync(dong))
+        if (!await RunQuickCheckAsync(dong))
         {
-            return ShowGameCheckFailure(dong);
+            return ShowMismatchReport(dong);
         }
 
         var reports = dong.BaoCaoLech();
@@ -329,8 +329,8 @@ public sealed partial class CuaSoChinh : Form
             if (reports.Count > 0)
             {
                 // Up to 12 job ids are listed, plus a suffix when there are more.
-                ExtraEntries.Add(MakePair(MakeText(Strings.jU()),
-                                          MakeText(Strings.jV(),
+                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()),
+                                          LocalizedText.Theo(Strings.jV(),
                                                    Timestamp(), reports.Count,
                                                    string.Join(Strings.bV(),
                                                         reports.Take(12).Select(report => report.JobId)) +
@@ -341,19 +341,19 @@ public sealed partial class CuaSoChinh : Form
             {
                 // With no mismatched items, success still depends on AllMatched; otherwise the
                 // failure is shown.
-                return dong.AllMatched || ShowGameCheckFailure(dong);
+                return dong.AllMatched || ShowMismatchReport(dong);
             }
 
             if (httpClient == null || CurrentBuild == null)
             {
-                return ShowGameCheckFailure(dong);
+                return ShowMismatchReport(dong);
             }
 
             KetQuaCapNhat result = null;
             var build = CurrentBuild;
             var state = InstallState;
             RetryCount = mismatched.Count;
-            await RunUpdateAsync(MakeText(Strings.jW()), async (progress, token) =>
+            await RunUpdateAsync(LocalizedText.Theo(Strings.jW()), async (progress, token) =>
             {
                 var updater = new BoCapNhat(GameFolder, progress, httpClient);
                 // The lambda stores its result in this outer variable, which is checked after
@@ -369,15 +369,15 @@ public sealed partial class CuaSoChinh : Form
 
             // After the repair, the check is awaited again so the remaining mismatches reflect the
             // repaired files.
-            if (!await WaitForGameCheckAsync(dong))
+            if (!await RunQuickCheckAsync(dong))
             {
-                return ShowGameCheckFailure(dong);
+                return ShowMismatchReport(dong);
             }
 
             var remaining = dong.MucLech();
             if (remaining.Count == 0)
             {
-                return dong.AllMatched || ShowGameCheckFailure(dong);
+                return dong.AllMatched || ShowMismatchReport(dong);
             }
 
             // At most 8 items are named. For example, 11 remaining gives 8 names, then the suffix

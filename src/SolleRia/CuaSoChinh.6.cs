@@ -143,7 +143,7 @@ public sealed partial class CuaSoChinh : Form
         // The base call runs first; notifications load only after the animation timer has started.
         SaveScreenshot();
         animationTimer.Start();
-        await LoadNotificationsAsync();
+        await PrepareGameFolderAsync();
     }
 
     private async void ShowRepairOptions()
@@ -157,16 +157,16 @@ public sealed partial class CuaSoChinh : Form
         var che = HopThoaiLC.Chon(this, UiText, UiText.Chu(Localization.Strings.KA()), UiText.Chu(Localization.Strings.KB()), UiText.Chu(Localization.Strings.Kb()), UiText.Chu(Localization.Strings.KC())); if (che < 0) return;
         var workflow = new RepairWorkflow();
         workflow.abs = this;
-        workflow.abt = UpdatePlan ?? await FetchDayDuAsync();
+        workflow.abt = UpdatePlan ?? await LoadFullManifestAsync();
         // Without a ready plan that lists files, the alternate workflow path runs and no mode is
         // set.
         if (workflow.abt == null || !workflow.abt.SanSang || workflow.abt.Tep == null || workflow.abt.Tep.Count == 0)
         {
-            RunUpdateAsync(MakeText(Localization.Strings.Kc()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.A), new Func<KetQuaCapNhat, LocalizedText>(workflow.A), false);
+            RunUpdateAsync(LocalizedText.Theo(Localization.Strings.Kc()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.A), new Func<KetQuaCapNhat, LocalizedText>(workflow.A), false);
             return;
         }
         workflow.abu = che == 0 ? CheDoTai.Sua : CheDoTai.Tai;
-        RunUpdateAsync(MakeText(Localization.Strings.KA()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.a), new Func<KetQuaCapNhat, LocalizedText>(workflow.a), false);
+        RunUpdateAsync(LocalizedText.Theo(Localization.Strings.KA()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.a), new Func<KetQuaCapNhat, LocalizedText>(workflow.a), false);
     }
 
     private async Task<bool> WatchEarlyExitAsync(Process procGame, int? fallbackCode)
@@ -223,11 +223,11 @@ public sealed partial class CuaSoChinh : Form
         {
             // With no latest count recorded a fixed message is used; otherwise the message
             // includes ExpiryWindow in days.
-            hanDem = !KiemMang.DemMoiNhat(GameFolder.Element).HasValue ? MakeText(Localization.Strings.Kh()) : MakeText(Localization.Strings.KH(), KiemMang.ExpiryWindow.TotalDays);
+            hanDem = !KiemMang.DemMoiNhat(GameFolder.Element).HasValue ? LocalizedText.Theo(Localization.Strings.Kh()) : LocalizedText.Theo(Localization.Strings.KH(), KiemMang.ExpiryWindow.TotalDays);
         }
-        var chiTiet = ketQua.Ok ? MakeText(Localization.Strings.Kg(), Timestamp(), ketQua.May) : MakeText(Localization.Strings.KG(), Timestamp(), ketQua.May, ketQua.ChiTiet);
+        var chiTiet = ketQua.Ok ? LocalizedText.Theo(Localization.Strings.Kg(), Timestamp(), ketQua.May) : LocalizedText.Theo(Localization.Strings.KG(), Timestamp(), ketQua.May, ketQua.ChiTiet);
         // Each completed probe appends a new entry; hanDem is null unless the cache was expired.
-        ExtraEntries.Add(MakePair(MakeText(Localization.Strings.Kf()), LocalizedText.FromParts(new object?[] { chiTiet, hanDem })));
+        LogEntries.Add(MakePair(LocalizedText.Theo(Localization.Strings.Kf()), LocalizedText.FromParts(new object?[] { chiTiet, hanDem })));
         RefreshView();
     }
 }

@@ -118,7 +118,7 @@ public sealed partial class CuaSoChinh : Form
             {
                 chainTask.abl = MachineId.DiaChiApi(ownerUri, null, entry.Api);
                 chainTask.abm = MachineId.GetOrCreateMachineId(InstallState);
-                keyData = await ApiHelpers.DownloadUpdateAsync(client, chainTask.abl, source, chainTask.abm, version, Strings.Bc(), InstallState.DongCo, GetInstalledBuild(), ReadSavedId(), chainTask.A, WriteEntry, CancellationToken.None, false, true, entry.DuongKhoa);
+                keyData = await ApiHelpers.DownloadUpdateAsync(client, chainTask.abl, source, chainTask.abm, version, Strings.Bc(), InstallState.DongCo, GetInstalledBuild(), ReadSavedId(), chainTask.A, LicenseGuard.WriteKeyFile, CancellationToken.None, false, true, entry.DuongKhoa);
             }
             // Set only on success. PrepareGameAsync compares it with the current server's
             // MaHieuLuc to decide whether to call DownloadAsync again.
@@ -127,7 +127,7 @@ public sealed partial class CuaSoChinh : Form
         }
         catch (LicenseGuard.KeyWriteException)
         {
-            launchTask = MakeText(Strings.bp(), Strings.Ki());
+            launchTask = LocalizedText.Theo(Strings.bp(), Strings.Ki());
             return false;
         }
         catch (LoiApi error) when (error.HttpStatus == 429)
@@ -139,7 +139,7 @@ public sealed partial class CuaSoChinh : Form
             {
                 return true;
             }
-            launchTask = MakeText(Strings.KJ());
+            launchTask = LocalizedText.Theo(Strings.KJ());
             return false;
         }
         catch (LoiApi error) when (error.HttpStatus != 0)
@@ -154,7 +154,7 @@ public sealed partial class CuaSoChinh : Form
             }
             else if (error.Code == Strings.ao())
             {
-                launchTask = MakeText(Strings.Kj());
+                launchTask = LocalizedText.Theo(Strings.Kj());
                 hasPendingUpdate = true;
             }
             return false;
@@ -167,7 +167,7 @@ public sealed partial class CuaSoChinh : Form
             {
                 return true;
             }
-            launchTask = MakeText(Strings.BT());
+            launchTask = LocalizedText.Theo(Strings.BT());
             return false;
         }
         finally
@@ -201,7 +201,7 @@ public sealed partial class CuaSoChinh : Form
             // try again.
             if (InstallState.DongCoThuBan == launcher.DongCo.PhienBan && InstallState.DongCoThu >= 2)
             {
-                LogEntries.Add(MakePair(MakeText(Strings.aP()), MakeText(Strings.KK())));
+                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.aP()), LocalizedText.Theo(Strings.KK())));
                 InstallState.DongCoThu = 0;
                 InstallState.DongCoThuBan = 0;
                 try
@@ -215,7 +215,7 @@ public sealed partial class CuaSoChinh : Form
             }
             else
             {
-                StatusText = MakeText(Strings.aP());
+                StatusText = LocalizedText.Theo(Strings.aP());
                 RefreshView();
                 try
                 {
@@ -249,7 +249,7 @@ public sealed partial class CuaSoChinh : Form
                 }
                 catch (Exception ex)
                 {
-                    LogEntries.Add(MakePair(MakeText(Strings.Kk()), MakeText(Strings.KL(), Strings.Kl() + ErrorCodes.DescribeException(ex))));
+                    LogEntries.Add(MakePair(LocalizedText.Theo(Strings.Kk()), LocalizedText.Theo(Strings.KL(), Strings.Kl() + ErrorCodes.DescribeException(ex))));
                 }
                 finally
                 {
@@ -277,7 +277,7 @@ public sealed partial class CuaSoChinh : Form
         {
             return false;
         }
-        StatusText = MakeText(Strings.KM());
+        StatusText = LocalizedText.Theo(Strings.KM());
         RefreshView();
         try
         {
@@ -294,7 +294,7 @@ public sealed partial class CuaSoChinh : Form
         }
         catch (Exception ex)
         {
-            LogEntries.Add(MakePair(MakeText(Strings.Km()), MakeText(Strings.KN(), Strings.dH() + ErrorCodes.DescribeException(ex))));
+            LogEntries.Add(MakePair(LocalizedText.Theo(Strings.Km()), LocalizedText.Theo(Strings.KN(), Strings.dH() + ErrorCodes.DescribeException(ex))));
         }
         finally
         {
@@ -342,7 +342,7 @@ public sealed partial class CuaSoChinh : Form
         }
         if (MustUpdate())
         {
-            HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Kn()), (CurrentBuild != null) ? UiText.Chu(Strings.Bu(), FormatBuild(CurrentBuild.PhienBan)) : UiText.Chu(Strings.BS(), FormatBuild(MandatoryBuild())));
+            HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Kn()), (CurrentBuild != null) ? UiText.Chu(Strings.Bu(), BoardNumbering.Cua(CurrentBuild.PhienBan, CurrentBuild, BuildHistory)) : UiText.Chu(Strings.BS(), BoardNumbering.Cua(MandatoryBuild(), CurrentBuild, BuildHistory)));
             return;
         }
         // Read once and reused for the warning dialog, the blocked-launch dialog and the final
@@ -350,7 +350,7 @@ public sealed partial class CuaSoChinh : Form
         int? policyState = WindowsChanGame.DocSac();
         if (WindowsChanGame.CanBaoTruoc(policyState))
         {
-            DownloadAsync(Strings.bW(), null, policyState, Strings.KO());
+            RefreshMachineInfoAsync(Strings.bW(), null, policyState, Strings.KO());
             using (WindowsChanGameForm warningForm = new WindowsChanGameForm(UiText, true, null))
             {
                 // Any result other than OK cancels the launch.
@@ -360,7 +360,7 @@ public sealed partial class CuaSoChinh : Form
                 }
             }
         }
-        if (!GameFolder.LaThuMucGoc && !await y())
+        if (!GameFolder.LaThuMucGoc && !await FinishGameCheckAsync())
         {
             return;
         }
@@ -380,8 +380,8 @@ public sealed partial class CuaSoChinh : Form
                 };
                 RetryCount = missing.Count;
                 // At most twelve names are logged.
-                ExtraEntries.Add(MakePair(MakeText(Strings.jU()), MakeText(Strings.Ko(), Timestamp(), string.Join(Strings.bV(), missing.Take(12)))));
-                await RunUpdateAsync(MakeText(Strings.KP()), updater.A, BuildFailureText, true);
+                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()), LocalizedText.Theo(Strings.Ko(), Timestamp(), string.Join(Strings.bV(), missing.Take(12)))));
+                await RunUpdateAsync(LocalizedText.Theo(Strings.KP()), updater.A, BuildFailureText, true);
                 List<string> stillMissing = PackageScanner.FindMissingEntries(GameFolder);
                 if (stillMissing.Count > 0)
                 {
@@ -425,7 +425,7 @@ public sealed partial class CuaSoChinh : Form
             // value.
             if (pendingLanguage == null || !string.Equals(pendingLanguage, currentServer?.MaHieuLuc, StringComparison.Ordinal))
             {
-                DownloadAsync(Strings.Bc(), null, null, null);
+                RefreshMachineInfoAsync(Strings.Bc(), null, null, null);
             }
             try
             {
@@ -467,7 +467,7 @@ public sealed partial class CuaSoChinh : Form
         // minimised. Otherwise it closes when the interface settings ask for that and it has not
         // been disposed in the meantime.
         WindowState = FormWindowState.Minimized;
-        if (await A(process, policyState))
+        if (await WatchEarlyExitAsync(process, policyState))
         {
             return;
         }
@@ -502,7 +502,7 @@ public sealed partial class CuaSoChinh : Form
                 linkedCts.CancelAfter(TimeSpan.FromSeconds(15.0));
                 fallback.abq = MachineId.DiaChiApi(ownerUri, null, entry.Api);
                 fallback.abr = MachineId.GetOrCreateMachineId(InstallState);
-                return await ApiHelpers.DownloadUpdateAsync(client, fallback.abq, source, fallback.abr, attemptLimit, Strings.ER(), InstallState.DongCo, GetInstalledBuild(), ReadSavedId(), fallback.A, WriteEntry, linkedCts.Token, true, false, entry.DuongKhoa);
+                return await ApiHelpers.DownloadUpdateAsync(client, fallback.abq, source, fallback.abr, attemptLimit, Strings.ER(), InstallState.DongCo, GetInstalledBuild(), ReadSavedId(), fallback.A, LicenseGuard.WriteKeyFile, linkedCts.Token, true, false, entry.DuongKhoa);
             }
         }
         catch (OperationCanceledException) when (cancelToken.IsCancellationRequested)

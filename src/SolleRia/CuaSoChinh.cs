@@ -182,7 +182,7 @@ namespace SolleRia
         /// </summary>
         public Task DocTinGmThu()
         {
-            return ApplyBuildAsync(newsIndex);
+            return LoadNewsAsync(newsIndex);
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace SolleRia
             fallbackProgress = phan.GetValueOrDefault(-1d);
             pendingTask = !phan.HasValue
                 ? null
-                : MakeText(Strings.CC(), new object[] { ((int)Math.Floor(phan.Value * 100d)).ToString(CultureInfo.InvariantCulture) });
+                : LocalizedText.Theo(Strings.CC(), new object[] { ((int)Math.Floor(phan.Value * 100d)).ToString(CultureInfo.InvariantCulture) });
             MarkDirty();
         }
 
@@ -306,7 +306,7 @@ namespace SolleRia
         private void SetFileCheckProgress(double value)
         {
             fallbackProgress = Math.Max(0d, Math.Min(1d, value));
-            pendingTask = MakeText(Strings.CC(), new object[] { ((int)Math.Floor(fallbackProgress * 100d)).ToString(CultureInfo.InvariantCulture) });
+            pendingTask = LocalizedText.Theo(Strings.CC(), new object[] { ((int)Math.Floor(fallbackProgress * 100d)).ToString(CultureInfo.InvariantCulture) });
             MarkDirty();
         }
 
@@ -402,12 +402,12 @@ namespace SolleRia
             NetworkBlocked = false;
             // ConnectAsync must get the client held before the reset, so it is called before
             // httpClient is set to null.
-            ConnectAsync(httpClient);
+            DisposeClientWhenIdle(httpClient);
             httpClient = null;
             apiUri = null;
             DownloadUri = null;
             ResetState();
-            MainText = MakeText(Strings.Be(), Array.Empty<object>());
+            MainText = LocalizedText.Theo(Strings.Be(), Array.Empty<object>());
             RefreshView();
         }
 
@@ -419,7 +419,7 @@ namespace SolleRia
         {
             if (httpClient == null)
                 return;
-            RefreshAsync();
+            RefreshServerStatusAsync();
         }
 
         /// <summary>
@@ -578,13 +578,13 @@ namespace SolleRia
 
         /// <summary>
         /// A region is hidden by its own flag or when its feature is turned off. One id also needs
-        /// at least one link accepted by HasUrlLinkAlt, and another needs CanPlay.
+        /// at least one link accepted by HasUrlLink, and another needs CanPlay.
         /// </summary>
         private bool IsRegionVisible(VungGd region)
         {
             if (region.Hidden || !UiText.Bat(GoiGiaoDien.TinhNangCua(region.Id)))
                 return false;
-            if (region.Id == Strings.bh() && !UiText.LienKet.Any(HasUrlLinkAlt))
+            if (region.Id == Strings.bh() && !UiText.LienKet.Any(HasUrlLink))
                 return false;
             if (region.Id == Strings.bg() && !CanPlay())
                 return false;
@@ -860,7 +860,7 @@ namespace SolleRia
             {
                 text = !GameFolder.CoGame
                     ? UiText.Chu(Strings.CS())
-                    : UiText.Chu(Strings.CQ(), new object[] { FormatBuild(GetInstalledBuild()) });
+                    : UiText.Chu(Strings.CQ(), new object[] { BoardNumbering.Cua(GetInstalledBuild(), CurrentBuild, BuildHistory) });
             }
             else if (id == Strings.Cq())
             {
