@@ -20,12 +20,13 @@ using SolleRia;
 namespace Api{static class Bootstrap{
 internal const string ChannelTagOne=@"HuyenVu";internal const string ChannelTagTwo=@"LongChu";
 [DllImport("kernel32.dll",EntryPoint="GetModuleHandleW",CharSet=CharSet.Unicode)]private static extern IntPtr GetModuleHandle(string moduleName);
+[DllImport("user32.dll")]private static extern bool SetProcessDPIAware();
 [DllImport("kernel32.dll",EntryPoint="GetProcAddress",CharSet=CharSet.Ansi,ExactSpelling=true)]private static extern IntPtr GetProcAddress(IntPtr module,string procName);
 /// <summary>
 /// A root found without an explicit option is dropped when this executable's bundle differs from
 /// the one recorded under src\out; the search then restarts from that root's parent folder.
 /// </summary>
-[STAThread]static int Main(string[] args){var context=new LaunchContext();Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);Application.SetHighDpiMode(HighDpiMode.SystemAware);Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);var options=ThamSo.Doc(args);string exePath=Environment.ProcessPath;string baseDir=AppContext.BaseDirectory.TrimEnd('\\');string root=ThuMucGame.Tim(options.Goc,baseDir);var searchDir=baseDir;if(root!=null&&string.IsNullOrEmpty(options.Goc)&&IsOtherBundle(root,exePath)){searchDir=Path.GetDirectoryName(root)??baseDir;root=null;}
+[STAThread]static int Main(string[] args){var context=new LaunchContext();Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);try{SetProcessDPIAware();}catch(Exception){}Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);var options=ThamSo.Doc(args);string exePath=System.Reflection.Assembly.GetEntryAssembly().Location;string baseDir=AppContext.BaseDirectory.TrimEnd('\\');string root=ThuMucGame.Tim(options.Goc,baseDir);var searchDir=baseDir;if(root!=null&&string.IsNullOrEmpty(options.Goc)&&IsOtherBundle(root,exePath)){searchDir=Path.GetDirectoryName(root)??baseDir;root=null;}
 // The saved language is normalized first and falls back to "vn", so dialogs shown before the skin
 // loads already use a language.
 root=root??FindGameRoot(options,exePath,searchDir);if(root==null)return 1;context.GameFolder=new ThuMucGame(root);var state=TrangThaiCai.Doc(context.GameFolder.TepTrangThai);NgonNgu.Dat(NgonNgu.ChuanHoa(state.NgonNgu)??@"vn");
@@ -38,10 +39,10 @@ using var mutex=new Mutex(false,mutexName);bool acquired;try{acquired=mutex.Wait
 if(!acquired){MessageBox.Show(NgonNgu.Chu(@"He thong khong chap nhan vao voi ngan"),@"Manh Bang",MessageBoxButtons.OK,MessageBoxIcon.Information);return 2;}
 // Every step from here runs inside the try, so the finally releases the mutex even when startup
 // throws. The earlier early return happens before ownership and so never releases.
-try{TuCapNhat.DonDongCoNhieuTep(baseDir);TuCapNhat.DonBanCu(baseDir,context.GameFolder.ThuMucLauncher);TuCapNhat.DonBanSaoCu(Environment.ProcessPath);
+try{TuCapNhat.DonDongCoNhieuTep(baseDir);TuCapNhat.DonBanCu(baseDir,context.GameFolder.ThuMucLauncher);TuCapNhat.DonBanSaoCu(exePath);
 // The language is set again after the skin loads, because CuaSoChinh.NgonNguLucMo combines the
 // saved state with the skin.
-var notes=new System.Collections.Generic.List<string>();TuCapNhat.ApGiaoDienCho(Path.Combine(context.GameFolder.ThuMucLauncher,@"launcher_QC.exe"));GoiGiaoDien skin=GoiGiaoDien.Nap(options.GiaoDien,context.GameFolder.ThuMucLauncher,notes,exePath);NgonNgu.Dat(CuaSoChinh.NgonNguLucMo(state,skin));context.MainWindow=new CuaSoChinh(options,context.GameFolder,skin,exePath,notes);context.WebViewVersion=GetWebViewVersion();
+var notes=new System.Collections.Generic.List<string>();TuCapNhat.ApGiaoDienCho(Path.Combine(context.GameFolder.ThuMucLauncher,Localization.Strings.df()));GoiGiaoDien skin=GoiGiaoDien.Nap(options.GiaoDien,context.GameFolder.ThuMucLauncher,notes,exePath);NgonNgu.Dat(CuaSoChinh.NgonNguLucMo(state,skin));context.MainWindow=new CuaSoChinh(options,context.GameFolder,skin,exePath,notes);context.WebViewVersion=GetWebViewVersion();
 // Pages are embedded only when GetWebViewVersion returned null and a WebView2 runtime is found. In
 // every other case HandleNavigation receives them.
 Game.MoTrangNhung=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,bool,bool>(context.ShowWebPage):new Func<Uri,string,bool,bool>(context.HandleNavigation);Game.bke=context.WebViewVersion!=null;Game.bkd=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,GameSession,bool>(context.ShowWebPageWithHandler):null;
@@ -84,7 +85,7 @@ if(!Directory.Exists(gameFolder)&&File.Exists(savedRootFile)){savedRoot=File.Rea
 // When the game folder exists, or the user confirms, a copy of the launcher is started there and
 // null is returned, so Main exits with 1.
 NgonNgu.Dat(skin.NgonNguDau());NgonNgu.GoiHien=skin;if(Directory.Exists(gameFolder)||HopThoaiLC.Hoi(null,skin,skin.Chu(@"Giao dien {0} bao game dong goi bo co ten thu muc khac.",skin.Chu(@"Mac dinh")),skin.Chu(@"Launcher o:{0}{0}{1}{0}{0}Xac nhan chon thu muc goc khi tim thay.",searchDir,Path.GetFileName(gameFolder)))){StartLauncherCopy(gameFolder,exePath,options,launcherFile,bundle);return null;}
-using var dlg=new FolderBrowserDialog{Description=NgonNgu.Chu(@"Khong tim thay muc game goc"),UseDescriptionForTitle=true};
+using var dlg=new FolderBrowserDialog{Description=NgonNgu.Chu(@"Khong tim thay muc game goc"),ShowNewFolderButton=true};
 // The dialog repeats until it is cancelled. A real root is saved, and a failed save is ignored. A
 // folder that only accepts a launcher starts a copy there. Any other choice shows a warning and
 // reopens the dialog.
