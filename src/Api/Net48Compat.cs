@@ -1,8 +1,10 @@
 /*
  * net48 lacks a few crypto calls that the launcher's code makes in several places; these give the
- * same results with the nearest net48 classes.
+ * same results with the nearest net48 classes. ImportFromPem reads the base64 between PEM markers
+ * (certificates, and an RSA public key through a small DER reader).
  */
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 internal static class Net48Compat
 {
@@ -13,6 +15,57 @@ internal static class Net48Compat
             using var h = new HMACSHA256(key);
             return h.ComputeHash(source.ToArray());
         }
+    }
+
+    extension(X509Certificate2Collection certificates)
+    {
+        internal void ImportFromPem(ReadOnlySpan<char> pem)
+        {
+            foreach (var der in PemBlocks(pem.ToString(), "CERTIFICATE")) certificates.Add(X509CertificateLoader.LoadCertificate(der));
+        }
+    }
+
+    extension(RSA rsa)
+    {
+        // Reads the first "PUBLIC KEY" block (SubjectPublicKeyInfo: algorithm, then a bit string
+        // holding the modulus and exponent).
+        internal void ImportFromPem(ReadOnlySpan<char> pem)
+        {
+            var spki = PemBlocks(pem.ToString(), "PUBLIC KEY").FirstOrDefault() ?? throw new ArgumentException("No PEM public key");
+            int i = 0, j = 0, k = 1;
+            var seq = Der(spki, ref i, 0x30);
+            Der(seq, ref j, 0x30);
+            var key = Der(Der(seq, ref j, 0x03), ref k, 0x30);
+            j = 0;
+            rsa.ImportParameters(new RSAParameters { Modulus = Der(key, ref j, 0x02).SkipWhile(b => b == 0).ToArray(), Exponent = Der(key, ref j, 0x02) });
+        }
+    }
+
+    static IEnumerable<byte[]> PemBlocks(string pem, string label)
+    {
+        string begin = "-----BEGIN " + label + "-----", end = "-----END " + label + "-----";
+        for (int a = pem.IndexOf(begin, StringComparison.Ordinal), b; a >= 0; a = pem.IndexOf(begin, b, StringComparison.Ordinal))
+        {
+            b = pem.IndexOf(end, a, StringComparison.Ordinal);
+            if (b < 0) throw new CryptographicException("Unterminated PEM block");
+            byte[] der;
+            try { der = Convert.FromBase64String(pem.Substring(a + begin.Length, b - a - begin.Length)); }
+            catch (FormatException e) { throw new CryptographicException(e.Message, e); }
+            yield return der;
+        }
+    }
+
+    // One DER element with the expected tag at i; returns its content and moves i past it.
+    static byte[] Der(byte[] d, ref int i, byte tag)
+    {
+        if (i + 2 > d.Length || d[i++] != tag) throw new CryptographicException("Bad DER");
+        int n = d[i++];
+        if (n > 0x80) for (int c = n & 0x7f, m = n = 0; m < c; m++) n = n << 8 | d[i++];
+        if (n > d.Length - i) throw new CryptographicException("Bad DER");
+        var r = new byte[n];
+        Array.Copy(d, i, r, 0, n);
+        i += n;
+        return r;
     }
 
     extension(Aes aes)

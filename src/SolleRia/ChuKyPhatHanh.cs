@@ -199,7 +199,7 @@ public static class ChuKyPhatHanh
         var urls = ReadSignedUrls(body);
         // The URI the data came from, cut to its path, must equal one of the signed addresses
         // exactly; a null source always fails.
-        if (source == null || !((ReadOnlySpan<string>)urls).Contains(source.GetLeftPart(UriPartial.Path), StringComparer.Ordinal)) throw new InvalidDataException(NgonNgu.Translate(Localization.Strings.FA()));
+        if (source == null || !urls.Contains(source.GetLeftPart(UriPartial.Path), StringComparer.Ordinal)) throw new InvalidDataException(NgonNgu.Translate(Localization.Strings.FA()));
         // A null fingerprints argument skips the pin check entirely.
         if (fingerprints != null && !CaKhop(body.GetProperty(Localization.Strings.eW()).EnumerateArray().Select(x => x.GetString()!), fingerprints)) throw new InvalidDataException(NgonNgu.Translate(Localization.Strings.Fa()));
         // Allows a creation time up to 300 seconds ahead of now to absorb clock skew: with now

@@ -114,10 +114,10 @@ namespace SolleRia
         {
             using (var chuoi = new X509Chain())
             {
-                // Custom root trust replaces the system store, so only pinned certificates can
-                // anchor the chain.
-                chuoi.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                foreach (X509Certificate2 ca in chungChi) chuoi.ChainPolicy.CustomTrustStore.Add(ca);
+                // The pins join the extra store and an unknown root is allowed (net48 has no custom
+                // root trust); the anchor check below still accepts only a pinned certificate.
+                chuoi.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                foreach (X509Certificate2 ca in chungChi) chuoi.ChainPolicy.ExtraStore.Add(ca);
                 // Tắt CRL/OCSP: chỉ dựa vào ghim.
                 chuoi.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 // Certificates in the extra store only help path building and are never treated as
@@ -136,7 +136,7 @@ namespace SolleRia
         {
             // A null or malformed host makes MatchesHostname throw ArgumentException, which is
             // reported as no match.
-            try { return may.MatchesHostname(host); }
+            try { string ten = may.GetNameInfo(X509NameType.DnsName, false); int d = host?.IndexOf('.') ?? -1; return host != null && (string.Equals(ten, host, StringComparison.OrdinalIgnoreCase) || ten != null && ten.StartsWith("*.") && d > 0 && string.Equals(ten.Substring(1), host.Substring(d), StringComparison.OrdinalIgnoreCase)); }
             catch (ArgumentException) { return false; }
         }
 

@@ -1,6 +1,6 @@
 /*
  * Builds the HTTP client used for release data and reads JSON through it. TaoHttp wraps a
- * SocketsHttpHandler, whose certificate check is the pinned ChungChiGhim callback, inside a
+ * HttpClientHandler, whose certificate check is the pinned ChungChiGhim callback, inside a
  * handler that refuses non-HTTPS requests. DocJson bounds every fetch with a linked timeout and
  * sends manifest and DayDu reads to ChuKyPhatHanh. DocManifest walks the mirror list in order, and
  * Noi resolves relative paths only onto the same host.
@@ -26,17 +26,12 @@ namespace SolleRia
             if (ghim == null) throw new ArgumentNullException(nameof(ghim), NgonNgu.Translate("Weblc.KhongGhim.Loi"));
             // Redirects are off, so a response cannot move the request to another address that
             // bypasses these checks. Cookies are off, so no state carries between requests.
-            var http = new HttpClient(new HttpsOnlyHandler(new SocketsHttpHandler
+            var http = new HttpClient(new HttpsOnlyHandler(new HttpClientHandler
             {
                 AutomaticDecompression = DecompressionMethods.None,
                 UseCookies = false,
                 AllowAutoRedirect = false,
-                ConnectTimeout = TimeSpan.FromSeconds(10),
-                PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-                SslOptions = new SslClientAuthenticationOptions
-                {
-                    RemoteCertificateValidationCallback = ghim.KiemTra,
-                },
+                ServerCertificateCustomValidationCallback = ghim.KiemTra,
             }));
             // The client-wide limit is disabled because each call sets its own deadline in
             // DocJson; the default 100-second limit would otherwise cut across those.

@@ -121,7 +121,7 @@ public static class MachineId
         return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(giaTri))).ToLowerInvariant();
     }
 
-    public static Uri DiaChiApi(Uri manifest, BanVa bv, string apiMay = null)
+    public static Uri DiaChiApi(Uri manifest, ReleaseManifest bv, string apiMay = null)
     {
         // Tries the bundle's link, then apiMay, then a built-in value, each resolved against the
         // manifest. The first non-null result from KenhVa.Noi wins.

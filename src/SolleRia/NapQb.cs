@@ -35,9 +35,9 @@ public sealed class TopUpPage
     public TopUpPage(Uri trang) { Trang = trang ?? throw new ArgumentNullException(nameof(trang)); }
 
     /// <summary>Địa chỉ trang nạp, neo vào gốc trang của manifest.</summary>
-    public static Uri BuildTopUpUri(Uri manifest, BanVa bv)
+    public static Uri BuildTopUpUri(Uri manifest, ReleaseManifest bv)
     {
-        return KenhVa.Noi(AnhNenMayChu.GocTrang(manifest, bv), Duong);
+        return KenhVa.Noi(ServerBackground.GocTrang(manifest, bv), Duong);
     }
 
     /// <summary>
