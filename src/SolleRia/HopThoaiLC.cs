@@ -182,8 +182,8 @@ public class HopThoaiLC : Form
         return Color.FromArgb(255, (int)(r / n), (int)(g / n), (int)(b / n));
     }
 
-    // Quy đổi px (gốc 96 DPI) sang px hiện tại
-    public int Scale(int x) => (int)Math.Round(x * DeviceDpi / 96f);
+    // Quy đổi px (gốc 96 DPI) sang px hiện tại (DPI của màn hình: Mono không có DeviceDpi)
+    public int Scale(int x) { using Graphics g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(x * g.DpiX / 96f); }
 
     /// <summary>
     /// Escape behaves like the close label and returns Cancel.

@@ -122,7 +122,7 @@ namespace SolleRia
             string duong = Path.GetFullPath(Path.Combine(thuMucGoc, chuan));
             // The separator in the prefix keeps the result strictly inside the root, so for root
             // C:\Game a path resolving to C:\GameX is refused.
-            if (!duong.StartsWith(thuMucGoc + "\\", StringComparison.OrdinalIgnoreCase)) return null;
+            if (!duong.StartsWith(thuMucGoc + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
             return duong;
         }
     }
