@@ -13,10 +13,10 @@ namespace Api;
 internal static class ErrorCodes
 {
     internal static string FormatError(string code, string message, Exception? ex = null) => NgonNgu.Translate(Localization.Strings.HT(), NgonNgu.Translate(code), message) + DescribeException(ex);
-    internal static string FormatErrors(System.Collections.Generic.IEnumerable<string> errors) => Localization.Strings.C();
+    internal static string FormatErrors(System.Collections.Generic.IEnumerable<string> errors) => string.Concat((errors ?? Enumerable.Empty<string>()).Select(e => Environment.NewLine + e));
     internal static string DescribeException(Exception ex)
     {
-        return Localization.Strings.C();
+        return ex?.Message ?? Localization.Strings.C();
     }
 
     /// <summary>
