@@ -9,6 +9,8 @@
  *   ET()  returns a blank 64x64 icon as base64 (Api/AppIcon.cs, `new Icon(ms, 64, 64)`): missing art.
  *   hU() "h_u", hu() "hu", hV() "h_v", hv() "hv" : ThamSo.Doc compares them with an argument after
  *         ToLowerInvariant(), so they are lower-case and apart from one another.
+ *   ka()  returns Cg() + "/" : DungTuSkinGoc.Dung saves archive images in the folder Cg() and names
+ *         them ka() + name in the skin, so the reference must lead into that folder.
  */
 using SolleRia;
 
@@ -728,7 +730,7 @@ internal static class Strings
     internal static string kM() => "kM";
     internal static string kY() => "kY";
     internal static string kZ() => "kZ";
-    internal static string ka() => "ka";
+    internal static string ka() => Cg() + "/";
     internal static string kl() => "kl";
     internal static string ky() => "ky";
     internal static string kz() => "kz";
