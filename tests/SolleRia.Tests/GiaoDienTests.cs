@@ -94,6 +94,23 @@ public class GiaoDienTests
     }
 
     [Fact]
+    public void PackageAtExeTail_IsReadAndCopiedOut()
+    {
+        var d = ThuMucTam();
+        var zip = new MemoryStream();
+        using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(z.CreateEntry(Strings.DR()).Open()))
+            w.Write("{ \"may_chu\": { \"bo\": \"b1\" } }");
+        var exe = Path.Combine(d, "l.exe");
+        File.WriteAllBytes(exe, new byte[] { 0x4d, 0x5a }.Concat(zip.ToArray()).Concat(BitConverter.GetBytes(zip.Length))
+            .Concat(System.Text.Encoding.ASCII.GetBytes("LC-GD-01")).ToArray());
+        Assert.Equal("b1", GoiGiaoDien.DocBoCuaExe(exe));
+        Assert.Equal("b1", GoiGiaoDien.Nap(null, d, null, exe).MayChu.Bo);
+        Assert.True(GoiGiaoDien.ChepGoiDuoiExeRaThuMuc(exe, d));
+        Assert.Equal("b1", GoiGiaoDien.DocBoThuMuc(Path.Combine(d, Strings.df())));
+    }
+
+    [Fact]
     public void Question_ReturnsAnswerOfPressedButton()
     {
         int Bam(Func<int> hoi, string nut)
