@@ -13,6 +13,8 @@
  *         is split again by the command-line rules, which need the quote.
  *   EK()  returns "N" : a Guid.ToString format (LicenseGuard.WriteKeyFile, KiemTepGame.Phien), which
  *         accepts only a format letter.
+ *   ka()  returns Cg() + "/" : DungTuSkinGoc.Dung saves archive images in the folder Cg() and names
+ *         them ka() + name in the skin, so the reference must lead into that folder.
  */
 using SolleRia;
 
@@ -732,7 +734,7 @@ internal static class Strings
     internal static string kM() => "kM";
     internal static string kY() => "kY";
     internal static string kZ() => "kZ";
-    internal static string ka() => "ka";
+    internal static string ka() => Cg() + "/";
     internal static string kl() => "kl";
     internal static string ky() => "ky";
     internal static string kz() => "kz";

@@ -37,7 +37,7 @@ public sealed class TopUpPage
     /// <summary>Địa chỉ trang nạp, neo vào gốc trang của manifest.</summary>
     public static Uri BuildTopUpUri(Uri manifest, ReleaseManifest bv)
     {
-        return KenhVa.Noi(AnhNenMayChu.GocTrang(manifest, bv), Duong);
+        return KenhVa.Noi(ServerBackground.GocTrang(manifest, bv), Duong);
     }
 
     /// <summary>
