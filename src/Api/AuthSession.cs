@@ -68,7 +68,7 @@ namespace Api
             // Requests not flagged hethong must use the method returned by
             // Localization.Strings.Fd(), compared without regard to case.
             if (!hethong && !string.Equals(httpMethod, Localization.Strings.Fd(), StringComparison.OrdinalIgnoreCase)) return false;
-            if (!GameSession.A(duyetDo)) return false;
+            if (!GameSession.IsEmptyOrNone(duyetDo)) return false;
             return IsSameEndpoint(rut, b.Endpoint);
         }
 

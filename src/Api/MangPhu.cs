@@ -1,0 +1,84 @@
+/*
+ * Small network helpers that GameSession, AuthSession and the main window call: a sliding-window
+ * rate limiter, the activity source for the signed activity header, the settings header map, the
+ * VPN check, pin comparison, the network-available check and the file report body.
+ */
+using System.Diagnostics;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using SolleRia;
+
+namespace Api
+{
+    /// <summary>At most <c>count</c> turns in any <c>windowMs</c>; a late caller waits for the oldest turn to age out.</summary>
+    internal sealed class RateLimiter(int count, long windowMs, Func<long> clock)
+    {
+        private readonly Queue<long> turns = new();
+        private readonly Func<long> now = clock ?? (() => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000));
+
+        internal async Task WaitTurnAsync(CancellationToken ct)
+        {
+            while (true)
+            {
+                long wait;
+                lock (turns)
+                {
+                    long t = now();
+                    while (turns.Count > 0 && t - turns.Peek() >= windowMs) turns.Dequeue();
+                    if (turns.Count < count) { turns.Enqueue(t); return; }
+                    wait = turns.Peek() + windowMs - t;
+                }
+                await Task.Delay(TimeSpan.FromMilliseconds(wait), ct).ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>Activity source for the signed activity header; without one the empty reading C() is signed.</summary>
+    internal class j
+    {
+        internal struct sp { internal int A; internal long chn; internal int a; }
+        internal virtual sp b() => C();
+        internal static sp C() => default;
+    }
+
+    /// <summary>Header values that go with the ticket header; none are configured, so the map is empty.</summary>
+    internal static class SettingsProvider
+    {
+        internal static Task<Dictionary<string, string>> A() => Task.FromResult(new Dictionary<string, string>());
+    }
+
+    internal static class HostReachability
+    {
+        /// <summary>True when the route to <paramref name="host"/> leaves through a PPP or tunnel interface (a VPN). A UDP connect only picks the route; nothing is sent.</summary>
+        internal static async Task<bool> A(string host)
+        {
+            try
+            {
+                var ip = (await Dns.GetHostAddressesAsync(host).ConfigureAwait(false))[0];
+                using var s = new Socket(ip.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                s.Connect(ip, 443);
+                var local = ((IPEndPoint)s.LocalEndPoint).Address;
+                return NetworkInterface.GetAllNetworkInterfaces().Any(n => n.NetworkInterfaceType is NetworkInterfaceType.Ppp or NetworkInterfaceType.Tunnel
+                    && n.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(local)));
+            }
+            catch (Exception) { return false; }
+        }
+    }
+
+    internal static class PackageVerifier
+    {
+        /// <summary>Both pins present and holding the same certificates.</summary>
+        internal static bool FingerprintsEqual(ChungChiGhim a, ChungChiGhim b)
+            => a != null && b != null && new HashSet<string>(a.Fingerprints).SetEquals(b.Fingerprints);
+    }
+
+    internal static class NetworkChecker
+    {
+        /// <summary>Some network connection is up.</summary>
+        internal static bool a() => NetworkInterface.GetIsNetworkAvailable();
+    }
+
+    /// <summary>A five-part JSON body (Item1..Item5), as System.Tuple.</summary>
+    internal sealed class Tuple5<T1, T2, T3, T4, T5>(T1 a, T2 b, T3 c, T4 d, T5 e) : Tuple<T1, T2, T3, T4, T5>(a, b, c, d, e);
+}
