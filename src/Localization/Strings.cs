@@ -15,6 +15,10 @@
  *         accepts only a format letter.
  *   ka()  returns Cg() + "/" : DungTuSkinGoc.Dung saves archive images in the folder Cg() and names
  *         them ka() + name in the skin, so the reference must lead into that folder.
+ *   IN() "image/x-IN", Im() "image/x-Im" : ServerBackground.Hoi accepts only these two media types
+ *         (`loaiNoiDung != Strings.IN() && loaiNoiDung != Strings.Im()`), which a bare name can't be.
+ *   lV()  returns "application/x-lV" : QuaTang.GoiApi builds `new MediaTypeHeaderValue(Strings.lV())`
+ *         for the JSON body, which throws on a bare name.
  */
 using SolleRia;
 
@@ -266,9 +270,9 @@ internal static class Strings
     internal static string Hz() => "Hz";
     internal static string I() => "I";
     internal static string IH() => "IH";
-    internal static string IN() => "IN";
+    internal static string IN() => "image/x-IN";
     internal static string IP() => "IP";
-    internal static string Im() => "Im";
+    internal static string Im() => "image/x-Im";
     internal static string InterceptedScheme() => "InterceptedScheme";
     internal static string InvalidateSignal() => "InvalidateSignal";
     internal static string J() => "J";
@@ -753,7 +757,7 @@ internal static class Strings
     internal static string lS() => "lS";
     internal static string lT() => "lT";
     internal static string lU() => "lU";
-    internal static string lV() => "lV";
+    internal static string lV() => "application/x-lV";
     internal static string lW() => "lW";
     internal static string lX() => "lX";
     internal static string lY() => "lY";

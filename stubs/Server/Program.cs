@@ -202,7 +202,8 @@ app.MapGet("/launcher-ui/anh-nen.php", (HttpContext h) =>
     h.Response.Headers.ETag = etag;
     h.Response.Headers.CacheControl = "max-age=" + cfg.GetValue("AnhNenGiay", 300);
     if (h.Request.Headers["kY"] == etag || h.Request.Headers.IfNoneMatch == etag) return Results.StatusCode(304);
-    return Results.Bytes(du, du.Length > 3 && du[0] == 0x89 && du[1] == 'P' ? "image/png" : "image/jpeg");
+    // The two media types the launcher accepts are its stand-in Strings.IN() and Strings.Im() values.
+    return Results.Bytes(du, du.Length > 3 && du[0] == 0x89 && du[1] == 'P' ? "image/x-IN" : "image/x-Im");
 });
 app.MapGet("/thong-bao", () => cfg["ThongBaoTep"] is { } t && File.Exists(t) ? Results.File(Path.GetFullPath(t), "text/html; charset=utf-8") : Results.NotFound());
 app.MapGet("/nap-tien.php", (string? token) => token != null && veNap.ContainsKey(token)
