@@ -1,0 +1,122 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Reflection;
+using System.Text.Json;
+using Api;
+
+namespace SolleRia.Tests;
+
+/// <summary>Builds and starts the stand-in server (stubs/Server, under dotnet) once for the class.</summary>
+public sealed class MayThay : IDisposable
+{
+    public readonly string Repo, Tam = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+    public readonly Uri Goc;
+    readonly Process p;
+
+    public MayThay()
+    {
+        Repo = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(Repo, "stubs", "Server"))) Repo = Path.GetDirectoryName(Repo.TrimEnd('/', '\\'));
+        Directory.CreateDirectory(Path.Combine(Tam, "pub"));
+        using (var b = new System.Drawing.Bitmap(2, 2)) b.Save(Path.Combine(Tam, "nen.png"), ImageFormat.Png);
+        Chay("dotnet", "build " + Path.Combine(Repo, "stubs", "Server") + " -c Release -v q -nologo").WaitForExit();
+        p = Chay("dotnet", $"{Path.Combine(Repo, "stubs/Server/bin/Release/net10.0/StandInServer.dll")} --port 0 --publish {Tam}/pub --AnhNen {Tam}/nen.png --AnhNenGiay 0"
+            + " --NhipGiay 1 --TrangThai:thong_bao tb --TaiKhoan:u:MatKhau p --TaiKhoan:u:NhanVat:0:id 7 --MaQua:QUA1:0:id 1 --MaQua:QUA1:0:so_luong 2");
+        for (string d; (d = p.StandardOutput.ReadLine()) != null;)
+            if (d.StartsWith("listening ")) { Goc = new Uri(d.Substring(10).Trim()); break; }
+        Assert.NotNull(Goc);
+        _ = p.StandardOutput.ReadToEndAsync(); // keeps the server's request log from filling the pipe
+    }
+
+    public static Process Chay(string lenh, string thamSo)
+    {
+        var i = new ProcessStartInfo(lenh, thamSo) { UseShellExecute = false, RedirectStandardOutput = true };
+        foreach (var k in i.EnvironmentVariables.Keys.Cast<string>().Where(k => k.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase)).ToList()) i.EnvironmentVariables.Remove(k);
+        return Process.Start(i);
+    }
+
+    public ChungChiGhim Ghim(string pem = "ca.pem") => ChungChiGhim.Doc(File.ReadAllBytes(Path.Combine(Repo, "stubs", "certs", pem)));
+    public HttpClient Http(string khoa = "") => KenhVa.TaoHttp(Ghim(), khoa == null ? null : File.ReadAllText(Path.Combine(Repo, "stubs", "certs", "ky.pub")));
+    public Uri U(string duong) => new(Goc, duong);
+
+    public void Dispose()
+    {
+        try { p.Kill(); p.WaitForExit(); } catch (InvalidOperationException) { }
+        Directory.Delete(Tam, true);
+    }
+}
+
+public sealed class MangTests(MayThay m) : IClassFixture<MayThay>
+{
+    [Fact]
+    public async Task KenhGhim_TuChoiMayKhongVeCaCuaGiaoDien()
+    {
+        using var dung = m.Http();
+        Assert.NotNull(await KenhVa.DocJson<TinTrangThai>(dung, m.U("/trang-thai"), default));
+        // Another CA, made here: the stand-in's chain does not end at it.
+        MayThay.Chay("openssl", $"req -x509 -newkey rsa:2048 -nodes -subj /CN=Khac -days 1 -keyout {m.Tam}/k.key -out {m.Tam}/khac.pem").WaitForExit();
+        using var sai = KenhVa.TaoHttp(ChungChiGhim.Doc(File.ReadAllBytes(m.Tam + "/khac.pem")));
+        await Assert.ThrowsAnyAsync<Exception>(() => sai.GetAsync(m.U("/trang-thai")));
+    }
+
+    [Fact]
+    public async Task Manifest_NhanDuoiKhoaThay_TuChoiDuoiKhoaPhatHanh_VaSoCu()
+    {
+        using var http = m.Http();
+        var bv = await ChuKyPhatHanh.Doc(http, m.U("/ban/"), default);
+        Assert.True(bv.SoKy > 0);
+        using var phatHanh = m.Http(null);
+        await Assert.ThrowsAsync<InvalidDataException>(() => ChuKyPhatHanh.Doc(phatHanh, m.U("/ban/"), default));
+        using var cu = m.Http();
+        ChuKyPhatHanh.GanMoc(cu, bv.SoKy + 1000, _ => { });
+        await Assert.ThrowsAsync<InvalidDataException>(() => ChuKyPhatHanh.Doc(cu, m.U("/ban/"), default));
+    }
+
+    [Fact]
+    public async Task TrangThai_GhiChu_SuKien_AnhNen_DocQuaLopRieng()
+    {
+        using var http = m.Http();
+        Assert.Equal("tb", (await KenhVa.DocJson<TinTrangThai>(http, m.U("/trang-thai"), default)).ThongBao);
+        var bv = await ChuKyPhatHanh.Doc(http, m.U("/ban/"), default);
+        var ghiChu = await GhiChuMayChu.Doc(http, GhiChuMayChu.DiaChi(m.U("/ban/"), bv, 0, "vn"), default);
+        Assert.True(ghiChu.Ok);
+        Assert.Equal(bv.PhienBan, ghiChu.MoiNhat);
+
+        using var huy = new CancellationTokenSource(20000);
+        TinTrangThai tin = null;
+        using (var luong = await SuKienMayChu.Mo(http, m.U("/su-kien"), huy.Token))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SuKienMayChu.Doc(luong, t =>
+            {
+                tin ??= SuKienMayChu.DocTin<TinTrangThai>(t);
+                if (tin != null) huy.Cancel();
+            }, huy.Token));
+        Assert.Equal("tb", tin.ThongBao);
+
+        using var nen = new ServerBackground(m.U(ServerBackground.Duong), http, Path.Combine(m.Tam, "du"), true);
+        var dau = await nen.Hoi(default);
+        Assert.Equal(ServerBackground.TrangThai.Moi, dau.TrangThai);
+        Assert.Equal(2, dau.Anh.Width);
+        var sau = await nen.Hoi(default);
+        Assert.Equal((ServerBackground.TrangThai.GiuNguyen, "304"), (sau.TrangThai, sau.LyDo));
+    }
+
+    [Fact]
+    public async Task MaQua_DungDuocNhan_SaiBiTuChoi()
+    {
+        using var qua = new QuaTang(m.U("/api/").AbsoluteUri, m.Ghim());
+        await qua.DangNhap("u", "p");
+        Assert.Equal(7, Assert.Single(await qua.DanhSachNhanVat()).Id);
+        Assert.Single((await qua.ExchangeGift(7, " qua1 ")).VatPham);
+        await Assert.ThrowsAsync<LoiApi>(() => qua.ExchangeGift(7, "SAI"));
+    }
+
+    [Fact]
+    public async Task KhoaBanQuyen_MayKhoaThayLuonTuChoi()
+    {
+        using var http = m.Http();
+        var lay = typeof(ApiHelpers).GetMethod("FetchKeyAsync", BindingFlags.NonPublic | BindingFlags.Static);
+        var loi = await Assert.ThrowsAsync<LoiApi>(() => (Task<byte[]>)lay.Invoke(null, [http, m.Goc, ApiHelpers.KeyDataPath, "1", "p", 1, false, false, CancellationToken.None]));
+        Assert.Equal(403, loi.HttpStatus);
+    }
+}
