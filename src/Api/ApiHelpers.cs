@@ -69,6 +69,18 @@ static class ApiHelpers
     }
     internal static string BuildUrl(Uri baseUri,string path)=>baseUri.GetLeftPart(UriPartial.Authority)+NormalizePath(path);
 
+    /// <summary>
+    /// Asks the key server at api (pinned client) for the licence key of this machine: the token
+    /// from layToken must be there, the reply's key is written into the game's Element folder by
+    /// ghi and returned. Thin: the launch issue fills the version, build and id fields it sends.
+    /// </summary>
+    internal static async Task<byte[]> DownloadUpdateAsync(HttpClient client,Uri api,Uri source,string maMay,int limit,string product,int dongCo,int build,string savedId,
+        Func<Task<string>> layToken,Action<string,string> ghi,CancellationToken ct,bool force,bool skip,string path)
+    {
+        await ReadTokenAsync(layToken);
+        return await FetchKeyAsync(client,api,path,build.ToString(),product,limit,force,skip,ct);
+    }
+
     static async Task<byte[]> FetchKeyAsync(HttpClient client,Uri uri,string path,string version,string product,int limit,
         bool force,bool skip,CancellationToken ct)
     {

@@ -8,6 +8,22 @@ using System.Security.Cryptography.X509Certificates;
 
 internal static class Net48Compat
 {
+    internal readonly record struct GcInfo(long TotalAvailableMemoryBytes);
+
+    extension(GC)
+    {
+        /// <summary>net48 has no GC memory info: the total is the machine's physical memory.</summary>
+        internal static GcInfo GetGCMemoryInfo()
+        {
+            try { return new((long)new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory); } catch (Exception) { return new(0); }
+        }
+    }
+
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since start-up, from the high-resolution clock; net48's TickCount is 32-bit.</summary>
+        internal static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+    }
     extension(HMACSHA256)
     {
         internal static byte[] HashData(byte[] key, ReadOnlySpan<byte> source)
