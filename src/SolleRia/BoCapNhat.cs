@@ -366,7 +366,7 @@ public sealed partial class BoCapNhat
         var result = mismatched.Count == 0 ? new KetQuaCapNhat() : await TaiVaGhi(mismatched, cancel).ConfigureAwait(false);
         // Items that already matched are added to the count of items that were already correct.
         result.DungSan += items.Count - mismatched.Count;
-        result.ByteTai = Interlocked.Read(in downloadedBytes);
+        result.ByteTai = Interlocked.Read(ref downloadedBytes);
 
         // Deletion happens only when at least one listed file exists on disk, and never while the
         // game is running.
@@ -1055,6 +1055,25 @@ public sealed partial class BoCapNhat
     }
 
     /// <summary>
+    /// The item's hash-named gzip in the download folder: kept when KiemGz accepts it, else fetched
+    /// from m.Tai beside the manifest into a temporary file that replaces it once it checks out.
+    /// dem adds the bytes to the progress.
+    /// </summary>
+    private async Task<string> DownloadGzAsync(MucTai m, CancellationToken huy, bool dem)
+    {
+        var gz = Path.Combine(game.ThuMucTai, m.Sha256.ToLowerInvariant() + Strings.LG());
+        if (File.Exists(gz) && KiemGz(gz, m)) return gz;
+        Directory.CreateDirectory(game.ThuMucTai);
+        var tam = gz + ".tam";
+        await Downloader.DownloadAsync(http, KenhVa.Noi(manifestUri, m.Tai), tam, GetPackedSize(m), connectionGate, Downloader.MaxSegments, SoLanThu, 1000,
+            TaiCoGioiHan.GioiHan(GetPackedSize(m), TaiCoGioiHan.TepGameToiDa), n => { Interlocked.Add(ref downloadedBytes, n); if (dem) Interlocked.Add(ref doneBytes, n); }, huy).ConfigureAwait(false);
+        if (!KiemGz(tam, m)) { File.Delete(tam); throw new InvalidDataException(m.Ten); }
+        if (File.Exists(gz)) File.Delete(gz);
+        File.Move(tam, gz);
+        return gz;
+    }
+
+    /// <summary>
     /// Copies in 64 KB blocks while hashing. The limit is TaiCoGioiHan.GioiHan of the expected size
     /// and 8 GiB, and a block that would go past it throws before it is written.
     /// </summary>
@@ -1116,7 +1135,7 @@ public sealed partial class BoCapNhat
         var handler = TienDo;
         if (handler == null) return;
 
-        var done = Interlocked.Read(in doneBytes);
+        var done = Interlocked.Read(ref doneBytes);
         var speed = 0d;
         lock (speedSamples)
         {
@@ -1129,7 +1148,7 @@ public sealed partial class BoCapNhat
             var elapsed = (now - oldest.Key).TotalSeconds;
             if (elapsed > 0.2) speed = Math.Max(0, (done - oldest.Value) / elapsed);
         }
-        handler(new TienDo { Viec = currentTask, Muc = currentItem, TongByte = Interlocked.Read(in totalBytes), DaByte = done, TongMuc = totalItems, XongMuc = doneItems, TocDo = speed, LaTai = isDownloadPhase });
+        handler(new TienDo { Viec = currentTask, Muc = currentItem, TongByte = Interlocked.Read(ref totalBytes), DaByte = done, TongMuc = totalItems, XongMuc = doneItems, TocDo = speed, LaTai = isDownloadPhase });
     }
 
     /// <summary>

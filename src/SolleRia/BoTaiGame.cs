@@ -113,6 +113,10 @@ public sealed class BoTaiGame
 
     static string VerifyLabel() => NgonNgu.Translate("Đang kiểm tra tóm game");
 
+    /// <summary>The messages of an exception and of all it wraps, inner and aggregated, outermost first.</summary>
+    public static IEnumerable<string> LayToanBoLoi(Exception ex) => ex == null ? Enumerable.Empty<string>()
+        : new[] { ex.Message }.Concat(ex is AggregateException a ? a.InnerExceptions.SelectMany(LayToanBoLoi) : LayToanBoLoi(ex.InnerException));
+
     public static Task<DayDu> DocDayDu(HttpClient http, Uri u, CancellationToken huy)
         => KenhVa.DocJson<DayDu>(http, u, huy, 120);
 
@@ -254,7 +258,7 @@ public sealed class BoTaiGame
             }
             // The verification stage totals only the bytes that will actually be hashed.
             BeginStage(VerifyLabel(), daChep.Sum(a => a.Key.KichThuoc), daChep.Count, 0);
-            using (var dh = new Timer(_ => ReportProgress(), null, 250, 250))
+            using (var dh = new System.Threading.Timer(_ => ReportProgress(), null, 250, 250))
                 foreach (var fH in daChep)
                 {
                     huy.ThrowIfCancellationRequested();
@@ -321,7 +325,7 @@ public sealed class BoTaiGame
         bool ngat = false;
         // connectionGate is assigned and disposed together with ss, so it never outlives this
         // block.
-        using (var dh = new Timer(_ => ReportProgress(), null, 250, 250))
+        using (var dh = new System.Threading.Timer(_ => ReportProgress(), null, 250, 250))
         using (var ss = connectionGate = new SemaphoreSlim(Math.Max(1, MaxConnections)))
         using (var shr = new SemaphoreSlim(Math.Max(1, SongSong)))
         {

@@ -177,3 +177,6 @@ public sealed class GraphicsSettings
     /// </summary>
     public int GetValue(GraphicsLevel m) => Values.TryGetValue(m.Khoa, out var v) ? v : 0;
 }
+
+/// <summary>One row of GraphicsConfig.Bang: Khoa in the settings, KhoaGame in the game's ini, Ten and the Thap/Cao ends as the dialog shows them.</summary>
+public sealed class GraphicsLevel { public string Khoa, KhoaGame, Ten, Thap, Cao; public int Max; public bool Dao; public bool LaOTich => Thap == null; }

@@ -519,7 +519,7 @@ public sealed class KiemTepGame
         try
         {
             FileSystemInfo info = (thuocTinh & FileAttributes.Directory) == 0 ? new FileInfo(duong) : new DirectoryInfo(duong);
-            return info.LinkTarget != null;
+            return (info.Attributes & FileAttributes.ReparsePoint) != 0;
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
         {
