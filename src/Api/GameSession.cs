@@ -438,6 +438,9 @@ namespace Api
 
         internal bool VpnDetected { get; set; }
 
+        /// <summary>The web window this session gates, while it is open.</summary>
+        internal WindowHandle Window { get; set; }
+
         internal LoiApi LastError { get; private set; }
 
         /// <summary>

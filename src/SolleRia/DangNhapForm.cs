@@ -57,13 +57,13 @@ public sealed class DangNhapForm : HopThoaiLC
             BackColor = Color.Transparent,
             TextAlign = ContentAlignment.MiddleLeft
         };
-        Label tieuDe = TaoNhan(gd.Chu(dangKy ? Strings.KW() : Strings.Kv()), bold: true);
+        Label tieuDe = TaoNhan(gd.Chu(dangKy ? Strings.KW() : Strings.Kv()), phu: true);
         tieuDe.AutoSize = false;
         tieuDe.Size = new Size(Scale(400), Scale(40));
         tieuDe.Location = new Point(0, 0);
         Label nhanTaiKhoan = TaoNhan(gd.Chu(Strings.Kw()));
         nhanTaiKhoan.Location = new Point(0, Scale(52));
-        oTaiKhoan = TaoO(kieuMat: false);
+        oTaiKhoan = TaoO(matKhau: false);
         oTaiKhoan.Location = new Point(Scale(110), Scale(48));
         oTaiKhoan.Width = Scale(290);
         // Falls back to Strings.C() when no account was remembered, the same value later used to
@@ -71,7 +71,7 @@ public sealed class DangNhapForm : HopThoaiLC
         oTaiKhoan.Text = tt.TaiKhoan ?? Strings.C();
         Label nhanMatKhau = TaoNhan(gd.Chu(Strings.KX()));
         nhanMatKhau.Location = new Point(0, Scale(90));
-        oMatKhau = TaoO(kieuMat: true);
+        oMatKhau = TaoO(matKhau: true);
         oMatKhau.Location = new Point(Scale(110), Scale(86));
         oMatKhau.Width = Scale(290);
         CheckBox nhoTaiKhoan = new CheckBox
@@ -86,13 +86,13 @@ public sealed class DangNhapForm : HopThoaiLC
         chkNhoTaiKhoan = nhoTaiKhoan;
         chkNhoTaiKhoan.FlatAppearance.BorderColor = gd.Mau(Strings.Ce(), Strings.Bd());
         chkNhoTaiKhoan.FlatAppearance.CheckedBackColor = gd.Mau(Strings.Co(), Strings.Bd());
-        nutDangNhap = TaoNut(gd.Chu(Strings.KY()), nhan: true, rong: 130);
+        nutDangNhap = TaoNut(gd.Chu(Strings.KY()), chinh: true, rong: 130);
         nutDangNhap.Location = new Point(Scale(270), Scale(156));
         nutDangNhap.Click += NutDangNhap_Click;
-        nutHuy = TaoNut(gd.Chu(Strings.Ky()), nhan: false, rong: 90);
+        nutHuy = TaoNut(gd.Chu(Strings.Ky()), chinh: false, rong: 90);
         nutHuy.Location = new Point(Scale(170), Scale(156));
         nutHuy.DialogResult = DialogResult.Cancel;
-        Label ghiChu = TaoNhan(gd.Chu(Strings.KZ()), bold: true);
+        Label ghiChu = TaoNhan(gd.Chu(Strings.KZ()), phu: true);
         ghiChu.AutoSize = false;
         ghiChu.Size = new Size(Scale(400), Scale(36));
         ghiChu.Location = new Point(0, Scale(198));

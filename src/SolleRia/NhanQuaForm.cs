@@ -76,9 +76,9 @@ public sealed class NhanQuaForm : HopThoaiLC {
     /// Starts as Dang, so TatNut and CapNhatCamNap keep the top-up button disabled until a check
     /// reports Open.
     /// </summary>
-    internal TopUpPage.TrangThai CurrentPortalStatus { get; private set; } = TopUpPage.TrangThai.Dang;
+    internal TopUpPage.TrangThai CurrentPortalStatus { get; private set; } = TopUpPage.TrangThai.DangKiem;
 
-    public NhanQuaForm(QuaTang quaTang, TrangThaiCai trangThai, TopUpPage napQb, Func<string, string, bool>? hienThi, ServerBackground? anhNen = null) {
+    public NhanQuaForm(GoiGiaoDien gd, QuaTang quaTang, TrangThaiCai trangThai, ServerBackground? anhNen, TopUpPage napQb, Func<string, string, bool>? hienThi) : base(gd, gd.Chu(Localization.Strings.CA()), new Size(Rong, 430)) {
         this.quaTang = quaTang;
         this.trangThai = trangThai;
         this.napQb = napQb;
@@ -111,6 +111,13 @@ public sealed class NhanQuaForm : HopThoaiLC {
         tabChuyen.Click += (_, _) => SetLoggedInView(true);
         napVaoGame.Click += async (_, _) => await NapVao();
     }
+
+    // Layout helpers for the field initialisers: a panel of width rong, text boxes of a line height, a check box, a list.
+    private const int Ca = 26, CoMk = 26, CoNhieuDong = 120;
+    private static Panel LC(int rong, Padding dem, bool hien = true) => new() { Width = rong, Padding = dem, Visible = hien, BackColor = Color.Transparent, Dock = DockStyle.Top, AutoSize = true };
+    private static TextBox O(int cao, string goiY, bool pass = false, bool ghiOnly = false) => new() { Height = cao, Width = Rong - 32, Multiline = cao > Ca, ReadOnly = ghiOnly, UseSystemPasswordChar = pass, AccessibleDescription = goiY, ScrollBars = cao > Ca ? ScrollBars.Vertical : ScrollBars.None };
+    private static CheckBox C(string chu, bool chon) => new() { Text = chu, Checked = chon, AutoSize = true, BackColor = Color.Transparent };
+    private static ComboBox Cb() => new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = Rong - 32 };
 
     private Label TaoNhan(string chu) => new() { Text = chu, AutoSize = true, Font = PhongDam, ForeColor = UiPackage.Mau(Localization.Strings.Ci(), Localization.Strings.Bd()), BackColor = Color.Transparent };
 

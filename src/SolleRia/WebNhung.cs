@@ -221,11 +221,11 @@ internal sealed class WebNhung : Form
                 // The site is fixed from the first page before anything loads, and all later https
                 // checks compare against it.
                 allowedSite = firstPage.GetLeftPart(UriPartial.Authority);
-                gate.Trust(allowedSite);
+                gate.AllowedOrigin = allowedSite;
 
                 // The gate must carry pinned certificates and belong to this same base address.
                 // Otherwise the window shows the unavailable message and never creates a browser.
-                if (gate.PinnedCertificates is null || !string.Equals(baseAddress, gate.Site, StringComparison.OrdinalIgnoreCase))
+                if (gate.Certificate is null || !string.Equals(baseAddress, gate.Host, StringComparison.OrdinalIgnoreCase))
                 {
                     Answer(settings.Chu(Strings.WebAccessUnavailable()));
                     return;
@@ -245,7 +245,7 @@ internal sealed class WebNhung : Form
 
             // When a gate is present, its pinned certificates are used instead of the settings'
             // ones.
-            app = new KenhWebGhim(gate is not null ? gate.PinnedCertificates : pinnedCertificates, baseAddress) { Session = AuthSession.GetCurrent() };
+            app = new KenhWebGhim(gate is not null ? gate.Certificate : pinnedCertificates, baseAddress) { Session = AuthSession.GetCurrent() };
             environment = await LoadEnvironment(baseAddress, dataRoot);
             // The form may have closed during the await, so every await is followed by a disposal
             // check before the browser is touched.
@@ -405,7 +405,7 @@ internal sealed class WebNhung : Form
             }
             lastPasswordAttemptMs = now;
             // A top-level signal refreshes access and then reloads; a frame signal only refreshes.
-            if (isTop) _ = RetryAfterCheck(); else _ = gate.RefreshAccessAsync();
+            if (isTop) _ = RetryAfterCheck(); else _ = gate.BeginRefresh();
             return;
         }
         if (key == Strings.InvalidateSignal()) { gate.Invalidate(); return; }
@@ -421,7 +421,7 @@ internal sealed class WebNhung : Form
         if (now - lastConnectionRetryMs >= 60000)
         {
             lastConnectionRetryMs = now;
-            if (isTop) _ = RetryAfterCheck(); else _ = gate.RefreshAccessAsync();
+            if (isTop) _ = RetryAfterCheck(); else _ = gate.BeginRefresh();
         }
     }
 
@@ -431,7 +431,7 @@ internal sealed class WebNhung : Form
     /// </summary>
     async Task RetryAfterCheck()
     {
-        bool granted = await gate.RefreshAccessAsync();
+        bool granted = await gate.BeginRefresh();
         if (IsDisposed) return;
         if (granted)
         {
@@ -451,7 +451,7 @@ internal sealed class WebNhung : Form
         // the generic text.
         Answer(error == null ? settings.Chu(Strings.WebAccessUnavailable())
             : error.Code == Strings.UnauthorizedCode() || error.HttpStatus == 401 ? settings.Chu(Strings.UnauthorizedMessage())
-            : known ? CuaSoChinh.BuildErrorMessage(settings, error, gate.DisplayName)
+            : known ? CuaSoChinh.BuildErrorMessage(settings, error, gate.Channel)
             : settings.Chu(Strings.WebAccessUnavailable()));
     }
 

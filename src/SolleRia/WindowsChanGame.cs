@@ -134,3 +134,19 @@ public static class WindowsChanGame
         }
     }
 }
+
+/// <summary>
+/// The warning before a launch Windows may block (CanBaoTruoc): OK goes on, the other button cancels
+/// and, with moCaiDat, opens the settings page first. ma is the exit code when one is known.
+/// </summary>
+internal sealed class WindowsChanGameForm : HopThoaiLC
+{
+    public WindowsChanGameForm(GoiGiaoDien gd, bool moCaiDat, uint? ma) : base(gd, gd.Chu(Strings.KO()), new Size(460, 120))
+    {
+        Than.Controls.Add(new Label { Text = gd.Chu(Strings.KO(), ma, WindowsChanGame.DocSac()), BackColor = Color.Transparent, Location = new Point(Scale(16), Scale(14)), Size = new Size(Scale(428), Scale(60)) });
+        var ok = TaoNut(gd.Chu(Strings.du()), true, 100); ok.DialogResult = DialogResult.OK; ok.Location = new Point(Scale(236), Scale(80));
+        var huy = TaoNut(gd.Chu(Strings.dV()), false, 100); huy.Location = new Point(Scale(344), Scale(80));
+        huy.Click += (s, e) => { if (moCaiDat) WindowsChanGame.OpenSettingsPage(); DialogResult = DialogResult.Cancel; };
+        Than.Controls.Add(ok); Than.Controls.Add(huy); AcceptButton = ok;
+    }
+}
