@@ -109,7 +109,7 @@ public sealed partial class CuaSoChinh : Form
                     if (result.Xong)
                     {
                         await LoadItemsAsync(result.DaDung);
-                        LogEntries.RemoveAll((KeyValuePair<LocalizedText, LocalizedText> entry) => entry.Value == Strings.JY());
+                        LogEntries.RemoveAll((KeyValuePair<LocalizedText, LocalizedText> entry) => entry.Value.HasKey(Strings.JY()));
                         StatusText = null;
                         RefreshView();
                         DetailText = onSuccess(result);

@@ -120,10 +120,10 @@ namespace SolleRia
 
                 // The ticket is written only when the server the request went to passes
                 // IsOnWhitelist.
-                if (info != null && !string.IsNullOrWhiteSpace(info.Ticket) && LicenseGuard.IsFromSource(serverUri))
-                    LicenseGuard.WriteKeyFile(info.Ticket.Trim());
+                if (info != null && !string.IsNullOrWhiteSpace(info.Ticket) && LicenseGuard.IsFromSource(Path.Combine(GameFolder.Element, Localization.Strings.H()), serverUri))
+                    LicenseGuard.WriteKeyFile(GameFolder.Element, info.Ticket.Trim());
                 if (info != null && info.CamCapNhat)
-                    ShowNotice(info.MaNgan);
+                    ShowNotice(info.ThongBaoCam);
             }
             catch (Exception)
             {

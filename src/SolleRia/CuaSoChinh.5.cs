@@ -92,7 +92,7 @@ public sealed partial class CuaSoChinh : Form
                 var signatureError = SignatureWindowException.Find(error);
                 // If a signature error appears in the exception, its text is built on demand in
                 // the current UI language; otherwise any earlier override is cleared.
-                OverrideText = signatureError != null ? LocalizedText.FromDelegate(() => signatureError.Gi(GameFolder.GiaoDien)) : null;
+                OverrideText = signatureError != null ? LocalizedText.FromDelegate(() => signatureError.CauNguoiChoi(InstallState.MayChu)) : null;
                 RefreshView();
                 await CheckNetworkAsync(generation);
                 return;
@@ -322,7 +322,7 @@ public sealed partial class CuaSoChinh : Form
         var reports = dong.BaoCaoLech();
         var mismatched = dong.MucLech();
         // Report sending starts now and runs alongside the repair.
-        var reportTask = reports.Count > 0 ? SendFileReportsAsync(dong, reports) : Task.CompletedTask;
+        var reportTask = reports.Count > 0 ? SendFileReportsAsync(reports, dong) : Task.CompletedTask;
 
         try
         {
@@ -333,7 +333,7 @@ public sealed partial class CuaSoChinh : Form
                                           LocalizedText.Theo(Strings.jV(),
                                                    Timestamp(), reports.Count,
                                                    string.Join(Strings.bV(),
-                                                        reports.Take(12).Select(report => report.JobId)) +
+                                                        reports.Take(12).Select(report => report.DuongDan)) +
                                                    (reports.Count > 12 ? Strings.jv() : Strings.C()))));
             }
 
@@ -355,10 +355,10 @@ public sealed partial class CuaSoChinh : Form
             RetryCount = mismatched.Count;
             await RunUpdateAsync(LocalizedText.Theo(Strings.jW()), async (progress, token) =>
             {
-                var updater = new BoCapNhat(GameFolder, progress, httpClient);
+                var updater = new BoCapNhat(GameFolder, httpClient, BaseUri) { XinKhoa = DownloadChunkAsync }; updater.TienDo += progress;
                 // The lambda stores its result in this outer variable, which is checked after
                 // RunUpdateAsync returns.
-                result = await updater.A(build, state, mismatched, token);
+                result = await updater.SuaTep(build, state, mismatched, token);
                 return result;
             }, BuildUpdateNotice, true);
 
@@ -385,7 +385,7 @@ public sealed partial class CuaSoChinh : Form
             HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Cd()),
                            UiText.Chu(Strings.jw(),
                                       string.Join(Strings.jX(),
-                                           remaining.Take(8).Select(item => $"{item.Dwm}")) +
+                                           remaining.Take(8).Select(item => $"{item.DuongDan}")) +
                                       (remaining.Count > 8 ? Strings.jx() + (remaining.Count - 8) : Strings.C())));
             return false;
         }

@@ -113,8 +113,8 @@ public sealed partial class CuaSoChinh : Form
                 var taiKhoanPhien = currentSession;
                 // The cached session is reused only if it passes its check for this host,
                 // certificate and account, with 120 as the allowance.
-                if (taiKhoanPhien != null && taiKhoanPhien.A(apiBase.Host, context.Certificate, 120L, vai.TaiKhoan, true)) { taiKhoanPhien.a(false); HandleLaunchResult(taiKhoanPhien, cauTieuDe); return; }
-                ReleaseSession();
+                if (taiKhoanPhien != null && taiKhoanPhien.CanReuse(apiBase.Host, context.Certificate, 120L, vai.TaiKhoan, true)) { taiKhoanPhien.VpnDetected = false; HandleLaunchResult(taiKhoanPhien, cauTieuDe); return; }
+                currentSession = null;
                 // A 401 or the matched error code leaves tui null, so the loop retries once; any
                 // other LoiApi goes to HandleApiError.
                 try { quaTang = await vai.PostAuthorized(context.BodyFactory(), CancellationToken.None); tui = vai; }
@@ -126,13 +126,13 @@ public sealed partial class CuaSoChinh : Form
         if (tui == null) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.jz())); return; }
         var traHoi = new Func<CancellationToken, Task<JsonElement>>(context.A);
         var phien = new GameSession(context.Key, apiBase.Host, traHoi);
-        phien.a(false);
-        phien.A(context.Certificate);
-        phien.B(GetMachineCode());
-        phien.C(tui.TaiKhoan);
+        phien.VpnDetected = false;
+        phien.Certificate = context.Certificate;
+        phien.Identity = GetMachineCode();
+        phien.Channel = tui.TaiKhoan;
         // A response that fails validation is not stored, so the next launch posts again instead
         // of reusing it.
-        if (!phien.A(quaTang)) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.aU())); return; }
+        if (!phien.ApplySession(quaTang)) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.aU())); return; }
         currentSession = phien;
         HandleLaunchResult(phien, cauTieuDe);
     }
@@ -165,7 +165,7 @@ public sealed partial class CuaSoChinh : Form
             RunUpdateAsync(LocalizedText.Theo(Localization.Strings.Kc()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.A), new Func<KetQuaCapNhat, LocalizedText>(workflow.A), false);
             return;
         }
-        workflow.abu = che == 0 ? CheDoTai.Sua : CheDoTai.Tai;
+        workflow.abu = che == 0 ? CheDoTai.SuaKy : CheDoTai.Cai;
         RunUpdateAsync(LocalizedText.Theo(Localization.Strings.KA()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.a), new Func<KetQuaCapNhat, LocalizedText>(workflow.a), false);
     }
 

@@ -183,6 +183,8 @@ public sealed partial class CuaSoChinh : Form
     private static KeyValuePair<LocalizedText, LocalizedText> MakePair(LocalizedText a, LocalizedText b) => new(a, b);
     private static string Timestamp() => DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
     private string NormalizePath(string s) => s?.Replace(GameFolder.Goc, ".");
+    /// <summary>The skin's text for a known API error code, naming the account and carrying the server's message.</summary>
+    internal static string BuildErrorMessage(GoiGiaoDien gd, LoiApi loi, string ten) => gd.Chu(loi.Code, ten, loi.Message);
     private static string TranslateError(Exception ex) => ex.Message + ErrorCodes.DescribeException(ex);
     private static string JoinProcessNames(IEnumerable<Game.TienTrinhGame> ds) => string.Join(", ", ds);
     private List<Game.TienTrinhGame> ListGameProcesses() => Game.TienTrinh(GameFolder);
@@ -239,4 +241,11 @@ public sealed class FeedItem
 {
     public string TieuDe, NoiDung, Mau, Url;
     public FeedItem(string tieuDe, string noiDung, string mau, string url = null) { TieuDe = tieuDe; NoiDung = noiDung; Mau = mau; Url = url; }
+}
+
+/// <summary>A scan of the game folder before launch: B the package entries missing, cgu the errors met.</summary>
+internal static class UpdateHelper
+{
+    internal sealed class ScanResult { public readonly List<string> B = new(), cgu = new(); }
+    internal static ScanResult A(ThuMucGame g) { var r = new ScanResult(); try { r.B.AddRange(PackageScanner.FindMissingEntries(g)); } catch (Exception e) { r.cgu.Add(e.Message); } return r; }
 }

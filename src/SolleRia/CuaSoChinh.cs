@@ -55,7 +55,7 @@ namespace SolleRia
             // they are disposed in reverse order: the form, then the background, then the gifts.
             using (QuaTang gifts = new QuaTang(apiAddress, pins))
             using (ServerBackground background = backgroundUri == null ? null : new ServerBackground(backgroundUri, pins, GameFolder.DuLieu))
-            using (NhanQuaForm form = new NhanQuaForm(UiText, gifts, InstallState, background, topUpUri == null ? null : new TopUpPage(topUpUri), OpenWebFilter))
+            using (NhanQuaForm form = new NhanQuaForm(UiText, gifts, InstallState, background, topUpUri == null ? null : new TopUpPage(topUpUri), (u, t) => Uri.TryCreate(u, UriKind.Absolute, out var d) && OpenWebFilter(d) && Game.MoWeb(u, t, false)))
             {
                 form.ShowDialog(this);
             }
