@@ -514,6 +514,7 @@ public sealed partial class CuaSoChinh : Form
             // The error is first applied to the window state, then raised as cancellation on the
             // caller's token.
             ApplyApiResponse(error);
+            Cancellation?.Cancel();
             throw new OperationCanceledException(cancelToken);
         }
         catch (Exception)
