@@ -1,5 +1,10 @@
 using System.Drawing;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
+using Api;
+using SolleRia;
+using S = Localization.Strings;
 
 public class CuaSoChinhTests
 {
@@ -14,5 +19,74 @@ public class CuaSoChinhTests
         var shown = Assert.IsType<Bitmap>(form.BackgroundImage);
         Assert.Equal(frame.Size, shown.Size);
         Assert.Equal(Color.Red.ToArgb(), shown.GetPixel(3, 2).ToArgb());
+    }
+
+    static string Tam() { var d = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()); Directory.CreateDirectory(d); return d; }
+    static object Lay(object o, string ten) => o.GetType().GetField(ten, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+    static object Goi(object o, string ten, params object[] a) => o.GetType().GetMethod(ten, BindingFlags.NonPublic | BindingFlags.Instance, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(o, a);
+
+    // A window on an empty game root, built from the built-in layout with two unreachable servers and an English table.
+    static CuaSoChinh CuaSo()
+    {
+        var g = GoiGiaoDien.MacDinh();
+        g.MayChu.DanhSach = new() { new ServerEntry { Ma = "m1", Manifest = "https://127.0.0.1:1/a/" }, new ServerEntry { Ma = "m2", Manifest = "https://127.0.0.1:1/b/" } };
+        g.Dich["en"] = new() { [S.CR()] = "title-en" };
+        NgonNgu.Dat(NgonNgu.MacDinh);
+        var f = new CuaSoChinh(ThamSo.Doc(new string[0]), new ThuMucGame(Tam()), g, "x.exe", null);
+        _ = f.Handle;
+        Goi(f, "RefreshView");
+        return f;
+    }
+
+    [Fact]
+    public void Bootstrap_RootRules()
+    {
+        Assert.False(Bootstrap.IsOtherVersion(null, "a", true));
+        Assert.True(Bootstrap.IsOtherVersion("a", null, true));
+        Assert.False(Bootstrap.IsOtherVersion("A", "a", true));
+        Assert.True(Bootstrap.IsOtherVersion("A", "b", false));
+        var goc = Tam();
+        Assert.Equal(Path.Combine(goc, "GameLC"), Bootstrap.GetGameFolder(GoiGiaoDien.MacDinh(), goc));
+        Directory.CreateDirectory(Path.Combine(goc, "GameLC_LM"));
+        Assert.Equal(Path.Combine(goc, "GameLC_LM"), Bootstrap.GetGameFolder(GoiGiaoDien.MacDinh(), goc));
+        var nguon = Path.Combine(goc, "l.exe"); File.WriteAllText(nguon, "1");
+        var chep = Bootstrap.EnsureLauncherCopy(Path.Combine(goc, "d"), nguon, null, null);
+        Assert.Equal("1", File.ReadAllText(chep));
+        Assert.Equal(chep, Bootstrap.EnsureLauncherCopy(Path.Combine(goc, "d"), nguon, null, null));
+    }
+
+    [Fact]
+    public void Window_LaysOutRegions_ClickRunsHandler()
+    {
+        using var f = CuaSo();
+        var vung = (List<KeyValuePair<Rectangle, string>>)Lay(f, "hitRegions");
+        var nho = vung.Single(v => v.Value == S.aZ() + S.bj()).Key;
+        Assert.Equal(new Rectangle(1035, 322, 44, 43), nho);
+        float k = (float)Lay(f, "scale");
+        var p = new MouseEventArgs(MouseButtons.Left, 1, (int)((nho.X + 20) * k), (int)((nho.Y + 20) * k), 0);
+        Goi(f, "OnMouseDown", p); Goi(f, "OnMouseUp", p);
+        Assert.Equal(FormWindowState.Minimized, f.WindowState);
+    }
+
+    [Fact]
+    public void LanguageSwitch_RedrawsInNewLanguage()
+    {
+        using var f = CuaSo();
+        var truoc = f.BackgroundImage;
+        f.DoiNgonNgu("en");
+        Assert.Equal("en", NgonNgu.Hien);
+        Assert.Equal("title-en", f.Text);
+        if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT) Assert.NotSame(truoc, f.BackgroundImage);
+        NgonNgu.Dat(NgonNgu.MacDinh);
+    }
+
+    [Fact]
+    public void ServerSwitch_ClearsPerServerState()
+    {
+        using var f = CuaSo();
+        ((List<FeedItem>)Lay(f, "extraItems")).Add(new FeedItem("t", "n", null));
+        f.Bam(S.BA() + "1");
+        Assert.Equal("m2", ((ServerEntry)Lay(f, "currentServer")).Ma);
+        Assert.Empty((List<FeedItem>)Lay(f, "extraItems"));
     }
 }
