@@ -37,7 +37,7 @@ internal static class Net48Compat
     {
         internal void ImportFromPem(ReadOnlySpan<char> pem)
         {
-            foreach (var der in PemBlocks(pem.ToString(), "CERTIFICATE")) certificates.Add(X509CertificateLoader.LoadCertificate(der));
+            foreach (var der in PemBlocks(pem.ToString(), "CERTIFICATE")) certificates.Add(new X509Certificate2(der));
         }
     }
 

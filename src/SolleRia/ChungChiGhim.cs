@@ -81,7 +81,7 @@ namespace SolleRia
                     c2.ImportFromPem(d.AsSpan());
                     c.AddRange(c2.Cast<X509Certificate2>());
                 }
-                else c.Add(X509CertificateLoader.LoadCertificate(b));
+                else c.Add(new X509Certificate2(b));
             }
             catch (CryptographicException) { return null; }
             // A parse error gives null rather than an exception, and so does input with no
@@ -155,7 +155,7 @@ namespace SolleRia
                     c.ImportFromPem(s.AsSpan());
                     ca.AddRange(c.Cast<X509Certificate2>());
                 }
-                else ca.Add(X509CertificateLoader.LoadCertificate(b));
+                else ca.Add(new X509Certificate2(b));
             }
             catch (CryptographicException) { return null; }
             // Each tuple holds the simple subject name, the fingerprint in the same form as
