@@ -71,12 +71,43 @@ namespace Api
         /// <summary>Both pins present and holding the same certificates.</summary>
         internal static bool FingerprintsEqual(ChungChiGhim a, ChungChiGhim b)
             => a != null && b != null && new HashSet<string>(a.Fingerprints).SetEquals(b.Fingerprints);
+
+        /// <summary>
+        /// The server's pin from the first package that has one: the running skin, then (unless
+        /// checking the carried package is off) the package carried with the exe.
+        /// </summary>
+        internal static ChungChiGhim SelectCertificate(ReleaseManifest build, Uri api, GoiGiaoDien[] goi, ServerEntry may, bool disabled, object a, object b)
+            => goi.Take(disabled ? 1 : goi.Length).Where(g => g != null).Select(g => g.GhimCua(may, out _)).FirstOrDefault(c => c != null);
+
+        /// <summary>The skin package carried at the end of the exe; null when there is none or it is broken.</summary>
+        internal static GoiGiaoDien LoadBundle(string exe) { try { return GoiGiaoDien.GoiCuaExe(exe); } catch (Exception) { return null; } }
+
+        /// <summary>Checking the carried package is off only when no exe carries one to compare.</summary>
+        internal static bool Disabled() => false;
     }
 
     internal static class NetworkChecker
     {
         /// <summary>Some network connection is up.</summary>
         internal static bool a() => NetworkInterface.GetIsNetworkAvailable();
+
+        private static volatile bool coMang = true;
+
+        /// <summary>Starts following the network state for the embedded browser windows.</summary>
+        internal static void Start() { coMang = a(); NetworkChange.NetworkAvailabilityChanged += (s, e) => coMang = e.IsAvailable; }
+
+        internal static bool IsReady() => coMang;
+
+        /// <summary>Waits up to 5 s for the browser process to be up; ready when it is and the network is.</summary>
+        internal static async Task<bool> WaitForBrowserAsync(uint id)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                try { if (!Process.GetProcessById((int)id).HasExited) return IsReady(); } catch (ArgumentException) { }
+                await Task.Delay(100).ConfigureAwait(false);
+            }
+            return false;
+        }
     }
 
     /// <summary>A five-part JSON body (Item1..Item5), as System.Tuple.</summary>

@@ -89,7 +89,7 @@ public sealed class GoiGiaoDien
         {
             (tuyChon, () => DocThuMuc(tuyChon)),
             (thuMuc, () => File.Exists(Path.Combine(thuMuc, Strings.DR())) ? DocThuMuc(thuMuc) : null),
-            (exe, () => GoiDuoiExe(exe) is { } z ? DocZip(z) : null),
+            (exe, () => GoiCuaExe(exe)),
             // Chưa có gói nào: dựng từ skin gốc của client nếu tìm thấy.
             (thuMuc, () => !File.Exists(Path.Combine(thuMuc, Strings.DR())) && DungTuSkinGoc.TimGocSkin(thuMucLauncher) is { } goc ? DungTuSkinGoc.Dung(goc, thuMuc, null, null) : null),
         };
@@ -194,10 +194,13 @@ public sealed class GoiGiaoDien
         return g;
     }
 
+    /// <summary>Gói đuôi exe; null khi exe không mang gói.</summary>
+    public static GoiGiaoDien GoiCuaExe(string exe) => GoiDuoiExe(exe) is { } z ? DocZip(z) : null;
+
     /// <summary>Bộ (bundle) của gói đuôi exe; null khi không có hoặc không đọc được.</summary>
     public static string DocBoCuaExe(string exe)
     {
-        try { return GoiDuoiExe(exe) is { } z ? DocZip(z).MayChu.BoHopLe() : null; }
+        try { return GoiCuaExe(exe)?.MayChu.BoHopLe(); }
         catch (Exception) { return null; }
     }
 
