@@ -11,6 +11,10 @@
  *         ToLowerInvariant(), so they are lower-case and apart from one another.
  *   gG()  returns "\"" : ThamSo.BaoThamSo opens each quoted argument with it, and the restart line
  *         is split again by the command-line rules, which need the quote.
+ *   Templates that callers fill with arguments (Translate, Chu, LocalizedText.Theo, string.Format
+ *         with the accessor first; not those also used as ids, keys or error codes) return their
+ *         name followed by one placeholder per argument, e.g. HT() returns "HT {0} {1}", so what the
+ *         code computed still shows.
  *   EK()  returns "N" : a Guid.ToString format (LicenseGuard.WriteKeyFile, KiemTepGame.Phien), which
  *         accepts only a format letter.
  *   ka()  returns Cg() + "/" : DungTuSkinGoc.Dung saves archive images in the folder Cg() and names
@@ -36,7 +40,7 @@ internal static class Strings
     internal static string BG() => "BG";
     internal static string BK() => "BK";
     internal static string BP() => "BP";
-    internal static string BS() => "BS";
+    internal static string BS() => "BS {0}";
     internal static string BT() => "BT";
     internal static string BW() => "BW";
     internal static string BX() => "BX";
@@ -56,13 +60,13 @@ internal static class Strings
     internal static string Bp() => "Bp";
     internal static string Br() => "Br";
     internal static string BrowserArguments() => "BrowserArguments";
-    internal static string Bu() => "Bu";
+    internal static string Bu() => "Bu {0}";
     internal static string Bw() => "Bw";
     internal static string Bx() => "Bx";
     internal static string C() => "";
     internal static string CA() => "CA";
-    internal static string CB() => "CB";
-    internal static string CC() => "CC";
+    internal static string CB() => "CB {0}";
+    internal static string CC() => "CC {0}";
     internal static string CD() => "CD";
     internal static string CE() => "CE";
     internal static string CF() => "CF";
@@ -81,7 +85,7 @@ internal static class Strings
     internal static string CS() => "CS";
     internal static string CT() => "CT";
     internal static string CU() => "CU";
-    internal static string CV() => "CV";
+    internal static string CV() => "CV {0}";
     internal static string CW() => "CW";
     internal static string CX() => "CX";
     internal static string CY() => "CY";
@@ -251,7 +255,7 @@ internal static class Strings
     internal static string HQ() => "HQ";
     internal static string HR() => "HR";
     internal static string HS() => "HS";
-    internal static string HT() => "HT";
+    internal static string HT() => "HT {0} {1}";
     internal static string HZ() => "HZ";
     internal static string Hh() => "Hh";
     internal static string Hi() => "Hi";
@@ -285,7 +289,7 @@ internal static class Strings
     internal static string JU() => "JU";
     internal static string JV() => "JV";
     internal static string JW() => "JW";
-    internal static string JX() => "JX";
+    internal static string JX() => "JX {0} {1}";
     internal static string JY() => "JY";
     internal static string JZ() => "JZ";
     internal static string Ja() => "Ja";
@@ -303,20 +307,20 @@ internal static class Strings
     internal static string KB() => "KB";
     internal static string KC() => "KC";
     internal static string KD() => "KD";
-    internal static string KE() => "KE";
+    internal static string KE() => "KE {0}";
     internal static string KF() => "KF";
-    internal static string KG() => "KG";
-    internal static string KH() => "KH";
+    internal static string KG() => "KG {0} {1} {2}";
+    internal static string KH() => "KH {0}";
     internal static string KI() => "KI";
     internal static string KJ() => "KJ";
     internal static string KK() => "KK";
-    internal static string KL() => "KL";
+    internal static string KL() => "KL {0}";
     internal static string KM() => "KM";
-    internal static string KN() => "KN";
+    internal static string KN() => "KN {0}";
     internal static string KO() => "KO";
     internal static string KP() => "KP";
-    internal static string KQ() => "KQ";
-    internal static string KR() => "KR";
+    internal static string KQ() => "KQ {0}";
+    internal static string KR() => "KR {0} {1}";
     internal static string KS() => "KS";
     internal static string KT() => "KT";
     internal static string KU() => "KU";
@@ -331,7 +335,7 @@ internal static class Strings
     internal static string Kd() => "Kd";
     internal static string Ke() => "Ke";
     internal static string Kf() => "Kf";
-    internal static string Kg() => "Kg";
+    internal static string Kg() => "Kg {0} {1}";
     internal static string Kh() => "Kh";
     internal static string Ki() => "Ki";
     internal static string Kj() => "Kj";
@@ -339,7 +343,7 @@ internal static class Strings
     internal static string Kl() => "Kl";
     internal static string Km() => "Km";
     internal static string Kn() => "Kn";
-    internal static string Ko() => "Ko";
+    internal static string Ko() => "Ko {0} {1}";
     internal static string Kp() => "Kp";
     internal static string Kq() => "Kq";
     internal static string Kr() => "Kr";
@@ -358,7 +362,7 @@ internal static class Strings
     internal static string LE() => "LE";
     internal static string LG() => "LG";
     internal static string LH() => "LH";
-    internal static string LI() => "LI";
+    internal static string LI() => "LI {0} {1}";
     internal static string LJ() => "LJ";
     internal static string LK() => "LK";
     internal static string LL() => "LL";
@@ -389,11 +393,11 @@ internal static class Strings
     internal static string ME() => "ME";
     internal static string MF() => "MF";
     internal static string MG() => "MG";
-    internal static string MH() => "MH";
+    internal static string MH() => "MH {0}";
     internal static string MI() => "MI";
     internal static string MJ() => "MJ";
     internal static string MK() => "MK";
-    internal static string ML() => "ML";
+    internal static string ML() => "ML {0} {1}";
     internal static string MS() => "MS";
     internal static string Ma() => "Ma";
     internal static string Mb() => "Mb";
@@ -402,13 +406,13 @@ internal static class Strings
     internal static string Mf() => "Mf";
     internal static string Mg() => "Mg";
     internal static string Mh() => "Mh";
-    internal static string Mi() => "Mi";
+    internal static string Mi() => "Mi {0}";
     internal static string Mj() => "Mj";
     internal static string Mk() => "Mk";
     internal static string Mn() => "Mn";
     internal static string Mr() => "Mr";
     internal static string Ms() => "Ms";
-    internal static string Mu() => "Mu";
+    internal static string Mu() => "Mu {0} {1}";
     internal static string N() => "N";
     internal static string O() => "O";
     internal static string OpenFailedDetail() => "OpenFailedDetail";
@@ -426,7 +430,7 @@ internal static class Strings
     internal static string WebBackColor() => "WebBackColor";
     internal static string WebDataFolderSuffix() => "WebDataFolderSuffix";
     internal static string WebGameNotAllowed() => "WebGameNotAllowed";
-    internal static string WebGameOpenFailed() => "WebGameOpenFailed";
+    internal static string WebGameOpenFailed() => "WebGameOpenFailed {0}";
     internal static string WebTextColor() => "WebTextColor";
     internal static string WebView2Missing() => "WebView2Missing";
     internal static string WebWindowNotReady() => "WebWindowNotReady";
@@ -463,7 +467,7 @@ internal static class Strings
     internal static string bj() => "bj";
     internal static string bk() => "bk";
     internal static string bo() => "bo";
-    internal static string bp() => "bp";
+    internal static string bp() => "bp {0}";
     internal static string bv() => "bv";
     internal static string bw() => "bw";
     internal static string c() => "c";
@@ -472,8 +476,8 @@ internal static class Strings
     internal static string cC() => "cC";
     internal static string cD() => "cD";
     internal static string cE() => "cE";
-    internal static string cF() => "cF";
-    internal static string cG() => "cG";
+    internal static string cF() => "cF {0}";
+    internal static string cG() => "cG {0} {1} {2}";
     internal static string cI() => "cI";
     internal static string cJ() => "cJ";
     internal static string cK() => "cK";
@@ -497,8 +501,8 @@ internal static class Strings
     internal static string cc() => "cc";
     internal static string cd() => "cd";
     internal static string ce() => "ce";
-    internal static string cf() => "cf";
-    internal static string cg() => "cg";
+    internal static string cf() => "cf {0} {1}";
+    internal static string cg() => "cg {0}";
     internal static string ch() => "ch";
     internal static string ci() => "ci";
     internal static string cj() => "cj";
@@ -528,16 +532,16 @@ internal static class Strings
     internal static string du() => "du";
     internal static string dv() => "dv";
     internal static string e() => "e";
-    internal static string eA() => "eA";
-    internal static string eB() => "eB";
+    internal static string eA() => "eA {0} {1}";
+    internal static string eB() => "eB {0}";
     internal static string eC() => "eC";
     internal static string eD() => "eD";
     internal static string eE() => "eE";
     internal static string eF() => "eF";
     internal static string eG() => "eG";
-    internal static string eH() => "eH";
+    internal static string eH() => "eH {0}";
     internal static string eI() => "eI";
-    internal static string eJ() => "eJ";
+    internal static string eJ() => "eJ {0} {1} {2}";
     internal static string eN() => "eN";
     internal static string eT() => "eT";
     internal static string eU() => "eU";
@@ -550,7 +554,7 @@ internal static class Strings
     internal static string eb() => "eb";
     internal static string ec() => "ec";
     internal static string ed() => "ed";
-    internal static string ee() => "ee";
+    internal static string ee() => "ee {0}";
     internal static string ef() => "ef";
     internal static string eg() => "eg";
     internal static string eh() => "eh";
@@ -645,10 +649,10 @@ internal static class Strings
     internal static string hL() => "hL";
     internal static string hM() => "hM";
     internal static string hN() => "hN";
-    internal static string hO() => "hO";
+    internal static string hO() => "hO {0}";
     internal static string hP() => "hP";
     internal static string hQ() => "hQ";
-    internal static string hR() => "hR";
+    internal static string hR() => "hR {0}";
     internal static string hU() => "h_u";
     internal static string hV() => "h_v";
     internal static string ha() => "ha";
@@ -694,48 +698,48 @@ internal static class Strings
     internal static string iz() => "iz";
     internal static string j() => "j";
     internal static string jD() => "jD";
-    internal static string jI() => "jI";
-    internal static string jJ() => "jJ";
+    internal static string jI() => "jI {0}";
+    internal static string jJ() => "jJ {0}";
     internal static string jK() => "jK";
-    internal static string jL() => "jL";
+    internal static string jL() => "jL {0}";
     internal static string jM() => "jM";
-    internal static string jN() => "jN";
-    internal static string jO() => "jO";
+    internal static string jN() => "jN {0}";
+    internal static string jO() => "jO {0}";
     internal static string jP() => "jP";
-    internal static string jQ() => "jQ";
-    internal static string jR() => "jR";
+    internal static string jQ() => "jQ {0}";
+    internal static string jR() => "jR {0}";
     internal static string jS() => "jS";
     internal static string jT() => "jT";
     internal static string jU() => "jU";
-    internal static string jV() => "jV";
+    internal static string jV() => "jV {0} {1} {2}";
     internal static string jW() => "jW";
     internal static string jX() => "jX";
     internal static string jY() => "jY";
     internal static string jZ() => "jZ";
     internal static string jc() => "jc";
     internal static string jh() => "jh";
-    internal static string ji() => "ji";
-    internal static string jj() => "jj";
+    internal static string ji() => "ji {0}";
+    internal static string jj() => "jj {0} {1}";
     internal static string jk() => "jk";
     internal static string jl() => "jl";
     internal static string jm() => "jm";
     internal static string jn() => "jn";
     internal static string jo() => "jo";
-    internal static string jp() => "jp";
+    internal static string jp() => "jp {0}";
     internal static string jq() => "jq";
     internal static string jr() => "jr";
     internal static string js() => "js";
     internal static string jt() => "jt";
-    internal static string ju() => "ju";
+    internal static string ju() => "ju {0} {1}";
     internal static string jv() => "jv";
-    internal static string jw() => "jw";
+    internal static string jw() => "jw {0}";
     internal static string jx() => "jx";
     internal static string jy() => "jy";
     internal static string jz() => "jz";
     internal static string k() => "k";
     internal static string kA() => "kA";
     internal static string kL() => "kL";
-    internal static string kM() => "kM";
+    internal static string kM() => "kM {0} {1}";
     internal static string kY() => "kY";
     internal static string kZ() => "kZ";
     internal static string ka() => Cg() + "/";
@@ -745,7 +749,7 @@ internal static class Strings
     internal static string l() => "l";
     internal static string lB() => "lB";
     internal static string lC() => "lC";
-    internal static string lJ() => "lJ";
+    internal static string lJ() => "lJ {0}";
     internal static string lK() => "lK";
     internal static string lL() => "lL";
     internal static string lM() => "lM";
@@ -760,7 +764,7 @@ internal static class Strings
     internal static string lV() => "application/x-lV";
     internal static string lW() => "lW";
     internal static string lX() => "lX";
-    internal static string lY() => "lY";
+    internal static string lY() => "lY {0}";
     internal static string lZ() => "lZ";
     internal static string li() => "li";
     internal static string lj() => "lj";
@@ -776,8 +780,8 @@ internal static class Strings
     internal static string lt() => "lt";
     internal static string lu() => "lu";
     internal static string lv() => "lv";
-    internal static string lw() => "lw";
-    internal static string lx() => "lx";
+    internal static string lw() => "lw {0}";
+    internal static string lx() => "lx {0}";
     internal static string ly() => "ly";
     internal static string lz() => "lz";
     internal static string m() => "m";
@@ -789,12 +793,12 @@ internal static class Strings
     internal static string mF() => "mF";
     internal static string mG() => "mG";
     internal static string mH() => "mH";
-    internal static string mK() => "mK";
+    internal static string mK() => "mK {0} {1}";
     internal static string ma() => "ma";
     internal static string mb() => "mb";
-    internal static string mc() => "mc";
+    internal static string mc() => "mc {0}";
     internal static string md() => "md";
-    internal static string me() => "me";
+    internal static string me() => "me {0}";
     internal static string mf() => "mf";
     internal static string mg() => "mg";
     internal static string n() => "n";
