@@ -73,7 +73,7 @@ public sealed class NhanQuaForm : HopThoaiLC {
     internal new Task<ServerBackground.BackgroundResult>? HasBackground { get; private set; }
     internal Task<bool>? LoginCheckTask { get; private set; }
     /// <summary>
-    /// Starts as Dang, so TatNut and CapNhatCamNap keep the top-up button disabled until a check
+    /// Starts as DangKiem, so TatNut and CapNhatCamNap keep the top-up button disabled until a check
     /// reports Open.
     /// </summary>
     internal TopUpPage.TrangThai CurrentPortalStatus { get; private set; } = TopUpPage.TrangThai.DangKiem;
@@ -110,11 +110,18 @@ public sealed class NhanQuaForm : HopThoaiLC {
         tabAnh.Click += (_, _) => SetLoggedInView(false);
         tabChuyen.Click += (_, _) => SetLoggedInView(true);
         napVaoGame.Click += async (_, _) => await NapVao();
+        // The panels flow their controls; the status line sits under whichever panel shows.
+        trangDangNhap.Controls.AddRange(new Control[] { oTen, oMatKhau, nhoTen, muaTrong });
+        trangAnh.Controls.AddRange(new Control[] { cbNhanVat, muaAnh, oMa, muaKhoay, oNhat });
+        trangChuyen.Controls.AddRange(new Control[] { lbNap, lbNapGhi, napVaoGame });
+        trangVatPham.Controls.AddRange(new Control[] { lbTB, tabAnh, tabChuyen, muaChuyen, trangAnh, trangChuyen });
+        lbXin.Dock = DockStyle.Bottom;
+        Than.Controls.AddRange(new Control[] { lbXin, trangVatPham, trangDangNhap });
     }
 
-    // Layout helpers for the field initialisers: a panel of width rong, text boxes of a line height, a check box, a list.
+    // Layout helpers for the field initialisers: a flowing panel of width rong, text boxes of a line height, a check box, a list.
     private const int Ca = 26, CoMk = 26, CoNhieuDong = 120;
-    private static Panel LC(int rong, Padding dem, bool hien = true) => new() { Width = rong, Padding = dem, Visible = hien, BackColor = Color.Transparent, Dock = DockStyle.Top, AutoSize = true };
+    private static Panel LC(int rong, Padding dem, bool hien = true) => new FlowLayoutPanel { Width = rong - 32, Padding = dem, Visible = hien, BackColor = Color.Transparent, Dock = DockStyle.Top, AutoSize = true };
     private static TextBox O(int cao, string goiY, bool pass = false, bool ghiOnly = false) => new() { Height = cao, Width = Rong - 32, Multiline = cao > Ca, ReadOnly = ghiOnly, UseSystemPasswordChar = pass, AccessibleDescription = goiY, ScrollBars = cao > Ca ? ScrollBars.Vertical : ScrollBars.None };
     private static CheckBox C(string chu, bool chon) => new() { Text = chu, Checked = chon, AutoSize = true, BackColor = Color.Transparent };
     private static ComboBox Cb() => new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = Rong - 32 };
