@@ -23,6 +23,10 @@
  *         (`loaiNoiDung != Strings.IN() && loaiNoiDung != Strings.Im()`), which a bare name can't be.
  *   lV()  returns "application/x-lV" : QuaTang.GoiApi builds `new MediaTypeHeaderValue(Strings.lV())`
  *         for the JSON body, which throws on a bare name.
+ *   fn() "[", fO() "]" : GraphicsConfig.DocMucIni matches a section header as fn() + name + fO(),
+ *         and the game's ini (written back by Game.DatKhoaIni) has bracketed headers.
+ *   JT()  returns "×" : CaiDatDoHoaForm lists a resolution as width + JT() + height and SaveAndClose
+ *         splits it again on '×'.
  */
 using SolleRia;
 
@@ -285,7 +289,7 @@ internal static class Strings
     internal static string JQ() => "JQ";
     internal static string JR() => "JR";
     internal static string JS() => "JS";
-    internal static string JT() => "JT";
+    internal static string JT() => "×";
     internal static string JU() => "JU";
     internal static string JV() => "JV";
     internal static string JW() => "JW";
@@ -579,7 +583,7 @@ internal static class Strings
     internal static string fL() => "fL";
     internal static string fM() => "fM";
     internal static string fN() => "fN";
-    internal static string fO() => "fO";
+    internal static string fO() => "]";
     internal static string fP() => "fP";
     internal static string fQ() => "fQ";
     internal static string fR() => "fR";
@@ -596,7 +600,7 @@ internal static class Strings
     internal static string fk() => "fk";
     internal static string fl() => "fl";
     internal static string fm() => "fm";
-    internal static string fn() => "fn";
+    internal static string fn() => "[";
     internal static string fo() => "fo";
     internal static string fp() => "fp";
     internal static string fq() => "fq";
