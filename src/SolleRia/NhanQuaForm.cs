@@ -115,13 +115,13 @@ public sealed class NhanQuaForm : HopThoaiLC {
         trangAnh.Controls.AddRange(new Control[] { cbNhanVat, muaAnh, oMa, muaKhoay, oNhat });
         trangChuyen.Controls.AddRange(new Control[] { lbNap, lbNapGhi, napVaoGame });
         trangVatPham.Controls.AddRange(new Control[] { lbTB, tabAnh, tabChuyen, muaChuyen, trangAnh, trangChuyen });
-        lbXin.Dock = DockStyle.Bottom;
+        lbXin.Dock = DockStyle.Bottom; trangAnh.Dock = trangChuyen.Dock = DockStyle.None;
         Than.Controls.AddRange(new Control[] { lbXin, trangVatPham, trangDangNhap });
     }
 
     // Layout helpers for the field initialisers: a flowing panel of width rong, text boxes of a line height, a check box, a list.
     private const int Ca = 26, CoMk = 26, CoNhieuDong = 120;
-    private static Panel LC(int rong, Padding dem, bool hien = true) => new FlowLayoutPanel { Width = rong - 32, Padding = dem, Visible = hien, BackColor = Color.Transparent, Dock = DockStyle.Top, AutoSize = true };
+    private static Panel LC(int rong, Padding dem, bool hien = true) => new FlowLayoutPanel { Width = rong - 32, MaximumSize = new Size(rong - 32, 0), Padding = dem, Visible = hien, BackColor = Color.Transparent, Dock = DockStyle.Top, AutoSize = true };
     private static TextBox O(int cao, string goiY, bool pass = false, bool ghiOnly = false) => new() { Height = cao, Width = Rong - 32, Multiline = cao > Ca, ReadOnly = ghiOnly, UseSystemPasswordChar = pass, AccessibleDescription = goiY, ScrollBars = cao > Ca ? ScrollBars.Vertical : ScrollBars.None };
     private static CheckBox C(string chu, bool chon) => new() { Text = chu, Checked = chon, AutoSize = true, BackColor = Color.Transparent };
     private static ComboBox Cb() => new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = Rong - 32 };
