@@ -23,6 +23,9 @@
  *         (`loaiNoiDung != Strings.IN() && loaiNoiDung != Strings.Im()`), which a bare name can't be.
  *   lV()  returns "application/x-lV" : QuaTang.GoiApi builds `new MediaTypeHeaderValue(Strings.lV())`
  *         for the JSON body, which throws on a bare name.
+ *   eE()  returns "game" : BoCapNhat.KiemHopLe takes loose files only of this type, and
+ *         ResolveRemoteItemsAsync feeds it the full list's files, whose type BoTaiGame.KiemHopLe
+ *         requires to be "game" (a join with that literal).
  */
 using SolleRia;
 
@@ -536,7 +539,7 @@ internal static class Strings
     internal static string eB() => "eB {0}";
     internal static string eC() => "eC";
     internal static string eD() => "eD";
-    internal static string eE() => "eE";
+    internal static string eE() => "game";
     internal static string eF() => "eF";
     internal static string eG() => "eG";
     internal static string eH() => "eH {0}";

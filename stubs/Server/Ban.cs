@@ -73,11 +73,11 @@ static class Kho
             }
             var laPck = moi.Values.Where(t => t.Pck != null).Select(t => t.Pck!).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // loai: the names the launcher's Strings.eE() (loose file) and Strings.Ep() (PCK entry) give in this
-            // project; the full list below uses BoTaiGame's own "game".
+            // project ("game", the type BoTaiGame's full list also uses).
             foreach (var t in moi.Values)
             {
                 if (t.Pck == null && laPck.Contains(t.DuongDan)) continue; // archives are patched entry by entry
-                ban.TepVa.Add(Muc(t, t.Pck == null ? "eE" : "Ep", TuBan(t.Khoa, t.Sha)));
+                ban.TepVa.Add(Muc(t, t.Pck == null ? "game" : "Ep", TuBan(t.Khoa, t.Sha)));
             }
             // xoa: loose files gone from the newest version, from the version after the last one that had them.
             var daXoa = new Dictionary<string, (string Rel, int TuBan)>(StringComparer.OrdinalIgnoreCase);

@@ -1,0 +1,80 @@
+using System.IO;
+using System.Text;
+using NpcEditor.DuLieu;
+using static NpcEditor.DuLieu.GhiPckNoi;
+
+namespace SolleRia.Tests;
+
+/// <summary>Install, update, verify/repair and self-update against the stand-in server, in the window's order.</summary>
+public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposable
+{
+    readonly ThuMucGame g = new(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+    readonly List<TienDo> tienDo = [];
+    public void Dispose() { PckArchive.ClearCache(); if (Directory.Exists(g.Goc)) Directory.Delete(g.Goc, true); }
+
+    // A published version n: files by relative path; a value of byte[][] is a one-or-more-entry PCK archive.
+    void Ban(int n, Dictionary<string, object> tep)
+    {
+        var d = Path.Combine(m.Tam, "pub", n.ToString());
+        foreach (var t in tep)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, t.Key)));
+            File.WriteAllBytes(Path.Combine(d, t.Key), t.Value as byte[] ?? Goi((string[])t.Value));
+        }
+    }
+
+    // A PCK archive whose entries e0.txt, e1.txt... hold the given texts, stored raw.
+    static byte[] Goi(string[] muc)
+    {
+        var du = muc.Select(Encoding.ASCII.GetBytes).ToArray();
+        var ms = new MemoryStream(); ms.Write(new byte[12], 0, 12);
+        var off = new List<int>();
+        foreach (var b in du) { off.Add((int)ms.Length); ms.Write(b, 0, b.Length); }
+        int idx = (int)ms.Length;
+        for (var i = 0; i < du.Length; i++)
+        {
+            var h = new byte[PckArchive.EntryHeaderSize];
+            Encoding.ASCII.GetBytes($"e{i}.txt").CopyTo(h, 0);
+            WriteUInt32(h, 260, (uint)off[i]); WriteUInt32(h, 264, (uint)du[i].Length); WriteUInt32(h, 268, (uint)du[i].Length);
+            var r = Frame(h); ms.Write(r, 0, r.Length);
+        }
+        int f = (int)ms.Length, total = f + PckArchive.FooterSize;
+        var o = ms.ToArray(); Array.Resize(ref o, total);
+        WriteUInt32(o, 0, PckArchive.MagicHeader); WriteUInt32(o, 4, (uint)total);
+        WriteUInt32(o, f, PckArchive.FooterMagic); WriteUInt32(o, f + 8, (uint)idx ^ PckArchive.OffsetKey);
+        WriteUInt32(o, f + 268, PckArchive.TrailerMagic); WriteUInt32(o, f + 272, (uint)du.Length); WriteUInt32(o, f + 276, PckArchive.Version);
+        return o;
+    }
+
+    string Muc(string pck, int i) { PckArchive.ClearCache(); var a = PckArchive.Open(g.DuongTep(pck)); return Encoding.ASCII.GetString(a.DocKiem(a.Find($"e{i}.txt"))); }
+
+    // The window's update run (CuaSoChinh.RunUpdateAsync): BoCapNhat.CapNhatLen on the signed release, progress to its callback.
+    async Task<(KetQuaCapNhat, ReleaseManifest, TrangThaiCai)> CapNhat(HttpClient http)
+    {
+        var bv = await ChuKyPhatHanh.Doc(http, m.U("/ban/"), default);
+        var tt = TrangThaiCai.Doc(g.TepTrangThai);
+        var bo = new BoCapNhat(g, http, m.U("/ban/"));
+        bo.TienDo += tienDo.Add;
+        return (await bo.CapNhatLen(bv, tt, default), bv, tt);
+    }
+
+    static readonly Dictionary<string, object> Ban1 = new()
+    {
+        ["Element/CrossFire.exe"] = Encoding.ASCII.GetBytes("exe 1"), ["Element/a.txt"] = Encoding.ASCII.GetBytes("a 1"),
+        ["EZ/goi.Eu"] = new[] { "muc zero 1", "muc one 1" },
+    };
+
+    [Fact]
+    public async Task CaiVaoGocRong_TaiDuTep_TienDoToiCuaSo()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var (kq, bv, tt) = await CapNhat(http);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        Assert.True(g.CoGame);
+        Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        Assert.Equal("muc one 1", Muc("EZ/goi.Eu", 1));
+        Assert.Equal(bv.PhienBan, TrangThaiCai.Doc(g.TepTrangThai).PhienBanClient);
+        Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0);
+    }
+}
