@@ -26,6 +26,11 @@
  *   eE()  returns "game" : BoCapNhat.KiemHopLe takes loose files only of this type, and
  *         ResolveRemoteItemsAsync feeds it the full list's files, whose type BoTaiGame.KiemHopLe
  *         requires to be "game" (a join with that literal).
+ *   EZ()  returns "Element/" : the prefix of archives and checked files (BoCapNhat.KiemHopLe,
+ *         KiemTepGame) that LicenseGuard puts before names of files in ThuMucGame.Element, whose
+ *         journals BoCapNhat.KhoiPhucGoiDo looks for there.
+ *   ea() "*" + GhiPckNoi.DuoiNhatKy, q() GhiPckNoi.DuoiNhatKy : KhoiPhucGoiDo searches Element with
+ *         ea() for write journals and cuts q().Length off each to name its archive (a join).
  */
 using SolleRia;
 
@@ -188,7 +193,7 @@ internal static class Strings
     internal static string EW() => "EW";
     internal static string EX() => "EX";
     internal static string EY() => "EY";
-    internal static string EZ() => "EZ";
+    internal static string EZ() => "Element/";
     internal static string Eo() => "Eo";
     internal static string Ep() => "Ep";
     internal static string Eq() => "Eq";
@@ -553,7 +558,7 @@ internal static class Strings
     internal static string eX() => "eX";
     internal static string eY() => "eY";
     internal static string eZ() => "eZ";
-    internal static string ea() => "ea";
+    internal static string ea() => "*" + NpcEditor.DuLieu.GhiPckNoi.DuoiNhatKy;
     internal static string eb() => "eb";
     internal static string ec() => "ec";
     internal static string ed() => "ed";
@@ -807,5 +812,5 @@ internal static class Strings
     internal static string n() => "n";
     internal static string o() => "o";
     internal static string p() => "p";
-    internal static string q() => "q";
+    internal static string q() => NpcEditor.DuLieu.GhiPckNoi.DuoiNhatKy;
 }

@@ -16,6 +16,7 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
     void Ban(int n, Dictionary<string, object> tep)
     {
         var d = Path.Combine(m.Tam, "pub", n.ToString());
+        if (n == 1) foreach (var c in Directory.GetDirectories(Path.Combine(m.Tam, "pub"))) Directory.Delete(c, true);
         foreach (var t in tep)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, t.Key)));
@@ -61,7 +62,7 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
     static readonly Dictionary<string, object> Ban1 = new()
     {
         ["Element/CrossFire.exe"] = Encoding.ASCII.GetBytes("exe 1"), ["Element/a.txt"] = Encoding.ASCII.GetBytes("a 1"),
-        ["EZ/goi.Eu"] = new[] { "muc zero 1", "muc one 1" },
+        ["Element/goi.Eu"] = new[] { "muc zero 1", "muc one 1" },
     };
 
     [Fact]
@@ -73,8 +74,31 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         Assert.True(kq.Xong, string.Join("\n", kq.Loi));
         Assert.True(g.CoGame);
         Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
-        Assert.Equal("muc one 1", Muc("EZ/goi.Eu", 1));
+        Assert.Equal("muc one 1", Muc("Element/goi.Eu", 1));
         Assert.Equal(bv.PhienBan, TrangThaiCai.Doc(g.TepTrangThai).PhienBanClient);
         Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0);
+    }
+
+    [Fact]
+    public async Task CapNhatBanMoi_ChiTaiMucDoi_GhiPckTaiCho_NhatKyKhoiPhucLanSau()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        Assert.True((await CapNhat(http)).Item1.Xong);
+        Ban(2, new() { ["Element/CrossFire.exe"] = Encoding.ASCII.GetBytes("exe 1"), ["Element/a.txt"] = Encoding.ASCII.GetBytes("a 2"), ["Element/goi.Eu"] = new[] { "muc zero 1", "muc one 2" } });
+        var goi = g.DuongTep("Element/goi.Eu");
+        GhiPckNoi.FaultHook = b => b == 3; // the write stops after its index, before the new size
+        KetQuaCapNhat dung;
+        try { dung = (await CapNhat(http)).Item1; } finally { GhiPckNoi.FaultHook = null; }
+        Assert.Equal((false, 2), (dung.Xong, dung.DaTai)); // a.txt and one entry fetched, the exe not
+        Assert.True(HasJournal(goi));
+        Assert.Single(new BoCapNhat(g, null, null).KhoiPhucGoiDo()); // the window's start (PrepareGameFolderAsync)
+        Assert.False(HasJournal(goi));
+        Assert.Equal("muc one 1", Muc("Element/goi.Eu", 1));
+        var (kq, _, _) = await CapNhat(http);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        Assert.Equal((1, 1), (kq.DaAp, kq.DungSan)); // a.txt was replaced by the stopped run, the entry now
+        Assert.Equal("a 2", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        Assert.Equal(("muc zero 1", "muc one 2"), (Muc("Element/goi.Eu", 0), Muc("Element/goi.Eu", 1)));
     }
 }
