@@ -101,4 +101,31 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         Assert.Equal("a 2", File.ReadAllText(g.DuongTep("Element/a.txt")));
         Assert.Equal(("muc zero 1", "muc one 2"), (Muc("Element/goi.Eu", 0), Muc("Element/goi.Eu", 1)));
     }
+
+    [Fact]
+    public async Task KiemVaSua_TepHongVaThieu_BaoMayChu_TaiLai()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var (_, bv, tt) = await CapNhat(http);
+        File.WriteAllText(g.DuongTep("Element/a.txt"), "a X");
+        File.Delete(g.DuongTep("Element/CrossFire.exe"));
+        // As CuaSoChinh.RunStartupAsync and FinishGameCheckAsync: check against the release and the full list.
+        var kiem = new KiemTepGame(g, bv, await BoTaiGame.DocDayDu(http, m.U("/bo-cai"), default), "may");
+        await kiem.KiemNhanh(default);
+        var lech = kiem.MucLech();
+        Assert.Equal(["Element/CrossFire.exe", "Element/a.txt"], lech.Select(x => x.DuongDan).OrderBy(x => x, StringComparer.Ordinal));
+        var bao = kiem.BaoCaoLech();
+        Assert.Equal(lech.Select(x => x.DuongDan).OrderBy(x => x), bao.Select(b => b.DuongDan).OrderBy(x => x));
+        Assert.False(kiem.AllMatched);
+        // SendFileReportsAsync's post
+        await QuaTang.GoiApi(http, HttpMethod.Post, new Uri(m.U("/api/"), Localization.Strings.jM()).AbsoluteUri,
+            new Api.Tuple5<string, string, long, int, FileReport[]>("may", kiem.Phien, kiem.Serial, kiem.PhienBan, bao.ToArray()), null, default);
+        var kq = await new BoCapNhat(g, http, m.U("/ban/")).SuaTep(bv, tt, lech, default);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        await kiem.KiemNhanh(default);
+        Assert.Empty(kiem.MucLech());
+        Assert.True(kiem.AllMatched);
+        Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
+    }
 }
