@@ -128,4 +128,37 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         Assert.True(kiem.AllMatched);
         Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
     }
+
+    [Fact]
+    public async Task TuCapNhat_ThayTepDongCoVaGiaoDien_KhoiDongLaiVoiThamSo()
+    {
+        Ban(1, Ban1);
+        // The new launcher release: its engine is a script that writes the arguments it starts with.
+        foreach (var (d, rel, noiDung) in new[] { ("dc", "dong_co.exe", "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/da-chay\"\n"), ("dc", "phu.dll", "phu 2"), ("gd", "web/index.html", "gd 2"), ("gd", Localization.Strings.DR(), "{}") })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(m.Tam, d, rel)));
+            File.WriteAllText(Path.Combine(m.Tam, d, rel), noiDung);
+        }
+        var lc = Path.Combine(g.Goc, "lc");
+        Directory.CreateDirectory(Path.Combine(lc, "gd", "cu"));
+        File.WriteAllText(Path.Combine(lc, "SolleRia.exe"), "ban 1");
+        using var http = m.Http();
+        var bv = await ChuKyPhatHanh.Doc(http, m.U("/ban/"), default);
+        // As CuaSoChinh.UpdateLauncherAsync, with LauncherPath lc/SolleRia.exe and the options it started with.
+        var exe = Path.Combine(lc, "SolleRia.exe");
+        Assert.True(TuCapNhat.CanCapNhat(bv.Launcher.DongCo, 1));
+        Assert.Equal(2, await TuCapNhat.CapNhatDongCo(http, m.U("/ban/"), bv.Launcher.DongCo, exe, default));
+        Assert.Equal("phu 2", File.ReadAllText(Path.Combine(lc, "phu.dll")));
+        Assert.True(await TuCapNhat.CapNhatGiaoDien(http, m.U("/ban/"), bv.Launcher.GiaoDien, Path.Combine(lc, "gd"), default));
+        Assert.Equal("gd 2", File.ReadAllText(Path.Combine(lc, "gd", "web", "index.html")));
+        Assert.False(Directory.Exists(Path.Combine(lc, "gd", "cu")));
+        MayThay.Chay("chmod", "+x " + exe).WaitForExit(); // Windows has no execute bit
+        var ts = ThamSo.Doc([Localization.Strings.hU(), g.Goc]);
+        using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, ts.DongKhoiDongLai()) { UseShellExecute = false, WorkingDirectory = lc }))
+            p.WaitForExit();
+        Assert.Equal(ts.DongKhoiDongLai().Replace("\"", ""), File.ReadAllText(Path.Combine(lc, "da-chay")).Trim());
+        // The next start (Program) removes what the swap left.
+        TuCapNhat.DonBanCu(lc, lc);
+        Assert.Empty(Directory.GetFileSystemEntries(lc, "*" + TuCapNhat.DuoiCu, SearchOption.AllDirectories));
+    }
 }
