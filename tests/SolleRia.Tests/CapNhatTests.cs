@@ -161,4 +161,19 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         TuCapNhat.DonBanCu(lc, lc);
         Assert.Empty(Directory.GetFileSystemEntries(lc, "*" + TuCapNhat.DuoiCu, SearchOption.AllDirectories));
     }
+
+    [Fact]
+    public async Task TepSaiSha_BiTuChoi_TaiQuaTran_Dung()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var (_, bv, tt) = await CapNhat(http);
+        var a = bv.Tep.First(x => x.DuongDan == "Element/a.txt");
+        File.WriteAllText(g.DuongTep("Element/a.txt"), "a X");
+        // The served bytes are a.txt's, the expected SHA-256 the exe's.
+        a.Sha256 = bv.Tep.First(x => x.DuongDan == "Element/CrossFire.exe").Sha256;
+        Assert.False((await new BoCapNhat(g, http, m.U("/ban/")).SuaTep(bv, tt, [a], default)).Xong);
+        Assert.Equal("a X", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        await Assert.ThrowsAsync<InvalidDataException>(() => TaiCoGioiHan.Tai(http, m.U(bv.Tep[0].Tai), 4, default));
+    }
 }
