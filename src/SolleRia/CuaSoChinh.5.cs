@@ -25,10 +25,10 @@ public sealed partial class CuaSoChinh : Form
         var generation = newsIndex;
         var server = currentServer;
         // With a single server and a configured manifest, only that address is used, and only if
-        // it is https. An http address leaves the list empty, so BaseUri becomes null and the
-        // problem branch runs.
+        // it is https. An address DiaChiManifest refuses leaves the list empty, so BaseUri becomes
+        // null and the problem branch runs.
         var manifestUris = !HasMultipleServers() && !string.IsNullOrWhiteSpace(launchSettings.Manifest)
-            ? new[] { KenhVa.DiaChiManifest(launchSettings.Manifest) }.Where(uri => uri.Scheme == Uri.UriSchemeHttps).ToList()
+            ? new[] { KenhVa.DiaChiManifest(launchSettings.Manifest) }.Where(uri => uri?.Scheme == Uri.UriSchemeHttps).ToList()
             : server.CacManifest();
         BaseUri = manifestUris.FirstOrDefault();
         // The allowed host and the auth session are cleared first, so nothing from the previous
@@ -266,6 +266,7 @@ public sealed partial class CuaSoChinh : Form
 
             // gameCheck is set before the check starts so FinishGameCheckAsync can find it.
             gameCheck = check;
+            isFinished = false;
             RunGameCheckAsync(check);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
