@@ -27,6 +27,14 @@
  *         and the game's ini (written back by Game.DatKhoaIni) has bracketed headers.
  *   JT()  returns "×" : CaiDatDoHoaForm lists a resolution as width + JT() + height and SaveAndClose
  *         splits it again on '×'.
+ *   eE()  returns "game" : BoCapNhat.KiemHopLe takes loose files only of this type, and
+ *         ResolveRemoteItemsAsync feeds it the full list's files, whose type BoTaiGame.KiemHopLe
+ *         requires to be "game" (a join with that literal).
+ *   EZ()  returns "Element/" : the prefix of archives and checked files (BoCapNhat.KiemHopLe,
+ *         KiemTepGame) that LicenseGuard puts before names of files in ThuMucGame.Element, whose
+ *         journals BoCapNhat.KhoiPhucGoiDo looks for there.
+ *   ea() "*" + GhiPckNoi.DuoiNhatKy, q() GhiPckNoi.DuoiNhatKy : KhoiPhucGoiDo searches Element with
+ *         ea() for write journals and cuts q().Length off each to name its archive (a join).
  */
 using SolleRia;
 
@@ -189,7 +197,7 @@ internal static class Strings
     internal static string EW() => "EW";
     internal static string EX() => "EX";
     internal static string EY() => "EY";
-    internal static string EZ() => "EZ";
+    internal static string EZ() => "Element/";
     internal static string Eo() => "Eo";
     internal static string Ep() => "Ep";
     internal static string Eq() => "Eq";
@@ -540,7 +548,7 @@ internal static class Strings
     internal static string eB() => "eB {0}";
     internal static string eC() => "eC";
     internal static string eD() => "eD";
-    internal static string eE() => "eE";
+    internal static string eE() => "game";
     internal static string eF() => "eF";
     internal static string eG() => "eG";
     internal static string eH() => "eH {0}";
@@ -554,7 +562,7 @@ internal static class Strings
     internal static string eX() => "eX";
     internal static string eY() => "eY";
     internal static string eZ() => "eZ";
-    internal static string ea() => "ea";
+    internal static string ea() => "*" + NpcEditor.DuLieu.GhiPckNoi.DuoiNhatKy;
     internal static string eb() => "eb";
     internal static string ec() => "ec";
     internal static string ed() => "ed";
@@ -808,5 +816,5 @@ internal static class Strings
     internal static string n() => "n";
     internal static string o() => "o";
     internal static string p() => "p";
-    internal static string q() => "q";
+    internal static string q() => NpcEditor.DuLieu.GhiPckNoi.DuoiNhatKy;
 }

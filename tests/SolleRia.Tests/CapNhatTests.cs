@@ -1,0 +1,179 @@
+using System.IO;
+using System.Text;
+using NpcEditor.DuLieu;
+using static NpcEditor.DuLieu.GhiPckNoi;
+
+namespace SolleRia.Tests;
+
+/// <summary>Install, update, verify/repair and self-update against the stand-in server, in the window's order.</summary>
+public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposable
+{
+    readonly ThuMucGame g = new(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+    readonly List<TienDo> tienDo = [];
+    public void Dispose() { PckArchive.ClearCache(); if (Directory.Exists(g.Goc)) Directory.Delete(g.Goc, true); }
+
+    // A published version n: files by relative path; a value of byte[][] is a one-or-more-entry PCK archive.
+    void Ban(int n, Dictionary<string, object> tep)
+    {
+        var d = Path.Combine(m.Tam, "pub", n.ToString());
+        if (n == 1) foreach (var c in Directory.GetDirectories(Path.Combine(m.Tam, "pub"))) Directory.Delete(c, true);
+        foreach (var t in tep)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, t.Key)));
+            File.WriteAllBytes(Path.Combine(d, t.Key), t.Value as byte[] ?? Goi((string[])t.Value));
+        }
+    }
+
+    // A PCK archive whose entries e0.txt, e1.txt... hold the given texts, stored raw.
+    static byte[] Goi(string[] muc)
+    {
+        var du = muc.Select(Encoding.ASCII.GetBytes).ToArray();
+        var ms = new MemoryStream(); ms.Write(new byte[12], 0, 12);
+        var off = new List<int>();
+        foreach (var b in du) { off.Add((int)ms.Length); ms.Write(b, 0, b.Length); }
+        int idx = (int)ms.Length;
+        for (var i = 0; i < du.Length; i++)
+        {
+            var h = new byte[PckArchive.EntryHeaderSize];
+            Encoding.ASCII.GetBytes($"e{i}.txt").CopyTo(h, 0);
+            WriteUInt32(h, 260, (uint)off[i]); WriteUInt32(h, 264, (uint)du[i].Length); WriteUInt32(h, 268, (uint)du[i].Length);
+            var r = Frame(h); ms.Write(r, 0, r.Length);
+        }
+        int f = (int)ms.Length, total = f + PckArchive.FooterSize;
+        var o = ms.ToArray(); Array.Resize(ref o, total);
+        WriteUInt32(o, 0, PckArchive.MagicHeader); WriteUInt32(o, 4, (uint)total);
+        WriteUInt32(o, f, PckArchive.FooterMagic); WriteUInt32(o, f + 8, (uint)idx ^ PckArchive.OffsetKey);
+        WriteUInt32(o, f + 268, PckArchive.TrailerMagic); WriteUInt32(o, f + 272, (uint)du.Length); WriteUInt32(o, f + 276, PckArchive.Version);
+        return o;
+    }
+
+    string Muc(string pck, int i) { PckArchive.ClearCache(); var a = PckArchive.Open(g.DuongTep(pck)); return Encoding.ASCII.GetString(a.DocKiem(a.Find($"e{i}.txt"))); }
+
+    // The window's update run (CuaSoChinh.RunUpdateAsync): BoCapNhat.CapNhatLen on the signed release, progress to its callback.
+    async Task<(KetQuaCapNhat, ReleaseManifest, TrangThaiCai)> CapNhat(HttpClient http)
+    {
+        var bv = await ChuKyPhatHanh.Doc(http, m.U("/ban/"), default);
+        var tt = TrangThaiCai.Doc(g.TepTrangThai);
+        var bo = new BoCapNhat(g, http, m.U("/ban/"));
+        bo.TienDo += tienDo.Add;
+        return (await bo.CapNhatLen(bv, tt, default), bv, tt);
+    }
+
+    static readonly Dictionary<string, object> Ban1 = new()
+    {
+        ["Element/CrossFire.exe"] = Encoding.ASCII.GetBytes("exe 1"), ["Element/a.txt"] = Encoding.ASCII.GetBytes("a 1"),
+        ["Element/goi.Eu"] = new[] { "muc zero 1", "muc one 1" },
+    };
+
+    [Fact]
+    public async Task CaiVaoGocRong_TaiDuTep_TienDoToiCuaSo()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var (kq, bv, tt) = await CapNhat(http);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        Assert.True(g.CoGame);
+        Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        Assert.Equal("muc one 1", Muc("Element/goi.Eu", 1));
+        Assert.Equal(bv.PhienBan, TrangThaiCai.Doc(g.TepTrangThai).PhienBanClient);
+        Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0);
+    }
+
+    [Fact]
+    public async Task CapNhatBanMoi_ChiTaiMucDoi_GhiPckTaiCho_NhatKyKhoiPhucLanSau()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        Assert.True((await CapNhat(http)).Item1.Xong);
+        Ban(2, new() { ["Element/CrossFire.exe"] = Encoding.ASCII.GetBytes("exe 1"), ["Element/a.txt"] = Encoding.ASCII.GetBytes("a 2"), ["Element/goi.Eu"] = new[] { "muc zero 1", "muc one 2" } });
+        var goi = g.DuongTep("Element/goi.Eu");
+        GhiPckNoi.FaultHook = b => b == 3; // the write stops after its index, before the new size
+        KetQuaCapNhat dung;
+        try { dung = (await CapNhat(http)).Item1; } finally { GhiPckNoi.FaultHook = null; }
+        Assert.Equal((false, 2), (dung.Xong, dung.DaTai)); // a.txt and one entry fetched, the exe not
+        Assert.True(HasJournal(goi));
+        Assert.Single(new BoCapNhat(g, null, null).KhoiPhucGoiDo()); // the window's start (PrepareGameFolderAsync)
+        Assert.False(HasJournal(goi));
+        Assert.Equal("muc one 1", Muc("Element/goi.Eu", 1));
+        var (kq, _, _) = await CapNhat(http);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        Assert.Equal((1, 1), (kq.DaAp, kq.DungSan)); // a.txt was replaced by the stopped run, the entry now
+        Assert.Equal("a 2", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        Assert.Equal(("muc zero 1", "muc one 2"), (Muc("Element/goi.Eu", 0), Muc("Element/goi.Eu", 1)));
+    }
+
+    [Fact]
+    public async Task KiemVaSua_TepHongVaThieu_BaoMayChu_TaiLai()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var (_, bv, tt) = await CapNhat(http);
+        File.WriteAllText(g.DuongTep("Element/a.txt"), "a X");
+        File.Delete(g.DuongTep("Element/CrossFire.exe"));
+        // As CuaSoChinh.RunStartupAsync and FinishGameCheckAsync: check against the release and the full list.
+        var kiem = new KiemTepGame(g, bv, await BoTaiGame.DocDayDu(http, m.U("/bo-cai"), default), "may");
+        await kiem.KiemNhanh(default);
+        var lech = kiem.MucLech();
+        Assert.Equal(["Element/CrossFire.exe", "Element/a.txt"], lech.Select(x => x.DuongDan).OrderBy(x => x, StringComparer.Ordinal));
+        var bao = kiem.BaoCaoLech();
+        Assert.Equal(lech.Select(x => x.DuongDan).OrderBy(x => x), bao.Select(b => b.DuongDan).OrderBy(x => x));
+        Assert.False(kiem.AllMatched);
+        // SendFileReportsAsync's post
+        await QuaTang.GoiApi(http, HttpMethod.Post, new Uri(m.U("/api/"), Localization.Strings.jM()).AbsoluteUri,
+            new Api.Tuple5<string, string, long, int, FileReport[]>("may", kiem.Phien, kiem.Serial, kiem.PhienBan, bao.ToArray()), null, default);
+        var kq = await new BoCapNhat(g, http, m.U("/ban/")).SuaTep(bv, tt, lech, default);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        await kiem.KiemNhanh(default);
+        Assert.Empty(kiem.MucLech());
+        Assert.True(kiem.AllMatched);
+        Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
+    }
+
+    [Fact]
+    public async Task TuCapNhat_ThayTepDongCoVaGiaoDien_KhoiDongLaiVoiThamSo()
+    {
+        Ban(1, Ban1);
+        // The new launcher release: its engine is a script that writes the arguments it starts with.
+        foreach (var (d, rel, noiDung) in new[] { ("dc", "dong_co.exe", "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/da-chay\"\n"), ("dc", "phu.dll", "phu 2"), ("gd", "web/index.html", "gd 2"), ("gd", Localization.Strings.DR(), "{}") })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(m.Tam, d, rel)));
+            File.WriteAllText(Path.Combine(m.Tam, d, rel), noiDung);
+        }
+        var lc = Path.Combine(g.Goc, "lc");
+        Directory.CreateDirectory(Path.Combine(lc, "gd", "cu"));
+        File.WriteAllText(Path.Combine(lc, "SolleRia.exe"), "ban 1");
+        using var http = m.Http();
+        var bv = await ChuKyPhatHanh.Doc(http, m.U("/ban/"), default);
+        // As CuaSoChinh.UpdateLauncherAsync, with LauncherPath lc/SolleRia.exe and the options it started with.
+        var exe = Path.Combine(lc, "SolleRia.exe");
+        Assert.True(TuCapNhat.CanCapNhat(bv.Launcher.DongCo, 1));
+        Assert.Equal(2, await TuCapNhat.CapNhatDongCo(http, m.U("/ban/"), bv.Launcher.DongCo, exe, default));
+        Assert.Equal("phu 2", File.ReadAllText(Path.Combine(lc, "phu.dll")));
+        Assert.True(await TuCapNhat.CapNhatGiaoDien(http, m.U("/ban/"), bv.Launcher.GiaoDien, Path.Combine(lc, "gd"), default));
+        Assert.Equal("gd 2", File.ReadAllText(Path.Combine(lc, "gd", "web", "index.html")));
+        Assert.False(Directory.Exists(Path.Combine(lc, "gd", "cu")));
+        MayThay.Chay("chmod", "+x " + exe).WaitForExit(); // Windows has no execute bit
+        var ts = ThamSo.Doc([Localization.Strings.hU(), g.Goc]);
+        using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, ts.DongKhoiDongLai()) { UseShellExecute = false, WorkingDirectory = lc }))
+            p.WaitForExit();
+        Assert.Equal(ts.DongKhoiDongLai().Replace("\"", ""), File.ReadAllText(Path.Combine(lc, "da-chay")).Trim());
+        // The next start (Program) removes what the swap left.
+        TuCapNhat.DonBanCu(lc, lc);
+        Assert.Empty(Directory.GetFileSystemEntries(lc, "*" + TuCapNhat.DuoiCu, SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task TepSaiSha_BiTuChoi_TaiQuaTran_Dung()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var (_, bv, tt) = await CapNhat(http);
+        var a = bv.Tep.First(x => x.DuongDan == "Element/a.txt");
+        File.WriteAllText(g.DuongTep("Element/a.txt"), "a X");
+        // The served bytes are a.txt's, the expected SHA-256 the exe's.
+        a.Sha256 = bv.Tep.First(x => x.DuongDan == "Element/CrossFire.exe").Sha256;
+        Assert.False((await new BoCapNhat(g, http, m.U("/ban/")).SuaTep(bv, tt, [a], default)).Xong);
+        Assert.Equal("a X", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        await Assert.ThrowsAsync<InvalidDataException>(() => TaiCoGioiHan.Tai(http, m.U(bv.Tep[0].Tai), 4, default));
+    }
+}
