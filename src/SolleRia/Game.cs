@@ -105,7 +105,7 @@ public static class Game
         catch (Exception) { }
     }
 
-    /// <summary>Starts the game's exe in its own folder with the skin's arguments.</summary>
+    /// <summary>Starts the game's exe in its own folder with the skin's arguments, without Windows error boxes.</summary>
     public static Process VaoGame(ThuMucGame g, string thamSo) =>
-        Process.Start(new ProcessStartInfo(g.ExeGame, thamSo ?? "") { UseShellExecute = false, WorkingDirectory = g.Element });
+        WindowsChanGame.StartProcessQuietly(new ProcessStartInfo(g.ExeGame, thamSo ?? "") { WorkingDirectory = g.Element });
 }

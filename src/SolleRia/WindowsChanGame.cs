@@ -78,11 +78,13 @@ public static class WindowsChanGame
         info.UseShellExecute=false;
         lock(KhoaErrorMode)
         {
-            uint cu=GetErrorMode();
-            SetErrorMode(cu|Im);
+            // Error mode is a Windows setting; elsewhere (Mono) kernel32 is absent and it is left alone.
+            bool w=OperatingSystem.IsWindows();
+            uint cu=w?GetErrorMode():0;
+            if(w)SetErrorMode(cu|Im);
             // The finally block restores the previous mode even when Start throws.
             try{return Process.Start(info);}
-            finally{SetErrorMode(cu);}
+            finally{if(w)SetErrorMode(cu);}
         }
     }
 
