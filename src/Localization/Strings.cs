@@ -21,6 +21,12 @@
  *         them ka() + name in the skin, so the reference must lead into that folder.
  *   IN() "image/x-IN", Im() "image/x-Im" : ServerBackground.Hoi accepts only these two media types
  *         (`loaiNoiDung != Strings.IN() && loaiNoiDung != Strings.Im()`), which a bare name can't be.
+ *   KI()  returns "KI______" : CuaSoChinh.ValidateInstallAsync and LicenseGuard.NguonKhoa cut the
+ *         key source line after this prefix by a fixed count of eight (`line.Substring(8)`, `dong[8..]`).
+ *   Bp()  returns "/Bp" : LicenseGuard.NguonKhoa accepts a key source only when `uri.AbsolutePath`
+ *         equals it, and an absolute path begins with '/'.
+ *   LR()  returns "L_R" : GameSession.SignRequestAsync adds the headers LR() and Lr(), and header names
+ *         ignore case, so "LR" and "Lr" would be one header.
  *   lV()  returns "application/x-lV" : QuaTang.GoiApi builds `new MediaTypeHeaderValue(Strings.lV())`
  *         for the JSON body, which throws on a bare name.
  */
@@ -57,7 +63,7 @@ internal static class Strings
     internal static string BlockedScheme() => "BlockedScheme";
     internal static string BlockedTextColor() => "BlockedTextColor";
     internal static string BlockedTextColorKey() => "BlockedTextColorKey";
-    internal static string Bp() => "Bp";
+    internal static string Bp() => "/Bp";
     internal static string Br() => "Br";
     internal static string BrowserArguments() => "BrowserArguments";
     internal static string Bu() => "Bu {0}";
@@ -311,7 +317,7 @@ internal static class Strings
     internal static string KF() => "KF";
     internal static string KG() => "KG {0} {1} {2}";
     internal static string KH() => "KH {0}";
-    internal static string KI() => "KI";
+    internal static string KI() => "KI______";
     internal static string KJ() => "KJ";
     internal static string KK() => "KK";
     internal static string KL() => "KL {0}";
@@ -370,7 +376,7 @@ internal static class Strings
     internal static string LN() => "LN";
     internal static string LO() => "LO";
     internal static string LP() => "LP";
-    internal static string LR() => "LR";
+    internal static string LR() => "L_R";
     internal static string LS() => "LS";
     internal static string LT() => "LT";
     internal static string Lb() => "Lb";

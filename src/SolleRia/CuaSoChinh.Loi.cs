@@ -49,6 +49,7 @@ public sealed partial class CuaSoChinh : Form
     private VungGd languageRegion;
     private KiemTepGame gameCheck;
     private GameSession currentSession;
+    private KeyValuePair<string, QuaTang> loginSession;
     private readonly Timer refreshTimer = new() { Interval = 60000 }, animationTimer = new() { Interval = 40 };
     private Task queue = Task.CompletedTask;
     /// <summary>Told of each text drawn, with its region id (tests and tools hook it).</summary>
@@ -223,8 +224,24 @@ public sealed partial class CuaSoChinh : Form
     private void HandleApiError(LoiApi loi) => HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.aN()), ErrorCodes.FormatError(loi.Code, loi.Message));
     private void ApplyApiResponse(LoiApi loi) => HandleApiError(loi);
     private void HandleLaunchResult(GameSession phien, string tieuDe) => HopThoaiLC.Bao(this, UiText, tieuDe, UiText.Chu(Strings.aU()));
-    private QuaTang GetSession(string diaChi, ChungChiGhim ghim, bool dung, bool moi) => null;
-    private ServerEntry FindOwnerSource(Uri nguon, out Uri chu) { chu = null; return null; }
+    /// <summary>The signed-in API client at diaChi: the kept one when dung allows, else with moi a new sign-in (DangNhapForm); else null.</summary>
+    private QuaTang GetSession(string diaChi, ChungChiGhim ghim, bool dung, bool moi)
+    {
+        if (dung && loginSession.Value?.DaDangNhap == true && loginSession.Key == diaChi) return loginSession.Value;
+        if (!moi) return null;
+        var q = new QuaTang(diaChi, ghim);
+        using (var f = new DangNhapForm(UiText, q, InstallState)) f.ShowDialog(this);
+        if (!q.DaDangNhap) { q.Dispose(); return null; }
+        loginSession = new(diaChi, q);
+        return q;
+    }
+    /// <summary>The skin's server entry whose manifest has the key source's scheme, host and port; chu is that manifest.</summary>
+    private ServerEntry FindOwnerSource(Uri nguon, out Uri chu)
+    {
+        foreach (var m in UiText.MayChu.CacMay())
+            if (Uri.TryCreate(m.Manifest, UriKind.Absolute, out chu) && LicenseGuard.CungNguon(chu, nguon)) return m;
+        chu = null; return null;
+    }
     private bool OpenWebFilter(Uri u) => Game.ChoPhepWeb(u, Game.MayChoPhep);
 
     /// <summary>The release server that the game's chosen-server file names, else the first.</summary>
