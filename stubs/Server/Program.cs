@@ -241,6 +241,29 @@ IResult TuChoi() => Loi(403, "Máy chủ khóa thay thế không cấp khóa.");
 app.MapPost(ApiKhoa(cfg["DuongKhoa"]), TuChoi);
 if (cfg["DuongKhoa"] != null) app.MapPost("/va/khoa-du-lieu", TuChoi);
 
+// GameSession signing (tests only; the launcher's own session request, lUHz below, stays refused): /phien-thu hands
+// out a session as ApplySession reads it {gO token, go 64-hex key, gp server time}; /ky-thu checks the headers
+// SignRequestAsync adds: Lq the token, L_R (Strings.LR) "<time>e<hex HMAC-SHA256 of time bB METHOD bB path?query>" under the key
+// HMAC-SHA256(session key, seed), the seed being SHA-256("gr" + "gI") as GameSession.CreateKey makes it from the
+// stand-in strings and its all-zero packed words.
+var khoaPhien = new ConcurrentDictionary<string, byte[]>();
+app.MapPost("/phien-thu", () =>
+{
+    var (ve, khoa) = (Hex(RandomNumberGenerator.GetBytes(16)), RandomNumberGenerator.GetBytes(32));
+    khoaPhien[ve] = HMACSHA256.HashData(khoa, SHA256.HashData("grgI"u8.ToArray()));
+    return Json(new JsonObject { ["gO"] = ve, ["go"] = Hex(khoa), ["gp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+});
+app.MapMethods("/ky-thu", ["GET", "POST"], (HttpContext h) =>
+{
+    var ky = h.Request.Headers["L_R"].ToString().Split('e', 2);
+    if (!khoaPhien.TryGetValue(h.Request.Headers["Lq"].ToString(), out var khoa) || ky.Length < 2 || !long.TryParse(ky[0], out var luc)
+        || Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - luc) > 300
+        || !CryptographicOperations.FixedTimeEquals(HMACSHA256.HashData(khoa, System.Text.Encoding.UTF8.GetBytes(
+            $"{luc}bB{h.Request.Method.ToUpperInvariant()}bB{h.Request.Path}{h.Request.QueryString}")), Regex.IsMatch(ky[1], "^[0-9a-f]{64}$") ? Convert.FromHexString(ky[1]) : []))
+        return Loi(401, "Chữ ký phiên không hợp lệ.");
+    return Json(new JsonObject { ["lZ"] = true });
+});
+
 // Gift API (QuaTang): api address + Strings.lU() + the endpoint's Strings accessor value.
 app.MapMethods("/api/lU{op}", ["GET", "POST"], async (string op, HttpContext h) =>
 {
