@@ -1,0 +1,172 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Api;
+using S = Localization.Strings;
+
+namespace SolleRia.Tests;
+
+public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
+{
+    const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance;
+    static object Goi(object o, string ten, params object[] a) => o.GetType().GetMethods(F).Single(x => x.Name == ten && x.GetParameters().Length == a.Length).Invoke(o, a);
+    static void Dat(object o, string ten, object v) => o.GetType().GetField(ten, F).SetValue(o, v);
+    static IEnumerable<Control> Cac(Control c) => c.Controls.Cast<Control>().SelectMany(x => Cac(x).Prepend(x));
+
+    // A game root whose exe (Element/CrossFire.exe) is the stand-in game stubs/game-standin.sh.
+    ThuMucGame Goc(bool coGame = true)
+    {
+        var d = Path.Combine(m.Tam, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(d, "Element"));
+        if (coGame) { File.Copy(Path.Combine(m.Repo, "stubs", "game-standin.sh"), Path.Combine(d, "Element", "CrossFire.exe")); MayThay.Chay("chmod", "+x " + Path.Combine(d, "Element", "CrossFire.exe")).WaitForExit(); }
+        return new ThuMucGame(d);
+    }
+
+    // A window on g whose skin has one server at the stand-in (pinned to its CA, API under /api/).
+    CuaSoChinh CuaSo(ThuMucGame g)
+    {
+        var gd = GoiGiaoDien.MacDinh();
+        gd.MayChu.Ca = "ca.pem";
+        gd.MayChu.DanhSach = new() { new ServerEntry { Ma = "m1", Manifest = m.U("/va/manifest.json").AbsoluteUri, Api = "/api/" } };
+        var skin = Path.Combine(g.Goc, "skin"); Directory.CreateDirectory(skin);
+        File.WriteAllBytes(Path.Combine(skin, S.DR()), gd.Json());
+        File.Copy(Path.Combine(m.Repo, "stubs", "certs", "ca.pem"), Path.Combine(skin, "ca.pem"), true);
+        NgonNgu.Dat(NgonNgu.MacDinh);
+        var f = new CuaSoChinh(ThamSo.Doc(new string[0]), g, GoiGiaoDien.DocThuMuc(skin), "x.exe", null);
+        _ = f.Handle;
+        return f;
+    }
+
+    // Runs t, pumping the UI thread; each dialog that opens has its texts kept and its first button pressed.
+    static List<string> Cho(Func<Task> t)
+    {
+        var thay = new List<string>();
+        using var hen = new System.Windows.Forms.Timer { Interval = 50 };
+        hen.Tick += (_, _) =>
+        {
+            foreach (var d in Application.OpenForms.OfType<HopThoaiLC>().Where(d => d.Modal && d.Visible).ToList())
+            {
+                thay.Add(string.Join("|", Cac(d).Select(c => c.Text).Prepend(d.Text)));
+                Cac(d).OfType<Button>().FirstOrDefault()?.PerformClick();
+            }
+        };
+        hen.Start();
+        // Awaits go on on this thread through Hang (the UI context may post to the thread of an earlier test).
+        var hang = new Hang();
+        SynchronizationContext.SetSynchronizationContext(hang);
+        var v = t();
+        while (!v.IsCompleted) { Application.DoEvents(); while (hang.Q.TryDequeue(out var w)) w(); Thread.Sleep(5); }
+        v.GetAwaiter().GetResult();
+        return thay;
+    }
+
+    sealed class Hang : SynchronizationContext
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<Action> Q = new();
+        public override void Post(SendOrPostCallback d, object s) => Q.Enqueue(() => d(s));
+    }
+
+    static List<string> VaoTuCuaSo(CuaSoChinh f) => Cho(() => (Task)Goi(f, "PrepareGameAsync"));
+
+    [Fact]
+    public void VaoTuCuaSo_DungODieuKienHong_KhoaBiMayThayTuChoi()
+    {
+        var khong = Goc(false);
+        using (var f = CuaSo(khong)) Assert.Empty(VaoTuCuaSo(f));
+
+        var g = Goc();
+        using (var f = CuaSo(g))
+        {
+            Dat(f, "serverState", new TrangThaiMayChu { MayChu = S.Bw() });
+            Assert.Contains(S.Ke() + "|", Assert.Single(VaoTuCuaSo(f)));
+        }
+        using (var f = CuaSo(g))
+        {
+            ((TrangThaiCai)typeof(CuaSoChinh).GetField("InstallState", F).GetValue(f)).BanBatBuoc = 5;
+            Assert.StartsWith(S.Kn() + "|", Assert.Single(VaoTuCuaSo(f)));
+        }
+
+        // The key source names the stand-in, which refuses the token (lUgO) and the key (khoa-du-lieu).
+        File.WriteAllText(Path.Combine(g.Element, S.H()), S.KI() + new Uri(m.Goc, S.Bp()).AbsoluteUri + "\r\n");
+        using (var f = CuaSo(g))
+        {
+            var khongPhien = Assert.Single(VaoTuCuaSo(f));
+            var q = new QuaTang(m.U("/api/").AbsoluteUri, m.Ghim());
+            q.DangNhap("u", "p").Wait();
+            Dat(f, "loginSession", new KeyValuePair<string, QuaTang>(m.U("/api/").AbsoluteUri, q));
+            // Without a kept sign-in no token is asked for (Ms); with one the stand-in's 403 is the refusal (KF).
+            Assert.StartsWith(S.Ke() + "||" + S.Ms() + "|", khongPhien);
+            Assert.StartsWith(S.Ke() + "||" + S.KF() + "|", Assert.Single(VaoTuCuaSo(f)));
+        }
+        Assert.False(File.Exists(Path.Combine(g.Element, "mid.dat")));
+        Assert.False(File.Exists(Path.Combine(g.Element, "seen.txt")));
+    }
+
+    [Fact]
+    public void SauKiemKhoa_GhiTepRoiChayGame_ThoatSomDuocBao()
+    {
+        var g = Goc();
+        using var f = CuaSo(g);
+        using var http = m.Http();
+        var ds = new PhanMayChu { DanhSach = { new Server { Ip = "127.0.0.1", Cong = 1, DongServerlist = "a" }, new Server { Ip = "127.0.0.1", Cong = 2, DongServerlist = "b" } } };
+        Game.GhiMayChuAsync(g, ds, ds.DanhSach[1], 1).Wait(); // an earlier choice: the second server
+        // The steps PrepareGameAsync takes after ValidateInstallAsync, in its order.
+        Game.GhiMid(g, "m1d");
+        var chon = (Server)Goi(f, "PickServer", ds);
+        Assert.Same(ds.DanhSach[1], chon);
+        Game.GhiMayChuAsync(g, ds, chon, 8).Wait();
+        Task.Run(() => Game.TaiThongBao(http, m.U("/thong-bao").AbsoluteUri, g, "tb.html", 3)).Wait();
+        var thay = Cho(() => (Task<bool>)Goi(f, "WatchEarlyExitAsync", Game.VaoGame(g, "121"), null));
+        // The stand-in game saw every file in its folder when it started, then exited at once with 121.
+        Assert.Subset(File.ReadAllLines(Path.Combine(g.Element, "seen.txt")).ToHashSet(), new HashSet<string> { "mid.dat", "serverlist.txt", "server.ini", "tb.html" });
+        Assert.StartsWith(S.Ke() + "||" + S.KF() + "|", Assert.Single(thay));
+        // Exit 1 has no high bit: not reported, so the window may close.
+        Task<bool> lan2 = null;
+        Assert.Empty(Cho(() => lan2 = (Task<bool>)Goi(f, "WatchEarlyExitAsync", Game.VaoGame(g, "1"), null)));
+        Assert.False(lan2.Result);
+    }
+
+    [Fact]
+    public async Task PhienKy_MayThayKiemChuKy()
+    {
+        using var http = m.Http();
+        var phien = new GameSession("b1", "127.0.0.1", ct => QuaTang.GoiApi(http, HttpMethod.Post, m.U("/phien-thu").AbsoluteUri, new Dictionary<string, object>(), null, ct)) { VpnCheck = () => Task.FromResult(false) };
+        Assert.True(await phien.BeginRefresh());
+        async Task<int> Gui(string duong, bool ky, string sau = null)
+        {
+            using var yc = new HttpRequestMessage(HttpMethod.Get, m.U(duong));
+            if (ky) await phien.SignRequestAsync(yc, default);
+            if (sau != null) yc.RequestUri = m.U(sau);
+            using var tl = await http.SendAsync(yc);
+            return (int)tl.StatusCode;
+        }
+        Assert.Equal(200, await Gui("/ky-thu?a=1", true));
+        Assert.Equal(401, await Gui("/ky-thu?a=1", false));
+        Assert.Equal(401, await Gui("/ky-thu?a=1", true, "/ky-thu?a=2"));
+    }
+
+    [Fact]
+    public void NguonKhoa_MayChu_PhienDangNhap_Luat()
+    {
+        var g = Goc();
+        using var f = CuaSo(g);
+        var tep = Path.Combine(g.Element, S.H());
+        File.WriteAllText(tep, S.KI() + new Uri(m.Goc, "/khac").AbsoluteUri);
+        Assert.Null(LicenseGuard.NguonKhoa(tep));
+        File.WriteAllText(tep, S.KI() + new Uri(m.Goc, S.Bp()).AbsoluteUri);
+        // The key source's owner is the skin's server with the same scheme, host and port; chu is its manifest.
+        var a = new object[] { LicenseGuard.NguonKhoa(tep), null };
+        Assert.Equal("m1", ((ServerEntry)Goi(f, "FindOwnerSource", a)).Ma);
+        Assert.Equal(m.U("/va/manifest.json"), a[1]);
+        Assert.Null(Goi(f, "FindOwnerSource", new Uri("https://127.0.0.1:1" + S.Bp()), null));
+        // A kept sign-in serves only its own address and only when reuse is allowed; without moi none is asked for.
+        var api = m.U("/api/").AbsoluteUri;
+        var q = new QuaTang(api, m.Ghim());
+        q.DangNhap("u", "p").Wait();
+        Dat(f, "loginSession", new KeyValuePair<string, QuaTang>(api, q));
+        Assert.Same(q, Goi(f, "GetSession", api, m.Ghim(), true, false));
+        Assert.Null(Goi(f, "GetSession", api, m.Ghim(), false, false));
+        Assert.Null(Goi(f, "GetSession", m.U("/khac/").AbsoluteUri, m.Ghim(), true, false));
+    }
+}
