@@ -44,7 +44,7 @@ public sealed partial class CuaSoChinh
         public LocalizedText a(KetQuaCapNhat kq) => abs.BuildUpdateNotice(kq);
     }
 
-    /// <summary>Brings back missing package entries (Files) through the release's update. Thin: the update pipeline issue narrows it to Files.</summary>
+    /// <summary>Brings back missing package entries (Files) by name through the release's loose files.</summary>
     private sealed class ClientUpdater
     {
         public CuaSoChinh Owner; public ReleaseManifest Release; public TrangThaiCai InstallState; public List<string> Files;
@@ -52,7 +52,7 @@ public sealed partial class CuaSoChinh
         {
             var bo = new BoCapNhat(Owner.GameFolder, Owner.httpClient, Owner.BaseUri) { XinKhoa = Owner.DownloadChunkAsync };
             bo.TienDo += tienDo;
-            return bo.CapNhatLen(Release, InstallState, huy);
+            return bo.TaiLaiDrm(Release, InstallState, Files, huy);
         }
     }
 
