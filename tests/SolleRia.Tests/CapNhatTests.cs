@@ -176,4 +176,19 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         Assert.Equal("a X", File.ReadAllText(g.DuongTep("Element/a.txt")));
         await Assert.ThrowsAsync<InvalidDataException>(() => TaiCoGioiHan.Tai(http, m.U(bv.Tep[0].Tai), 4, default));
     }
+
+    [Fact]
+    public async Task TaiGame_DayDuTuMayChu_CaiTepGameVaMid_TienDoToiCuaSo()
+    {
+        Ban(1, new() { ["game/Element/b.txt"] = Encoding.ASCII.GetBytes("b 1"), ["mid/c.txt"] = Encoding.ASCII.GetBytes("c 1") });
+        using var http = m.Http();
+        // As CuaSoChinh.RepairWorkflow.a with the plan from LoadFullManifestAsync, progress to the window's callback.
+        var dd = await BoTaiGame.DocDayDu(http, m.U("/bo-cai"), default);
+        var bo = new BoTaiGame(g, http, m.U("/bo-cai"));
+        bo.TienDo += tienDo.Add;
+        var kq = (await bo.Chay(dd, CheDoTai.Cai, default)).Key;
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        Assert.Equal(("b 1", "c 1"), (File.ReadAllText(g.DuongTep("game/Element/b.txt")), File.ReadAllText(g.DuongTep("mid/c.txt"))));
+        Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0 && t.DaByte == t.TongByte);
+    }
 }
