@@ -191,4 +191,27 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         Assert.Equal(("b 1", "c 1"), (File.ReadAllText(g.DuongTep("game/Element/b.txt")), File.ReadAllText(g.DuongTep("mid/c.txt"))));
         Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0 && t.DaByte == t.TongByte);
     }
+
+    [Fact]
+    public async Task TaiDai_BiNgat_TaiTiepTuTepDo_KhopSha()
+    {
+        var du = new byte[3 << 20]; new Random(1).NextBytes(du);
+        Ban(1, new() { ["game/lon.bin"] = du });
+        using var http = m.Http();
+        var muc = (await BoTaiGame.DocDayDu(http, m.U("/bo-cai"), default)).Tep.Single();
+        var dich = Path.Combine(g.Goc, "lon.gz"); Directory.CreateDirectory(g.Goc);
+        // Three ranged parts, as BoTaiGame.DownloadPackageAsync with lower thresholds.
+        Task Tai(Action<long> moiByte, CancellationToken huy) => Downloader.DownloadAsync(http, KenhVa.Noi(m.U("/bo-cai"), muc.Tai), dich, muc.KichThuocNen,
+            new SemaphoreSlim(6), 3, 4, 10, long.MaxValue, moiByte, huy, 1, muc.KichThuocNen / 3 + 1);
+        using var ngat = new CancellationTokenSource();
+        long da = 0;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Tai(b => { if ((da += b) > muc.KichThuocNen / 2) ngat.Cancel(); }, ngat.Token));
+        var doan = Enumerable.Range(0, 3).Select(i => dich + Localization.Strings.Mh() + i).Where(File.Exists).Select(f => new FileInfo(f).Length).Where(n => n > 0).ToList();
+        Assert.NotEmpty(doan);
+        var bao = new System.Collections.Concurrent.ConcurrentQueue<long>();
+        await Tai(bao.Enqueue, default);
+        Assert.All(doan, n => Assert.Contains(n, bao)); // each part reports what it kept, then asks for the rest by Range
+        Assert.Equal(muc.KichThuocNen, bao.Sum());
+        Assert.True(BoCapNhat.KiemGz(dich, muc));
+    }
 }
