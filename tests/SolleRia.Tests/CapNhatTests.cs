@@ -80,6 +80,32 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
     }
 
     [Fact]
+    public void NutChinhCuaSo_CaiBanDaKy_TienDoVaKetQuaHienTrenCuaSo()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var bv = Task.Run(() => ChuKyPhatHanh.Doc(http, m.U("/ban/"), default)).Result;
+        using var w = new CuaSoChinh(ThamSo.Doc(new string[0]), g, GoiGiaoDien.MacDinh(), "x.exe", null);
+        _ = w.Handle;
+        w.DatKenhThu(http, m.U("/ban/"), null);
+        w.DatDuLieu(bv, null, null); // what the release session hands the window
+        Assert.True(w.NutChinhBat);
+        w.Bam(Localization.Strings.aZ() + Localization.Strings.Bc()); // the main button
+        var daThay = new HashSet<TienDo>();
+        var dongHo = System.Diagnostics.Stopwatch.StartNew();
+        var ketQua = Localization.Strings.cG().Split(' ')[0]; // the result line when bytes were fetched
+        while (!(w.NutChinhBat && (w.ChuThongTin ?? "").Contains(ketQua)) && dongHo.ElapsedMilliseconds < 20000)
+        {
+            if (typeof(CuaSoChinh).GetField("progress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(w) is TienDo t) daThay.Add(t);
+            System.Windows.Forms.Application.DoEvents(); Thread.Sleep(5);
+        }
+        Assert.True(w.NutChinhBat);
+        Assert.True(g.CoGame);
+        Assert.Contains(daThay, t => t.TongByte > 0);
+        Assert.Contains(ketQua, w.ChuThongTin);
+    }
+
+    [Fact]
     public async Task CapNhatBanMoi_ChiTaiMucDoi_GhiPckTaiCho_NhatKyKhoiPhucLanSau()
     {
         Ban(1, Ban1);
