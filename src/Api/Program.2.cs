@@ -36,6 +36,7 @@ string mutexName=@"Mb_"+Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetByt
 // After a self-update the new process waits up to 20 s for the old one to release the lock;
 // otherwise it does not wait. An abandoned mutex is owned by the caller, so it counts as acquired.
 using var mutex=new Mutex(false,mutexName);bool acquired;try{acquired=mutex.WaitOne(options.SauTuCapNhat?20000:0);}catch(AbandonedMutexException){acquired=true;}
+bool mono=Type.GetType(@"Mono.Runtime")!=null;using var lockFile=mono&&acquired?LockFile(mutexName,options.SauTuCapNhat?20000:0):null;if(mono&&lockFile==null)acquired=false;
 if(!acquired){MessageBox.Show(NgonNgu.Chu(@"He thong khong chap nhan vao voi ngan"),@"Manh Bang",MessageBoxButtons.OK,MessageBoxIcon.Information);return 2;}
 // Every step from here runs inside the try, so the finally releases the mutex even when startup
 // throws. The earlier early return happens before ownership and so never releases.
@@ -63,6 +64,12 @@ static bool IsOtherBundle(string gameRoot,string exePath)=>IsOtherVersion(GoiGia
 /// Sizes are compared before hashing, so files of different length are never read. Any I/O error
 /// counts as "not equal".
 /// </summary>
+/// <summary>
+/// Mono's named mutexes are seen by their own process only, so there the same name also takes a
+/// byte lock on a file in the temp folder, which holds across processes. Null when another process
+/// still holds it after waitMs.
+/// </summary>
+internal static FileStream? LockFile(string name,int waitMs){var file=new FileStream(Path.Combine(Path.GetTempPath(),name+@".lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.ReadWrite);for(var clock=Stopwatch.StartNew();;Thread.Sleep(200)){try{file.Lock(0,1);return file;}catch(IOException)when(clock.ElapsedMilliseconds<waitMs){}catch(IOException){file.Dispose();return null;}}}
 static bool FilesEqual(string first,string second){try{if(new FileInfo(first).Length!=new FileInfo(second).Length)return false;using var firstStream=new FileStream(first,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);using var secondStream=new FileStream(second,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);return SHA256.HashData(firstStream).AsSpan().SequenceEqual(SHA256.HashData(secondStream));}catch(Exception){return false;}}
 /// <summary>
 /// A missing target is copied fresh, and an identical one is kept. A differing target is replaced

@@ -56,6 +56,19 @@ public class CuaSoChinhTests
     }
 
     [Fact]
+    public void SecondLauncherOnSameRoot_LockHeldByAnotherProcess_IsRefused()
+    {
+        string ten = "Mb_" + Guid.NewGuid().ToString("N").Substring(0, 16), kichBan = Path.Combine(Tam(), "giu.cs");
+        File.WriteAllText(kichBan, $"var f = new System.IO.FileStream(@\"{Path.Combine(Path.GetTempPath(), ten + ".lock")}\", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite); f.Lock(0, 1); System.Console.WriteLine(1); System.Threading.Thread.Sleep(60000);");
+        using var khac = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("csharp", kichBan) { UseShellExecute = false, RedirectStandardOutput = true });
+        khac.StandardOutput.ReadLine();
+        Assert.Null(Bootstrap.LockFile(ten, 0));
+        khac.Kill(); khac.WaitForExit();
+        using var khoa = Bootstrap.LockFile(ten, 5000);
+        Assert.NotNull(khoa);
+    }
+
+    [Fact]
     public void Window_LaysOutRegions_ClickRunsHandler()
     {
         using var f = CuaSo();
