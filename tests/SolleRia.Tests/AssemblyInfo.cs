@@ -1,24 +1,21 @@
+using System.Reflection;
+using System.Windows.Forms;
+
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SolleRia.Tests
 {
-    // Mono's WindowsFormsSynchronizationContext posts every continuation to one control made on the
-    // first thread that touches it, and tests run on changing threads; so that thread is made here,
-    // before any test, and keeps a message loop running for the whole run.
-    static class UiPump
+    // Mono's WindowsFormsSynchronizationContext posts every continuation to one static control made
+    // on the first thread that touched it, and tests run on changing threads. A test that awaits
+    // through the launcher's UI code moves that control to its own thread first, so its DoEvents
+    // runs them, as the app's message loop would.
+    static class UiThread
     {
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Start()
+        public static void Here()
         {
-            using var ready = new ManualResetEventSlim();
-            new Thread(() => { _ = new System.Windows.Forms.WindowsFormsSynchronizationContext(); ready.Set(); System.Windows.Forms.Application.Run(); }) { IsBackground = true }.Start();
-            ready.Wait();
+            var c = new Control(); c.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, c);
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
     }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method)]
-    sealed class ModuleInitializerAttribute : Attribute { }
 }

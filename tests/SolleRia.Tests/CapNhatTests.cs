@@ -82,6 +82,7 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
     [Fact]
     public void NutChinhCuaSo_CaiBanDaKy_TienDoVaKetQuaHienTrenCuaSo()
     {
+        UiThread.Here();
         Ban(1, Ban1);
         using var http = m.Http();
         var bv = Task.Run(() => ChuKyPhatHanh.Doc(http, m.U("/ban/"), default)).Result;

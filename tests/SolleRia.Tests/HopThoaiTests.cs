@@ -31,6 +31,7 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
     [Fact]
     public void GiftDialog_RedeemsCode_RefusesWrongOne_OpensTopUpOncePortalOpen()
     {
+        UiThread.Here();
         var gd = GoiGiaoDien.MacDinh();
         var tt = TrangThaiCai.Doc(Path.Combine(Tam(), "tt.json"));
         using var qua = new QuaTang(m.U("/api/").AbsoluteUri, m.Ghim());
@@ -67,6 +68,7 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
     [Fact]
     public void SignIn_EmptyFieldsRefusedBeforeRequest_RememberedAccountSavedOrCleared()
     {
+        UiThread.Here();
         var gd = GoiGiaoDien.MacDinh();
         var tt = TrangThaiCai.Doc(Path.Combine(Tam(), "tt.json"));
         tt.TaiKhoan = "cu";
