@@ -70,9 +70,9 @@ static class ApiHelpers
     internal static string BuildUrl(Uri baseUri,string path)=>baseUri.GetLeftPart(UriPartial.Authority)+NormalizePath(path);
 
     /// <summary>
-    /// Asks the key server at api (pinned client) for the licence key of this machine: the token
-    /// from layToken must be there, the reply's key is written into the game's Element folder by
-    /// ghi and returned. Thin: the launch issue fills the version, build and id fields it sends.
+    /// Asks the key server at api (pinned client) for the licence key of this machine once the token
+    /// from layToken is there, and returns the reply's key. Thin: source, maMay, dongCo and savedId
+    /// are not sent yet and ghi is not called; the launch issue fills them.
     /// </summary>
     internal static async Task<byte[]> DownloadUpdateAsync(HttpClient client,Uri api,Uri source,string maMay,int limit,string product,int dongCo,int build,string savedId,
         Func<Task<string>> layToken,Action<string,string> ghi,CancellationToken ct,bool force,bool skip,string path)
