@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds the launcher, lays out a small game root in a temp folder (Element/CrossFire.exe placeholder,
-# Data/) and a skin folder whose server points at the stand-in server, then runs the launcher.
+# Data/, a licence key file naming the stand-in key server) and a skin folder whose server points at
+# the stand-in server, then runs the launcher.
 #   stubs/start.sh [--port 5443] [launcher args ...]      (start stubs/run-server.sh --port N apart)
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"; port=5443
@@ -10,6 +11,8 @@ exe="$here/../src/bin/Release/net48/SolleRia.exe"
 root="$(mktemp -d)/game"; skin="$root/skin"
 mkdir -p "$root/Element" "$root/Data" "$skin"
 : > "$root/Element/CrossFire.exe"
+# The key file (name and line prefix are the stand-in values of Strings.H() and Strings.KI()).
+printf 'KI______https://127.0.0.1:%s/Bp\r\n' "$port" > "$root/Element/H"
 cp "$here/certs/ca.pem" "$skin/ca.pem"
 # The skin: the built-in layout (GoiGiaoDien.MacDinh) with the server entry; its file name is the
 # stand-in value of Strings.DR().

@@ -125,7 +125,7 @@ public sealed partial class CuaSoChinh : Form
         else if (nut != null) { var l = UiText.LienKet.FirstOrDefault(x => x.Name == nut && HasUrlLink(x)); if (l != null) OpenLink(l.Url, l.Name); }
         else if (k == Strings.BG()) ShowLanguageMenu();
         else if (k == Strings.BB()) OpenLink(KenhVa.Noi(BaseUri, CurrentBuild?.LienKet?.ThongBao)?.AbsoluteUri, UiText.Chu(Strings.CZ()));
-        else if (k == Strings.Cs()) OpenLink(KenhVa.Noi(BaseUri, CurrentBuild?.LienKet?.DangKy)?.AbsoluteUri, UiText.Chu(Strings.bg()));
+        else if (k == Strings.Cs()) StartGame();
         else if (k == Strings.Ba()) ReconnectIfNeeded();
         else if (So(k, Strings.Bb()) is int n) OpenLink(UrlTinBam(n), newsItems[n].TieuDe);
         else if (So(k, Strings.BA()) is int i) SelectServer(i);
@@ -170,7 +170,7 @@ public sealed partial class CuaSoChinh : Form
 
     private ButtonState State => StatusText != null ? ButtonState.Slot0 : CurrentBuild == null ? ButtonState.Slot1
         : !GameFolder.CoGame ? ButtonState.Slot3 : NeedsUpdate() ? ButtonState.Slot4 : gameCheck != null ? ButtonState.Slot5 : ButtonState.Slot2;
-    private bool ShowProgress => StatusText == null && CurrentBuild != null && !isBusy;
+    private bool ShowProgress => StatusText == null && (CurrentBuild != null || GameFolder.CoGame) && !isBusy;
     private int GetInstalledBuild() => InstallState.PhienBanClient;
     private int MandatoryBuild() => Math.Max(InstallState.BanBatBuoc, CurrentBuild?.BanBatBuocMoiNhat ?? 0);
     private bool NeedsUpdate() => CurrentBuild != null && GetInstalledBuild() < CurrentBuild.PhienBan;
@@ -217,13 +217,13 @@ public sealed partial class CuaSoChinh : Form
     private void OnServerEvent(CancellationTokenSource cts, TinSuKien t) { if (cts.IsCancellationRequested) return; LogEntries.Add(MakePair(t.Loai, t.DuLieu)); ScheduleThrottledCheck(); MarkDirty(); }
     private void SyncInstalledVersion() { if (!GameFolder.CoGame && InstallState.PhienBanClient != 0) { InstallState.PhienBanClient = 0; try { InstallState.Luu(); } catch (Exception) { } } }
 
-    // Launch and update path: filled by later issues.
+    // Launch and update path.
     private void TryStartUpdate() { if (CurrentBuild != null) RunUpdateAsync(LocalizedText.Theo(Strings.Bc()), RunUpdateAsync, BuildResultText, false); }
     private LocalizedText BuildUpdateNotice(KetQuaCapNhat kq) => BuildResultText(kq);
     private void ShowWindowsChanGame(uint ma, int? sac, string khoa) { if (HopThoaiLC.Hoi(this, UiText, UiText.Chu(khoa), UiText.Chu(khoa, ma, sac))) WindowsChanGame.OpenSettingsPage(); }
     private void HandleApiError(LoiApi loi) => HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.aN()), ErrorCodes.FormatError(loi.Code, loi.Message));
     private void ApplyApiResponse(LoiApi loi) => HandleApiError(loi);
-    private void HandleLaunchResult(GameSession phien, string tieuDe) => HopThoaiLC.Bao(this, UiText, tieuDe, UiText.Chu(Strings.aU()));
+    private void HandleLaunchResult(GameSession phien, string tieuDe) => Game.bkd(ServerBackground.GocTrang(BaseUri, CurrentBuild), tieuDe, phien);
     /// <summary>The signed-in API client at diaChi: the kept one when dung allows, else with moi a new sign-in (DangNhapForm); else null.</summary>
     private QuaTang GetSession(string diaChi, ChungChiGhim ghim, bool dung, bool moi)
     {

@@ -67,7 +67,12 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         public override void Post(SendOrPostCallback d, object s) => Q.Enqueue(() => d(s));
     }
 
-    static List<string> VaoTuCuaSo(CuaSoChinh f) => Cho(() => (Task)Goi(f, "PrepareGameAsync"));
+    // The window's main button with no build loaded (the publisher key refuses the stand-in's manifest).
+    static List<string> VaoTuCuaSo(CuaSoChinh f) => Cho(async () =>
+    {
+        f.Bam(S.aZ() + S.Bc());
+        while ((bool)typeof(CuaSoChinh).GetField("IsClosing", F).GetValue(f)) await Task.Delay(20);
+    });
 
     [Fact]
     public void VaoTuCuaSo_DungODieuKienHong_KhoaBiMayThayTuChoi()
@@ -101,6 +106,22 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         }
         Assert.False(File.Exists(Path.Combine(g.Element, "mid.dat")));
         Assert.False(File.Exists(Path.Combine(g.Element, "seen.txt")));
+    }
+
+    [Fact]
+    public void ChoiTrenWeb_DungODieuKienHong()
+    {
+        using var f = CuaSo(Goc());
+        List<string> Bam() => Cho(async () =>
+        {
+            f.Bam(S.Cs());
+            while ((bool)typeof(CuaSoChinh).GetField("isBusy", F).GetValue(f)) await Task.Delay(20);
+        });
+        // No embedded browser (WebView2 is absent under Mono), then no build and so no API address.
+        Assert.StartsWith(S.aN() + "||" + S.Gz() + "|", Assert.Single(Bam()));
+        Game.bkd = (u, t, p) => throw new InvalidOperationException();
+        try { Assert.StartsWith(S.aN() + "||" + S.jZ() + "|", Assert.Single(Bam())); }
+        finally { Game.bkd = null; }
     }
 
     [Fact]
