@@ -70,14 +70,14 @@ static class ApiHelpers
     internal static string BuildUrl(Uri baseUri,string path)=>baseUri.GetLeftPart(UriPartial.Authority)+NormalizePath(path);
 
     /// <summary>
-    /// Asks the key server at api (pinned client) for the licence key of this machine once the token
-    /// from layToken is there, and returns the reply's key. Thin: source, maMay, dongCo and savedId
-    /// are not sent yet and ghi is not called; the launch issue fills them.
+    /// Asks the key server at api (pinned client) for the licence key of this machine, with the token
+    /// from layToken as the request's credential, and returns the reply's key. source, maMay, dongCo,
+    /// savedId and ghi are not used.
     /// </summary>
     internal static async Task<byte[]> DownloadUpdateAsync(HttpClient client,Uri api,Uri source,string maMay,int limit,string product,int dongCo,int build,string savedId,
         Func<Task<string>> layToken,Action<string,string> ghi,CancellationToken ct,bool force,bool skip,string path)
     {
-        await ReadTokenAsync(layToken);
+        client.DefaultRequestHeaders.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue(Strings.lu(),await ReadTokenAsync(layToken));
         return await FetchKeyAsync(client,api,path,build.ToString(),product,limit,force,skip,ct);
     }
 
