@@ -67,12 +67,15 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         public override void Post(SendOrPostCallback d, object s) => Q.Enqueue(() => d(s));
     }
 
-    // The window's main button with no build loaded (the publisher key refuses the stand-in's manifest).
-    static List<string> VaoTuCuaSo(CuaSoChinh f) => Cho(async () =>
+    // A click on the window's region with hit key k, until the run's busy flag co is cleared.
+    static List<string> Bam(CuaSoChinh f, string k, string co) => Cho(async () =>
     {
-        f.Bam(S.aZ() + S.Bc());
-        while ((bool)typeof(CuaSoChinh).GetField("IsClosing", F).GetValue(f)) await Task.Delay(20);
+        f.Bam(k);
+        while ((bool)typeof(CuaSoChinh).GetField(co, F).GetValue(f)) await Task.Delay(20);
     });
+
+    // The window's main button with no build loaded (the publisher key refuses the stand-in's manifest).
+    static List<string> VaoTuCuaSo(CuaSoChinh f) => Bam(f, S.aZ() + S.Bc(), "IsClosing");
 
     [Fact]
     public void VaoTuCuaSo_DungODieuKienHong_KhoaBiMayThayTuChoi()
@@ -112,15 +115,10 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
     public void ChoiTrenWeb_DungODieuKienHong()
     {
         using var f = CuaSo(Goc());
-        List<string> Bam() => Cho(async () =>
-        {
-            f.Bam(S.Cs());
-            while ((bool)typeof(CuaSoChinh).GetField("isBusy", F).GetValue(f)) await Task.Delay(20);
-        });
         // No embedded browser (WebView2 is absent under Mono), then no build and so no API address.
-        Assert.StartsWith(S.aN() + "||" + S.Gz() + "|", Assert.Single(Bam()));
+        Assert.StartsWith(S.aN() + "||" + S.Gz() + "|", Assert.Single(Bam(f, S.Cs(), "isBusy")));
         Game.bkd = (u, t, p) => throw new InvalidOperationException();
-        try { Assert.StartsWith(S.aN() + "||" + S.jZ() + "|", Assert.Single(Bam())); }
+        try { Assert.StartsWith(S.aN() + "||" + S.jZ() + "|", Assert.Single(Bam(f, S.Cs(), "isBusy"))); }
         finally { Game.bkd = null; }
     }
 
