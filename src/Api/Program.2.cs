@@ -43,7 +43,7 @@ if(!acquired){MessageBox.Show(NgonNgu.Chu(@"He thong khong chap nhan vao voi nga
 try{TuCapNhat.DonDongCoNhieuTep(baseDir);TuCapNhat.DonBanCu(baseDir,context.GameFolder.ThuMucLauncher);TuCapNhat.DonBanSaoCu(exePath);
 // The language is set again after the skin loads, because CuaSoChinh.NgonNguLucMo combines the
 // saved state with the skin.
-var notes=new System.Collections.Generic.List<string>();TuCapNhat.ApGiaoDienCho(Path.Combine(context.GameFolder.ThuMucLauncher,Localization.Strings.df()));GoiGiaoDien skin=GoiGiaoDien.Nap(options.GiaoDien,context.GameFolder.ThuMucLauncher,notes,exePath);NgonNgu.Dat(CuaSoChinh.NgonNguLucMo(state,skin));context.MainWindow=new CuaSoChinh(options,context.GameFolder,skin,exePath,notes);context.WebViewVersion=GetWebViewVersion();
+var notes=new System.Collections.Generic.List<string>();TuCapNhat.ApGiaoDienCho(Path.Combine(context.GameFolder.ThuMucLauncher,Localization.Strings.df()));GoiGiaoDien skin=GoiGiaoDien.Nap(options.GiaoDien,context.GameFolder.ThuMucLauncher,notes,exePath);NgonNgu.GoiHien=skin;NgonNgu.Dat(CuaSoChinh.NgonNguLucMo(state,skin));context.MainWindow=new CuaSoChinh(options,context.GameFolder,skin,exePath,notes);context.WebViewVersion=GetWebViewVersion();
 // Pages are embedded only when GetWebViewVersion returned null and a WebView2 runtime is found. In
 // every other case HandleNavigation receives them.
 Game.MoTrangNhung=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,bool,bool>(context.ShowWebPage):new Func<Uri,string,bool,bool>(context.HandleNavigation);Game.bke=context.WebViewVersion!=null;Game.bkd=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,GameSession,bool>(context.ShowWebPageWithHandler):null;

@@ -109,7 +109,8 @@ public sealed partial class CuaSoChinh : Form
                     if (result.Xong)
                     {
                         await LoadItemsAsync(result.DaDung);
-                        LogEntries.RemoveAll((KeyValuePair<LocalizedText, LocalizedText> entry) => entry.Value.HasKey(Strings.JY()));
+                        LogEntries.RemoveAll((KeyValuePair<LocalizedText, LocalizedText> entry) => entry.Key?.HasKey(Strings.JZ()) == true);
+                        MainText = LocalizedText.Theo(Strings.Be());
                         StatusText = null;
                         RefreshView();
                         DetailText = onSuccess(result);

@@ -61,7 +61,9 @@ public sealed partial class CuaSoChinh : Form
         InstallState = TrangThaiCai.Doc(game.TepTrangThai);
         foreach (var n in notes ?? new List<string>()) LogEntries.Add(MakePair(null, n));
         FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen;
-        Text = goi.Chu(Strings.CR()); Icon = AppIcon.LoadIcon();
+        Text = goi.Chu(goi.CuaSo?.TieuDe ?? Strings.CR());
+        // The skin's icon (DungTuSkinGoc makes one from the button image), else the built-in one.
+        Icon = goi.Anh(goi.CuaSo?.BieuTuong) is { } bieuTuong ? Icon.FromHandle(bieuTuong.GetHicon()) : AppIcon.LoadIcon();
         ClientSize = new Size((int)(goi.KichThuoc.Width * scale), (int)(goi.KichThuoc.Height * scale));
         MainText = LocalizedText.Theo(Strings.Be());
         refreshTimer.Tick += (s, e) => RefreshServerStatusAsync();
@@ -76,6 +78,17 @@ public sealed partial class CuaSoChinh : Form
     }
 
     protected override CreateParams CreateParams { get { var cp = base.CreateParams; cp.ExStyle |= 0x80000; return cp; } }
+
+    /// <summary>Closing during an update cancels it; RunUpdateAsync closes the window once the run unwinds.</summary>
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        base.OnFormClosing(e);
+        if (Cancellation == null)
+            return;
+        e.Cancel = true;
+        cancelRequested = true;
+        Cancellation.Cancel();
+    }
 
     protected override void OnFormClosed(FormClosedEventArgs e) { refreshTimer.Stop(); animationTimer.Stop(); StopSubscription(); loadCancel.Cancel(); base.OnFormClosed(e); }
 
@@ -115,7 +128,10 @@ public sealed partial class CuaSoChinh : Form
     internal void Bam(string k)
     {
         string nut = k.StartsWith(Strings.aZ(), StringComparison.Ordinal) ? k.Substring(Strings.aZ().Length) : null;
-        if (nut == Strings.Bc()) { if (ShowProgress) NutChinh(); }
+        // A button drawn disabled does nothing.
+        if (nut != null && !IsButtonEnabled(nut))
+            return;
+        if (nut == Strings.Bc()) NutChinh();
         else if (nut == Strings.bj()) WindowState = FormWindowState.Minimized;
         else if (nut == Strings.bL()) Close();
         else if (nut == Strings.bK()) ShowRepairOptions();
@@ -156,7 +172,7 @@ public sealed partial class CuaSoChinh : Form
         InstallState.NgonNgu = NgonNgu.Hien;
         try { InstallState.Luu(); } catch (Exception) { }
         CurrentBuild?.ApDungNgonNgu(NgonNgu.Hien);
-        Text = UiText.Chu(Strings.CR());
+        Text = UiText.Chu(UiText.CuaSo?.TieuDe ?? Strings.CR());
         GhiCfgNgonNgu();
         RefreshView();
     }
@@ -173,7 +189,7 @@ public sealed partial class CuaSoChinh : Form
     private bool ShowProgress => StatusText == null && (CurrentBuild != null || GameFolder.CoGame) && !isBusy;
     private int GetInstalledBuild() => InstallState.PhienBanClient;
     private int MandatoryBuild() => Math.Max(InstallState.BanBatBuoc, CurrentBuild?.BanBatBuocMoiNhat ?? 0);
-    private bool NeedsUpdate() => CurrentBuild != null && GetInstalledBuild() < CurrentBuild.PhienBan;
+    private bool NeedsUpdate() => CurrentBuild != null && (GetInstalledBuild() < CurrentBuild.PhienBan || BoCapNhat.CanDoiNgonNgu(CurrentBuild, InstallState));
     private bool MustUpdate() => GetInstalledBuild() < MandatoryBuild();
     private bool HasServerIssue() => serverState != null && (serverState.MayChu == Strings.Bw() || serverState.MayChu == Strings.BX());
     private bool CanPlay() => !string.IsNullOrWhiteSpace(CurrentBuild?.LienKet?.DangKy);
@@ -186,7 +202,7 @@ public sealed partial class CuaSoChinh : Form
     private string NormalizePath(string s) => s?.Replace(GameFolder.Goc, ".");
     /// <summary>The skin's text for a known API error code, naming the account and carrying the server's message.</summary>
     internal static string BuildErrorMessage(GoiGiaoDien gd, LoiApi loi, string ten) => gd.Chu(loi.Code, ten, loi.Message);
-    private static string TranslateError(Exception ex) => ex.Message + ErrorCodes.DescribeException(ex);
+    private static string TranslateError(Exception ex) => ErrorCodes.DescribeException(ex);
     private static string JoinProcessNames(IEnumerable<Game.TienTrinhGame> ds) => string.Join(", ", ds);
     private List<Game.TienTrinhGame> ListGameProcesses() => Game.TienTrinh(GameFolder);
     private static int NhipTheoTrangThai(TrangThaiMayChu tt, bool noi) => noi ? 300000 : tt?.MayChu == Strings.Bw() ? 30000 : 120000;
@@ -199,8 +215,20 @@ public sealed partial class CuaSoChinh : Form
     private string GhiCfgNgonNgu() { return CfgNgonNgu.WriteElementFile(GameFolder, NgonNgu.Hien) ? NgonNgu.Hien : null; }
     private void ShowStatusDialog() => HopThoaiLC.Bao(this, UiText, Text, noticeText?.ToString());
     private void ShowCooldownDialog() => HopThoaiLC.Bao(this, UiText, Text, UiText.Chu(Strings.aU()));
-    private void ShowNotice(string ma) => HopThoaiLC.Bao(this, UiText, Text, ma);
-    private void ApplyUiPackage(GoiGiaoDien g) { if (g == null) return; UiText = g; backBuffer = null; fontCache.Clear(); RefreshView(); }
+    /// <summary>The server forbids updates: the notice is kept, so RunUpdateAsync shows it instead of starting one.</summary>
+    private void ShowNotice(string ma)
+    {
+        noticeText = LocalizedText.FromParts(ma);
+        ShowStatusDialog();
+    }
+    private void ApplyUiPackage(GoiGiaoDien g) { if (g == null) return; UiText = g; NgonNgu.GoiHien = g; backBuffer = null; fontCache.Clear(); RefreshView(); }
+    /// <summary>The network probe for the info line: its title while it runs, then the result it logged.</summary>
+    private LocalizedText NetworkText()
+    {
+        if (NetworkChecked)
+            return LocalizedText.Theo(Strings.Kf());
+        return networkResult == null ? null : LogEntries.LastOrDefault(e => e.Key?.HasKey(Strings.Kf()) == true).Value;
+    }
 
     private void RefreshIfDue()
     {
@@ -222,12 +250,23 @@ public sealed partial class CuaSoChinh : Form
     private LocalizedText BuildUpdateNotice(KetQuaCapNhat kq) => BuildResultText(kq);
     private void ShowWindowsChanGame(uint ma, int? sac, string khoa) { if (HopThoaiLC.Hoi(this, UiText, UiText.Chu(khoa), UiText.Chu(khoa, ma, sac))) WindowsChanGame.OpenSettingsPage(); }
     private void HandleApiError(LoiApi loi) => HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.aN()), ErrorCodes.FormatError(loi.Code, loi.Message));
-    private void ApplyApiResponse(LoiApi loi) => HandleApiError(loi);
+    /// <summary>Keeps the error for RunUpdateAsync, which shows it once when the run ends cancelled (called off the UI thread).</summary>
+    private void ApplyApiResponse(LoiApi loi) => errorText = ErrorCodes.FormatError(loi.Code, loi.Message);
     private void HandleLaunchResult(GameSession phien, string tieuDe) => Game.bkd(ServerBackground.GocTrang(BaseUri, CurrentBuild), tieuDe, phien);
-    /// <summary>The signed-in API client at diaChi: the kept one when dung allows, else with moi a new sign-in (DangNhapForm); else null.</summary>
+    /// <summary>
+    /// The signed-in API client at diaChi: the kept one when dung allows, without dung a new client
+    /// pinned to ghim that carries the kept sign-in; else with moi a new sign-in (DangNhapForm); else null.
+    /// </summary>
     private QuaTang GetSession(string diaChi, ChungChiGhim ghim, bool dung, bool moi)
     {
-        if (dung && loginSession.Value?.DaDangNhap == true && loginSession.Key == diaChi) return loginSession.Value;
+        bool coPhien = loginSession.Value?.DaDangNhap == true && loginSession.Key == diaChi;
+        if (dung && coPhien) return loginSession.Value;
+        if (!dung && coPhien)
+        {
+            var ban = new QuaTang(diaChi, ghim);
+            ban.CopySessionFrom(loginSession.Value);
+            return ban;
+        }
         if (!moi) return null;
         var q = new QuaTang(diaChi, ghim);
         using (var f = new DangNhapForm(UiText, q, InstallState)) f.ShowDialog(this);

@@ -276,12 +276,12 @@ namespace SolleRia
 
         /// <summary>
         /// The pending file-check text wins only while no StatusText is set. Otherwise, and when
-        /// nothing is pending, DetailText is returned.
+        /// nothing is pending, DetailText is returned, else the full-list failure, else the network probe.
         /// </summary>
         private LocalizedText GetCurrentInfo()
         {
             if (pendingTask == null || StatusText != null)
-                return DetailText;
+                return DetailText ?? FallbackText ?? NetworkText();
             return pendingTask;
         }
 
@@ -848,7 +848,7 @@ namespace SolleRia
             string id = region.Id;
             if (id == Strings.CP())
             {
-                text = MainText?.ToString();
+                text = (OverrideText ?? MainText)?.ToString();
                 colorName = ButtonText;
             }
             else if (id == Strings.Cp())

@@ -226,7 +226,8 @@ app.MapPost("/api/lO", async (HttpContext h) =>
             ["tong_tai"] = b.CaTep.Sum(t => t.KichNen), ["tep_nen_lon_nhat"] = b.CaTep.Select(t => t.KichNen).DefaultIfEmpty().Max(),
             ["url"] = Goc(h) + "/bo-cai",
         },
-        ["cam_cap_nhat"] = false,
+        // Updates forbidden while the setting ThongBaoCam holds the notice to show.
+        ["cam_cap_nhat"] = cfg["ThongBaoCam"] != null, ["thong_bao_cam"] = cfg["ThongBaoCam"],
     });
 });
 // File reports (CuaSoChinh.SendFileReportsAsync): new Uri(api, Strings.jM()).

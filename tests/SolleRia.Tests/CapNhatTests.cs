@@ -79,17 +79,33 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0);
     }
 
+    // A window on g with the stand-in's signed release and API address api, as the release session hands them over.
+    CuaSoChinh CuaSoBan(HttpClient http, Uri api = null)
+    {
+        var bv = Task.Run(() => ChuKyPhatHanh.Doc(http, m.U("/ban/"), default)).Result;
+        var w = new CuaSoChinh(ThamSo.Doc(new string[0]), g, GoiGiaoDien.MacDinh(), "x.exe", null);
+        _ = w.Handle;
+        w.DatKenhThu(http, m.U("/ban/"), api);
+        w.DatDuLieu(bv, null, null);
+        return w;
+    }
+
+    static object Lay(CuaSoChinh w, string ten) => typeof(CuaSoChinh).GetField(ten, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(w);
+
+    // A click on the main button and the update run it starts, until the run ends; the dialogs it opened.
+    static List<string> NutChinh(CuaSoChinh w) => VaoGameTests.Cho(async () =>
+    {
+        w.Bam(Localization.Strings.aZ() + Localization.Strings.Bc());
+        while (Lay(w, "StatusText") != null) await Task.Delay(20);
+    });
+
     [Fact]
     public void NutChinhCuaSo_CaiBanDaKy_TienDoVaKetQuaHienTrenCuaSo()
     {
         UiThread.Here();
         Ban(1, Ban1);
         using var http = m.Http();
-        var bv = Task.Run(() => ChuKyPhatHanh.Doc(http, m.U("/ban/"), default)).Result;
-        using var w = new CuaSoChinh(ThamSo.Doc(new string[0]), g, GoiGiaoDien.MacDinh(), "x.exe", null);
-        _ = w.Handle;
-        w.DatKenhThu(http, m.U("/ban/"), null);
-        w.DatDuLieu(bv, null, null); // what the release session hands the window
+        using var w = CuaSoBan(http);
         Assert.True(w.NutChinhBat);
         w.Bam(Localization.Strings.aZ() + Localization.Strings.Bc()); // the main button
         var daThay = new HashSet<TienDo>();
@@ -97,13 +113,110 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         var ketQua = Localization.Strings.cG().Split(' ')[0]; // the result line when bytes were fetched
         while (!(w.NutChinhBat && (w.ChuThongTin ?? "").Contains(ketQua)) && dongHo.ElapsedMilliseconds < 20000)
         {
-            if (typeof(CuaSoChinh).GetField("progress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(w) is TienDo t) daThay.Add(t);
+            if (Lay(w, "progress") is TienDo t) daThay.Add(t);
             System.Windows.Forms.Application.DoEvents(); Thread.Sleep(5);
         }
         Assert.True(w.NutChinhBat);
         Assert.True(g.CoGame);
         Assert.Contains(daThay, t => t.TongByte > 0);
         Assert.Contains(ketQua, w.ChuThongTin);
+    }
+
+    [Fact]
+    public void CuaSo_CaiLoiRoiThanhCong_KhongConChuLoi()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        using var w = CuaSoBan(http);
+        Directory.CreateDirectory(g.DuongTep("Element/a.txt")); // a folder where the file goes: its write fails
+        Assert.Single(NutChinh(w));
+        Assert.StartsWith(Localization.Strings.HT().Split(' ')[0], w.ChuTrangThai);
+        Directory.Delete(g.DuongTep("Element/a.txt"));
+        Assert.Empty(NutChinh(w));
+        Assert.Equal(Localization.Strings.Be(), w.ChuTrangThai);
+        Assert.DoesNotContain((List<KeyValuePair<LocalizedText, LocalizedText>>)Lay(w, "LogEntries"), e => e.Key?.HasKey(Localization.Strings.JZ()) == true);
+    }
+
+    [Fact]
+    public void CuaSo_DongKhiDangCai_DungLaiRoiDong()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var w = CuaSoBan(http);
+        var choDong = false;
+        VaoGameTests.Cho(async () =>
+        {
+            w.Bam(Localization.Strings.aZ() + Localization.Strings.Bc());
+            w.Close();
+            choDong = !w.IsDisposed; // the window waits for the run to stop
+            while (!w.IsDisposed) await Task.Delay(20);
+        });
+        Assert.True(choDong);
+        Assert.Equal(0, TrangThaiCai.Doc(g.TepTrangThai).PhienBanClient); // the install did not go on
+    }
+
+    [Fact]
+    public void CuaSo_LoiApiKhiCai_HienMotLanKhiRunDung()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        using var w = CuaSoBan(http);
+        var loi = new LoiApi(Localization.Strings.aq(), 401, "het phien");
+        // What DownloadChunkAsync does on the worker thread when the key server refuses the session.
+        Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>> capNhat = (_, huy) =>
+        {
+            VaoGameTests.Goi(w, "ApplyApiResponse", loi);
+            throw new OperationCanceledException(huy);
+        };
+        var thay = VaoGameTests.Cho(() => (Task)VaoGameTests.Goi(w, "RunUpdateAsync", LocalizedText.Theo(Localization.Strings.Bc()), capNhat, (Func<KetQuaCapNhat, LocalizedText>)(_ => null), false));
+        var chu = Api.ErrorCodes.FormatError(loi.Code, loi.Message);
+        Assert.Equal(chu, w.ChuTrangThai);
+        Assert.Contains(chu, Assert.Single(thay));
+    }
+
+    [Fact]
+    public void CuaSo_MayChuCamCapNhat_NutChinhChiBao()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        using var w = CuaSoBan(http, m.U("/api/"));
+        var caiDat = Path.Combine(m.Tam, "caidat.json");
+        File.WriteAllText(caiDat, "{\"ThongBaoCam\": \"cam cap nhat\"}");
+        try
+        {
+            // The machine info each release session asks for, until the server has read its new setting.
+            var thay = VaoGameTests.Cho(async () =>
+            {
+                for (var i = 0; i < 50 && Lay(w, "noticeText") == null; i++)
+                {
+                    await (Task)VaoGameTests.Goi(w, "RefreshMachineInfoAsync", Localization.Strings.ER(), null, null, null);
+                    await Task.Delay(100);
+                }
+            });
+            Assert.Contains("cam cap nhat", Assert.Single(thay));
+            Assert.Contains("cam cap nhat", Assert.Single(NutChinh(w)));
+            Assert.False(g.CoGame);
+        }
+        finally { File.WriteAllText(caiDat, "{}"); }
+    }
+
+    [Fact]
+    public void CuaSo_NgonNguDuLieuKhac_NutChinhCaiGoiNgonNgu()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        using var w = CuaSoBan(http);
+        NutChinh(w);
+        ((TrangThaiCai)Lay(w, "InstallState")).NgonNguDangDoi = "en"; // a language switch is pending
+        var capNhat = false;
+        VaoGameTests.Cho(async () =>
+        {
+            w.Bam(Localization.Strings.aZ() + Localization.Strings.Bc());
+            capNhat = Lay(w, "StatusText") != null; // an update run, not the game
+            while (Lay(w, "StatusText") != null) await Task.Delay(20);
+        });
+        Assert.True(capNhat);
+        Assert.Null(((TrangThaiCai)Lay(w, "InstallState")).NgonNguDangDoi);
     }
 
     [Fact]

@@ -24,6 +24,7 @@ public class CuaSoChinhTests
     static string Tam() { var d = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()); Directory.CreateDirectory(d); return d; }
     static object Lay(object o, string ten) => o.GetType().GetField(ten, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
     static object Goi(object o, string ten, params object[] a) => o.GetType().GetMethod(ten, BindingFlags.NonPublic | BindingFlags.Instance, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(o, a);
+    static void Dat(object o, string ten, object v) => o.GetType().GetField(ten, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, v);
 
     // A window on an empty game root, built from the built-in layout with two unreachable servers and an English table.
     static CuaSoChinh CuaSo()
@@ -101,5 +102,62 @@ public class CuaSoChinhTests
         f.Bam(S.BA() + "1");
         Assert.Equal("m2", ((ServerEntry)Lay(f, "currentServer")).Ma);
         Assert.Empty((List<FeedItem>)Lay(f, "extraItems"));
+    }
+
+    [Fact]
+    public void DisabledButtons_DoNothing()
+    {
+        using var f = CuaSo(); // no game and no build: graphics and repair are drawn disabled
+        var mo = new List<string>();
+        using var hen = new System.Windows.Forms.Timer { Interval = 50 };
+        hen.Tick += (_, _) => { foreach (var d in Application.OpenForms.Cast<Form>().Where(d => d.Modal).ToList()) { mo.Add(d.GetType().Name); d.Close(); } };
+        hen.Start();
+        f.Bam(S.aZ() + S.bk());
+        f.Bam(S.aZ() + S.bK());
+        Assert.Empty(mo);
+    }
+
+    [Fact]
+    public void StatusAndInfoLines_ShowOverrideFullListFailureAndNetworkProbe()
+    {
+        using var f = CuaSo();
+        var hien = new Dictionary<string, string>();
+        CuaSoChinh.DialogShower = (id, chu, _, _, _) => hien[id ?? ""] = chu;
+        try
+        {
+            Dat(f, "OverrideText", LocalizedText.FromLiteral("chu ky lo han")); // as a refused signature window sets it
+            Dat(f, "NetworkChecked", true); // the probe is running
+            Goi(f, "RefreshView");
+            Assert.Equal(("chu ky lo han", S.Kf()), (hien[S.CP()], hien[S.Cp()]));
+
+            // The full list from an address that does not answer: its failure, with the error once.
+            using var http = new HttpClient();
+            var loi = Assert.ThrowsAny<Exception>(() => BoTaiGame.DocDayDu(http, new Uri("https://127.0.0.1:1/a/" + S.jK()), default).GetAwaiter().GetResult());
+            f.DatKenhThu(http, new Uri("https://127.0.0.1:1/a/"), null);
+            SolleRia.Tests.VaoGameTests.Cho(() => (Task)Goi(f, "LoadFullManifestAsync"));
+            Assert.Equal(NgonNgu.Translate(S.jL(), loi.Message), hien[S.Cp()]);
+        }
+        finally { CuaSoChinh.DialogShower = null; }
+    }
+
+    [Fact]
+    public void SkinTitleIconAndTexts_AreTheWindows()
+    {
+        var skin = Tam();
+        using (var b = new Bitmap(16, 16)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.Red); b.Save(Path.Combine(skin, "bt.png")); }
+        var gd = GoiGiaoDien.MacDinh();
+        gd.CuaSo.TieuDe = "tieu de";
+        gd.CuaSo.BieuTuong = "bt.png";
+        File.WriteAllBytes(Path.Combine(skin, S.DR()), gd.Json());
+        NgonNgu.Dat(NgonNgu.MacDinh);
+        using var f = new CuaSoChinh(ThamSo.Doc(new string[0]), new ThuMucGame(Tam()), GoiGiaoDien.DocThuMuc(skin), "x.exe", null);
+        Assert.Equal("tieu de", f.Text);
+        using var bt = f.Icon.ToBitmap();
+        Assert.Equal(Color.Red.ToArgb(), bt.GetPixel(8, 8).ToArgb());
+        // A skin applied later (a self-update's interface) is the one the texts come from.
+        var moi = GoiGiaoDien.MacDinh();
+        moi.BangChu[S.Be()] = "san sang";
+        Goi(f, "ApplyUiPackage", moi);
+        Assert.Equal("san sang", f.ChuTrangThai);
     }
 }

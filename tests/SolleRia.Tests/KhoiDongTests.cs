@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using S = Localization.Strings;
@@ -71,6 +72,30 @@ public sealed class KhoiDongTests : IDisposable
 
         Assert.Null(ThuMucGame.DuongAnToan(goc, "Data/../../x.txt"));
         Assert.Equal(Path.Combine(goc, "Data", "x.txt"), ThuMucGame.DuongAnToan(goc, "Data/x.txt"));
+    }
+
+    [Fact]
+    public void SavedLanguage_IsTheOneTheNextStartOpensIn()
+    {
+        var g = new ThuMucGame(Path.Combine(goc, "game"));
+        Directory.CreateDirectory(g.Element);
+        File.WriteAllText(Path.Combine(g.Element, "CrossFire.exe"), "");
+        var skin = Path.Combine(goc, "skin");
+        Directory.CreateDirectory(skin);
+        var gd = GoiGiaoDien.MacDinh();
+        gd.Dich["en"] = new(); // the skin offers English
+        File.WriteAllBytes(Path.Combine(skin, S.DR()), gd.Json());
+        var tt = TrangThaiCai.Doc(g.TepTrangThai);
+        tt.NgonNgu = "en"; // chosen in the window at an earlier start
+        tt.Luu();
+        using var p = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolleRia.exe")}\" {S.hU()} \"{g.Goc}\" {S.hu()} \"{skin}\"") { UseShellExecute = false });
+        // The start writes the open language into the game's language file.
+        var tep = Path.Combine(g.Element, "right-text-lang.txt");
+        for (var i = 0; i < 600 && !File.Exists(tep); i++) Thread.Sleep(50);
+        Thread.Sleep(300);
+        p.Kill();
+        p.WaitForExit();
+        Assert.Equal(CfgNgonNgu.NoiDung("en"), File.ReadAllText(tep));
     }
 
     [Theory]

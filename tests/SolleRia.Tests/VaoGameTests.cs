@@ -10,7 +10,7 @@ namespace SolleRia.Tests;
 public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
 {
     const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance;
-    static object Goi(object o, string ten, params object[] a) => o.GetType().GetMethods(F).Single(x => x.Name == ten && x.GetParameters().Length == a.Length).Invoke(o, a);
+    internal static object Goi(object o, string ten, params object[] a) => o.GetType().GetMethods(F).Single(x => x.Name == ten && x.GetParameters().Length == a.Length).Invoke(o, a);
     static void Dat(object o, string ten, object v) => o.GetType().GetField(ten, F).SetValue(o, v);
     static IEnumerable<Control> Cac(Control c) => c.Controls.Cast<Control>().SelectMany(x => Cac(x).Prepend(x));
 
@@ -39,7 +39,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
     }
 
     // Runs t, pumping the UI thread; each dialog that opens has its texts kept and its first button pressed.
-    static List<string> Cho(Func<Task> t)
+    internal static List<string> Cho(Func<Task> t)
     {
         var thay = new List<string>();
         using var hen = new System.Windows.Forms.Timer { Interval = 50 };
@@ -179,13 +179,15 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         Assert.Equal("m1", ((ServerEntry)Goi(f, "FindOwnerSource", a)).Ma);
         Assert.Equal(m.U("/va/manifest.json"), a[1]);
         Assert.Null(Goi(f, "FindOwnerSource", new Uri("https://127.0.0.1:1" + S.Bp()), null));
-        // A kept sign-in serves only its own address and only when reuse is allowed; without moi none is asked for.
+        // A kept sign-in serves only its own address; without moi none is asked for.
         var api = m.U("/api/").AbsoluteUri;
         var q = new QuaTang(api, m.Ghim());
         q.DangNhap("u", "p").Wait();
         Dat(f, "loginSession", new KeyValuePair<string, QuaTang>(api, q));
         Assert.Same(q, Goi(f, "GetSession", api, m.Ghim(), true, false));
-        Assert.Null(Goi(f, "GetSession", api, m.Ghim(), false, false));
         Assert.Null(Goi(f, "GetSession", m.U("/khac/").AbsoluteUri, m.Ghim(), true, false));
+        // The chunk key's token (FetchTokenAsync without the cached session) is asked for signed in: the
+        // stand-in's key server refuses it (403), not the sign-in (401).
+        Cho(async () => Assert.Equal(403, (await Assert.ThrowsAsync<LoiApi>(() => (Task<string>)Goi(f, "FetchTokenAsync", m.U("/api/"), m.Ghim(), "ma", false))).HttpStatus));
     }
 }
