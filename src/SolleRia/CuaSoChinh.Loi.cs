@@ -211,10 +211,24 @@ public sealed partial class CuaSoChinh : Form
 
     private void ResetState() { currentSession = null; pendingLanguage = null; launchTask = null; scrollOffset = 0; cooldownUntilTicks = rateLimitUntilTicks = 0; rateLimitMessage = null; }
 
-    private void StartSubscription() { UpdateCancellation?.Cancel(); UpdateCancellation = new CancellationTokenSource(); }
+    /// <summary>Listens to the release's event feed through the window's channel until StopSubscription cancels it.</summary>
+    private void StartSubscription()
+    {
+        UpdateCancellation?.Cancel();
+        var cts = UpdateCancellation = new CancellationTokenSource();
+        var u = KenhVa.Noi(BaseUri, CurrentBuild?.SuKien);
+        if (httpClient is { } http && u != null) SuKienMayChu.Nghe(huy => SuKienMayChu.Mo(http, u, huy), t => OnServerEvent(cts, t), noi => OnSubscriptionStatus(cts, noi), cts.Token);
+    }
     private void StopSubscription() { UpdateCancellation?.Cancel(); UpdateCancellation = null; connected = false; }
     private void OnSubscriptionStatus(CancellationTokenSource cts, bool noi) { if (cts.IsCancellationRequested) return; connected = noi; MarkDirty(); }
-    private void OnServerEvent(CancellationTokenSource cts, TinSuKien t) { if (cts.IsCancellationRequested) return; LogEntries.Add(MakePair(t.Loai, t.DuLieu)); ScheduleThrottledCheck(); MarkDirty(); }
+    /// <summary>A status document (TinTrangThai, with may_chu) becomes the shown server status; any event reloads the news.</summary>
+    private void OnServerEvent(CancellationTokenSource cts, TinSuKien t)
+    {
+        if (cts.IsCancellationRequested) return;
+        if (SuKienMayChu.DocTin<TinTrangThai>(t) is { MayChu: { } may } tt) serverState = new TrangThaiMayChu { MayChu = may, ThongBao = tt.ThongBao, ThongBaoNn = tt.ThongBaoNn };
+        ScheduleThrottledCheck();
+        MarkDirty();
+    }
     private void SyncInstalledVersion() { if (!GameFolder.CoGame && InstallState.PhienBanClient != 0) { InstallState.PhienBanClient = 0; try { InstallState.Luu(); } catch (Exception) { } } }
 
     // Launch and update path.

@@ -38,6 +38,16 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         return f;
     }
 
+    // The window on g fed the stand-in's signed release (read under the stand-in key) through DatKenhThu/DatDuLieu.
+    CuaSoChinh CoBan(ThuMucGame g, HttpClient http)
+    {
+        var f = CuaSo(g);
+        var goc = m.U("/va/manifest.json");
+        f.DatKenhThu(http, goc, m.U("/api/"));
+        f.DatDuLieu(Task.Run(() => ChuKyPhatHanh.Doc(http, goc, default)).Result, null, null);
+        return f;
+    }
+
     // Runs t, pumping the UI thread; each dialog that opens has its texts kept and its first button pressed.
     static List<string> Cho(Func<Task> t)
     {
@@ -187,5 +197,25 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         Assert.Same(q, Goi(f, "GetSession", api, m.Ghim(), true, false));
         Assert.Null(Goi(f, "GetSession", api, m.Ghim(), false, false));
         Assert.Null(Goi(f, "GetSession", m.U("/khac/").AbsoluteUri, m.Ghim(), true, false));
+    }
+
+    [Fact]
+    public void SuKien_NoiQuaKenhCuaSo_TinTrangThaiDoiTrangThaiHien()
+    {
+        using var http = m.Http();
+        using var f = CoBan(Goc(), http);
+        // A stale maintenance status shows as the feed's first row until the stand-in's status (open) arrives.
+        Dat(f, "serverState", new TrangThaiMayChu { MayChu = S.Bw() });
+        var baoTri = f.GiaoDienHienTai.Chu(S.Bw());
+        Assert.Equal(baoTri, f.TieuDeTin[0]);
+        Cho(async () =>
+        {
+            Goi(f, "StartSubscription");
+            for (var i = 0; i < 500 && (!f.SuKienDangNoi || f.TieuDeTin.Contains(baoTri)); i++) await Task.Delay(20);
+        });
+        Assert.True(f.SuKienDangNoi);
+        Assert.DoesNotContain(baoTri, f.TieuDeTin);
+        Assert.DoesNotContain(f.GetNews(), r => r.NoiDung?.Contains("may_chu") == true);
+        Goi(f, "StopSubscription");
     }
 }
