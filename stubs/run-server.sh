@@ -10,6 +10,7 @@
 #   MayChu {nhom, danh_sach: [{ten, ip, cong, so, dong_serverlist}]}  game server list in the manifest
 #   TaiKhoan {"<name>": {MatKhau, NhanVat: [{id, ten, cap, nghe}]}}   MaQua {"<code>": [{id, ten, so_luong}]}
 #   NapMo (true), AnhNen (image file), AnhNenGiay (300), ThongBaoTep (html file), NhipGiay (feed keep-alive, 15)
+#   TinGm [{tieu_de, noi_dung, mau, url}]  GM news (the feed shows them in this order)
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 dotnet build "$here/Server" -c Release -v q -nologo >&2

@@ -3,7 +3,7 @@
  * not available, so this small HTTPS server answers the launcher's requests on 127.0.0.1 from a
  * published game folder and a few settings (appsettings.json or --name value arguments): the signed
  * release manifest, the full file list, gzip files by SHA-256 (with Range), status, history, notes,
- * the event feed, the background image, machine info, file reports and the gift API. Its licence
+ * the event feed, the background image, machine info, file reports, GM news and the gift API. Its licence
  * key server always refuses. Certificates come from its own CA (stubs/make-certs.sh) and manifests
  * are signed with its own stand-in key, which the launcher's publisher key rightly refuses.
  * Wire names such as "Lk", "eU" or "gn" are the values of the launcher's Localization.Strings
@@ -235,6 +235,13 @@ app.MapPost("/api/jM", async (HttpContext h) =>
     var than = await Than(h.Request);
     Console.WriteLine("bao cao tep: " + (than.ValueKind == JsonValueKind.Undefined ? "?" : than.GetRawText()));
     return Json(new JsonObject { ["lZ"] = true });
+});
+// GM news (TinGm.DiaChi): api address + "tin-gm?nn=..&so=..", the first so messages of the settings' list TinGm.
+app.MapGet("/api/tin-gm", (int so) =>
+{
+    var tin = Cfg(cfg.GetSection("TinGm")) as JsonArray ?? [];
+    while (tin.Count > so) tin.RemoveAt(tin.Count - 1);
+    return Json(new JsonObject { ["ok"] = true, ["tin"] = tin });
 });
 // Licence key server stand-in (ApiHelpers.FetchKeyAsync): always refuses, whatever is sent.
 IResult TuChoi() => Loi(403, "Máy chủ khóa thay thế không cấp khóa.");

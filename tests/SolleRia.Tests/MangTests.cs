@@ -23,7 +23,7 @@ public sealed class MayThay : IDisposable
         File.WriteAllText(Path.Combine(Tam, "tb.html"), "<p>tb</p>");
         Chay("dotnet", "build " + Path.Combine(Repo, "stubs", "Server") + " -c Release -v q -nologo").WaitForExit();
         p = Chay("dotnet", $"{Path.Combine(Repo, "stubs/Server/bin/Release/net10.0/StandInServer.dll")} --port 0 --publish {Tam}/pub --AnhNen {Tam}/nen.png --AnhNenGiay 0 --ThongBaoTep {Tam}/tb.html"
-            + $" --DongCo:ThuMuc {Tam}/dc --DongCo:PhienBan 2 --GiaoDien:ThuMuc {Tam}/gd --GiaoDien:PhienBan 2 --NhipGiay 1 --TrangThai:thong_bao tb --TaiKhoan:u:MatKhau p --TaiKhoan:u:NhanVat:0:id 7 --MaQua:QUA1:0:id 1 --MaQua:QUA1:0:so_luong 2");
+            + $" --DongCo:ThuMuc {Tam}/dc --DongCo:PhienBan 2 --GiaoDien:ThuMuc {Tam}/gd --GiaoDien:PhienBan 2 --NhipGiay 1 --TrangThai:thong_bao tb --TaiKhoan:u:MatKhau p --TaiKhoan:u:NhanVat:0:id 7 --MaQua:QUA1:0:id 1 --MaQua:QUA1:0:so_luong 2 --TinGm:0:tieu_de gm1 --TinGm:0:url /tin/1");
         for (string d; (d = p.StandardOutput.ReadLine()) != null;)
             if (d.StartsWith("listening ")) { Goc = new Uri(d.Substring(10).Trim()); break; }
         Assert.NotNull(Goc);

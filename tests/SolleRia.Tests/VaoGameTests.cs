@@ -218,4 +218,19 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         Assert.DoesNotContain(f.GetNews(), r => r.NoiDung?.Contains("may_chu") == true);
         Goi(f, "StopSubscription");
     }
+
+    [Fact]
+    public void TinGm_TuMayThay_HienDong_BamMoLienKet()
+    {
+        using var http = m.Http();
+        using var f = CoBan(Goc(), http);
+        Cho(f.DocTinGmThu);
+        Assert.Contains("gm1", f.TieuDeTin);
+        Goi(f, "RefreshView");
+        string mo = null;
+        Game.MoTrangNhung = (u, _, _) => (mo = u.AbsoluteUri) != null;
+        try { f.Bam(S.Bb() + "0"); }
+        finally { Game.MoTrangNhung = null; }
+        Assert.Equal(m.U("/tin/1").AbsoluteUri, mo);
+    }
 }
