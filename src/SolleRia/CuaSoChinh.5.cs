@@ -180,7 +180,7 @@ public sealed partial class CuaSoChinh : Form
             }
             else
             {
-                Game.TaiThongBao(httpClient, CurrentBuild.LienKet?.ThongBao, GameFolder, UiText.MayChu.ThongBaoTep, 8);
+                Game.TaiThongBao(httpClient, GetNoticeUri()?.AbsoluteUri, GameFolder, UiText.MayChu.ThongBaoTep, 8);
             }
 
             if (generation != newsIndex)

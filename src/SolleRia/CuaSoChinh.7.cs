@@ -445,7 +445,7 @@ public sealed partial class CuaSoChinh : Form
             }
             if (CurrentBuild != null && httpClient != null)
             {
-                await Game.TaiThongBao(httpClient, CurrentBuild.LienKet?.ThongBao, GameFolder, UiText.MayChu.ThongBaoTep, 3);
+                await Game.TaiThongBao(httpClient, GetNoticeUri()?.AbsoluteUri, GameFolder, UiText.MayChu.ThongBaoTep, 3);
             }
             process = Game.VaoGame(GameFolder, UiText.MayChu.ThamSoGame);
             // Reached only when starting the process did not throw.

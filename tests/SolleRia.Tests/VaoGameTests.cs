@@ -12,6 +12,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
     const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance;
     static object Goi(object o, string ten, params object[] a) => o.GetType().GetMethods(F).Single(x => x.Name == ten && x.GetParameters().Length == a.Length).Invoke(o, a);
     static void Dat(object o, string ten, object v) => o.GetType().GetField(ten, F).SetValue(o, v);
+    static T Lay<T>(object o, string ten) => (T)o.GetType().GetField(ten, F).GetValue(o);
     static IEnumerable<Control> Cac(Control c) => c.Controls.Cast<Control>().SelectMany(x => Cac(x).Prepend(x));
 
     // A game root whose exe (Element/CrossFire.exe) is the stand-in game stubs/game-standin.sh.
@@ -232,5 +233,17 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         try { f.Bam(S.Bb() + "0"); }
         finally { Game.MoTrangNhung = null; }
         Assert.Equal(m.U("/tin/1").AbsoluteUri, mo);
+    }
+
+    [Fact]
+    public void VaoTuCuaSo_GhiTepThongBaoTuTrangMayThay()
+    {
+        var g = Goc();
+        using var http = m.Http();
+        using var f = CoBan(g, http);
+        Lay<TrangThaiCai>(f, "InstallState").PhienBanClient = Lay<ReleaseManifest>(f, "CurrentBuild").PhienBan;
+        // No key file: the launch goes past the key check and starts the stand-in game.
+        Assert.Empty(VaoTuCuaSo(f));
+        Assert.Equal("<p>tb</p>", File.ReadAllText(Path.Combine(g.Element, S.Dx())));
     }
 }
