@@ -96,6 +96,9 @@ public sealed class NhanQuaForm : HopThoaiLC {
         ClientSize = new Size(Rong, 430);
         // The background is fetched only when a ServerBackground is supplied.
         if (anhNen is not null) Load += async (_, _) => await NapAnh(anhNen);
+        // The remembered account name (saved at sign-in) fills the name box and ticks the remember box.
+        oTen.Text = trangThai.TaiKhoan ?? Localization.Strings.C();
+        nhoTen.Checked = !string.IsNullOrEmpty(trangThai.TaiKhoan);
         // Puts the cursor straight in the password box when the name field already has text.
         Shown += (_, _) => (oTen.Text.Length > 0 ? oMatKhau : oTen).Focus();
         tabChuyen.Visible = false;
@@ -288,6 +291,8 @@ public sealed class NhanQuaForm : HopThoaiLC {
     }
     private async Task NapAnh(ServerBackground anhNen) {
         ServerBackground.BackgroundResult kq;
+        // The kept image shows first, so a 304 or a still-fresh cache leaves it in place.
+        DatNenMayChu(anhNen.DocBanLuu());
         try {
             // Runs the fetch off the UI thread and keeps the task in HasBackground for outside
             // callers.

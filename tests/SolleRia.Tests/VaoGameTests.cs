@@ -49,6 +49,19 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         return f;
     }
 
+    // Opens the gift dialog from the window's button; once its background fetch has ended, lam sees it and it closes.
+    static void MoQua(CuaSoChinh f, Action<NhanQuaForm> lam)
+    {
+        var sau = 0;
+        using var hen = new System.Windows.Forms.Timer { Interval = 100 };
+        hen.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<NhanQuaForm>().FirstOrDefault(d => d.Visible) is { } d && d.HasBackground?.IsCompleted != false && ++sau == 3) { lam(d); d.Close(); }
+        };
+        hen.Start();
+        f.Bam(S.aZ() + S.bH());
+    }
+
     // Runs t, pumping the UI thread; each dialog that opens has its texts kept and its first button pressed.
     static List<string> Cho(Func<Task> t)
     {
@@ -245,5 +258,33 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         // No key file: the launch goes past the key check and starts the stand-in game.
         Assert.Empty(VaoTuCuaSo(f));
         Assert.Equal("<p>tb</p>", File.ReadAllText(Path.Combine(g.Element, S.Dx())));
+    }
+
+    [Fact]
+    public void NhanQua_LanMoThuHai_HienAnhNenDaGiu()
+    {
+        UiThread.Here();
+        using var http = m.Http();
+        using var f = CoBan(Goc(), http);
+        var nen = false;
+        MoQua(f, _ => { });
+        // The stand-in answers the second ask with 304 (AnhNenGiay 0).
+        MoQua(f, d => nen = ((HopThoaiLC)d).HasBackground);
+        Assert.True(nen);
+    }
+
+    [Fact]
+    public void NhanQua_DienTenDaNho()
+    {
+        UiThread.Here();
+        var g = Goc();
+        var tt = TrangThaiCai.Doc(g.TepTrangThai);
+        tt.TaiKhoan = "u";
+        tt.Luu();
+        using var http = m.Http();
+        using var f = CoBan(g, http);
+        (string, bool) thay = default;
+        MoQua(f, d => thay = (Lay<TextBox>(d, "oTen").Text, Lay<CheckBox>(d, "nhoTen").Checked));
+        Assert.Equal(("u", true), thay);
     }
 }
