@@ -11,6 +11,7 @@
 #   TaiKhoan {"<name>": {MatKhau, NhanVat: [{id, ten, cap, nghe}]}}   MaQua {"<code>": [{id, ten, so_luong}]}
 #   NapMo (true), AnhNen (image file), AnhNenGiay (300), ThongBaoTep (html file), NhipGiay (feed keep-alive, 15)
 #   ThongBaoCam  when set, machine info forbids updates with this notice
+#   TinGm [{tieu_de, noi_dung, mau, url}]  GM news (the feed shows them in this order)
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 dotnet build "$here/Server" -c Release -v q -nologo >&2

@@ -12,6 +12,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
     const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance;
     internal static object Goi(object o, string ten, params object[] a) => o.GetType().GetMethods(F).Single(x => x.Name == ten && x.GetParameters().Length == a.Length).Invoke(o, a);
     static void Dat(object o, string ten, object v) => o.GetType().GetField(ten, F).SetValue(o, v);
+    static T Lay<T>(object o, string ten) => (T)o.GetType().GetField(ten, F).GetValue(o);
     static IEnumerable<Control> Cac(Control c) => c.Controls.Cast<Control>().SelectMany(x => Cac(x).Prepend(x));
 
     // A game root whose exe (Element/CrossFire.exe) is the stand-in game stubs/game-standin.sh.
@@ -36,6 +37,29 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         var f = new CuaSoChinh(ThamSo.Doc(new string[0]), g, GoiGiaoDien.DocThuMuc(skin), "x.exe", null);
         _ = f.Handle;
         return f;
+    }
+
+    // The window on g fed the stand-in's signed release (read under the stand-in key) through DatKenhThu/DatDuLieu.
+    CuaSoChinh CoBan(ThuMucGame g, HttpClient http)
+    {
+        var f = CuaSo(g);
+        var goc = m.U("/va/manifest.json");
+        f.DatKenhThu(http, goc, m.U("/api/"));
+        f.DatDuLieu(Task.Run(() => ChuKyPhatHanh.Doc(http, goc, default)).Result, null, null);
+        return f;
+    }
+
+    // Opens the gift dialog from the window's button; once its background fetch has ended, lam sees it and it closes.
+    static void MoQua(CuaSoChinh f, Action<NhanQuaForm> lam)
+    {
+        var sau = 0;
+        using var hen = new System.Windows.Forms.Timer { Interval = 100 };
+        hen.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<NhanQuaForm>().FirstOrDefault(d => d.Visible) is { } d && d.HasBackground?.IsCompleted != false && ++sau == 3) { lam(d); d.Close(); }
+        };
+        hen.Start();
+        f.Bam(S.aZ() + S.bH());
     }
 
     // Runs t, pumping the UI thread; each dialog that opens has its texts kept and its first button pressed.
@@ -189,5 +213,80 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         // The chunk key's token (FetchTokenAsync without the cached session) is asked for signed in: the
         // stand-in's key server refuses it (403), not the sign-in (401).
         Cho(async () => Assert.Equal(403, (await Assert.ThrowsAsync<LoiApi>(() => (Task<string>)Goi(f, "FetchTokenAsync", m.U("/api/"), m.Ghim(), "ma", false))).HttpStatus));
+    }
+
+    [Fact]
+    public void SuKien_NoiQuaKenhCuaSo_TinTrangThaiDoiTrangThaiHien()
+    {
+        using var http = m.Http();
+        using var f = CoBan(Goc(), http);
+        // A stale maintenance status shows as the feed's first row until the stand-in's status (open) arrives.
+        Dat(f, "serverState", new TrangThaiMayChu { MayChu = S.Bw() });
+        var baoTri = f.GiaoDienHienTai.Chu(S.Bw());
+        Assert.Equal(baoTri, f.TieuDeTin[0]);
+        Cho(async () =>
+        {
+            Goi(f, "StartSubscription");
+            for (var i = 0; i < 500 && (!f.SuKienDangNoi || f.TieuDeTin.Contains(baoTri)); i++) await Task.Delay(20);
+        });
+        Assert.True(f.SuKienDangNoi);
+        Assert.DoesNotContain(baoTri, f.TieuDeTin);
+        Assert.DoesNotContain(f.GetNews(), r => r.NoiDung?.Contains("may_chu") == true);
+        Goi(f, "StopSubscription");
+    }
+
+    [Fact]
+    public void TinGm_TuMayThay_HienDong_BamMoLienKet()
+    {
+        using var http = m.Http();
+        using var f = CoBan(Goc(), http);
+        Cho(f.DocTinGmThu);
+        Assert.Contains("gm1", f.TieuDeTin);
+        Goi(f, "RefreshView");
+        string mo = null;
+        Game.MoTrangNhung = (u, _, _) => (mo = u.AbsoluteUri) != null;
+        try { f.Bam(S.Bb() + "0"); }
+        finally { Game.MoTrangNhung = null; }
+        Assert.Equal(m.U("/tin/1").AbsoluteUri, mo);
+    }
+
+    [Fact]
+    public void VaoTuCuaSo_GhiTepThongBaoTuTrangMayThay()
+    {
+        var g = Goc();
+        using var http = m.Http();
+        using var f = CoBan(g, http);
+        Lay<TrangThaiCai>(f, "InstallState").PhienBanClient = Lay<ReleaseManifest>(f, "CurrentBuild").PhienBan;
+        // No key file: the launch goes past the key check and starts the stand-in game.
+        Assert.Empty(VaoTuCuaSo(f));
+        Assert.Equal("<p>tb</p>", File.ReadAllText(Path.Combine(g.Element, S.Dx())));
+    }
+
+    [Fact]
+    public void NhanQua_LanMoThuHai_HienAnhNenDaGiu()
+    {
+        UiThread.Here();
+        using var http = m.Http();
+        using var f = CoBan(Goc(), http);
+        var nen = false;
+        MoQua(f, _ => { });
+        // The stand-in answers the second ask with 304 (AnhNenGiay 0).
+        MoQua(f, d => nen = ((HopThoaiLC)d).HasBackground);
+        Assert.True(nen);
+    }
+
+    [Fact]
+    public void NhanQua_DienTenDaNho()
+    {
+        UiThread.Here();
+        var g = Goc();
+        var tt = TrangThaiCai.Doc(g.TepTrangThai);
+        tt.TaiKhoan = "u";
+        tt.Luu();
+        using var http = m.Http();
+        using var f = CoBan(g, http);
+        (string, bool) thay = default;
+        MoQua(f, d => thay = (Lay<TextBox>(d, "oTen").Text, Lay<CheckBox>(d, "nhoTen").Checked));
+        Assert.Equal(("u", true), thay);
     }
 }
