@@ -71,20 +71,26 @@ static class ApiHelpers
 
     /// <summary>
     /// Asks the key server at api (pinned client) for the licence key of this machine, with the token
-    /// from layToken as the request's credential, and returns the reply's key. source, maMay, dongCo,
-    /// savedId and ghi are not used.
+    /// from layToken as the request's credential, and returns the reply's key. Left: savedId, which no
+    /// other request sends beside the machine code; ghi and source, since the write they stand for
+    /// (WriteKeyFile after LicenseGuard.IsFromSource, as RefreshMachineInfoAsync does) takes the
+    /// game's Element folder, which no argument names.
     /// </summary>
     internal static async Task<byte[]> DownloadUpdateAsync(HttpClient client,Uri api,Uri source,string maMay,int limit,string product,int dongCo,int build,string savedId,
         Func<Task<string>> layToken,Action<string,string> ghi,CancellationToken ct,bool force,bool skip,string path)
     {
         client.DefaultRequestHeaders.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue(Strings.lu(),await ReadTokenAsync(layToken));
-        return await FetchKeyAsync(client,api,path,build.ToString(),product,limit,force,skip,ct);
+        return await FetchKeyAsync(client,api,path,dongCo.ToString(System.Globalization.CultureInfo.InvariantCulture),product,limit,force,skip,ct,maMay,build);
     }
 
     static async Task<byte[]> FetchKeyAsync(HttpClient client,Uri uri,string path,string version,string product,int limit,
-        bool force,bool skip,CancellationToken ct)
+        bool force,bool skip,CancellationToken ct,string maMay,int build)
     {
         var payload=BuildPayload(version,product,limit,force,skip);
+        // The engine version (version), the machine code and the installed build go under the keys
+        // the session request (GameSession.BuildPayload) and the machine report send them with.
+        payload[Strings.Cq()]=maMay;
+        payload[Strings.CQ()]=build;
         // With skip the reply is not parsed and an empty array is returned; otherwise the result
         // is null when the reply has no valid key. A LoiApi with code Strings.iV() is rethrown
         // with the same code and status but a different translated message.

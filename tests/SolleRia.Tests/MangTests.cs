@@ -46,6 +46,17 @@ public sealed class MayThay : IDisposable
         try { p.Kill(); p.WaitForExit(); } catch (InvalidOperationException) { }
         Directory.Delete(Tam, true);
     }
+
+    // A handler pinned to the stand-in's CA that keeps the last request it sent, and its body.
+    public sealed class Ghi(ChungChiGhim g) : DelegatingHandler(new HttpClientHandler { ServerCertificateCustomValidationCallback = g.KiemTra })
+    {
+        public HttpRequestMessage Cuoi; public string Than;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken c)
+        {
+            (Cuoi, Than) = (r, r.Content == null ? null : System.Text.Encoding.UTF8.GetString(await r.Content.ReadAsByteArrayAsync()));
+            return await base.SendAsync(r, c);
+        }
+    }
 }
 
 public sealed class MangTests(MayThay m) : IClassFixture<MayThay>
@@ -113,11 +124,16 @@ public sealed class MangTests(MayThay m) : IClassFixture<MayThay>
     }
 
     [Fact]
-    public async Task KhoaBanQuyen_MayKhoaThayLuonTuChoi()
+    public async Task KhoaBanQuyen_GuiPhienBanMaMayVaBan_MayKhoaThayLuonTuChoi()
     {
-        using var http = m.Http();
-        var lay = typeof(ApiHelpers).GetMethod("FetchKeyAsync", BindingFlags.NonPublic | BindingFlags.Static);
-        var loi = await Assert.ThrowsAsync<LoiApi>(() => (Task<byte[]>)lay.Invoke(null, [http, m.Goc, ApiHelpers.KeyDataPath, "1", "p", 1, false, false, CancellationToken.None]));
+        var ghi = new MayThay.Ghi(m.Ghim());
+        using var http = new HttpClient(ghi);
+        // As CuaSoChinh.ValidateInstallAsync asks: key source, machine code, key-file version, engine version 3, build 7, kept id, token.
+        var loi = await Assert.ThrowsAsync<LoiApi>(() => ApiHelpers.DownloadUpdateAsync(http, m.Goc, m.U(Localization.Strings.Bp()), "may", 1, Localization.Strings.Bc(), 3, 7, "may",
+            () => Task.FromResult("ve"), LicenseGuard.WriteKeyFile, CancellationToken.None, false, true, ApiHelpers.KeyDataPath));
         Assert.Equal(403, loi.HttpStatus);
+        var than = JsonDocument.Parse(ghi.Than).RootElement;
+        Assert.Equal(("3", "may", 7), (than.GetProperty(Localization.Strings.gl()).GetString(), than.GetProperty(Localization.Strings.Cq()).GetString(), than.GetProperty(Localization.Strings.CQ()).GetInt32()));
+        Assert.Equal("ve", ghi.Cuoi.Headers.Authorization.Parameter);
     }
 }
