@@ -1,7 +1,8 @@
 /*
  * The web window's channel: it answers the requests WebNhung intercepts by sending them through a
- * client pinned to the skin's certificates (KenhVa.TaoHttp), to the allowed host only. An untrusted
- * request goes without the session headers. WindowHandle carries the web window's handle to a gate;
+ * client pinned to the skin's certificates (KenhVa.TaoHttp), to the allowed host only. A trusted
+ * request carries the session (AuthSession) headers and the gate's (GameSession) signature; an
+ * untrusted one goes without them. WindowHandle carries the web window's handle to a gate;
  * TrangThongBao styles a page in the skin's web colours.
  */
 using System.IO;
@@ -29,6 +30,15 @@ internal sealed class KenhWebGhim : IDisposable
         foreach (var h in headers)
             if (trusted || !h.Key.StartsWith("Authorization", StringComparison.OrdinalIgnoreCase))
                 if (!rq.Headers.TryAddWithoutValidation(h.Key, h.Value)) rq.Content?.Headers.TryAddWithoutValidation(h.Key, h.Value);
+        // A trusted request gets the session headers (a top-level one whatever its method) and,
+        // inside the gate's origin, waits its turn and is signed; an untrusted one gets neither.
+        if (trusted && AuthSession.ShouldSendHeaders(u, method, top, headers.FirstOrDefault(h => h.Key.Equals("Sec-Fetch-Site", StringComparison.OrdinalIgnoreCase)).Value, Session))
+            await AuthSession.AddAuthHeadersAsync(rq, Session);
+        if (trusted && Checker != null && Checker.IsAllowedOrigin(u))
+        {
+            await Checker.ThrottleAsync(u, huy);
+            await Checker.SignRequestAsync(rq, huy);
+        }
         using var rs = await http.SendAsync(rq, huy);
         var tieuDe = string.Join("\r\n", rs.Headers.Concat(rs.Content.Headers).Select(h => h.Key + ": " + string.Join(",", h.Value)));
         return new TraLoi { Than = await rs.Content.ReadAsByteArrayAsync(), StatusCode = (int)rs.StatusCode, ReasonPhrase = rs.ReasonPhrase, TieuDe = tieuDe, FileName = rs.Content.Headers.ContentDisposition?.FileName };

@@ -146,12 +146,19 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         Assert.False(lan2.Result);
     }
 
+    // A gate whose session comes from the stand-in's /phien-thu.
+    async Task<GameSession> Cong(HttpClient http)
+    {
+        var phien = new GameSession("b1", "127.0.0.1", ct => QuaTang.GoiApi(http, HttpMethod.Post, m.U("/phien-thu").AbsoluteUri, new Dictionary<string, object>(), null, ct)) { VpnCheck = () => Task.FromResult(false) };
+        Assert.True(await phien.BeginRefresh());
+        return phien;
+    }
+
     [Fact]
     public async Task PhienKy_MayThayKiemChuKy()
     {
         using var http = m.Http();
-        var phien = new GameSession("b1", "127.0.0.1", ct => QuaTang.GoiApi(http, HttpMethod.Post, m.U("/phien-thu").AbsoluteUri, new Dictionary<string, object>(), null, ct)) { VpnCheck = () => Task.FromResult(false) };
-        Assert.True(await phien.BeginRefresh());
+        var phien = await Cong(http);
         async Task<int> Gui(string duong, bool ky, string sau = null)
         {
             using var yc = new HttpRequestMessage(HttpMethod.Get, m.U(duong));
@@ -163,6 +170,24 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         Assert.Equal(200, await Gui("/ky-thu?a=1", true));
         Assert.Equal(401, await Gui("/ky-thu?a=1", false));
         Assert.Equal(401, await Gui("/ky-thu?a=1", true, "/ky-thu?a=2"));
+    }
+
+    [Fact]
+    public async Task KenhWeb_TinCayCoPhienVaChuKy_KhongTinThiKhong()
+    {
+        using var http = m.Http();
+        var cong = await Cong(http);
+        cong.AllowedOrigin = m.Goc.GetLeftPart(UriPartial.Authority);
+        var ghi = new MayThay.Ghi(m.Ghim());
+        var may = new string('a', 64);
+        // What WebNhung sets on its channel: the API session's endpoint and, once the browser is ready, the gate.
+        using var kenh = new KenhWebGhim(m.Ghim(), "127.0.0.1") { Session = new AuthSession.AuthEndpoint(m.U("/ky-thu"), may), Checker = cong };
+        typeof(KenhWebGhim).GetField("http", F).SetValue(kenh, new HttpClient(ghi));
+        async Task<int> Gui(bool tin) => (await kenh.Send(m.U("/ky-thu?a=1"), "GET", [], null, default, tin, true)).StatusCode;
+        Assert.Equal(200, await Gui(true)); // signed: the stand-in checks the signature
+        Assert.Equal(may, ghi.Cuoi.Headers.GetValues(S.Lo()).Single());
+        Assert.Equal(401, await Gui(false));
+        Assert.False(ghi.Cuoi.Headers.Contains(S.Lo()));
     }
 
     [Fact]
