@@ -1057,7 +1057,7 @@ public sealed partial class BoCapNhat
     /// <summary>
     /// The item's hash-named gzip in the download folder: kept when KiemGz accepts it, else fetched
     /// from m.Tai beside the manifest into a temporary file that replaces it once it checks out.
-    /// dem adds the bytes to the progress.
+    /// dem adds the bytes to the progress; only those read from the network count as fetched.
     /// </summary>
     private async Task<string> DownloadGzAsync(MucTai m, CancellationToken huy, bool dem)
     {
@@ -1066,7 +1066,8 @@ public sealed partial class BoCapNhat
         Directory.CreateDirectory(game.ThuMucTai);
         var tam = gz + ".tam";
         await Downloader.DownloadAsync(http, KenhVa.Noi(manifestUri, m.Tai), tam, GetPackedSize(m), connectionGate, Downloader.MaxSegments, SoLanThu, 1000,
-            TaiCoGioiHan.GioiHan(GetPackedSize(m), TaiCoGioiHan.TepGameToiDa), n => { Interlocked.Add(ref downloadedBytes, n); if (dem) Interlocked.Add(ref doneBytes, n); }, huy).ConfigureAwait(false);
+            TaiCoGioiHan.GioiHan(GetPackedSize(m), TaiCoGioiHan.TepGameToiDa), n => { if (dem) Interlocked.Add(ref doneBytes, n); }, huy,
+            onMang: n => Interlocked.Add(ref downloadedBytes, n)).ConfigureAwait(false);
         if (!KiemGz(tam, m)) { File.Delete(tam); throw new InvalidDataException(m.Ten); }
         if (File.Exists(gz)) File.Delete(gz);
         File.Move(tam, gz);

@@ -3,7 +3,8 @@
  * parallel. DownloadAsync decides whether to split. It uses HoTro to check for range support, then
  * runs one TaiDoan per part. TaiDoan resumes from whatever is already on disk, retries, and
  * enforces size limits. All parts share the ketNoi semaphore and report byte deltas through
- * onByte. The finished bytes are joined into a temporary file, checked against the expected size,
+ * onByte (the kept part of a resumed file included), and the bytes read from the network through
+ * onMang. The finished bytes are joined into a temporary file, checked against the expected size,
  * and only then moved over the target.
  */
 using System.Net;
@@ -34,7 +35,7 @@ public static class Downloader
     public static async Task DownloadAsync(HttpClient http, Uri u, string tepDich, long kichNen,
         SemaphoreSlim ketNoi, int soDaiToiDa, int soLanThu, int choThuMs, long tranKichThuoc,
         Action<long> onByte, CancellationToken huy,
-        long nguongChia = NguongChia, long daiMuc = SegmentSize)
+        long nguongChia = NguongChia, long daiMuc = SegmentSize, Action<long> onMang = null)
     {
         int soDoan = 1;
         // Splitting needs a known size at or above the threshold and more than one allowed part;
@@ -48,7 +49,7 @@ public static class Downloader
         if (soDoan <= 1)
         {
             // 1 luồng: tải vào tệp tạm rồi đổi TÊN 1 lần -> file đích luôn là bản HOÀN CHỈNH
-            await TaiDoan(http, u, tepDich + Localization.Strings.Mg(), 0, -1, soLanThu, choThuMs, tranKichThuoc, onByte, ketNoi, huy, kichNen).ConfigureAwait(false);
+            await TaiDoan(http, u, tepDich + Localization.Strings.Mg(), 0, -1, soLanThu, choThuMs, tranKichThuoc, onByte, ketNoi, huy, kichNen, onMang).ConfigureAwait(false);
             long kd = new FileInfo(tepDich + Localization.Strings.Mg()).Length;
             // A short temp file is kept, so the next call resumes it instead of starting over.
             if (kichNen > 0 && kd != kichNen)   // sai kích thước → KHÔNG đổi tên; lớn hơn thì xóa tệp tạm
@@ -71,7 +72,7 @@ public static class Downloader
             // Each part has its own file, indexed by i. A later call with the same target finds it
             // and resumes from its length.
             string chung = tepDich + Localization.Strings.Mh() + i;
-            tasks[i] = TaiDoan(http, u, chung, tu, den, soLanThu, choThuMs, tranKichThuoc, onByte, ketNoi, huy);
+            tasks[i] = TaiDoan(http, u, chung, tu, den, soLanThu, choThuMs, tranKichThuoc, onByte, ketNoi, huy, 0, onMang);
         }
         // If any part fails, its exception surfaces here and the part files stay on disk for a
         // later resume.
@@ -124,7 +125,7 @@ public static class Downloader
     // ketNoi: semaphore giới hạn số HTTP GET đồng thời
     // tranKich: giới hạn kích thước khi không biết điểm kết thúc của đoạn
     private static async Task TaiDoan(HttpClient c, Uri u, string dich, long bat, long ket, int soLanThu, int choThuMs, long tranKich,
-        Action<long> onByte, SemaphoreSlim ketNoi, CancellationToken huy, long kichKyVong = 0)
+        Action<long> onByte, SemaphoreSlim ketNoi, CancellationToken huy, long kichKyVong = 0, Action<long> onMang = null)
     {
         // Expected length of this part. For example, bat = 4 and ket = 7 gives 4; with no end and
         // no kichKyVong it is -1 (unknown).
@@ -199,6 +200,7 @@ public static class Downloader
                             throw new InvalidDataException(NgonNgu.Translate(Localization.Strings.Mk()));
                         await fs.WriteAsync(m, 0, doc, huy).ConfigureAwait(false);
                         onByte(doc);
+                        onMang?.Invoke(doc);
                         kichHienTai += doc;
                         cts.CancelAfter(TimeSpan.FromSeconds(30));
                     }

@@ -205,6 +205,22 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
     }
 
     [Fact]
+    public async Task TaiTiep_KetQuaChiDemByteTaiQuaMang()
+    {
+        Ban(1, Ban1);
+        using var http = m.Http();
+        var a = (await ChuKyPhatHanh.Doc(http, m.U("/ban/"), default)).Tep.First(x => x.DuongDan == "Element/a.txt");
+        // An earlier run stopped after 10 bytes of a.txt's gzip (BoCapNhat.DownloadGzAsync's one-stream temp file).
+        var nen = await (await http.GetAsync(m.U(a.Tai))).Content.ReadAsByteArrayAsync();
+        Directory.CreateDirectory(g.ThuMucTai);
+        File.WriteAllBytes(Path.Combine(g.ThuMucTai, a.Sha256 + Localization.Strings.LG() + ".tam" + Localization.Strings.Mg()), nen.Take(10).ToArray());
+        var (kq, _, _) = await CapNhat(http);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        // Everything fetched for an empty root is the full list's files; the kept 10 bytes were not fetched again.
+        Assert.Equal((await BoTaiGame.DocDayDu(http, m.U("/bo-cai"), default)).Tep.Sum(t => t.KichThuocNen) - 10, kq.ByteTai);
+    }
+
+    [Fact]
     public async Task TaiGame_DayDuTuMayChu_CaiTepGameVaMid_TienDoToiCuaSo()
     {
         Ban(1, new() { ["game/Element/b.txt"] = Encoding.ASCII.GetBytes("b 1"), ["mid/c.txt"] = Encoding.ASCII.GetBytes("c 1") });
