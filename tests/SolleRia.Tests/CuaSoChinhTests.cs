@@ -68,6 +68,39 @@ public class CuaSoChinhTests
         Assert.NotNull(khoa);
     }
 
+    // The built launcher (the test project copies it beside itself), started under Mono in thuMuc.
+    static System.Diagnostics.Process Launcher(string exe, string thuMuc, params string[] a)
+    {
+        var i = new System.Diagnostics.ProcessStartInfo("mono", string.Join(" ", a.Prepend(exe).Select(x => "\"" + x + "\""))) { UseShellExecute = false, WorkingDirectory = thuMuc };
+        i.EnvironmentVariables["MONO_IOMAP"] = "all";
+        return System.Diagnostics.Process.Start(i);
+    }
+
+    // Waits up to 60 s for a top-level window with this title on the display (xwininfo, x11-utils).
+    static bool WindowShown(string ten)
+    {
+        for (var dongHo = System.Diagnostics.Stopwatch.StartNew(); dongHo.ElapsedMilliseconds < 60000; Thread.Sleep(500))
+        {
+            using var x = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xwininfo", "-root -children") { UseShellExecute = false, RedirectStandardOutput = true });
+            if (x.StandardOutput.ReadToEnd().Contains("\"" + ten + "\"")) return true;
+        }
+        return false;
+    }
+
+    [Fact]
+    public void LauncherOutsideGameRoot_HandsOffToItsCopyInGameLC_WhichOpensTheWindow()
+    {
+        var d = Tam();
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "SolleRia.exe"), Path.Combine(d, "SolleRia.exe"));
+        Directory.CreateDirectory(Path.Combine(d, "GameLC")); // the game folder is there, so no question is asked
+        using (var dau = Launcher(Path.Combine(d, "SolleRia.exe"), d)) Assert.True(dau.WaitForExit(60000) && dau.ExitCode == 1);
+        // The copy runs from GameLC alone, takes that folder as its root and opens the main window.
+        var ban = Path.Combine(d, "GameLC", "SolleRia.exe");
+        var sao = System.Diagnostics.Process.GetProcesses().Where(p => File.Exists($"/proc/{p.Id}/cmdline") && File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(ban)).ToList();
+        try { Assert.True(WindowShown(S.CR()) && sao.Single().HasExited == false); }
+        finally { foreach (var p in sao) p.Kill(); }
+    }
+
     [Fact]
     public void Window_LaysOutRegions_ClickRunsHandler()
     {
