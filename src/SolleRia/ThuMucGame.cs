@@ -21,9 +21,9 @@ namespace SolleRia
 
         public ThuMucGame(string goc)
         {
-            // Goc is kept as a full path with no trailing backslash, which the case-insensitive
-            // comparison in LaThuMucGoc relies on.
-            Goc = Path.GetFullPath(goc).TrimEnd('\\');
+            // Goc is kept as a full path with no trailing separator, which the case-insensitive
+            // comparison in LaThuMucGoc and the per-root lock names rely on.
+            Goc = Path.GetFullPath(goc).TrimEnd('\\', '/');
         }
 
         public string Element => Path.Combine(Goc, "Element");
@@ -55,7 +55,7 @@ namespace SolleRia
                             string noi = File.ReadAllText(tep).Trim();
                             // An empty marker never matches, and the stored path is normalized the
                             // same way as Goc before the comparison.
-                            la = noi.Length > 0 && string.Equals(Path.GetFullPath(noi).TrimEnd('\\'), Goc, StringComparison.OrdinalIgnoreCase);
+                            la = noi.Length > 0 && string.Equals(Path.GetFullPath(noi).TrimEnd('\\', '/'), Goc, StringComparison.OrdinalIgnoreCase);
                         }
                     }
                     catch (Exception) { }

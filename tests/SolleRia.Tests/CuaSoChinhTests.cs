@@ -87,6 +87,14 @@ public class CuaSoChinhTests
         return false;
     }
 
+    static string Root()
+    {
+        var goc = Tam();
+        Directory.CreateDirectory(Path.Combine(goc, "Element"));
+        File.WriteAllText(Path.Combine(goc, "Element", "CrossFire.exe"), "");
+        return goc;
+    }
+
     [Fact]
     public void LauncherOutsideGameRoot_HandsOffToItsCopyInGameLC_WhichOpensTheWindow()
     {
@@ -99,6 +107,16 @@ public class CuaSoChinhTests
         var sao = System.Diagnostics.Process.GetProcesses().Where(p => File.Exists($"/proc/{p.Id}/cmdline") && File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(ban)).ToList();
         try { Assert.True(WindowShown(S.CR()) && sao.Single().HasExited == false); }
         finally { foreach (var p in sao) p.Kill(); }
+    }
+
+    [Fact]
+    public void SecondLauncherOnRootWithTrailingSlash_IsRefused()
+    {
+        var goc = Root();
+        using var dau = Launcher(Path.Combine(AppContext.BaseDirectory, "SolleRia.exe"), goc, S.hU(), goc);
+        using var sau = WindowShown(S.CR()) ? Launcher(Path.Combine(AppContext.BaseDirectory, "SolleRia.exe"), goc, S.hU(), goc + "/") : null;
+        try { Assert.True(sau != null && WindowShown("Manh Bang")); } // Main's refusal
+        finally { sau?.Kill(); dau.Kill(); }
     }
 
     [Fact]
