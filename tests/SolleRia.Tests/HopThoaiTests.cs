@@ -101,6 +101,8 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
         var g = new ThuMucGame(Tam());
         var tep = GraphicsConfig.TepGame(g);
         Directory.CreateDirectory(Path.GetDirectoryName(tep));
+        Directory.CreateDirectory(g.Element);
+        File.WriteAllText(g.ExeGame, ""); // the button is on only with a game in the folder
         var gbk = Encoding.GetEncoding(936);
         // The full-screen box is off (stored inverted), so saving a resolution asks nothing.
         File.WriteAllBytes(tep, gbk.GetBytes($"[k]\r\nten=\u4e2d\u6587\r\n[{S.fM()}]\r\n{S.Gc()}=1\r\n{S.fm()}=1280\r\n{S.fN()}=800\r\n"));
