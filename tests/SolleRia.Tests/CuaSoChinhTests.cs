@@ -209,6 +209,7 @@ public class CuaSoChinhTests
         var moi = GoiGiaoDien.MacDinh();
         moi.BangChu[S.Be()] = "san sang";
         Goi(f, "ApplyUiPackage", moi);
-        Assert.Equal("san sang", f.ChuTrangThai);
+        try { Assert.Equal("san sang", f.ChuTrangThai); }
+        finally { NgonNgu.GoiHien = null; }
     }
 }
