@@ -147,7 +147,7 @@ namespace Api
         /// Injectable millisecond clock. Every age, backoff and remaining-time check reads it, so
         /// replacing it moves all of them together.
         /// </summary>
-        internal Func<long> Clock = () => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+        internal Func<long> Clock = () => Environment.TickCount64;
 
         internal static readonly string[] UpdatePaths = new string[2]
         {

@@ -15,7 +15,7 @@ namespace Api
     internal sealed class RateLimiter(int count, long windowMs, Func<long> clock)
     {
         private readonly Queue<long> turns = new();
-        private readonly Func<long> now = clock ?? (() => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000));
+        private readonly Func<long> now = clock ?? (() => Environment.TickCount64);
 
         internal async Task WaitTurnAsync(CancellationToken ct)
         {

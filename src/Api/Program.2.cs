@@ -39,7 +39,8 @@ using var mutex=new Mutex(false,mutexName);bool acquired;try{acquired=mutex.Wait
 bool mono=Type.GetType(@"Mono.Runtime")!=null;using var lockFile=mono&&acquired?LockFile(mutexName,options.SauTuCapNhat?20000:0):null;if(mono&&lockFile==null)acquired=false;
 if(!acquired){MessageBox.Show(NgonNgu.Chu(@"He thong khong chap nhan vao voi ngan"),@"Manh Bang",MessageBoxButtons.OK,MessageBoxIcon.Information);return 2;}
 // Every step from here runs inside the try, so the finally releases the mutex even when startup
-// throws. The earlier early return happens before ownership and so never releases.
+// throws. The earlier early return, when the mutex or (under Mono) the file lock was refused,
+// releases nothing.
 try{TuCapNhat.DonDongCoNhieuTep(baseDir);TuCapNhat.DonBanCu(baseDir,context.GameFolder.ThuMucLauncher);TuCapNhat.DonBanSaoCu(exePath);
 // The language is set again after the skin loads, because CuaSoChinh.NgonNguLucMo combines the
 // saved state with the skin.
@@ -61,15 +62,15 @@ internal static string GetGameFolder(GoiGiaoDien skin,string baseDir){string? fo
 internal static bool IsOtherVersion(string? expected,string? actual,bool whenUnknown){if(string.IsNullOrEmpty(expected))return false;if(string.IsNullOrEmpty(actual))return whenUnknown;return !string.Equals(expected,actual,StringComparison.OrdinalIgnoreCase);}
 static bool IsOtherBundle(string gameRoot,string exePath)=>IsOtherVersion(GoiGiaoDien.DocBoCuaExe(exePath),GoiGiaoDien.DocBoThuMuc(Path.Combine(gameRoot,@"src",@"out")),false);
 /// <summary>
-/// Sizes are compared before hashing, so files of different length are never read. Any I/O error
-/// counts as "not equal".
-/// </summary>
-/// <summary>
 /// Mono's named mutexes are seen by their own process only, so there the same name also takes a
 /// byte lock on a file in the temp folder, which holds across processes. Null when another process
 /// still holds it after waitMs.
 /// </summary>
 internal static FileStream? LockFile(string name,int waitMs){var file=new FileStream(Path.Combine(Path.GetTempPath(),name+@".lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.ReadWrite);for(var clock=Stopwatch.StartNew();;Thread.Sleep(200)){try{file.Lock(0,1);return file;}catch(IOException)when(clock.ElapsedMilliseconds<waitMs){}catch(IOException){file.Dispose();return null;}}}
+/// <summary>
+/// Sizes are compared before hashing, so files of different length are never read. Any I/O error
+/// counts as "not equal".
+/// </summary>
 static bool FilesEqual(string first,string second){try{if(new FileInfo(first).Length!=new FileInfo(second).Length)return false;using var firstStream=new FileStream(first,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);using var secondStream=new FileStream(second,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);return SHA256.HashData(firstStream).AsSpan().SequenceEqual(SHA256.HashData(secondStream));}catch(Exception){return false;}}
 /// <summary>
 /// A missing target is copied fresh, and an identical one is kept. A differing target is replaced
@@ -92,7 +93,7 @@ if(!Directory.Exists(gameFolder)&&File.Exists(savedRootFile)){savedRoot=File.Rea
 // When the game folder exists, or the user confirms, a copy of the launcher is started there and
 // null is returned, so Main exits with 1.
 NgonNgu.Dat(skin.NgonNguDau());NgonNgu.GoiHien=skin;if(Directory.Exists(gameFolder)||HopThoaiLC.Hoi(null,skin,skin.Chu(@"Giao dien {0} bao game dong goi bo co ten thu muc khac.",skin.Chu(@"Mac dinh")),skin.Chu(@"Launcher o:{0}{0}{1}{0}{0}Xac nhan chon thu muc goc khi tim thay.",searchDir,Path.GetFileName(gameFolder)))){StartLauncherCopy(gameFolder,exePath,options,launcherFile,bundle);return null;}
-using var dlg=new FolderBrowserDialog{Description=NgonNgu.Chu(@"Khong tim thay muc game goc"),ShowNewFolderButton=true};
+using var dlg=new FolderBrowserDialog{Description=NgonNgu.Chu(@"Khong tim thay muc game goc")};
 // The dialog repeats until it is cancelled. A real root is saved, and a failed save is ignored. A
 // folder that only accepts a launcher starts a copy there. Any other choice shows a warning and
 // reopens the dialog.

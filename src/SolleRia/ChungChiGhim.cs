@@ -134,8 +134,8 @@ namespace SolleRia
         /// <summary>Kiểm tra tên máy chủ khớp với chứng chỉ (SAN, cho phép wildcard và CN).</summary>
         public static bool DungTen(X509Certificate2 may, string host)
         {
-            // A null or malformed host makes MatchesHostname throw ArgumentException, which is
-            // reported as no match.
+            // A null host gives no match; an ArgumentException from reading the name is reported
+            // as no match.
             try { string ten = may.GetNameInfo(X509NameType.DnsName, false); int d = host?.IndexOf('.') ?? -1; return host != null && (string.Equals(ten, host, StringComparison.OrdinalIgnoreCase) || ten != null && ten.StartsWith("*.") && d > 0 && string.Equals(ten.Substring(1), host.Substring(d), StringComparison.OrdinalIgnoreCase)); }
             catch (ArgumentException) { return false; }
         }

@@ -429,7 +429,7 @@ public sealed partial class CuaSoChinh : Form
                 new Rectangle(khung.X + 12, khung.Y + 38, khung.Width - 24, 24), Strings.CT(), null, true, Strings.Cj());
             return;
         }
-        // Selection comes from SelectServer and is compared by reference in each row.
+        // Selection comes from PickServer and is compared by reference in each row.
         Server dangChon = PickServer(CurrentBuild.MayChu);
         int cao = (int)Math.Max(24, coChu * 2.1f);
         for (int y = khung.Y + 38, i = 0; i < may.Count && y + cao <= khung.Bottom - 4; i++, y += cao)

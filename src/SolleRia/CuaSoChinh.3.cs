@@ -194,8 +194,9 @@ public sealed partial class CuaSoChinh : Form
 
     /// <summary>
     /// Polls every 120 ms, or sooner when the check finishes, and passes a never-decreasing value
-    /// to a. For example, readings of 40, 35 and 50 pass 40, 40 and 50. Any failure returns false,
-    /// and the finally block resets pendingTask and fallbackProgress either way.
+    /// to SetFileCheckProgress. For example, readings of 40, 35 and 50 pass 40, 40 and 50. Any
+    /// failure returns false, and the finally block resets pendingTask and fallbackProgress either
+    /// way.
     /// </summary>
     private async Task<bool> RunQuickCheckAsync(KiemTepGame checker)
     {

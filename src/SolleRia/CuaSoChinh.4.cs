@@ -119,7 +119,7 @@ namespace SolleRia
                 }
 
                 // The ticket is written only when the server the request went to passes
-                // IsOnWhitelist.
+                // LicenseGuard.IsFromSource.
                 if (info != null && !string.IsNullOrWhiteSpace(info.Ticket) && LicenseGuard.IsFromSource(Path.Combine(GameFolder.Element, Localization.Strings.H()), serverUri))
                     LicenseGuard.WriteKeyFile(GameFolder.Element, info.Ticket.Trim());
                 if (info != null && info.CamCapNhat)

@@ -329,7 +329,7 @@ public sealed partial class CuaSoChinh : Form
         {
             if (reports.Count > 0)
             {
-                // Up to 12 job ids are listed, plus a suffix when there are more.
+                // Up to 12 file paths are listed, plus a suffix when there are more.
                 LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()),
                                           LocalizedText.Theo(Strings.jV(),
                                                    Timestamp(), reports.Count,
@@ -356,7 +356,8 @@ public sealed partial class CuaSoChinh : Form
             RetryCount = mismatched.Count;
             await RunUpdateAsync(LocalizedText.Theo(Strings.jW()), async (progress, token) =>
             {
-                var updater = new BoCapNhat(GameFolder, httpClient, BaseUri) { XinKhoa = DownloadChunkAsync }; updater.TienDo += progress;
+                var updater = new BoCapNhat(GameFolder, httpClient, BaseUri) { XinKhoa = DownloadChunkAsync };
+                updater.TienDo += progress;
                 // The lambda stores its result in this outer variable, which is checked after
                 // RunUpdateAsync returns.
                 result = await updater.SuaTep(build, state, mismatched, token);

@@ -121,7 +121,7 @@ public sealed partial class CuaSoChinh : Form
                 keyData = await ApiHelpers.DownloadUpdateAsync(client, chainTask.abl, source, chainTask.abm, version, Strings.Bc(), InstallState.DongCo, GetInstalledBuild(), ReadSavedId(), chainTask.A, LicenseGuard.WriteKeyFile, CancellationToken.None, false, true, entry.DuongKhoa);
             }
             // Set only on success. PrepareGameAsync compares it with the current server's
-            // MaHieuLuc to decide whether to call DownloadAsync again.
+            // MaHieuLuc to decide whether to call RefreshMachineInfoAsync again.
             pendingLanguage = entry.MaHieuLuc;
             return true;
         }
@@ -346,7 +346,7 @@ public sealed partial class CuaSoChinh : Form
             return;
         }
         // Read once and reused for the warning dialog, the blocked-launch dialog and the final
-        // call to A.
+        // call to WatchEarlyExitAsync.
         int? policyState = WindowsChanGame.DocSac();
         if (WindowsChanGame.CanBaoTruoc(policyState))
         {
@@ -463,9 +463,9 @@ public sealed partial class CuaSoChinh : Form
             HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Kd()), ErrorCodes.FormatError(Strings.KT(), Strings.Kt(), ex));
             return;
         }
-        // The window is minimised before awaiting A. If A returns true, the window stays open and
-        // minimised. Otherwise it closes when the interface settings ask for that and it has not
-        // been disposed in the meantime.
+        // The window is minimised before awaiting WatchEarlyExitAsync. If it returns true, the
+        // window stays open and minimised. Otherwise it closes when the interface settings ask for
+        // that and it has not been disposed in the meantime.
         WindowState = FormWindowState.Minimized;
         if (await WatchEarlyExitAsync(process, policyState))
         {

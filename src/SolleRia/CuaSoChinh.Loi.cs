@@ -2,7 +2,7 @@
  * Core of the main window: the state the other parts read and write, the constructor, the layered
  * style and timers, mouse dispatch over the keys the drawing code records in hitRegions, the
  * language menu and the session queue that runs ReleaseSession for the selected server one at a
- * time. Steps of the launch and update paths that a later issue fills are kept thin here.
+ * time, and the small steps of the launch and update paths that the other parts call.
  */
 using System.Drawing;
 using System.Globalization;
@@ -38,7 +38,9 @@ public sealed partial class CuaSoChinh : Form
     private readonly Dictionary<string, Font> fontCache = new();
     private TienDo progress;
     private double fallbackProgress = -1d;
-    private bool HasDownload, IsUpdating, NetworkChecked, NetworkBlocked, IsRetrying, IsClosing, isRefreshing, isBusy, isFinished, isPaused, cancelRequested, checkScheduled, connected, hasPendingUpdate, PendingRefresh;
+    private bool HasDownload, IsUpdating, NetworkChecked, NetworkBlocked, IsRetrying, IsClosing;
+    private bool isRefreshing, isBusy, isFinished, isPaused, cancelRequested, checkScheduled;
+    private bool connected, hasPendingUpdate, PendingRefresh;
     private KetQuaThuMang networkResult;
     private CancellationTokenSource Cancellation, UpdateCancellation, operationCancel, loadCancel = new();
     private int newsIndex, contentHeight, RetryCount, GianTinGmMs = 30000;
@@ -57,10 +59,14 @@ public sealed partial class CuaSoChinh : Form
 
     public CuaSoChinh(ThamSo thamSo, ThuMucGame game, GoiGiaoDien goi, string exePath, List<string> notes)
     {
-        launchSettings = thamSo; GameFolder = game; UiText = goi; LauncherPath = exePath;
+        launchSettings = thamSo;
+        GameFolder = game;
+        UiText = goi;
+        LauncherPath = exePath;
         InstallState = TrangThaiCai.Doc(game.TepTrangThai);
         foreach (var n in notes ?? new List<string>()) LogEntries.Add(MakePair(null, n));
-        FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen;
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.CenterScreen;
         Text = goi.Chu(goi.CuaSo?.TieuDe ?? Strings.CR());
         // The skin's icon (DungTuSkinGoc makes one from the button image), else the built-in one.
         Icon = goi.Anh(goi.CuaSo?.BieuTuong) is { } bieuTuong ? Icon.FromHandle(bieuTuong.GetHicon()) : AppIcon.LoadIcon();
@@ -90,15 +96,54 @@ public sealed partial class CuaSoChinh : Form
         Cancellation.Cancel();
     }
 
-    protected override void OnFormClosed(FormClosedEventArgs e) { refreshTimer.Stop(); animationTimer.Stop(); StopSubscription(); loadCancel.Cancel(); base.OnFormClosed(e); }
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        refreshTimer.Stop();
+        animationTimer.Stop();
+        StopSubscription();
+        loadCancel.Cancel();
+        base.OnFormClosed(e);
+    }
 
     /// <summary>Redraws now on the UI thread; from another thread it only marks the view dirty.</summary>
-    private void RefreshView() { if (InvokeRequired) { MarkDirty(); return; } isRefreshing = false; SaveScreenshot(); }
+    private void RefreshView()
+    {
+        if (InvokeRequired)
+        {
+            MarkDirty();
+            return;
+        }
+        isRefreshing = false;
+        SaveScreenshot();
+    }
 
-    private string KeyAt(Point p) { var q = new Point((int)(p.X / scale), (int)(p.Y / scale)); for (int i = hitRegions.Count - 1; i >= 0; i--) if (hitRegions[i].Key.Contains(q)) return hitRegions[i].Value; return null; }
+    /// <summary>The hit key at p, the last one recorded winning where regions overlap.</summary>
+    private string KeyAt(Point p)
+    {
+        var q = new Point((int)(p.X / scale), (int)(p.Y / scale));
+        for (int i = hitRegions.Count - 1; i >= 0; i--)
+            if (hitRegions[i].Key.Contains(q))
+                return hitRegions[i].Value;
+        return null;
+    }
 
-    protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); var k = KeyAt(e.Location); if (k != focusedKey) { focusedKey = k; Cursor = k == null || k == Strings.ay() ? Cursors.Default : Cursors.Hand; MarkDirty(); } }
-    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); focusedKey = null; MarkDirty(); }
+    protected override void OnMouseMove(MouseEventArgs e)
+    {
+        base.OnMouseMove(e);
+        var k = KeyAt(e.Location);
+        if (k == focusedKey)
+            return;
+        focusedKey = k;
+        Cursor = k == null || k == Strings.ay() ? Cursors.Default : Cursors.Hand;
+        MarkDirty();
+    }
+
+    protected override void OnMouseLeave(EventArgs e)
+    {
+        base.OnMouseLeave(e);
+        focusedKey = null;
+        MarkDirty();
+    }
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
@@ -111,8 +156,14 @@ public sealed partial class CuaSoChinh : Form
     protected override void OnMouseUp(MouseEventArgs e)
     {
         base.OnMouseUp(e);
-        var k = pressedKey; pressedKey = null; MarkDirty();
-        if (k != null && k == KeyAt(e.Location)) { PlaySound(); Bam(k); }
+        var k = pressedKey;
+        pressedKey = null;
+        MarkDirty();
+        if (k != null && k == KeyAt(e.Location))
+        {
+            PlaySound();
+            Bam(k);
+        }
     }
 
     protected override void OnMouseWheel(MouseEventArgs e)
@@ -180,8 +231,21 @@ public sealed partial class CuaSoChinh : Form
     /// <summary>Runs ReleaseSession after any earlier one; a stale run stops at its generation check.</summary>
     private async Task ProcessQueueAsync()
     {
-        var truoc = queue; var xong = new TaskCompletionSource<bool>(); queue = xong.Task;
-        try { await truoc; await ReleaseSession(); } catch (Exception) { } finally { xong.SetResult(true); }
+        var truoc = queue;
+        var xong = new TaskCompletionSource<bool>();
+        queue = xong.Task;
+        try
+        {
+            await truoc;
+            await ReleaseSession();
+        }
+        catch (Exception)
+        {
+        }
+        finally
+        {
+            xong.SetResult(true);
+        }
     }
 
     private ButtonState State => StatusText != null ? ButtonState.Slot0 : CurrentBuild == null ? ButtonState.Slot1
@@ -210,8 +274,18 @@ public sealed partial class CuaSoChinh : Form
     private string GetMachineCode() => MachineId.GetOrCreateMachineId(InstallState);
     private string ReadSavedId() => InstallState.MaMay;
     private LocalizedText DeletedFilesText(KetQuaCapNhat kq) => kq.DaXoa > 0 ? LocalizedText.FromParts(Strings.BK(), kq.DaXoa) : Strings.C();
-    private static KetQuaCapNhat DeduplicateErrors(KetQuaCapNhat kq) { var d = kq.Loi.Distinct().ToList(); kq.Loi.Clear(); kq.Loi.AddRange(d); return kq; }
-    private void AddFileEntries(UpdateHelper.ScanResult kq) { foreach (var l in kq.cgu) LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()), l)); }
+    private static KetQuaCapNhat DeduplicateErrors(KetQuaCapNhat kq)
+    {
+        var d = kq.Loi.Distinct().ToList();
+        kq.Loi.Clear();
+        kq.Loi.AddRange(d);
+        return kq;
+    }
+    private void AddFileEntries(UpdateHelper.ScanResult kq)
+    {
+        foreach (var l in kq.cgu)
+            LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()), l));
+    }
     private string GhiCfgNgonNgu() { return CfgNgonNgu.WriteElementFile(GameFolder, NgonNgu.Hien) ? NgonNgu.Hien : null; }
     private void ShowStatusDialog() => HopThoaiLC.Bao(this, UiText, Text, noticeText?.ToString());
     private void ShowCooldownDialog() => HopThoaiLC.Bao(this, UiText, Text, UiText.Chu(Strings.aU()));
@@ -221,7 +295,17 @@ public sealed partial class CuaSoChinh : Form
         noticeText = LocalizedText.FromParts(ma);
         ShowStatusDialog();
     }
-    private void ApplyUiPackage(GoiGiaoDien g) { if (g == null) return; UiText = g; NgonNgu.GoiHien = g; backBuffer = null; fontCache.Clear(); RefreshView(); }
+    /// <summary>A new skin (a self-update's interface) becomes the window's and the one texts are read from.</summary>
+    private void ApplyUiPackage(GoiGiaoDien g)
+    {
+        if (g == null)
+            return;
+        UiText = g;
+        NgonNgu.GoiHien = g;
+        backBuffer = null;
+        fontCache.Clear();
+        RefreshView();
+    }
     /// <summary>The network probe for the info line: its title while it runs, then the result it logged.</summary>
     private LocalizedText NetworkText()
     {
@@ -233,11 +317,20 @@ public sealed partial class CuaSoChinh : Form
     private void RefreshIfDue()
     {
         if (!PendingRefresh || StatusText != null || IsDisposed) return;
-        PendingRefresh = false; LastRefreshUtc = DateTime.UtcNow;
+        PendingRefresh = false;
+        LastRefreshUtc = DateTime.UtcNow;
         RefreshServerStatusAsync();
     }
 
-    private void ResetState() { currentSession = null; pendingLanguage = null; launchTask = null; scrollOffset = 0; cooldownUntilTicks = rateLimitUntilTicks = 0; rateLimitMessage = null; }
+    private void ResetState()
+    {
+        currentSession = null;
+        pendingLanguage = null;
+        launchTask = null;
+        scrollOffset = 0;
+        cooldownUntilTicks = rateLimitUntilTicks = 0;
+        rateLimitMessage = null;
+    }
 
     /// <summary>Listens to the release's event feed through the window's channel until StopSubscription cancels it.</summary>
     private void StartSubscription()
@@ -245,24 +338,59 @@ public sealed partial class CuaSoChinh : Form
         UpdateCancellation?.Cancel();
         var cts = UpdateCancellation = new CancellationTokenSource();
         var u = KenhVa.Noi(BaseUri, CurrentBuild?.SuKien);
-        if (httpClient is { } http && u != null) SuKienMayChu.Nghe(huy => SuKienMayChu.Mo(http, u, huy), t => OnServerEvent(cts, t), noi => OnSubscriptionStatus(cts, noi), cts.Token);
+        if (httpClient is { } http && u != null)
+            SuKienMayChu.Nghe(huy => SuKienMayChu.Mo(http, u, huy), t => OnServerEvent(cts, t), noi => OnSubscriptionStatus(cts, noi), cts.Token);
     }
-    private void StopSubscription() { UpdateCancellation?.Cancel(); UpdateCancellation = null; connected = false; }
-    private void OnSubscriptionStatus(CancellationTokenSource cts, bool noi) { if (cts.IsCancellationRequested) return; connected = noi; MarkDirty(); }
+    private void StopSubscription()
+    {
+        UpdateCancellation?.Cancel();
+        UpdateCancellation = null;
+        connected = false;
+    }
+    private void OnSubscriptionStatus(CancellationTokenSource cts, bool noi)
+    {
+        if (cts.IsCancellationRequested)
+            return;
+        connected = noi;
+        MarkDirty();
+    }
     /// <summary>A status document (TinTrangThai, with may_chu) becomes the shown server status; any event reloads the news.</summary>
     private void OnServerEvent(CancellationTokenSource cts, TinSuKien t)
     {
-        if (cts.IsCancellationRequested) return;
-        if (SuKienMayChu.DocTin<TinTrangThai>(t) is { MayChu: { } may } tt) serverState = new TrangThaiMayChu { MayChu = may, ThongBao = tt.ThongBao, ThongBaoNn = tt.ThongBaoNn };
+        if (cts.IsCancellationRequested)
+            return;
+        if (SuKienMayChu.DocTin<TinTrangThai>(t) is { MayChu: { } may } tt)
+            serverState = new TrangThaiMayChu { MayChu = may, ThongBao = tt.ThongBao, ThongBaoNn = tt.ThongBaoNn };
         ScheduleThrottledCheck();
         MarkDirty();
     }
-    private void SyncInstalledVersion() { if (!GameFolder.CoGame && InstallState.PhienBanClient != 0) { InstallState.PhienBanClient = 0; try { InstallState.Luu(); } catch (Exception) { } } }
+    /// <summary>With no game in the folder, the recorded installed build goes back to 0.</summary>
+    private void SyncInstalledVersion()
+    {
+        if (GameFolder.CoGame || InstallState.PhienBanClient == 0)
+            return;
+        InstallState.PhienBanClient = 0;
+        try
+        {
+            InstallState.Luu();
+        }
+        catch (Exception)
+        {
+        }
+    }
 
     // Launch and update path.
-    private void TryStartUpdate() { if (CurrentBuild != null) RunUpdateAsync(LocalizedText.Theo(Strings.Bc()), RunUpdateAsync, BuildResultText, false); }
+    private void TryStartUpdate()
+    {
+        if (CurrentBuild != null)
+            RunUpdateAsync(LocalizedText.Theo(Strings.Bc()), RunUpdateAsync, BuildResultText, false);
+    }
     private LocalizedText BuildUpdateNotice(KetQuaCapNhat kq) => BuildResultText(kq);
-    private void ShowWindowsChanGame(uint ma, int? sac, string khoa) { if (HopThoaiLC.Hoi(this, UiText, UiText.Chu(khoa), UiText.Chu(khoa, ma, sac))) WindowsChanGame.OpenSettingsPage(); }
+    private void ShowWindowsChanGame(uint ma, int? sac, string khoa)
+    {
+        if (HopThoaiLC.Hoi(this, UiText, UiText.Chu(khoa), UiText.Chu(khoa, ma, sac)))
+            WindowsChanGame.OpenSettingsPage();
+    }
     private void HandleApiError(LoiApi loi) => HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.aN()), ErrorCodes.FormatError(loi.Code, loi.Message));
     /// <summary>Keeps the error for RunUpdateAsync, which shows it once when the run ends cancelled (called off the UI thread).</summary>
     private void ApplyApiResponse(LoiApi loi) => errorText = ErrorCodes.FormatError(loi.Code, loi.Message);
@@ -284,7 +412,11 @@ public sealed partial class CuaSoChinh : Form
         if (!moi) return null;
         var q = new QuaTang(diaChi, ghim);
         using (var f = new DangNhapForm(UiText, q, InstallState)) f.ShowDialog(this);
-        if (!q.DaDangNhap) { q.Dispose(); return null; }
+        if (!q.DaDangNhap)
+        {
+            q.Dispose();
+            return null;
+        }
         loginSession = new(diaChi, q);
         return q;
     }
@@ -293,9 +425,11 @@ public sealed partial class CuaSoChinh : Form
     {
         foreach (var m in UiText.MayChu.CacMay())
             if (Uri.TryCreate(m.Manifest, UriKind.Absolute, out chu) && LicenseGuard.CungNguon(chu, nguon)) return m;
-        chu = null; return null;
+        chu = null;
+        return null;
     }
-    private bool OpenWebFilter(Uri u) => Game.ChoPhepWeb(u, Game.MayChoPhep);
+    /// <summary>Opens a link of the gift dialog when its host is an allowed one.</summary>
+    private bool OpenWebFilter(string url, string tieuDe) => Uri.TryCreate(url, UriKind.Absolute, out var u) && Game.ChoPhepWeb(u, Game.MayChoPhep) && Game.MoWeb(url, tieuDe, false);
 
     /// <summary>The release server that the game's chosen-server file names, else the first.</summary>
     private Server PickServer(PhanMayChu ds)

@@ -55,7 +55,7 @@ namespace SolleRia
             // they are disposed in reverse order: the form, then the background, then the gifts.
             using (QuaTang gifts = new QuaTang(apiAddress, pins))
             using (ServerBackground background = backgroundUri == null ? null : new ServerBackground(backgroundUri, pins, GameFolder.DuLieu))
-            using (NhanQuaForm form = new NhanQuaForm(UiText, gifts, InstallState, background, topUpUri == null ? null : new TopUpPage(topUpUri), (u, t) => Uri.TryCreate(u, UriKind.Absolute, out var d) && OpenWebFilter(d) && Game.MoWeb(u, t, false)))
+            using (NhanQuaForm form = new NhanQuaForm(UiText, gifts, InstallState, background, topUpUri == null ? null : new TopUpPage(topUpUri), OpenWebFilter))
             {
                 form.ShowDialog(this);
             }
@@ -400,7 +400,7 @@ namespace SolleRia
             networkResult = null;
             NetworkChecked = false;
             NetworkBlocked = false;
-            // ConnectAsync must get the client held before the reset, so it is called before
+            // DisposeClientWhenIdle must get the client held before the reset, so it is called before
             // httpClient is set to null.
             DisposeClientWhenIdle(httpClient);
             httpClient = null;

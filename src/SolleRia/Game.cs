@@ -49,12 +49,12 @@ public static class Game
     {
         var dong = (chu ?? "").Replace("\r\n", "\n").Split('\n').ToList();
         if (dong.Count > 0 && dong[dong.Count - 1].Length == 0) dong.RemoveAt(dong.Count - 1);
-        int dau = dong.FindIndex(d => d.Trim().Equals("[" + muc + "]", StringComparison.OrdinalIgnoreCase));
-        if (dau < 0) { dong.Add("[" + muc + "]"); dau = dong.Count - 1; }
+        int dau = dong.FindIndex(d => d.Trim().Equals(Localization.Strings.fn() + muc + Localization.Strings.fO(), StringComparison.OrdinalIgnoreCase));
+        if (dau < 0) { dong.Add(Localization.Strings.fn() + muc + Localization.Strings.fO()); dau = dong.Count - 1; }
         foreach (var kv in khoa)
         {
             int cuoi = dau + 1;
-            while (cuoi < dong.Count && !dong[cuoi].TrimStart().StartsWith("[")) cuoi++;
+            while (cuoi < dong.Count && !dong[cuoi].TrimStart().StartsWith(Localization.Strings.fn())) cuoi++;
             int i = dong.FindIndex(dau + 1, cuoi - dau - 1, d => d.Split('=')[0].Trim().Equals(kv.Key, StringComparison.OrdinalIgnoreCase));
             if (i >= 0) dong[i] = kv.Key + "=" + kv.Value; else dong.Insert(cuoi, kv.Key + "=" + kv.Value);
         }

@@ -25,7 +25,7 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
     }
 
     // A PCK archive whose entries e0.txt, e1.txt... hold the given texts, stored raw.
-    static byte[] Goi(string[] muc)
+    internal static byte[] Goi(string[] muc)
     {
         var du = muc.Select(Encoding.ASCII.GetBytes).ToArray();
         var ms = new MemoryStream(); ms.Write(new byte[12], 0, 12);
@@ -64,20 +64,6 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         ["Element/CrossFire.exe"] = Encoding.ASCII.GetBytes("exe 1"), ["Element/a.txt"] = Encoding.ASCII.GetBytes("a 1"),
         ["Element/goi.Eu"] = new[] { "muc zero 1", "muc one 1" },
     };
-
-    [Fact]
-    public async Task CaiVaoGocRong_TaiDuTep_TienDoToiCuaSo()
-    {
-        Ban(1, Ban1);
-        using var http = m.Http();
-        var (kq, bv, tt) = await CapNhat(http);
-        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
-        Assert.True(g.CoGame);
-        Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
-        Assert.Equal("muc one 1", Muc("Element/goi.Eu", 1));
-        Assert.Equal(bv.PhienBan, TrangThaiCai.Doc(g.TepTrangThai).PhienBanClient);
-        Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0);
-    }
 
     // A window on g with the stand-in's signed release and API address api, as the release session hands them over.
     CuaSoChinh CuaSoBan(HttpClient http, Uri api = null)
@@ -118,6 +104,9 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         }
         Assert.True(w.NutChinhBat);
         Assert.True(g.CoGame);
+        Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        Assert.Equal("muc one 1", Muc("Element/goi.Eu", 1));
+        Assert.Equal(1, TrangThaiCai.Doc(g.TepTrangThai).PhienBanClient);
         Assert.Contains(daThay, t => t.TongByte > 0);
         Assert.Contains(ketQua, w.ChuThongTin);
     }

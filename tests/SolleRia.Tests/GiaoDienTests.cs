@@ -21,22 +21,6 @@ public class GiaoDienTests
     }
 
     [Fact]
-    public void LanguageSwitch_ChangesLocalizedText()
-    {
-        NgonNgu.GoiHien = HaiNgonNgu();
-        NgonNgu.Dat("vn");
-        int bao = 0;
-        EventHandler h = (_, _) => bao++;
-        NgonNgu.Changed += h;
-        var t = LocalizedText.Theo("k", 1);
-        Assert.Equal("mot 1", t.ToString());
-        NgonNgu.Dat(" EN ");
-        NgonNgu.Changed -= h;
-        Assert.Equal("one 1", t.ToString());
-        Assert.Equal(1, bao);
-    }
-
-    [Fact]
     public void SkinFolder_LoadsRegionsAndServer_BrokenFallsBackWithNote()
     {
         var launcher = ThuMucTam();

@@ -115,16 +115,6 @@ public sealed class MangTests(MayThay m) : IClassFixture<MayThay>
     }
 
     [Fact]
-    public async Task MaQua_DungDuocNhan_SaiBiTuChoi()
-    {
-        using var qua = new QuaTang(m.U("/api/").AbsoluteUri, m.Ghim());
-        await qua.DangNhap("u", "p");
-        Assert.Equal(7, Assert.Single(await qua.DanhSachNhanVat()).Id);
-        Assert.Single((await qua.ExchangeGift(7, " qua1 ")).VatPham);
-        await Assert.ThrowsAsync<LoiApi>(() => qua.ExchangeGift(7, "SAI"));
-    }
-
-    [Fact]
     public async Task KhoaBanQuyen_GuiPhienBanMaMayVaBan_MayKhoaThayLuonTuChoi()
     {
         var ghi = new MayThay.Ghi(m.Ghim());

@@ -15,33 +15,24 @@ public sealed class PckTests : IDisposable
     public PckTests() { Directory.CreateDirectory(dir); pck = Path.Combine(dir, "gfx.pck"); }
     public void Dispose() { PckArchive.ClearCache(); Directory.Delete(dir, true); }
 
-    // Prefix, one raw entry at 12, one framed index record, 280-byte footer; the last `duoi`
-    // bytes of the cluster go to a second part when duoi > 0.
+    // The archive of CapNhatTests.Goi with one raw entry (e0.txt); the last `duoi` bytes of the
+    // cluster go to a second part when duoi > 0.
     byte[] TaoGoi(int duoi = 0)
     {
-        var hdr = new byte[PckArchive.EntryHeaderSize];
-        Encoding.ASCII.GetBytes("a.txt").CopyTo(hdr, 0);
-        WriteUInt32(hdr, 260, 12); WriteUInt32(hdr, 264, (uint)Cu.Length); WriteUInt32(hdr, 268, (uint)Cu.Length);
-        byte[] rec = Frame(hdr);
-        int idx = 12 + Cu.Length, f = idx + rec.Length, total = f + PckArchive.FooterSize;
-        var b = new byte[total];
-        WriteUInt32(b, 0, PckArchive.MagicHeader); WriteUInt32(b, 4, (uint)total);
-        Cu.CopyTo(b, 12); rec.CopyTo(b, idx);
-        WriteUInt32(b, f, PckArchive.FooterMagic); WriteUInt32(b, f + 8, (uint)idx ^ PckArchive.OffsetKey);
-        WriteUInt32(b, f + 268, PckArchive.TrailerMagic); WriteUInt32(b, f + 272, 1); WriteUInt32(b, f + 276, PckArchive.Version);
-        File.WriteAllBytes(pck, b.Take(total - duoi).ToArray());
-        if (duoi > 0) File.WriteAllBytes(Phan2, b.Skip(total - duoi).ToArray());
+        var b = CapNhatTests.Goi(new[] { Encoding.ASCII.GetString(Cu) });
+        File.WriteAllBytes(pck, b.Take(b.Length - duoi).ToArray());
+        if (duoi > 0) File.WriteAllBytes(Phan2, b.Skip(b.Length - duoi).ToArray());
         return b;
     }
 
     string Phan2 => Path.ChangeExtension(pck, null) + Localization.Strings.c();
     static Dictionary<string, byte[]> Thay(params string[] keys) => keys.ToDictionary(k => k, _ => Moi);
-    byte[] Doc() { var g = PckArchive.Open(pck); return g.DocKiem(g.Find("a.txt")); }
+    byte[] Doc() { var g = PckArchive.Open(pck); return g.DocKiem(g.Find("e0.txt")); }
 
     void GhiDo(int buoc)
     {
         FaultHook = b => b == buoc;
-        try { Assert.ThrowsAny<Exception>(() => Write(pck, Thay("a.txt"))); }
+        try { Assert.ThrowsAny<Exception>(() => Write(pck, Thay("e0.txt"))); }
         finally { FaultHook = null; }
         Assert.True(HasJournal(pck));
     }
@@ -58,8 +49,8 @@ public sealed class PckTests : IDisposable
         Assert.Equal(truoc, File.ReadAllBytes(pck));
         Assert.False(HasJournal(pck));
 
-        var kq = Write(pck, Thay("a.txt"));
-        Assert.Equal(new[] { "a.txt" }, kq.DaThay);
+        var kq = Write(pck, Thay("e0.txt"));
+        Assert.Equal(new[] { "e0.txt" }, kq.DaThay);
         Assert.Equal(Moi, Doc());
         Assert.False(HasJournal(pck));
     }
@@ -100,7 +91,7 @@ public sealed class PckTests : IDisposable
     public void TwoSpellingsOfOneEntry_AreRefusedBeforeAnythingIsWritten()
     {
         byte[] b = TaoGoi();
-        Assert.Throws<ArgumentException>(() => Write(pck, Thay("a.txt", "/A.TXT")));
+        Assert.Throws<ArgumentException>(() => Write(pck, Thay("e0.txt", "/E0.TXT")));
         Assert.Equal(b, File.ReadAllBytes(pck));
         Assert.False(HasJournal(pck));
     }
