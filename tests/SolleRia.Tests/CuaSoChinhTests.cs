@@ -70,7 +70,7 @@ public class CuaSoChinhTests
     }
 
     // The built launcher (the test project copies it beside itself), started under Mono in thuMuc.
-    static System.Diagnostics.Process Launcher(string exe, string thuMuc, params string[] a)
+    internal static System.Diagnostics.Process Launcher(string exe, string thuMuc, params string[] a)
     {
         var i = new System.Diagnostics.ProcessStartInfo("mono", string.Join(" ", a.Prepend(exe).Select(x => "\"" + x + "\""))) { UseShellExecute = false, WorkingDirectory = thuMuc };
         i.EnvironmentVariables["MONO_IOMAP"] = "all";

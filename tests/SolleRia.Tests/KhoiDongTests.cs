@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using S = Localization.Strings;
@@ -88,7 +87,7 @@ public sealed class KhoiDongTests : IDisposable
         var tt = TrangThaiCai.Doc(g.TepTrangThai);
         tt.NgonNgu = "en"; // chosen in the window at an earlier start
         tt.Luu();
-        using var p = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolleRia.exe")}\" {S.hU()} \"{g.Goc}\" {S.hu()} \"{skin}\"") { UseShellExecute = false });
+        using var p = global::CuaSoChinhTests.Launcher(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolleRia.exe"), goc, S.hU(), g.Goc, S.hu(), skin);
         // The start writes the open language into the game's language file.
         var tep = Path.Combine(g.Element, "right-text-lang.txt");
         for (var i = 0; i < 600 && !File.Exists(tep); i++) Thread.Sleep(50);
