@@ -36,7 +36,7 @@
  *   eE()  returns "game" : BoCapNhat.KiemHopLe takes loose files only of this type, and
  *         ResolveRemoteItemsAsync feeds it the full list's files, whose type BoTaiGame.KiemHopLe
  *         requires to be "game" (a join with that literal).
- *   EZ()  returns "Element/" : the prefix of archives and checked files (BoCapNhat.KiemHopLe,
+ *   EZ()  returns "Element/" : the prefix of archives and checked files (BoCapNhat.KiemHopLe, BoTaiGame.KiemHopLe,
  *         KiemTepGame) that LicenseGuard puts before names of files in ThuMucGame.Element, whose
  *         journals BoCapNhat.KhoiPhucGoiDo looks for there.
  *   ea() "*" + GhiPckNoi.DuoiNhatKy, q() GhiPckNoi.DuoiNhatKy : KhoiPhucGoiDo searches Element with

@@ -123,8 +123,9 @@ public sealed class BoTaiGame
     /// <summary>
     /// Returns null for a valid entry and a translated message otherwise. The hash must be 64
     /// characters, Tai must be set and must resolve against the manifest URL. LaPck entries are
-    /// judged by BoCapNhat. All others must be of type "game", lie under game/ or mid/, and be
-    /// accepted by DuongTep.
+    /// judged by BoCapNhat. All others must be of type "game", lie under game/, mid/ or the
+    /// release's own Strings.EZ() folder (the paths BoCapNhat.ResolveRemoteItemsAsync takes from
+    /// the same list), and be accepted by DuongTep.
     /// </summary>
     public string KiemHopLe(MucTai m)
     {
@@ -136,7 +137,8 @@ public sealed class BoTaiGame
             return NgonNgu.Translate("Loại gói không hỗ trợ cho game: {0}.", m.Loai);
         string dd = (m.DuongDan ?? "").Replace('\\', '/');
         if (!dd.StartsWith("game/", StringComparison.OrdinalIgnoreCase)
-            && !dd.StartsWith("mid/", StringComparison.OrdinalIgnoreCase))
+            && !dd.StartsWith("mid/", StringComparison.OrdinalIgnoreCase)
+            && !dd.StartsWith(Localization.Strings.EZ(), StringComparison.OrdinalIgnoreCase))
             return NgonNgu.Translate("Gói game phải nằm trong thư mục game/ hoặc mid/.");
         if (gameDir.DuongTep(dd) == null) return NgonNgu.Translate("Đường dẫn vượt cửa an toàn.");
         return null;

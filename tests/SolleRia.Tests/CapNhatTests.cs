@@ -323,18 +323,24 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
     }
 
     [Fact]
-    public async Task TaiGame_DayDuTuMayChu_CaiTepGameVaMid_TienDoToiCuaSo()
+    public void NutSua_DayDuTuMayChu_TraLaiTepHongVaThieu()
     {
-        Ban(1, new() { ["game/Element/b.txt"] = Encoding.ASCII.GetBytes("b 1"), ["mid/c.txt"] = Encoding.ASCII.GetBytes("c 1") });
+        UiThread.Here();
+        Ban(1, Ban1);
         using var http = m.Http();
-        // As CuaSoChinh.RepairWorkflow.a with the plan from LoadFullManifestAsync, progress to the window's callback.
-        var dd = await BoTaiGame.DocDayDu(http, m.U("/bo-cai"), default);
-        var bo = new BoTaiGame(g, http, m.U("/bo-cai"));
-        bo.TienDo += tienDo.Add;
-        var kq = (await bo.Chay(dd, CheDoTai.Cai, default)).Key;
-        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
-        Assert.Equal(("b 1", "c 1"), (File.ReadAllText(g.DuongTep("game/Element/b.txt")), File.ReadAllText(g.DuongTep("mid/c.txt"))));
-        Assert.Contains(tienDo, t => t.LaTai && t.TongByte > 0 && t.DaByte == t.TongByte);
+        Task.Run(() => CapNhat(http)).GetAwaiter().GetResult();
+        File.WriteAllText(g.DuongTep("Element/a.txt"), "a X");
+        File.Delete(g.DuongTep("Element/goi.Eu"));
+        using var w = CuaSoBan(http);
+        // The repair button, its first choice (repair through BoTaiGame with the full list), until that run ends.
+        VaoGameTests.Cho(async () =>
+        {
+            w.Bam(Localization.Strings.aZ() + Localization.Strings.bK());
+            while (Lay(w, "StatusText") == null && !File.Exists(g.DuongTep("Element/goi.Eu"))) await Task.Delay(20);
+            while (Lay(w, "StatusText") != null) await Task.Delay(20);
+        });
+        Assert.Equal("a 1", File.ReadAllText(g.DuongTep("Element/a.txt")));
+        Assert.Equal("muc one 1", Muc("Element/goi.Eu", 1));
     }
 
     [Fact]
