@@ -92,7 +92,7 @@ string savedRootFile=Path.Combine(Environment.GetFolderPath(Environment.SpecialF
 if(!Directory.Exists(gameFolder)&&File.Exists(savedRootFile)){savedRoot=File.ReadAllText(savedRootFile).Trim();if(ThuMucGame.LaGoc(savedRoot))return savedRoot;}
 // When the game folder exists, or the user confirms, a copy of the launcher is started there and
 // null is returned, so Main exits with 1.
-NgonNgu.Dat(skin.NgonNguDau());NgonNgu.GoiHien=skin;if(Directory.Exists(gameFolder)||HopThoaiLC.Hoi(null,skin,skin.Chu(@"Giao dien {0} bao game dong goi bo co ten thu muc khac.",skin.Chu(@"Mac dinh")),skin.Chu(@"Launcher o:{0}{0}{1}{0}{0}Xac nhan chon thu muc goc khi tim thay.",searchDir,Path.GetFileName(gameFolder)))){StartLauncherCopy(gameFolder,exePath,options,launcherFile,bundle);return null;}
+NgonNgu.Dat(skin.NgonNguDau());NgonNgu.GoiHien=skin;if(Directory.Exists(gameFolder)||HopThoaiLC.Hoi(null,skin,skin.Chu(@"Giao dien {0} bao game dong goi bo co ten thu muc khac.",skin.Chu(@"Mac dinh")),skin.Chu(@"Launcher o:{0}{0}{1}{0}{0}Xac nhan chon thu muc goc khi tim thay.",Environment.NewLine,searchDir,Path.GetFileName(gameFolder)))){StartLauncherCopy(gameFolder,exePath,options,launcherFile,bundle);return null;}
 using var dlg=new FolderBrowserDialog{Description=NgonNgu.Chu(@"Khong tim thay muc game goc")};
 // The dialog repeats until it is cancelled. A real root is saved, and a failed save is ignored. A
 // folder that only accepts a launcher starts a copy there. Any other choice shows a warning and
@@ -110,12 +110,12 @@ static bool StartLauncherCopy(string targetDir,string exePath,ThamSo options,str
 /// message or the text read through the native call, and Main treats any non-null result as "do not
 /// embed".
 /// </summary>
-internal static string? GetWebViewVersion(){try{IntPtr module=GetModuleHandle(@"getauth.dll");IntPtr proc,text,extra;string? version;if(module==IntPtr.Zero||GetProcAddress(module,@"GetAuthNodeVer3")==IntPtr.Zero){using var userKey=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer");using var machineKey=Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer");return userKey!=null&&machineKey!=null?@"Game yeu cau browser OCX/COM. Launcher chi dung WebView2, khong tu tai ActiveX.":null;}proc=GetProcAddress(module,@"RaiseException");if(proc==IntPtr.Zero)return @"Game yeu cau browser OCX/COM. Launcher chi dung WebView2, khong tu tai ActiveX.";Marshal.GetDelegateForFunctionPointer<NativeQueryDelegate>(proc)(out text,out extra);version=text==IntPtr.Zero?null:Marshal.PtrToStringAnsi(text);return string.IsNullOrWhiteSpace(version)?@"Game yeu cau browser OCX/COM. Launcher chi dung WebView2, khong tu tai ActiveX.":version;}catch(Exception){return null;}}
+internal static string? GetWebViewVersion(){try{IntPtr module=GetModuleHandle(@"getauth.dll");IntPtr proc,text,extra;string? version;if(module==IntPtr.Zero||GetProcAddress(module,@"GetAuthNodeVer3")==IntPtr.Zero){using var userKey=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer");using var machineKey=Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer");return userKey!=null&&machineKey!=null?@"Game yeu cau browser OCX/COM. Launcher chi dung WebView2, khong tu tai ActiveX.":null;}proc=GetProcAddress(module,@"GetAuthNodeVer3");if(proc==IntPtr.Zero)return @"Game yeu cau browser OCX/COM. Launcher chi dung WebView2, khong tu tai ActiveX.";Marshal.GetDelegateForFunctionPointer<NativeQueryDelegate>(proc)(out text,out extra);version=text==IntPtr.Zero?null:Marshal.PtrToStringAnsi(text);return string.IsNullOrWhiteSpace(version)?@"Game yeu cau browser OCX/COM. Launcher chi dung WebView2, khong tu tai ActiveX.":version;}catch(Exception){return null;}}
 /// <summary>
-/// Tries rundll32 with the URL as its argument first, then shell execution. It returns false only
-/// when both fail to start.
+/// Tries rundll32 with url.dll's FileProtocolHandler and the URL first, then shell execution. It
+/// returns false only when both fail to start.
 /// </summary>
-static bool OpenExternal(Uri link){string url=link.AbsoluteUri;try{Process.Start(new ProcessStartInfo(@"rundll32.exe"){UseShellExecute=false,ArgumentList={url}});return true;}catch(Exception){}try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});return true;}catch(Exception){return false;}}
+static bool OpenExternal(Uri link){string url=link.AbsoluteUri;try{Process.Start(new ProcessStartInfo(@"rundll32.exe"){UseShellExecute=false,ArgumentList={@"url.dll,FileProtocolHandler",url}});return true;}catch(Exception){}try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});return true;}catch(Exception){return false;}}
 /// <summary>
 /// An exception from the WebView2 runtime query counts as "not available".
 /// </summary>

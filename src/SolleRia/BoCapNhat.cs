@@ -332,6 +332,7 @@ public sealed partial class BoCapNhat
     /// </summary>
     private async Task<KetQuaCapNhat> RunUpdateAsync(ReleaseManifest banVa, TrangThaiCai statusInfo, List<MucTai> items, List<MucXoa> removeItems, CancellationToken cancel, bool updateClient)
     {
+        Interlocked.Exchange(ref downloadedBytes, 0);
         var dataLanguage = banVa.NgonNguDuLieu;
         var allFiles = banVa.Tep;
         var save = CfgNgonNgu.NhoBang(banVa, statusInfo);

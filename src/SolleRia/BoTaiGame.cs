@@ -350,6 +350,7 @@ public sealed class BoTaiGame
                         finally { tram.Release(kichThuoc); }
                     }
                     catch (OperationCanceledException) when (huy.IsCancellationRequested) { throw; }
+                    catch (GameDangMoException) { throw; }
                     catch (KhoMatException ex)
                     {
                         // Other groups still run to the end; the flag turns the failure into a

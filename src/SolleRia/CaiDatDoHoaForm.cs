@@ -168,15 +168,17 @@ public sealed class CaiDatDoHoaForm : HopThoaiLC
         if (_resolutionBox.SelectedIndex > 0)
         {
             var phan = _resolutionBox.SelectedItem!.ToString()!.Split('×');
-            _settings.Rong = int.Parse(phan[0].Trim());
-            _settings.Height = int.Parse(phan[1].Trim());
+            int rong = int.Parse(phan[0].Trim());
+            int cao = int.Parse(phan[1].Trim());
             var manHinh = Screen.PrimaryScreen!.Bounds.Size;
             // With that checkbox ticked, a size whose width or height reaches the primary screen
             // asks first. On a 1920×1080 screen, 1920×1080 asks and 1600×900 does not. Declining
-            // returns with the dialog still open.
-            if (_checkBoxes[Localization.Strings.fl()].Checked && (_settings.Rong >= manHinh.Width || _settings.Height >= manHinh.Height))
+            // returns with the dialog still open and the stored resolution unchanged.
+            if (_checkBoxes[Localization.Strings.fl()].Checked && (rong >= manHinh.Width || cao >= manHinh.Height))
                 if (!Hoi(this, UiPackage, UiPackage.Chu(Localization.Strings.Jw()), UiPackage.Chu(Localization.Strings.JX(), manHinh.Width, manHinh.Height)))
                     return;
+            _settings.Rong = rong;
+            _settings.Height = cao;
         }
         try { GraphicsConfig.Save(_gameFolder, _settings); }
         catch (Exception e) { Bao(this, UiPackage, UiPackage.Chu(Localization.Strings.Jx()), global::Api.ErrorCodes.FormatError(Localization.Strings.JY(), Localization.Strings.Jy(), e)); return; }

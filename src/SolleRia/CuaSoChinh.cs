@@ -79,6 +79,8 @@ namespace SolleRia
                 // default of false.
                 menu.Items.Add(link.Name ?? link.Url, null, (sender, e) => OpenLink(link.Url, link.Name));
             }
+            // Released once it closes, after the click that closed it has been handled.
+            menu.Closed += (sender, e) => BeginInvoke(new Action(menu.Dispose));
             menu.Show(Cursor.Position);
         }
 
@@ -473,6 +475,7 @@ namespace SolleRia
             {
                 if (backBuffer == null || backBuffer.Size != frame.Size)
                 {
+                    backBuffer?.Dispose();
                     backBuffer = new Bitmap(frame.Width, frame.Height, PixelFormat.Format32bppArgb);
                     using (Graphics bufferGraphics = Graphics.FromImage(backBuffer))
                     {

@@ -221,15 +221,16 @@ internal sealed class WebNhung : Form
                 // The site is fixed from the first page before anything loads, and all later https
                 // checks compare against it.
                 allowedSite = firstPage.GetLeftPart(UriPartial.Authority);
-                gate.AllowedOrigin = allowedSite;
 
                 // The gate must carry pinned certificates and belong to this same base address.
-                // Otherwise the window shows the unavailable message and never creates a browser.
+                // Otherwise the window shows the unavailable message and never creates a browser,
+                // and the gate is not told to trust the site.
                 if (gate.Certificate is null || !string.Equals(baseAddress, gate.Host, StringComparison.OrdinalIgnoreCase))
                 {
                     Answer(settings.Chu(Strings.WebAccessUnavailable()));
                     return;
                 }
+                gate.AllowedOrigin = allowedSite;
 
                 if (!NetworkChecker.IsReady())
                 {

@@ -126,6 +126,25 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
         // Inverted levels are stored as Max minus the level; other sections and code page 936 text survive.
         Assert.Equal("0", GraphicsConfig.DocMucIni(tep, S.fM())[S.fP()]);
         Assert.Equal("\u4e2d\u6587", GraphicsConfig.DocMucIni(tep, "k")["ten"]);
+
+        // With full screen ticked, a screen-sized resolution asks first; declined, the default entry keeps the stored size.
+        KhiMo<CaiDatDoHoaForm>(f =>
+        {
+            var man = Screen.PrimaryScreen.Bounds.Size;
+            var co = F<ComboBox>(f, "_resolutionBox");
+            F<Dictionary<string, CheckBox>>(f, "_checkBoxes")[S.fl()].Checked = true;
+            co.SelectedIndex = co.Items.Add(man.Width + S.JT() + man.Height);
+            var ok = Tat(f).OfType<Button>().Single(b => b.Text == gd.Chu(S.Jv()));
+            using var hoi = new System.Windows.Forms.Timer { Interval = 100 };
+            hoi.Tick += (_, _) => { if (Application.OpenForms.OfType<HopThoaiLC>().FirstOrDefault(h => h != f && h.Visible) is { } h) { hoi.Stop(); Tat(h).OfType<Button>().Single(b => b.Text == gd.Chu(S.dV())).PerformClick(); } };
+            hoi.Start();
+            ok.PerformClick();
+            co.SelectedIndex = 0;
+            ok.PerformClick();
+        });
+        w.Bam(S.aZ() + S.bk());
+        doc = GraphicsConfig.Doc(g);
+        Assert.Equal((1280, 800), (doc.Rong, doc.Height));
     }
 
     [Fact]
@@ -141,6 +160,19 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
         try { w.OpenLink("https://127.0.0.1/tin", "t"); }
         finally { Game.MoTrangNhung = null; }
         Assert.Contains("https://127.0.0.1/tin", hien);
+
+        // With WebViewVersion set (no embedding) the link goes to rundll32 with url.dll's handler (a script on PATH here).
+        var bin = Tam();
+        var ghi = Path.Combine(bin, "args");
+        File.WriteAllText(Path.Combine(bin, "rundll32.exe"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" > {ghi}.t && mv {ghi}.t {ghi}\n");
+        MayThay.Chay("chmod", "+x " + Path.Combine(bin, "rundll32.exe")).WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        t.GetField("WebViewVersion").SetValue(ctx, "v");
+        try { Assert.True((bool)t.GetMethod("HandleNavigation", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ctx, [new Uri("https://127.0.0.1/tin"), "t", false])); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Cho(() => File.Exists(ghi));
+        Assert.Equal(["url.dll,FileProtocolHandler", "https://127.0.0.1/tin"], File.ReadAllLines(ghi));
     }
 
     [Fact]
