@@ -154,7 +154,8 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
         var ctx = Activator.CreateInstance(t, true);
         using var w = CuaSo(new ThuMucGame(Tam()));
         t.GetField("MainWindow").SetValue(ctx, w);
-        Game.MoTrangNhung = (Func<Uri, string, bool, bool>)Delegate.CreateDelegate(typeof(Func<Uri, string, bool, bool>), ctx, t.GetMethod("HandleNavigation", BindingFlags.NonPublic | BindingFlags.Instance));
+        var mo = (Func<Uri, string, bool, bool>)Delegate.CreateDelegate(typeof(Func<Uri, string, bool, bool>), ctx, t.GetMethod("HandleNavigation", BindingFlags.NonPublic | BindingFlags.Instance));
+        Game.MoTrangNhung = mo;
         string hien = null;
         KhiMo<HopThoaiLC>(f => { hien = string.Join("\n", Tat(f).Where(c => c is Label or TextBox).Select(c => c.Text)); Tat(f).OfType<Button>().First().PerformClick(); });
         try { w.OpenLink("https://127.0.0.1/tin", "t"); }
@@ -169,8 +170,9 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         t.GetField("WebViewVersion").SetValue(ctx, "v");
-        try { Assert.True((bool)t.GetMethod("HandleNavigation", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ctx, [new Uri("https://127.0.0.1/tin"), "t", false])); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Game.MoTrangNhung = mo;
+        try { w.OpenLink("https://127.0.0.1/tin", "t"); }
+        finally { Game.MoTrangNhung = null; Environment.SetEnvironmentVariable("PATH", path); }
         Cho(() => File.Exists(ghi));
         Assert.Equal(["url.dll,FileProtocolHandler", "https://127.0.0.1/tin"], File.ReadAllLines(ghi));
     }
