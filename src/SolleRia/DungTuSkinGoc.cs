@@ -55,7 +55,7 @@ public static class DungTuSkinGoc
     };
 
     // Id của dãy 8 nút.
-    static readonly string[] MoCau =
+    static readonly string[] IdDayNut =
         [Strings.bi(),
         Strings.bH(),
         Strings.ap(),
@@ -77,10 +77,10 @@ public static class DungTuSkinGoc
         var goi = DocZip(Path.Combine(client, Strings.cI()));
         // Decodes an archive entry into a fresh Bitmap that the caller must dispose. Entry lookup
         // ignores case because of how DocZip keys the dictionary.
-        Bitmap bm(string n) => goi.TryGetValue(n, out var b) ? GoiGiaoDien.AnhDiemAnh(b) : throw new FileNotFoundException(Strings.kA() + n);
+        Bitmap docAnh(string n) => goi.TryGetValue(n, out var b) ? GoiGiaoDien.AnhDiemAnh(b) : throw new FileNotFoundException(Strings.kA() + n);
         // Copies an entry's raw bytes unchanged into the output image folder and returns the
         // reference stored in the description. An unknown name throws KeyNotFoundException here
-        // rather than the FileNotFoundException that bm throws.
+        // rather than the FileNotFoundException that docAnh throws.
         string anh(string n)
         {
             File.WriteAllBytes(Path.Combine(ra, Strings.Cg(), n), goi[n]);
@@ -95,14 +95,14 @@ public static class DungTuSkinGoc
         Dictionary<string, Rectangle> khung;
         // Frames are measured on the Strings.ci() image. The palette comes from the client's XML,
         // or the built-in colours when that XML cannot be read.
-        using (var map = bm(Strings.ci()))
+        using (var map = docAnh(Strings.ci()))
             khung = DoKhung(map, DocMauXml(Path.Combine(client, Strings.cJ())));
 
         Size kt;
         // The window takes its size from the Strings.cj() background image, and that same image
         // becomes the window background.
-        using (var lunch = bm(Strings.cj()))
-            kt = lunch.Size;
+        using (var nen = docAnh(Strings.cj()))
+            kt = nen.Size;
         var ctl = new GoiGiaoDien
         {
             PhienBan = 1,
@@ -131,25 +131,25 @@ public static class DungTuSkinGoc
 
         // Ảnh các trạng thái của nút tròn: vẽ lại lòng nút rồi ghi ra PNG; ảnh đầu tiên
         // còn làm biểu tượng cửa sổ 64x64.
-        string[][] quê =
+        string[][] trangThaiNut =
         [
             [Strings.cq(), Strings.cR()],
             [Strings.cr(), Strings.cS()],
             [Strings.cs(), Strings.cT()],
             [Strings.ct(), Strings.cU()],
         ];
-        // xe comes from the first state image only. sN ends up as the size of the last state image
+        // longNut comes from the first state image only. coNut ends up as the size of the last state image
         // processed, so all four states are assumed to share one size and one inner circle.
-        var xe = Rectangle.Empty;   // lòng nút tròn, nơi đặt chữ
-        var sN = Size.Empty;      // kích thước ảnh nút tròn
-        foreach (var q in quê)
-            using (var map = bm(q[0] + Strings.cu()))
+        var longNut = Rectangle.Empty;   // lòng nút tròn, nơi đặt chữ
+        var coNut = Size.Empty;      // kích thước ảnh nút tròn
+        foreach (var q in trangThaiNut)
+            using (var map = docAnh(q[0] + Strings.cu()))
             {
                 // The bitmap is repainted in place, so the PNG saved below is the repainted
                 // version.
                 var b = VeLaiLongNut(map);
-                if (xe.IsEmpty) xe = b;
-                sN = map.Size;
+                if (longNut.IsEmpty) longNut = b;
+                coNut = map.Size;
                 map.Save(Path.Combine(ra, Strings.Cg(), q[1] + Strings.cu()), System.Drawing.Imaging.ImageFormat.Png);
                 if (q[1] == Strings.cR())
                     using (var icGoc = new Bitmap(64, 64))
@@ -168,24 +168,23 @@ public static class DungTuSkinGoc
             }
 
         // Nút tròn đặt giữa ô của nó trên ảnh nền.
-        var linhOK = LayKhung(khung, Strings.cW(), new Rectangle(993, 568, 172, 195));
-        var kTK = sN;
+        var oNutTron = LayKhung(khung, Strings.cW(), new Rectangle(993, 568, 172, 195));
         // This centres the button image in the frame, and integer division rounds toward zero. For
         // example, a 150x150 image in the fallback 172x195 frame lands at (993+11, 568+22), which
         // is (1004, 590).
-        var sokTK = new Rectangle(linhOK.X + (linhOK.Width - kTK.Width) / 2, linhOK.Y + (linhOK.Height - kTK.Height) / 2, kTK.Width, kTK.Height);
+        var nutTron = new Rectangle(oNutTron.X + (oNutTron.Width - coNut.Width) / 2, oNutTron.Y + (oNutTron.Height - coNut.Height) / 2, coNut.Width, coNut.Height);
         ctl.Vung.Add(new VungGd
         {
-            Id = Strings.Bc(), Loai = Strings.CF(), X = sokTK.X, Y = sokTK.Y, Rong = sokTK.Width, Height = sokTK.Height,
+            Id = Strings.Bc(), Loai = Strings.CF(), X = nutTron.X, Y = nutTron.Y, Rong = nutTron.Width, Height = nutTron.Height,
             Image = new ButtonImages { Thuong = Strings.cw(), Tro = Strings.cX(), Bam = Strings.cx(), Tat = Strings.cY() },
             FontSize = 21, Bold = true,
             TextColor = Strings.cy(),
             VienChu = Strings.cZ(),
-            VungChu = [xe.X, xe.Y, xe.Width, xe.Height],   // chữ nằm trong lòng nút
+            VungChu = [longNut.X, longNut.Y, longNut.Width, longNut.Height],   // chữ nằm trong lòng nút
         });
         // dòng chữ nhỏ neo ngay dưới đáy nút tròn
-        ctl.Vung.Add(new VungGd { Id = Strings.bg(), Loai = Strings.Bd(), X = sokTK.X - 20, Y = sokTK.Bottom - 2, Rong = sokTK.Width + 40, Height = 20, Can = Strings.Cj(), FontSize = 12.5f, TextColor = Strings.Cr() });
-        string[] daoHao =
+        ctl.Vung.Add(new VungGd { Id = Strings.bg(), Loai = Strings.Bd(), X = nutTron.X - 20, Y = nutTron.Bottom - 2, Rong = nutTron.Width + 40, Height = 20, Can = Strings.Cj(), FontSize = 12.5f, TextColor = Strings.Cr() });
+        string[] mauDayNut =
         [
             Strings.cz(),
             Strings.DA(),
@@ -197,44 +196,44 @@ public static class DungTuSkinGoc
             Strings.DD(),
         ];
         // Ô của dãy nút dò từ chính ảnh nền, xếp từ trái sang phải
-        var tất = daoHao.Where(khung.ContainsKey).Select(n => khung[n]).OrderBy(r => r.X).ToList();
+        var oDayNut = mauDayNut.Where(khung.ContainsKey).Select(n => khung[n]).OrderBy(r => r.X).ToList();
         // Only a full match of all eight frames is used. If even one frame is missing, all eight
         // switch to the fixed grid, for example i=3 gives X=302+3*89=569. Either way the list has
-        // eight entries, which matches MoCau.Length in the loop below.
-        if (tất.Count != daoHao.Length)   // không dò đủ 8 ô → dùng tọa độ cố định
-            tất = Enumerable.Range(0, 8).Select(i => new Rectangle(302 + i * 89, 374, 89, 37)).ToList();
+        // eight entries, which matches IdDayNut.Length in the loop below.
+        if (oDayNut.Count != mauDayNut.Length)   // không dò đủ 8 ô → dùng tọa độ cố định
+            oDayNut = Enumerable.Range(0, 8).Select(i => new Rectangle(302 + i * 89, 374, 89, 37)).ToList();
         // All eight buttons share one image set, so each state image is written to the output only
         // once.
-        var anhN = new ButtonImages { Thuong = anh(Strings.Dd()), Tro = anh(Strings.DE()), Bam = anh(Strings.De()), Tat = anh(Strings.DF()) };
-        for (var i = 0; i < MoCau.Length; i++)
+        var anhDayNut = new ButtonImages { Thuong = anh(Strings.Dd()), Tro = anh(Strings.DE()), Bam = anh(Strings.De()), Tat = anh(Strings.DF()) };
+        for (var i = 0; i < IdDayNut.Length; i++)
         {
             // Button i takes the i-th frame counted from the left. An 88x39 button in an 89x37
             // cell gets offsets (1/2=0, -2/2=-1), so it sits one pixel above the cell's top edge.
-            var r = tất[i];
+            var r = oDayNut[i];
             ctl.Vung.Add(new VungGd
             {
-                Id = MoCau[i],
+                Id = IdDayNut[i],
                 Loai = Strings.CF(),
                 X = r.X + (r.Width - 88) / 2,
                 Y = r.Y + (r.Height - 39) / 2,
                 Rong = 88,
                 Height = 39,
-                Image = anhN,
+                Image = anhDayNut,
                 FontSize = 13.5f,
                 Bold = true,
                 TextColor = Strings.Ci()
             });
         }
-        // Both small buttons are a fixed 44x43. With the fallback rOK of 39x44, X becomes
+        // Both small buttons are a fixed 44x43. With the fallback khungNutTrai of 39x44, X becomes
         // 1037+(-5/2)=1037-2=1035 and Y becomes 322+(1/2)=322.
-        var rOK = LayKhung(khung, Strings.Df(), new Rectangle(1037, 322, 39, 44));
-        var rDA = LayKhung(khung, Strings.DG(), new Rectangle(1076, 303, 42, 48));
+        var khungNutTrai = LayKhung(khung, Strings.Df(), new Rectangle(1037, 322, 39, 44));
+        var khungNutPhai = LayKhung(khung, Strings.DG(), new Rectangle(1076, 303, 42, 48));
         ctl.Vung.Add(new VungGd
         {
             Id = Strings.bj(),
             Loai = Strings.CF(),
-            X = rOK.X + (rOK.Width - 44) / 2,
-            Y = rOK.Y + (rOK.Height - 43) / 2,
+            X = khungNutTrai.X + (khungNutTrai.Width - 44) / 2,
+            Y = khungNutTrai.Y + (khungNutTrai.Height - 43) / 2,
             Rong = 44,
             Height = 43,
             Image = new ButtonImages { Thuong = anh(Strings.Dg()), Tro = anh(Strings.DH()), Bam = anh(Strings.Dh()) },
@@ -243,27 +242,27 @@ public static class DungTuSkinGoc
         {
             Id = Strings.bL(),
             Loai = Strings.CF(),
-            X = rDA.X + (rDA.Width - 44) / 2,
-            Y = rDA.Y + (rDA.Height - 43) / 2,
+            X = khungNutPhai.X + (khungNutPhai.Width - 44) / 2,
+            Y = khungNutPhai.Y + (khungNutPhai.Height - 43) / 2,
             Rong = 44,
             Height = 43,
             Image = new ButtonImages { Thuong = anh(Strings.DI()), Tro = anh(Strings.Di()), Bam = anh(Strings.DJ()) },
         });
 
-        var Ft = LayKhung(khung, Strings.Dj(), new Rectangle(353, 617, 450, 19));
-        var FG = LayKhung(khung, Strings.DK(), new Rectangle(353, 636, 450, 18));
-        var FP = LayKhung(khung, Strings.Dk(), new Rectangle(803, 617, 130, 19));
-        var FQ = LayKhung(khung, Strings.DL(), new Rectangle(803, 636, 130, 18));
+        var khungTrenTrai = LayKhung(khung, Strings.Dj(), new Rectangle(353, 617, 450, 19));
+        var khungDuoiTrai = LayKhung(khung, Strings.DK(), new Rectangle(353, 636, 450, 18));
+        var khungTrenPhai = LayKhung(khung, Strings.Dk(), new Rectangle(803, 617, 130, 19));
+        var khungDuoiPhai = LayKhung(khung, Strings.DL(), new Rectangle(803, 636, 130, 18));
         // The two left text lines extend 40 px to the left of their frames. The upper one also
         // starts one pixel higher, so both gain 2 px of height.
         ctl.Vung.Add(new VungGd
         {
             Id = Strings.CP(),
             Loai = Strings.Bd(),
-            X = Ft.X - 40,
-            Y = Ft.Y - 1,
-            Rong = Ft.Width + 40,
-            Height = Ft.Height + 2,
+            X = khungTrenTrai.X - 40,
+            Y = khungTrenTrai.Y - 1,
+            Rong = khungTrenTrai.Width + 40,
+            Height = khungTrenTrai.Height + 2,
             Can = Strings.CT(),
             FontSize = 13.5f,
             Bold = true
@@ -272,10 +271,10 @@ public static class DungTuSkinGoc
         {
             Id = Strings.Cp(),
             Loai = Strings.Bd(),
-            X = FG.X - 40,
-            Y = FG.Y,
-            Rong = FG.Width + 40,
-            Height = FG.Height + 2,
+            X = khungDuoiTrai.X - 40,
+            Y = khungDuoiTrai.Y,
+            Rong = khungDuoiTrai.Width + 40,
+            Height = khungDuoiTrai.Height + 2,
             Can = Strings.CT(),
             FontSize = 12.5f,
             TextColor = Strings.Cr()
@@ -285,10 +284,10 @@ public static class DungTuSkinGoc
         {
             Id = Strings.CQ(),
             Loai = Strings.Bd(),
-            X = FP.X,
-            Y = FP.Y - 1,
-            Rong = FP.Width + 20,
-            Height = FP.Height + 2,
+            X = khungTrenPhai.X,
+            Y = khungTrenPhai.Y - 1,
+            Rong = khungTrenPhai.Width + 20,
+            Height = khungTrenPhai.Height + 2,
             Can = Strings.Cz(),
             FontSize = 12.5f,
             TextColor = Strings.Cr()
@@ -297,10 +296,10 @@ public static class DungTuSkinGoc
         {
             Id = Strings.Cq(),
             Loai = Strings.Bd(),
-            X = FQ.X,
-            Y = FQ.Y,
-            Rong = FQ.Width + 20,
-            Height = FQ.Height + 2,
+            X = khungDuoiPhai.X,
+            Y = khungDuoiPhai.Y,
+            Rong = khungDuoiPhai.Width + 20,
+            Height = khungDuoiPhai.Height + 2,
             Can = Strings.Cz(),
             FontSize = 12f,
             TextColor = Strings.Dl()
@@ -315,7 +314,7 @@ public static class DungTuSkinGoc
             Size d;
             // The image is decoded only to read its size. Its raw bytes are written separately by
             // anh below.
-            using (var p = bm(h[2]))
+            using (var p = docAnh(h[2]))
                 d = p.Size;
             ctl.Vung.Add(new VungGd
             {
@@ -378,27 +377,27 @@ public static class DungTuSkinGoc
 
     /// <summary>
     /// The detected frame is used only if it exists and is wider and taller than 2 px. Otherwise
-    /// the given fallback rectangle d is returned.
+    /// the given fallback rectangle duPhong is returned.
     /// </summary>
-    static Rectangle LayKhung(Dictionary<string, Rectangle> b, string c, Rectangle d) =>
-        b.TryGetValue(c, out var r) && r.Width > 2 && r.Height > 2 ? r : d;
+    static Rectangle LayKhung(Dictionary<string, Rectangle> khung, string ten, Rectangle duPhong) =>
+        khung.TryGetValue(ten, out var r) && r.Width > 2 && r.Height > 2 ? r : duPhong;
 
     // Đọc toàn bộ entry khác rỗng của tệp nén vào bộ nhớ, khóa theo tên (không phân biệt hoa thường).
-    static Dictionary<string, byte[]> DocZip(string b)
+    static Dictionary<string, byte[]> DocZip(string tep)
     {
         // Entries are keyed by file name alone, without their folder path. When two entries share
         // a name, the later entry overwrites the earlier one.
         var bo = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-        using var ar = ZipFile.OpenRead(b);
-        foreach (var ee in ar.Entries)
+        using var ar = ZipFile.OpenRead(tep);
+        foreach (var muc in ar.Entries)
         {
             // Zero-length entries are skipped, and folder entries have zero length, so they are
             // skipped too.
-            if (ee.Length == 0) continue;
-            using var es = ee.Open();
+            if (muc.Length == 0) continue;
+            using var luong = muc.Open();
             using MemoryStream ms = new();
-            es.CopyTo(ms);
-            bo[ee.Name] = ms.ToArray();
+            luong.CopyTo(ms);
+            bo[muc.Name] = ms.ToArray();
         }
         return bo;
     }
@@ -407,53 +406,53 @@ public static class DungTuSkinGoc
     {
         // The built-in palette is copied first, so keys the XML does not mention keep their
         // fallback colour.
-        var bm = new Dictionary<string, Color>(MauMainuniLamDuPhong);
+        var bang = new Dictionary<string, Color>(MauMainuniLamDuPhong);
         try
         {
             // Only the first element named Strings.Dr() under the root whose Strings.DS()
             // attribute equals Strings.Kz() is used. If there is none, the fallback palette is
             // returned unchanged.
             var el = XDocument.Load(xml).Root?.Elements(Strings.Dr()).FirstOrDefault(x => (string?)x.Attribute(Strings.DS()) == Strings.Kz());
-            if (el is null) return bm;
+            if (el is null) return bang;
             foreach (var x in el.Descendants())
             {
-                var ha = (string?)x.Attribute(Strings.DS());
-                var vas = (string?)x.Attribute(Strings.Ds());
-                if (ha is null || vas is null) continue;
+                var ten = (string?)x.Attribute(Strings.DS());
+                var giaTri = (string?)x.Attribute(Strings.Ds());
+                if (ten is null || giaTri is null) continue;
                 // A non-numeric part throws, and so does a number outside 0–255 in FromArgb.
                 // Either ends the loop through the catch below, keeping the colours read before
                 // that point. Keys not in the fallback palette are added and become extra rows in
                 // DoKhung.
-                var mpV = vas.Split(',').Select(v => int.Parse(v.Trim())).ToArray();
+                var rgb = giaTri.Split(',').Select(v => int.Parse(v.Trim())).ToArray();
                 // Only values with exactly three parts are accepted. Any other count skips that
                 // element without stopping the loop.
-                if (mpV.Length == 3) bm[ha] = Color.FromArgb(mpV[0], mpV[1], mpV[2]);
+                if (rgb.Length == 3) bang[ten] = Color.FromArgb(rgb[0], rgb[1], rgb[2]);
             }
         } catch { }
-        return bm;
+        return bang;
     }
 
     public static Dictionary<string, Rectangle> DoKhung(Bitmap map, Dictionary<string, Color> mau)
     {
         // Với mỗi màu RGB trên ảnh: số điểm ảnh và khung bao (trái, trên, phải, dưới).
-        var hg = new Dictionary<int, int[]>();
+        var theoMau = new Dictionary<int, int[]>();
         // Format32bppArgb stores each pixel in memory as B, G, R, A, which is why the byte offsets
         // below are +2 for red and +0 for blue.
-        var du = map.LockBits(new Rectangle(0, 0, map.Width, map.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        var duLieu = map.LockBits(new Rectangle(0, 0, map.Width, map.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         try
         {
-            var mpZ = new byte[du.Stride];
+            var dong = new byte[duLieu.Stride];
             for (var y = 0; y < map.Height; y++)
             {
-                System.Runtime.InteropServices.Marshal.Copy(du.Scan0 + y * du.Stride, mpZ, 0, du.Stride);
+                System.Runtime.InteropServices.Marshal.Copy(duLieu.Scan0 + y * duLieu.Stride, dong, 0, duLieu.Stride);
                 for (var x = 0; x < map.Width; x++)
                 {
                     // The key packs R<<16 | G<<8 | B and ignores alpha, so pixels that differ only
                     // in transparency count as the same colour.
-                    var give = mpZ[x * 4 + 2] << 16 | mpZ[x * 4 + 1] << 8 | mpZ[x * 4];
+                    var ma = dong[x * 4 + 2] << 16 | dong[x * 4 + 1] << 8 | dong[x * 4];
                     // The value is [count, minX, minY, maxX, maxY] over every pixel of that colour
                     // anywhere in the image. A stray pixel far away therefore stretches the box.
-                    if (!hg.TryGetValue(give, out var v)) hg[give] = v = [0, x, y, x, y];
+                    if (!theoMau.TryGetValue(ma, out var v)) theoMau[ma] = v = [0, x, y, x, y];
                     v[0]++;
                     if (x < v[1]) v[1] = x;
                     if (y < v[2]) v[2] = y;
@@ -461,50 +460,50 @@ public static class DungTuSkinGoc
                     if (y > v[4]) v[4] = y;
                 }
             }
-        } finally { map.UnlockBits(du); }
+        } finally { map.UnlockBits(duLieu); }
 
         // Ghép mỗi màu của bảng với một màu trên ảnh (lệch mỗi kênh tối đa 12) bằng phép gán
         // tối ưu; các cột thêm cho phép một màu không có khung.
-        var a = hg.Where(mpK => mpK.Value[0] >= 20).ToList();
+        var mauAnh = theoMau.Where(kv => kv.Value[0] >= 20).ToList();
         // There is one row per palette key. The columns are the image colours with at least 20
         // pixels, followed by n dummy columns, so z ≥ n as GanToiUu requires.
-        var ak = mau.Keys.ToList();
-        var n = ak.Count;
-        var z = a.Count + n;
-        var cap = new int[n, z];
+        var khoa = mau.Keys.ToList();
+        var n = khoa.Count;
+        var z = mauAnh.Count + n;
+        var chiPhi = new int[n, z];
         for (var i = 0; i < n; i++)
             for (var j = 0; j < z; j++)
             {
                 // A dummy column costs 10000, so every row can always be assigned somewhere
                 // without claiming a real colour.
-                if (j >= a.Count) { cap[i, j] = 10000; continue; }
-                var give = a[j].Key;
-                var giz = Math.Abs((give >> 16 & 0xff) - mau[ak[i]].R)
-                        + Math.Abs((give >> 8 & 0xff) - mau[ak[i]].G)
-                        + Math.Abs((give & 0xff) - mau[ak[i]].B);
+                if (j >= mauAnh.Count) { chiPhi[i, j] = 10000; continue; }
+                var ma = mauAnh[j].Key;
+                var lech = Math.Abs((ma >> 16 & 0xff) - mau[khoa[i]].R)
+                        + Math.Abs((ma >> 8 & 0xff) - mau[khoa[i]].G)
+                        + Math.Abs((ma & 0xff) - mau[khoa[i]].B);
                 // Colours more than 12 apart on any single channel cost 100000, which is worse
                 // than a dummy. A close match costs at most 36, so it always beats a dummy. For
                 // example, palette (128,0,0) against (120,5,0) costs 13, while against (141,0,0)
                 // it is rejected.
-                cap[i, j] = Math.Abs((give >> 16 & 0xff) - mau[ak[i]].R) > 12 || Math.Abs((give >> 8 & 0xff) - mau[ak[i]].G) > 12 || Math.Abs((give & 0xff) - mau[ak[i]].B) > 12
-                    ? 100000 : giz;
+                chiPhi[i, j] = Math.Abs((ma >> 16 & 0xff) - mau[khoa[i]].R) > 12 || Math.Abs((ma >> 8 & 0xff) - mau[khoa[i]].G) > 12 || Math.Abs((ma & 0xff) - mau[khoa[i]].B) > 12
+                    ? 100000 : lech;
             }
         // Because the matching is one-to-one, two palette entries can never claim the same image
         // colour, even if both are within tolerance.
-        var gan = GanToiUu(cap, n, z);
-        var ab = new Dictionary<string, Rectangle>();
+        var gan = GanToiUu(chiPhi, n, z);
+        var ketQua = new Dictionary<string, Rectangle>();
         for (var i = 0; i < n; i++)
         {
             var j = gan[i];
             // Rows left on a dummy column, or on a rejected colour, get no frame at all. LayKhung
             // then falls back to its default rectangle.
-            if (j < 0 || cap[i, j] >= 10000) continue;
-            var v = a[j].Value;
+            if (j < 0 || chiPhi[i, j] >= 10000) continue;
+            var v = mauAnh[j].Value;
             // Adding 1 makes right and bottom exclusive, so pixels spanning x 10–19 give a width
             // of 10.
-            ab[ak[i]] = Rectangle.FromLTRB(v[1], v[2], v[3] + 1, v[4] + 1);
+            ketQua[khoa[i]] = Rectangle.FromLTRB(v[1], v[2], v[3] + 1, v[4] + 1);
         }
-        return ab;
+        return ketQua;
     }
 
     // Phép gán chi phí nhỏ nhất (thuật toán Hungary) cho ma trận c hàng x d cột, c <= d;
