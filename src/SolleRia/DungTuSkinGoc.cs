@@ -566,72 +566,72 @@ public static class DungTuSkinGoc
     {
         // The search for the opaque disc starts at the image centre. If the centre pixel is not
         // opaque, both spans stay at zero and the whole-image rectangle is returned.
-        var ma = b.Height / 2;
-        var dsa = b.Width / 2;
-        bool tag(int x, int y) => b.GetPixel(x, y).A >= 250;   // điểm ảnh gần như đục
+        var giuaY = b.Height / 2;
+        var giuaX = b.Width / 2;
+        bool duc(int x, int y) => b.GetPixel(x, y).A >= 250;   // điểm ảnh gần như đục
 
         // Dò bề ngang và bề dọc của phần đục quanh tâm ảnh
-        var l = dsa;
-        while (l > 0 && tag(l - 1, ma)) l--;
-        var rRng = dsa;
-        while (rRng < b.Width - 1 && tag(rRng + 1, ma)) rRng++;
+        var trai = giuaX;
+        while (trai > 0 && duc(trai - 1, giuaY)) trai--;
+        var phai = giuaX;
+        while (phai < b.Width - 1 && duc(phai + 1, giuaY)) phai++;
         // cx is the middle of the opaque run along the centre row. The vertical run is then
         // measured along that column, so an off-centre disc is still found.
-        var cx = (l + rRng) / 2;
+        var cx = (trai + phai) / 2;
 
-        var t = ma;
-        while (t > 0 && tag(cx, t - 1)) t--;
-        var bt = ma;
-        while (bt < b.Height - 1 && tag(cx, bt + 1)) bt++;
-        var cy = (t + bt) / 2;
+        var tren = giuaY;
+        while (tren > 0 && duc(cx, tren - 1)) tren--;
+        var duoi = giuaY;
+        while (duoi < b.Height - 1 && duc(cx, duoi + 1)) duoi++;
+        var cy = (tren + duoi) / 2;
 
         // The radius is half the shorter span. Spans of 79 and 79 give r=39.5, p2=36.5, and a
         // returned square of 2*31=62 px.
-        var r = Math.Min(rRng - l, bt - t) / 2f;
+        var r = Math.Min(phai - trai, duoi - tren) / 2f;
         // In this case the bitmap is returned untouched, and the caller uses the whole image both
         // as the text area and as the icon source.
         if (r < 10) return new Rectangle(0, 0, b.Width, b.Height);   // không thấy nút tròn: dùng cả ảnh
 
         // Màu lòng nút: trung bình các điểm đủ sáng trên vòng tròn sát mép trong
-        var mp = new List<Color>();
+        var mauLay = new List<Color>();
         // Takes 72 samples, one every 5 degrees, on a circle 6 px inside the rim.
         for (var k = 0; k < 72; k++)
         {
-            var ag = k * Math.PI / 36;
-            var ir = b.GetPixel((int)(cx + (r - 6) * Math.Cos(ag)), (int)(cy + (r - 6) * Math.Sin(ag)));
+            var goc = k * Math.PI / 36;
+            var diem = b.GetPixel((int)(cx + (r - 6) * Math.Cos(goc)), (int)(cy + (r - 6) * Math.Sin(goc)));
             // Only samples with weighted brightness above 95 are kept, so dark rim or shadow
             // pixels do not darken the fill colour.
-            if (0.3 * ir.R + 0.59 * ir.G + 0.11 * ir.B > 95) mp.Add(ir);
+            if (0.3 * diem.R + 0.59 * diem.G + 0.11 * diem.B > 95) mauLay.Add(diem);
         }
-        if (mp.Count == 0) mp.Add(Color.FromArgb(120, 200, 210));
-        var mau = Color.FromArgb((int)mp.Average(p => p.R), (int)mp.Average(p => p.G), (int)mp.Average(p => p.B));
+        if (mauLay.Count == 0) mauLay.Add(Color.FromArgb(120, 200, 210));
+        var mau = Color.FromArgb((int)mauLay.Average(p => p.R), (int)mauLay.Average(p => p.G), (int)mauLay.Average(p => p.B));
         // Blends each channel toward 255 by the given fraction. For example, R=100 at 0.62 gives
         // 100+155*0.62, which is 196.
-        static Color lamSang(Color c, double mbm) => Color.FromArgb((int)(c.R + (255 - c.R) * mbm), (int)(c.G + (255 - c.G) * mbm), (int)(c.B + (255 - c.B) * mbm));
+        static Color lamSang(Color c, double ti) => Color.FromArgb((int)(c.R + (255 - c.R) * ti), (int)(c.G + (255 - c.G) * ti), (int)(c.B + (255 - c.B) * ti));
         var p2 = r - 3;
         using var g = Graphics.FromImage(b);
-        using var ml = new System.Drawing.Drawing2D.GraphicsPath();
+        using var vong = new System.Drawing.Drawing2D.GraphicsPath();
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        ml.AddEllipse(cx - p2, cy - p2, p2 * 2, p2 * 2);
+        vong.AddEllipse(cx - p2, cy - p2, p2 * 2, p2 * 2);
         // The disc is redrawn 3 px inside the measured radius, so the original outer rim stays
         // visible.
-        using (var brush = new System.Drawing.Drawing2D.PathGradientBrush(ml))             // tô chuyển sắc, tâm sáng lệch lên trái
+        using (var brush = new System.Drawing.Drawing2D.PathGradientBrush(vong))             // tô chuyển sắc, tâm sáng lệch lên trái
         {
             brush.CenterColor = lamSang(mau, 0.62);
             brush.SurroundColors = new[] { mau };
             // The bright centre is shifted up and left by 20% and 25% of the radius.
             brush.CenterPoint = new PointF(cx - p2 * 0.2f, cy - p2 * 0.25f);
-            g.FillPath(brush, ml);
+            g.FillPath(brush, vong);
         }
-        using (var ii = new System.Drawing.Drawing2D.GraphicsPath())       // vệt sáng phía trên
+        using (var vet = new System.Drawing.Drawing2D.GraphicsPath())       // vệt sáng phía trên
         {
             // The highlight covers the upper part of the disc. It fades from alpha 120 white at
             // the top to fully transparent, following the 90-degree gradient.
-            var mi = new RectangleF(cx - p2 * 0.62f, cy - p2 * 0.9f, p2 * 1.24f, p2 * 0.78f);
-            ii.AddEllipse(mi);
-            using var hl = new System.Drawing.Drawing2D.LinearGradientBrush(mi,
+            var khungVet = new RectangleF(cx - p2 * 0.62f, cy - p2 * 0.9f, p2 * 1.24f, p2 * 0.78f);
+            vet.AddEllipse(khungVet);
+            using var butVet = new System.Drawing.Drawing2D.LinearGradientBrush(khungVet,
                 Color.FromArgb(120, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), 90f);
-            g.FillPath(hl, ii);
+            g.FillPath(butVet, vet);
         }
         // The outline uses the fill colour darkened to 45% at alpha 150, drawn on the same circle
         // as the fill.
