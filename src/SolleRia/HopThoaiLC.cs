@@ -244,16 +244,16 @@ public class HopThoaiLC : Form
         {
             if (vach.Width <= 0) { return; }
             Color mau = UiPackage.Mau(Localization.Strings.Co(), Localization.Strings.Bd());
-            using LinearGradientBrush cl = new(new Rectangle(0, 0, vach.Width, vach.Height),
+            using LinearGradientBrush butTo = new(new Rectangle(0, 0, vach.Width, vach.Height),
                 Color.FromArgb(0, mau), Color.FromArgb(0, mau), 0f);
             // The horizontal gradient is fully transparent at both ends and peaks at the center:
             // alpha 230 for strips thicker than 1px, and 120 for hairlines.
-            cl.InterpolationColors = new ColorBlend
+            butTo.InterpolationColors = new ColorBlend
             {
-                Colors = new[] { Color.FromArgb(0, (mau)), Color.FromArgb(cao > 1 ? 230 : 120, mau), Color.FromArgb(0, mau) },
+                Colors = new[] { Color.FromArgb(0, mau), Color.FromArgb(cao > 1 ? 230 : 120, mau), Color.FromArgb(0, mau) },
                 Positions = new[] { 0f, 0.5f, 1f },
             };
-            e.Graphics.FillRectangle(cl, 0, 0, vach.Width, vach.Height);
+            e.Graphics.FillRectangle(butTo, 0, 0, vach.Width, vach.Height);
         };
         return vach;
     }
@@ -266,7 +266,7 @@ public class HopThoaiLC : Form
     {
         // The body size is captured before the padding changes, because the wider padding shrinks
         // Than on the next layout.
-        Size ttgoc = Than.ClientSize;
+        Size coThanCu = Than.ClientSize;
         BackColor = Sang(Color.FromArgb(255,
             (UiPackage.Mau(Localization.Strings.Co(), Localization.Strings.Bd()).R + UiPackage.Mau(Localization.Strings.Ce(), Localization.Strings.Bd()).R) / 2,
             (UiPackage.Mau(Localization.Strings.Co(), Localization.Strings.Bd()).G + UiPackage.Mau(Localization.Strings.Ce(), Localization.Strings.Bd()).G) / 2,
@@ -287,7 +287,7 @@ public class HopThoaiLC : Form
                         lb.Font = TaoPhong(UiPackage, 11.5f, dam: true);
         // 4 covers the 2px border on each side; the height grows by the divider plus 2 for the
         // extra 1px of padding at the top and bottom.
-        ClientSize = new Size(ttgoc.Width + 4, (ClientSize.Height) + Scale(2) + 2);
+        ClientSize = new Size(coThanCu.Width + 4, ClientSize.Height + Scale(2) + 2);
     }
 
     protected TextBox TaoO(bool matKhau = false) => new()
@@ -324,8 +324,8 @@ public class HopThoaiLC : Form
         => HoiDialog(cha, gd, tieuDe, noiDung, Dich(gd, Localization.Strings.du()), Dich(gd, Localization.Strings.dV())) == 0;
 
     // Dịch qua giao diện, hoặc qua Ngôn ngữ khi chưa có giao diện
-    private static string Dich(GoiGiaoDien? c, string d)
-        => c == null ? NgonNgu.Translate(d) : c.Chu(d);
+    private static string Dich(GoiGiaoDien? gd, string khoa)
+        => gd == null ? NgonNgu.Translate(khoa) : gd.Chu(khoa);
 
     // Chọn 1 trong 2 nút: 0 = nut1, 1 = nut2, -1 = đóng hộp thoại
     public static int Chon(IWin32Window? cha, GoiGiaoDien gd, string tieuDe, string noiDung, string nut1, string nut2)
@@ -351,37 +351,37 @@ public class HopThoaiLC : Form
         using HopThoaiLC d = new HopThoaiLC(gd, tieuDe, new Size(460, 10));
         int rong = d.Scale(428);
         // The text is measured at the fixed content width with word wrap to get its needed height.
-        Size dk = TextRenderer.MeasureText(noiDung ?? Localization.Strings.C(), d.Font, new Size(rong, 0), TextFormatFlags.WordBreak);
-        // The text area is capped at 360 scaled pixels; dk.Height + 10 > coKh below is true only
+        Size coChu = TextRenderer.MeasureText(noiDung ?? Localization.Strings.C(), d.Font, new Size(rong, 0), TextFormatFlags.WordBreak);
+        // The text area is capped at 360 scaled pixels; coChu.Height + 10 > coKh below is true only
         // when this cap applies.
-        int coKh = Math.Min(d.Scale(360), dk.Height + 10);
+        int coKh = Math.Min(d.Scale(360), coChu.Height + 10);
         // The content passes through the same two replacements as every timer refresh, so the
         // first text and later updates are shown in the same form.
-        string noiU = (noiDung ?? Localization.Strings.C()).Replace(Localization.Strings.aX(), Localization.Strings.bB()).Replace(Localization.Strings.bB(), Localization.Strings.aX());
+        string noiDungHien = (noiDung ?? Localization.Strings.C()).Replace(Localization.Strings.aX(), Localization.Strings.bB()).Replace(Localization.Strings.bB(), Localization.Strings.aX());
         // Không có nền hoặc nội dung dài -> TextBox cuộn được; ngược lại Label trong suốt
-        Control? tN = (gd.AnhNenHop == null || dk.Height + 10 > coKh)
+        Control? oNoiDung = (gd.AnhNenHop == null || coChu.Height + 10 > coKh)
             ? new TextBox
             {
-                Text = noiU, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None,
+                Text = noiDungHien, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None,
                 BackColor = gd.Mau(Localization.Strings.db(), Localization.Strings.Bd()), ForeColor = gd.Mau(Localization.Strings.dC(), Localization.Strings.Bd()),
-                ScrollBars = dk.Height + 10 > coKh ? ScrollBars.Vertical : ScrollBars.None,
+                ScrollBars = coChu.Height + 10 > coKh ? ScrollBars.Vertical : ScrollBars.None,
                 Location = new Point(d.Scale(16), d.Scale(14)), Size = new Size(rong, coKh), TabStop = false,
             }
             : new Label
             {
-                Text = noiU, AutoSize = false, BackColor = Color.Transparent,
+                Text = noiDungHien, AutoSize = false, BackColor = Color.Transparent,
                 ForeColor = gd.Mau(Localization.Strings.dC(), Localization.Strings.Bd()),
                 Location = new Point(d.Scale(16), d.Scale(14)), Size = new Size(rong, coKh),
                 UseMnemonic = false,
             };
-        d.Than.Controls.Add(tN);
-        Button nAct = d.TaoNut(nut1 != null ? nut1 : Dich(gd, Localization.Strings.dv()), true, 100);
-        nAct.DialogResult = DialogResult.OK;
+        d.Than.Controls.Add(oNoiDung);
+        Button nutOk = d.TaoNut(nut1 != null ? nut1 : Dich(gd, Localization.Strings.dv()), true, 100);
+        nutOk.DialogResult = DialogResult.OK;
         // With one button it sits at the right (344); with two, OK moves to 236 and the second
         // button takes 344.
-        nAct.Location = new Point(d.Scale(hai ? 236 : 344), coKh + d.Scale(28));
-        d.Than.Controls.Add(nAct);
-        d.AcceptButton = nAct;
+        nutOk.Location = new Point(d.Scale(hai ? 236 : 344), coKh + d.Scale(28));
+        d.Than.Controls.Add(nutOk);
+        d.AcceptButton = nutOk;
         if (hai)
         {
             Button n2 = d.TaoNut(nut2!, false, 100);
@@ -405,7 +405,7 @@ public class HopThoaiLC : Form
         // The height is the text area plus 110 scaled pixels for padding, the button row and the
         // title bar; at 96 DPI, 60px of text gives 172.
         d.ClientSize = new Size(d.Scale(460) + 2, coKh + d.Scale(110) + 2);
-        d.Shown += (_, _) => nAct.Focus();   // focus mặc định vào OK
+        d.Shown += (_, _) => nutOk.Focus();   // focus mặc định vào OK
 
         System.Windows.Forms.Timer? t = null;
         if (giuMo != null)
@@ -417,7 +417,7 @@ public class HopThoaiLC : Form
             {
                 // Exceptions from the callback or the assignment are swallowed, so a failing
                 // refresh keeps the last text and the timer keeps ticking.
-                try { tN.Text = (giuMo() ?? Localization.Strings.C()).Replace(Localization.Strings.aX(), Localization.Strings.bB()).Replace(Localization.Strings.bB(), Localization.Strings.aX()); }
+                try { oNoiDung.Text = (giuMo() ?? Localization.Strings.C()).Replace(Localization.Strings.aX(), Localization.Strings.bB()).Replace(Localization.Strings.bB(), Localization.Strings.aX()); }
                 catch (Exception) { }
             };
             d.Shown += (_, _) => t.Start();
