@@ -33,7 +33,7 @@ internal sealed class WebNhung : Form
         return Strings.WriteDocumentScriptStart() + json + Strings.WriteDocumentScriptEnd();
     }
 
-    internal static string GetBootstrapScript(string baseAddress)
+    internal static string GetBrowserArguments(string baseAddress)
     {
         return Strings.BrowserArguments();
     }
@@ -63,7 +63,7 @@ internal sealed class WebNhung : Form
             NetworkChecker.Start();
             environments[baseAddress] = task =
                 CoreWebView2Environment.CreateAsync(null, DataFolder(dataRoot, baseAddress),
-                    new CoreWebView2EnvironmentOptions(GetBootstrapScript(baseAddress), null, null, false, null));
+                    new CoreWebView2EnvironmentOptions(GetBrowserArguments(baseAddress), null, null, false, null));
         }
         return task;
     }
@@ -132,7 +132,7 @@ internal sealed class WebNhung : Form
     readonly WebView2 webView;
     int blockedCount;
     CoreWebView2Environment environment;
-    KenhWebGhim app;
+    KenhWebGhim channel;
     internal static int totalBlocked;
     /// <summary>
     /// gated only widens the window and skips the injected page style. gate carries the session
@@ -246,7 +246,7 @@ internal sealed class WebNhung : Form
 
             // When a gate is present, its pinned certificates are used instead of the settings'
             // ones.
-            app = new KenhWebGhim(gate is not null ? gate.Certificate : pinnedCertificates, baseAddress) { Session = AuthSession.GetCurrent() };
+            channel = new KenhWebGhim(gate is not null ? gate.Certificate : pinnedCertificates, baseAddress) { Session = AuthSession.GetCurrent() };
             environment = await LoadEnvironment(baseAddress, dataRoot);
             // The form may have closed during the await, so every await is followed by a disposal
             // check before the browser is touched.
@@ -271,7 +271,7 @@ internal sealed class WebNhung : Form
                 gate.Window = window;
                 // The gate becomes the channel's checker only after the browser is confirmed
                 // ready. Stop detaches it again.
-                app.Checker = gate;
+                channel.Checker = gate;
                 webView.AllowExternalDrop = false;
             }
 
@@ -287,11 +287,11 @@ internal sealed class WebNhung : Form
             kit.IsSwipeNavigationEnabled = false;
             kit.IsReputationCheckingRequired = false;
 
-            // Sends every request, from every context and source, to OnAnyPage, which decides
+            // Sends every request, from every context and source, to OnResourceRequested, which decides
             // which ones to proxy.
             core.AddWebResourceRequestedFilter(Strings.ResourceFilter(), CoreWebView2WebResourceContext.All,
                 CoreWebView2WebResourceRequestSourceKinds.All);
-            core.WebResourceRequested += OnAnyPage;
+            core.WebResourceRequested += OnResourceRequested;
             core.NavigationStarting += OnTopPage;
             core.FrameNavigationStarting += OnEmbeddedPage;
             // Pop-ups never open a new window. An allowed address loads in this view instead,
@@ -339,7 +339,7 @@ internal sealed class WebNhung : Form
     /// An allowed request that is not of the intercepted scheme returns without a response, so the
     /// browser fetches it itself. Every other request is answered here.
     /// </summary>
-    async void OnAnyPage(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+    async void OnResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e)
     {
         if (AllowedAddress(e.Request.Uri) && Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out var requested) &&
             requested.Scheme != Strings.InterceptedScheme())
@@ -356,18 +356,18 @@ internal sealed class WebNhung : Form
                 headers.Add(header);
 
             // Only document requests count as top level. They get the language parameter and may
-            // stop or reload the whole page in ApplyUpdate.
+            // stop or reload the whole page in ApplySignal.
             bool top = e.ResourceContext == CoreWebView2WebResourceContext.Document;
             // Without a gate every request is trusted. With one, a request is trusted only while
             // the current page is on the allowed site or still blank.
             bool trusted = gate is null || CurrentPageInside();
-            var answer = await app.Send(AddLanguageParam(new Uri(e.Request.Uri), top),
+            var answer = await channel.Send(AddLanguageParam(new Uri(e.Request.Uri), top),
                 e.Request.Method, headers, e.Request.Content, closing.Token, trusted, top);
             if (!IsDisposed)
                 e.Response = environment.CreateWebResourceResponse(new MemoryStream(answer.Than, false),
                     answer.StatusCode, answer.ReasonPhrase, answer.TieuDe);
             if (answer.FileName != null && !IsDisposed)
-                ApplyUpdate(answer.FileName, top);
+                ApplySignal(answer.FileName, top);
         }
         catch (Exception)
         {
@@ -393,7 +393,7 @@ internal sealed class WebNhung : Form
     /// are 40000 apart, so the second stops a top-level page with the unavailable message and is
     /// ignored in a frame.
     /// </summary>
-    void ApplyUpdate(string key, bool isTop)
+    void ApplySignal(string key, bool isTop)
     {
         if (gate is null) return;
         var now = Environment.TickCount64;
@@ -520,7 +520,7 @@ internal sealed class WebNhung : Form
     {
         NgonNgu.Changed -= TranslationChanged;
         closing.Cancel();
-        app?.Dispose();
+        channel?.Dispose();
         if (gate is not null && ReferenceEquals(gate.Window, window))
             gate.Window = null;
         window?.Dispose();
@@ -532,7 +532,7 @@ internal sealed class WebNhung : Form
     /// </summary>
     void Stop()
     {
-        try { if (app != null) app.Checker = null; } catch (Exception) { }
+        try { if (channel != null) channel.Checker = null; } catch (Exception) { }
         try { webView?.CoreWebView2?.Stop(); } catch (Exception) { }
         try { webView?.CoreWebView2?.Navigate(Strings.BlankPage()); } catch (Exception) { }
         if (webView is not null && !webView.IsDisposed)
