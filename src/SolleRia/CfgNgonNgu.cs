@@ -75,7 +75,7 @@ namespace SolleRia
             // With no table file, a pending switch returns the marker text instead of the old
             // language.
             if (p == null || !File.Exists(p)) return dangDoi ? "[Đang đổi ngôn ngữ]" : ngonNguCu;
-            string ShaTrên() {
+            string ShaTrenDia() {
                 try
                 {
                     // The share flags let the hash be read while another process still writes or
@@ -86,7 +86,7 @@ namespace SolleRia
                 }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return null; }
             }
-            string tieng = TiengCuaBang(ShaTrên(), bv, tt);
+            string tieng = TiengCuaBang(ShaTrenDia(), bv, tt);
             if (tieng != null) return tieng;
             // An unknown hash during a pending switch gives null rather than the stale stored
             // language.
@@ -154,18 +154,18 @@ namespace SolleRia
 
         public string CauNguoiChoi(string tenMayChu)
         {
-            Func<long, string> q = epoch =>
+            Func<long, string> hienGio = epoch =>
             {
                 var dt = DateTimeOffset.FromUnixTimeSeconds(epoch).ToLocalTime();
                 return dt.ToString("dd/MM/yyyy HH:mm");
             };
             if (DoDongHoMay)
                 return !ServerTime.HasValue
-                    ? NgonNgu.Translate("Chữ ký lỡ hạn — đồng hồ máy chơi có thể chậm. Máy này: {0}.", q(LocalClock))
+                    ? NgonNgu.Translate("Chữ ký lỡ hạn — đồng hồ máy chơi có thể chậm. Máy này: {0}.", hienGio(LocalClock))
                     : NgonNgu.Translate("Chữ ký lỡ hạn — đồng hồ máy chơi đang lệch. Máy này: {0}, máy chủ: {1}.",
-                        q(LocalClock), q(ServerTime.Value.ToUnixTimeSeconds()));
+                        hienGio(LocalClock), hienGio(ServerTime.Value.ToUnixTimeSeconds()));
             // A null server name becomes empty text, and the expiry time is shown as local time.
-            return NgonNgu.Translate("Chữ ký lỡ hạn — xin thử lại. Máy {0}: {1}.", tenMayChu ?? "", q(ExpiresAt));
+            return NgonNgu.Translate("Chữ ký lỡ hạn — xin thử lại. Máy {0}: {1}.", tenMayChu ?? "", hienGio(ExpiresAt));
         }
     }
 }
