@@ -329,7 +329,7 @@ public static class DungTuSkinGoc
         }
 
         // tin tức: ô chữ bên trái, cột rộng RN bên phải
-        var lt = LayKhung(khung, Strings.Do(), new Rectangle(328, 428, 665, 185));
+        var khungTin = LayKhung(khung, Strings.Do(), new Rectangle(328, 428, 665, 185));
         // The text box gets the frame width minus the column width minus 8, and the column is
         // aligned to the frame's right edge. With the fallback 665 px width, the text box is 461
         // px wide (328 to 789) and the column is 196 px wide (797 to 993), leaving an 8 px gap.
@@ -338,20 +338,20 @@ public static class DungTuSkinGoc
         {
             Id = Strings.BC(),
             Loai = Strings.BC(),
-            X = lt.X,
-            Y = lt.Y,
-            Rong = lt.Width - RN - 8,
-            Height = lt.Height,
+            X = khungTin.X,
+            Y = khungTin.Y,
+            Rong = khungTin.Width - RN - 8,
+            Height = khungTin.Height,
             FontSize = 13
         });
         ctl.Vung.Add(new VungGd
         {
             Id = Strings.CG(),
             Loai = Strings.CG(),
-            X = lt.Right - RN,
-            Y = lt.Y,
+            X = khungTin.Right - RN,
+            Y = khungTin.Y,
             Rong = RN,
-            Height = lt.Height,
+            Height = khungTin.Height,
             FontSize = 13
         });
 

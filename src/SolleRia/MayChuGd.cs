@@ -494,10 +494,10 @@ public sealed class MaMayConverter : System.ComponentModel.StringConverter
         System.ComponentModel.ITypeDescriptorContext context)
     {
         // When the edited object is not a MayChuGd, no choices are offered.
-        var nb = context?.Instance as MayChuGd;
+        var mayChu = context?.Instance as MayChuGd;
         return new System.ComponentModel.TypeConverter.StandardValuesCollection(
-            nb == null ? new string[0]
-            : nb.CacMay().Select(m => m.MaHieuLuc).ToArray());
+            mayChu == null ? new string[0]
+            : mayChu.CacMay().Select(m => m.MaHieuLuc).ToArray());
     }
 }
 
