@@ -47,7 +47,7 @@ try{TuCapNhat.DonDongCoNhieuTep(baseDir);TuCapNhat.DonBanCu(baseDir,context.Game
 var notes=new System.Collections.Generic.List<string>();TuCapNhat.ApGiaoDienCho(Path.Combine(context.GameFolder.ThuMucLauncher,Localization.Strings.df()));GoiGiaoDien skin=GoiGiaoDien.Nap(options.GiaoDien,context.GameFolder.ThuMucLauncher,notes,exePath);NgonNgu.GoiHien=skin;NgonNgu.Dat(CuaSoChinh.NgonNguLucMo(state,skin));context.MainWindow=new CuaSoChinh(options,context.GameFolder,skin,exePath,notes);context.WebViewVersion=GetWebViewVersion();
 // Pages are embedded only when GetWebViewVersion returned null and a WebView2 runtime is found. In
 // every other case HandleNavigation receives them.
-Game.MoTrangNhung=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,bool,bool>(context.ShowWebPage):new Func<Uri,string,bool,bool>(context.HandleNavigation);Game.bke=context.WebViewVersion!=null;Game.bkd=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,GameSession,bool>(context.ShowWebPageWithHandler):null;
+Game.MoTrangNhung=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,bool,bool>(context.ShowWebPage):new Func<Uri,string,bool,bool>(context.HandleNavigation);Game.CoPhienBanWebView=context.WebViewVersion!=null;Game.MoTrangNhungPhien=context.WebViewVersion==null&&IsWebViewAvailable()?new Func<Uri,string,GameSession,bool>(context.ShowWebPageWithHandler):null;
 Application.Run(context.MainWindow);}finally{mutex.ReleaseMutex();}
 return 0;}
 /// <summary>

@@ -83,7 +83,7 @@ public sealed partial class CuaSoChinh : Form
         var context = new ApiRequestContext();
         context.Owner = this;
         var cauTieuDe = UiText.Chu(Localization.Strings.aN());
-        if (Game.bkd == null) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Game.bke ? Localization.Strings.jY() : Localization.Strings.Gz())); return; }
+        if (Game.MoTrangNhungPhien == null) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Game.CoPhienBanWebView ? Localization.Strings.jY() : Localization.Strings.Gz())); return; }
         // A zero tick value means no cooldown; otherwise launch is blocked until
         // Environment.TickCount64 passes it.
         if (cooldownUntilTicks != 0 && Environment.TickCount64 < cooldownUntilTicks) { ShowCooldownDialog(); return; }

@@ -394,7 +394,7 @@ public sealed partial class CuaSoChinh : Form
     private void HandleApiError(LoiApi loi) => HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.aN()), ErrorCodes.FormatError(loi.Code, loi.Message));
     /// <summary>Keeps the error for RunUpdateAsync, which shows it once when the run ends cancelled (called off the UI thread).</summary>
     private void ApplyApiResponse(LoiApi loi) => errorText = ErrorCodes.FormatError(loi.Code, loi.Message);
-    private void HandleLaunchResult(GameSession phien, string tieuDe) => Game.bkd(ServerBackground.GocTrang(BaseUri, CurrentBuild), tieuDe, phien);
+    private void HandleLaunchResult(GameSession phien, string tieuDe) => Game.MoTrangNhungPhien(ServerBackground.GocTrang(BaseUri, CurrentBuild), tieuDe, phien);
     /// <summary>
     /// The signed-in API client at diaChi: the kept one when dung allows, without dung a new client
     /// pinned to ghim that carries the kept sign-in; else with moi a new sign-in (DangNhapForm); else null.

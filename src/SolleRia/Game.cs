@@ -1,6 +1,6 @@
 /*
  * Static hub shared by the window, the dialogs and the update code: how web pages are shown
- * (MoTrangNhung/bkd, set by Bootstrap.Main), which host web links may reach (MayChoPhep), and the
+ * (MoTrangNhung/MoTrangNhungPhien, set by Bootstrap.Main), which host web links may reach (MayChoPhep), and the
  * game folder's own files (machine id, chosen server, notices, ini keys) and processes.
  */
 using System.Diagnostics;
@@ -16,8 +16,8 @@ public static class Game
     public sealed class TienTrinhGame { public int Id; public string Ten; public override string ToString() => Ten + "(" + Id + ")"; }
 
     public static Func<Uri, string, bool, bool> MoTrangNhung;
-    public static bool bke;
-    internal static Func<Uri, string, GameSession, bool> bkd;
+    public static bool CoPhienBanWebView;
+    internal static Func<Uri, string, GameSession, bool> MoTrangNhungPhien;
     /// <summary>Host of the manifest that answered; null until a session has one.</summary>
     public static string MayChoPhep;
     /// <summary>Why the last MoWeb call opened nothing, or null.</summary>

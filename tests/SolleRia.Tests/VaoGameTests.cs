@@ -141,9 +141,9 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         using var f = CuaSo(Goc());
         // No embedded browser (WebView2 is absent under Mono), then no build and so no API address.
         Assert.StartsWith(S.aN() + "||" + S.Gz() + "|", Assert.Single(Bam(f, S.Cs(), "isBusy")));
-        Game.bkd = (u, t, p) => throw new InvalidOperationException();
+        Game.MoTrangNhungPhien = (u, t, p) => throw new InvalidOperationException();
         try { Assert.StartsWith(S.aN() + "||" + S.jZ() + "|", Assert.Single(Bam(f, S.Cs(), "isBusy"))); }
-        finally { Game.bkd = null; }
+        finally { Game.MoTrangNhungPhien = null; }
     }
 
     [Fact]
