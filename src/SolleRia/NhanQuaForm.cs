@@ -34,26 +34,26 @@ public sealed class NhanQuaForm : HopThoaiLC {
     /// with the not-opened message.
     /// </summary>
     private readonly Func<string, string, bool>? hienThi;
-    private readonly Panel trangDangNhap = LC(Rong, new Padding(0, 18, 0, 14));
-    private readonly Panel trangVatPham = LC(Rong, new Padding(0, 18, 0, 14), false);
-    private readonly Panel trangAnh = LC(Rong, new Padding(0, 16, 0, 14), false);
-    private readonly Panel trangChuyen = LC(Rong, new Padding(0, 16, 0, 14), false);
-    private readonly TextBox oTen = O(Ca, "Nhập tên Loginserver");
-    private readonly TextBox oMatKhau = O(CoMk, "Nhập mật khẩu", pass: true);
-    private readonly TextBox oMa = O(Ca, "Nhập mã nhận quà");
-    private readonly TextBox oNhat = O(CoNhieuDong, "Nhật ký trao quà sẽ hiện tại đây", ghiOnly: true);
-    private readonly CheckBox nhoTen = C("Nhớ tên đăng nhập ở máy này", false);
-    private readonly ComboBox cbNhanVat = Cb();
+    private readonly Panel trangDangNhap = TaoTrang(Rong, new Padding(0, 18, 0, 14));
+    private readonly Panel trangVatPham = TaoTrang(Rong, new Padding(0, 18, 0, 14), false);
+    private readonly Panel trangQua = TaoTrang(Rong, new Padding(0, 16, 0, 14), false);
+    private readonly Panel trangNap = TaoTrang(Rong, new Padding(0, 16, 0, 14), false);
+    private readonly TextBox oTen = TaoOChu(CoMotDong, "Nhập tên Loginserver");
+    private readonly TextBox oMatKhau = TaoOChu(CoMk, "Nhập mật khẩu", pass: true);
+    private readonly TextBox oMa = TaoOChu(CoMotDong, "Nhập mã nhận quà");
+    private readonly TextBox oNhat = TaoOChu(CoNhieuDong, "Nhật ký trao quà sẽ hiện tại đây", ghiOnly: true);
+    private readonly CheckBox nhoTen = TaoHopKiem("Nhớ tên đăng nhập ở máy này", false);
+    private readonly ComboBox cbNhanVat = TaoDanhSach();
     private readonly Label lbTB;
     private readonly Label lbXin;
     private readonly Label lbNap;
     private readonly Label lbNapGhi;
-    private readonly NutGame muaTrong;
-    private readonly NutGame muaKhoay;
-    private readonly NutGame muaAnh;
-    private readonly NutGame muaChuyen;
-    private readonly NutGame tabAnh;
-    private readonly NutGame tabChuyen;
+    private readonly NutGame nutDangNhap;
+    private readonly NutGame nutNhanQua;
+    private readonly NutGame nutNapNhanVat;
+    private readonly NutGame nutDangXuat;
+    private readonly NutGame tabQua;
+    private readonly NutGame tabNap;
     private readonly NutGame napVaoGame = new(Localization.Strings.ln());
     /// <summary>
     /// Cancelled in OnFormClosed so the portal check and background fetch stop with the form; both
@@ -67,10 +67,9 @@ public sealed class NhanQuaForm : HopThoaiLC {
     private DateTime lanPingCuoi;
 
     /// <summary>
-    /// Lets callers await the background fetch; it stays null until NapAnh runs, and it hides the
-    /// base member of the same name.
+    /// Lets callers await the background fetch; it stays null until NapAnh runs.
     /// </summary>
-    internal new Task<ServerBackground.BackgroundResult>? HasBackground { get; private set; }
+    internal Task<ServerBackground.BackgroundResult>? BackgroundTask { get; private set; }
     internal Task<bool>? LoginCheckTask { get; private set; }
     /// <summary>
     /// Starts as DangKiem, so TatNut and CapNhatCamNap keep the top-up button disabled until a check
@@ -87,12 +86,12 @@ public sealed class NhanQuaForm : HopThoaiLC {
         lbXin = TaoNhan("");
         lbNap = TaoNhan("");
         lbNapGhi = TaoNhan("");
-        muaTrong = new(UiPackage.Chu(Localization.Strings.lj()));
-        muaKhoay = new(UiPackage.Chu(Localization.Strings.ll()));
-        muaAnh = new(UiPackage.Chu(Localization.Strings.lm()));
-        muaChuyen = new(UiPackage.Chu(Localization.Strings.ln()));
-        tabAnh = new(UiPackage.Chu(Localization.Strings.lB()));
-        tabChuyen = new(UiPackage.Chu(Localization.Strings.lC()));
+        nutDangNhap = new(UiPackage.Chu(Localization.Strings.lj()));
+        nutNhanQua = new(UiPackage.Chu(Localization.Strings.ll()));
+        nutNapNhanVat = new(UiPackage.Chu(Localization.Strings.lm()));
+        nutDangXuat = new(UiPackage.Chu(Localization.Strings.ln()));
+        tabQua = new(UiPackage.Chu(Localization.Strings.lB()));
+        tabNap = new(UiPackage.Chu(Localization.Strings.lC()));
         ClientSize = new Size(Rong, 430);
         // The background is fetched only when a ServerBackground is supplied.
         if (anhNen is not null) Load += async (_, _) => await NapAnh(anhNen);
@@ -101,40 +100,40 @@ public sealed class NhanQuaForm : HopThoaiLC {
         nhoTen.Checked = !string.IsNullOrEmpty(trangThai.TaiKhoan);
         // Puts the cursor straight in the password box when the name field already has text.
         Shown += (_, _) => (oTen.Text.Length > 0 ? oMatKhau : oTen).Focus();
-        tabChuyen.Visible = false;
-        trangAnh.Visible = false;
-        trangChuyen.Visible = false;
-        AcceptButton = muaTrong;
-        muaTrong.Click += async (_, _) => await ThuDangNhap();
-        muaKhoay.Click += async (_, _) => await ThuNhanQua();
-        muaAnh.Click += async (_, _) => await NapNhanVat();
+        tabNap.Visible = false;
+        trangQua.Visible = false;
+        trangNap.Visible = false;
+        AcceptButton = nutDangNhap;
+        nutDangNhap.Click += async (_, _) => await ThuDangNhap();
+        nutNhanQua.Click += async (_, _) => await ThuNhanQua();
+        nutNapNhanVat.Click += async (_, _) => await NapNhanVat();
         // Returns to the sign-in panel only after the logout call completes.
-        muaChuyen.Click += async (_, _) => { await quaTang.DangXuat(); VeDangNhap(); };
-        tabAnh.Click += (_, _) => SetLoggedInView(false);
-        tabChuyen.Click += (_, _) => SetLoggedInView(true);
+        nutDangXuat.Click += async (_, _) => { await quaTang.DangXuat(); VeDangNhap(); };
+        tabQua.Click += (_, _) => SetLoggedInView(false);
+        tabNap.Click += (_, _) => SetLoggedInView(true);
         napVaoGame.Click += async (_, _) => await NapVao();
         // The panels flow their controls; the status line sits under whichever panel shows.
-        trangDangNhap.Controls.AddRange(new Control[] { oTen, oMatKhau, nhoTen, muaTrong });
-        trangAnh.Controls.AddRange(new Control[] { cbNhanVat, muaAnh, oMa, muaKhoay, oNhat });
-        trangChuyen.Controls.AddRange(new Control[] { lbNap, lbNapGhi, napVaoGame });
-        trangVatPham.Controls.AddRange(new Control[] { lbTB, tabAnh, tabChuyen, muaChuyen, trangAnh, trangChuyen });
-        lbXin.Dock = DockStyle.Bottom; trangAnh.Dock = trangChuyen.Dock = DockStyle.None;
+        trangDangNhap.Controls.AddRange(new Control[] { oTen, oMatKhau, nhoTen, nutDangNhap });
+        trangQua.Controls.AddRange(new Control[] { cbNhanVat, nutNapNhanVat, oMa, nutNhanQua, oNhat });
+        trangNap.Controls.AddRange(new Control[] { lbNap, lbNapGhi, napVaoGame });
+        trangVatPham.Controls.AddRange(new Control[] { lbTB, tabQua, tabNap, nutDangXuat, trangQua, trangNap });
+        lbXin.Dock = DockStyle.Bottom; trangQua.Dock = trangNap.Dock = DockStyle.None;
         Than.Controls.AddRange(new Control[] { lbXin, trangVatPham, trangDangNhap });
     }
 
     // Layout helpers for the field initialisers: a flowing panel of width rong, text boxes of a line height, a check box, a list.
-    private const int Ca = 26, CoMk = 26, CoNhieuDong = 120;
-    private static Panel LC(int rong, Padding dem, bool hien = true) => new FlowLayoutPanel { Width = rong - 32, MaximumSize = new Size(rong - 32, 0), Padding = dem, Visible = hien, BackColor = Color.Transparent, Dock = DockStyle.Top, AutoSize = true };
-    private static TextBox O(int cao, string goiY, bool pass = false, bool ghiOnly = false) => new() { Height = cao, Width = Rong - 32, Multiline = cao > Ca, ReadOnly = ghiOnly, UseSystemPasswordChar = pass, AccessibleDescription = goiY, ScrollBars = cao > Ca ? ScrollBars.Vertical : ScrollBars.None };
-    private static CheckBox C(string chu, bool chon) => new() { Text = chu, Checked = chon, AutoSize = true, BackColor = Color.Transparent };
-    private static ComboBox Cb() => new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = Rong - 32 };
+    private const int CoMotDong = 26, CoMk = 26, CoNhieuDong = 120;
+    private static Panel TaoTrang(int rong, Padding dem, bool hien = true) => new FlowLayoutPanel { Width = rong - 32, MaximumSize = new Size(rong - 32, 0), Padding = dem, Visible = hien, BackColor = Color.Transparent, Dock = DockStyle.Top, AutoSize = true };
+    private static TextBox TaoOChu(int cao, string goiY, bool pass = false, bool ghiOnly = false) => new() { Height = cao, Width = Rong - 32, Multiline = cao > CoMotDong, ReadOnly = ghiOnly, UseSystemPasswordChar = pass, AccessibleDescription = goiY, ScrollBars = cao > CoMotDong ? ScrollBars.Vertical : ScrollBars.None };
+    private static CheckBox TaoHopKiem(string chu, bool chon) => new() { Text = chu, Checked = chon, AutoSize = true, BackColor = Color.Transparent };
+    private static ComboBox TaoDanhSach() => new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = Rong - 32 };
 
     private Label TaoNhan(string chu) => new() { Text = chu, AutoSize = true, Font = PhongDam, ForeColor = UiPackage.Mau(Localization.Strings.Ci(), Localization.Strings.Bd()), BackColor = Color.Transparent };
 
     /// <summary>Bat/tat nut luc dang giao tiep.</summary>
     private void TatNut(bool dang) {
         UseWaitCursor = dang;
-        foreach (Control k in new Control[] { muaTrong, muaKhoay, muaAnh, muaChuyen, oTen, oMatKhau, oMa, cbNhanVat, tabAnh, tabChuyen }) k.Enabled = !dang;
+        foreach (Control k in new Control[] { nutDangNhap, nutNhanQua, nutNapNhanVat, nutDangXuat, oTen, oMatKhau, oMa, cbNhanVat, tabQua, tabNap }) k.Enabled = !dang;
         // The top-up button needs both an idle form and Open status, so ending a call never
         // enables it while the portal is closed or unchecked.
         napVaoGame.Enabled = !dang && CurrentPortalStatus == TopUpPage.TrangThai.Open;
@@ -142,7 +141,7 @@ public sealed class NhanQuaForm : HopThoaiLC {
     private void VeDangNhap() {
         trangVatPham.Visible = false;
         trangDangNhap.Visible = true;
-        AcceptButton = muaTrong;
+        AcceptButton = nutDangNhap;
         oMatKhau.Focus();
     }
     /// <summary>
@@ -151,11 +150,11 @@ public sealed class NhanQuaForm : HopThoaiLC {
     /// after 30 seconds does not.
     /// </summary>
     internal void SetLoggedInView(bool chuyen) {
-        tabAnh.Chon = !chuyen;
-        tabChuyen.Chon = chuyen;
-        trangAnh.Visible = !chuyen;
-        trangChuyen.Visible = chuyen;
-        AcceptButton = chuyen ? napVaoGame : muaKhoay;
+        tabQua.Chon = !chuyen;
+        tabNap.Chon = chuyen;
+        trangQua.Visible = !chuyen;
+        trangNap.Visible = chuyen;
+        AcceptButton = chuyen ? napVaoGame : nutNhanQua;
         lbXin.Text = Localization.Strings.C();
         if (chuyen) {
             if ((DateTime.UtcNow - lanPingCuoi).TotalSeconds > 60) _ = NapNapQb();
@@ -198,7 +197,7 @@ public sealed class NhanQuaForm : HopThoaiLC {
             lbXin.ForeColor = UiPackage.Mau(Localization.Strings.Cx(), Localization.Strings.Bd());
             lbXin.Text = ds.Count == 0 ? UiPackage.Chu(Localization.Strings.mH()) : Localization.Strings.C();
             // The code box gets focus only while the gift tab is showing.
-            if (trangAnh.Visible) oMa.Focus();
+            if (trangQua.Visible) oMa.Focus();
         } catch (LoiApi e) { BaoLoi(e); }
         finally { TatNut(false); }
     }
@@ -248,14 +247,14 @@ public sealed class NhanQuaForm : HopThoaiLC {
     }
     private void CapNhatCamNap() {
         bool mo = CurrentPortalStatus == TopUpPage.TrangThai.Open;
-        tabChuyen.Visible = mo;
+        tabNap.Visible = mo;
         lbNap.Text = UiPackage.Chu(Localization.Strings.kL());
         lbNap.ForeColor = UiPackage.Mau(Localization.Strings.BW(), Localization.Strings.Bd());
         lbNapGhi.Text = UiPackage.Chu(Localization.Strings.kl());
         lbNapGhi.ForeColor = UiPackage.Mau(Localization.Strings.Cx(), Localization.Strings.Bd());
         napVaoGame.Enabled = mo && !UseWaitCursor;
         // A portal that closes while its tab is showing switches the view back to the gift tab.
-        if (!mo && trangChuyen.Visible) SetLoggedInView(false);
+        if (!mo && trangNap.Visible) SetLoggedInView(false);
     }
     private async Task NapVao() {
         // Guards against Enter reaching napVaoGame while the portal is not Open.
@@ -294,10 +293,10 @@ public sealed class NhanQuaForm : HopThoaiLC {
         // The kept image shows first, so a 304 or a still-fresh cache leaves it in place.
         DatNenMayChu(anhNen.DocBanLuu());
         try {
-            // Runs the fetch off the UI thread and keeps the task in HasBackground for outside
+            // Runs the fetch off the UI thread and keeps the task in BackgroundTask for outside
             // callers.
-            HasBackground = Task.Run(() => anhNen.Hoi(huy.Token));
-            kq = await HasBackground;
+            BackgroundTask = Task.Run(() => anhNen.Hoi(huy.Token));
+            kq = await BackgroundTask;
         } catch (OperationCanceledException) { return; }
         catch (Exception e) when (e is ObjectDisposedException or IOException or HttpRequestException or InvalidOperationException) { return; }
         // If the form closed meanwhile, the image is disposed here because nothing else will take

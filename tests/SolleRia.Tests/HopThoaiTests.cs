@@ -39,8 +39,8 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
         using var f = new NhanQuaForm(gd, qua, tt, null, new TopUpPage(m.U(TopUpPage.Duong)), (u, _) => (mo = u) != null);
         f.Show();
         F<TextBox>(f, "oTen").Text = "u"; F<TextBox>(f, "oMatKhau").Text = "p"; F<CheckBox>(f, "nhoTen").Checked = true;
-        var doi = F<NutGame>(f, "muaKhoay");
-        F<NutGame>(f, "muaTrong").PerformClick();
+        var doi = F<NutGame>(f, "nutNhanQua");
+        F<NutGame>(f, "nutDangNhap").PerformClick();
         Cho(() => F<ComboBox>(f, "cbNhanVat").Items.Count == 1 && doi.Enabled);
         Assert.Equal("u", TrangThaiCai.Doc(tt.Tep).TaiKhoan);
 
@@ -59,7 +59,7 @@ public sealed class HopThoaiTests(MayThay m) : IClassFixture<MayThay>
         Assert.NotEmpty(xin.Text);
 
         Cho(() => f.CurrentPortalStatus == TopUpPage.TrangThai.Open);
-        F<NutGame>(f, "tabChuyen").PerformClick();
+        F<NutGame>(f, "tabNap").PerformClick();
         F<NutGame>(f, "napVaoGame").PerformClick();
         Cho(() => mo != null);
         Assert.StartsWith(m.U(TopUpPage.Duong + "?token=").AbsoluteUri, mo);

@@ -56,7 +56,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         using var hen = new System.Windows.Forms.Timer { Interval = 100 };
         hen.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<NhanQuaForm>().FirstOrDefault(d => d.Visible) is { } d && d.HasBackground?.IsCompleted != false && ++sau == 3) { lam(d); d.Close(); }
+            if (Application.OpenForms.OfType<NhanQuaForm>().FirstOrDefault(d => d.Visible) is { } d && d.BackgroundTask?.IsCompleted != false && ++sau == 3) { lam(d); d.Close(); }
         };
         hen.Start();
         f.Bam(S.aZ() + S.bH());
@@ -296,7 +296,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         var nen = false;
         MoQua(f, _ => { });
         // The stand-in answers the second ask with 304 (AnhNenGiay 0).
-        MoQua(f, d => nen = ((HopThoaiLC)d).HasBackground);
+        MoQua(f, d => nen = d.HasBackground);
         Assert.True(nen);
     }
 
