@@ -74,16 +74,15 @@ public sealed class DangNhapForm : HopThoaiLC
         oMatKhau = TaoO(matKhau: true);
         oMatKhau.Location = new Point(Scale(110), Scale(86));
         oMatKhau.Width = Scale(290);
-        CheckBox nhoTaiKhoan = new CheckBox
+        chkNhoTaiKhoan = new CheckBox
         {
             Text = gd.Chu(Strings.Kx()),
             AutoSize = true,
             ForeColor = gd.Mau(Strings.dC(), Strings.Bd())
         };
-        nhoTaiKhoan.FlatStyle = FlatStyle.Flat;
-        nhoTaiKhoan.Location = new Point(Scale(110), Scale(120));
-        nhoTaiKhoan.Checked = !string.IsNullOrEmpty(tt.TaiKhoan);
-        chkNhoTaiKhoan = nhoTaiKhoan;
+        chkNhoTaiKhoan.FlatStyle = FlatStyle.Flat;
+        chkNhoTaiKhoan.Location = new Point(Scale(110), Scale(120));
+        chkNhoTaiKhoan.Checked = !string.IsNullOrEmpty(tt.TaiKhoan);
         chkNhoTaiKhoan.FlatAppearance.BorderColor = gd.Mau(Strings.Ce(), Strings.Bd());
         chkNhoTaiKhoan.FlatAppearance.CheckedBackColor = gd.Mau(Strings.Co(), Strings.Bd());
         nutDangNhap = TaoNut(gd.Chu(Strings.KY()), chinh: true, rong: 130);
@@ -109,11 +108,11 @@ public sealed class DangNhapForm : HopThoaiLC
 
     private async Task DangNhapAsync()
     {
-        string txt = oTaiKhoan.Text.Trim();
+        string taiKhoan = oTaiKhoan.Text.Trim();
         // Only the account is trimmed, so an account of "  " counts as empty while the password is
         // sent as typed; an empty field shows a message and returns before dangXuLy is set or
         // anything is disabled.
-        if (txt.Length == 0 || oMatKhau.Text.Length == 0)
+        if (taiKhoan.Length == 0 || oMatKhau.Text.Length == 0)
         {
             nhanTrangThai.Text = UiPackage.Chu(Strings.mA());
             return;
@@ -122,8 +121,7 @@ public sealed class DangNhapForm : HopThoaiLC
         dangXuLy = true;
         // The checkbox is left enabled, and its state is read only after the await, so toggling it
         // during the request still takes effect.
-        System.Windows.Forms.Control[] array = new System.Windows.Forms.Control[4] { nutDangNhap, nutHuy, oTaiKhoan, oMatKhau };
-        foreach (System.Windows.Forms.Control control in array)
+        foreach (Control control in new Control[4] { nutDangNhap, nutHuy, oTaiKhoan, oMatKhau })
         {
             control.Enabled = false;
         }
@@ -132,9 +130,9 @@ public sealed class DangNhapForm : HopThoaiLC
         bool dangNhapOk = false;
         try
         {
-            await quaTang.DangNhap(txt, oMatKhau.Text);
+            await quaTang.DangNhap(taiKhoan, oMatKhau.Text);
             oMatKhau.Text = Strings.C();
-            trangThai.TaiKhoan = (chkNhoTaiKhoan.Checked ? txt : null);
+            trangThai.TaiKhoan = chkNhoTaiKhoan.Checked ? taiKhoan : null;
             // A failed save is ignored, so the sign-in still counts and the dialog still closes.
             try
             {
@@ -163,15 +161,14 @@ public sealed class DangNhapForm : HopThoaiLC
             // that close through.
             dangXuLy = false;
             UseWaitCursor = false;
-            System.Windows.Forms.Control[] array2 = new System.Windows.Forms.Control[4] { nutDangNhap, nutHuy, oTaiKhoan, oMatKhau };
-            foreach (System.Windows.Forms.Control control2 in array2)
+            foreach (Control control in new Control[4] { nutDangNhap, nutHuy, oTaiKhoan, oMatKhau })
             {
-                control2.Enabled = true;
+                control.Enabled = true;
             }
         }
         if (dangNhapOk)
         {
-            base.DialogResult = DialogResult.OK;
+            DialogResult = DialogResult.OK;
             Close();
         }
     }
@@ -179,23 +176,23 @@ public sealed class DangNhapForm : HopThoaiLC
     /// <summary>
     /// Needs to be async void to match the Click event signature; it only awaits the task.
     /// </summary>
-    private async void NutDangNhap_Click(object s, EventArgs c)
+    private async void NutDangNhap_Click(object sender, EventArgs e)
     {
         await DangNhapAsync();
     }
 
-    private void Form_Shown(object s, EventArgs c)
+    private void Form_Shown(object sender, EventArgs e)
     {
-        ((Control)((oTaiKhoan.Text.Length > 0) ? oMatKhau : oTaiKhoan)).Focus();
+        (oTaiKhoan.Text.Length > 0 ? oMatKhau : oTaiKhoan).Focus();
     }
 
-    private void Form_FormClosing(object s, FormClosingEventArgs c)
+    private void Form_FormClosing(object sender, FormClosingEventArgs e)
     {
         if (dangXuLy)
         {
             // This covers every way of closing, including the window's close button, while a
             // request is running.
-            c.Cancel = true;
+            e.Cancel = true;
         }
     }
 }
