@@ -67,8 +67,8 @@ public static class GraphicsConfig
     {
         // Memory available to the GC is the measure: below 3 GiB gives fK, below 6 GiB gives fk,
         // otherwise fL. For example, 4 GiB lands in fk.
-        long vram = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
-        if (vram < 6L << 30) return vram < 3L << 30 ? Strings.fK() : Strings.fk();
+        long ram = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+        if (ram < 6L << 30) return ram < 3L << 30 ? Strings.fK() : Strings.fk();
         return Strings.fL();
     }
 
@@ -120,21 +120,21 @@ public static class GraphicsConfig
         Game.GhiTam(tep, enc.GetBytes(Game.DatKhoaIni(chu, Strings.fM(), muc)));
     }
 
-    static Dictionary<string, string> DocCfg(string b)
+    static Dictionary<string, string> DocCfg(string tep)
     {
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (!File.Exists(b)) return d;
-        byte[] raw = File.ReadAllBytes(b);
+        if (!File.Exists(tep)) return d;
+        byte[] raw = File.ReadAllBytes(tep);
         // A leading FF FE byte-order mark means UTF-16 little-endian, decoded after those two
         // bytes.
         var chu = raw.Length >= 2 && raw[0] == 0xFF && raw[1] == 0xFE
             ? Encoding.Unicode.GetString(raw, 2, raw.Length - 2)
             : Encoding.GetEncoding(936).GetString(raw);
-        foreach (var d2 in chu.Split('\n'))
+        foreach (var dong in chu.Split('\n'))
         {
             // Each line splits at its first run of spaces or tabs. Lines without a value are
             // dropped, and a repeated key keeps its last value.
-            var a = d2.Trim().Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            var a = dong.Trim().Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
             if (a.Length == 2) d[a[0]] = a[1].Trim();
         }
         return d;
@@ -146,9 +146,9 @@ public static class GraphicsConfig
         if (!File.Exists(tep)) return d;
         var enc = Encoding.GetEncoding(936);
         bool trong = false;
-        foreach (var d2 in enc.GetString(File.ReadAllBytes(tep)).Split('\n'))
+        foreach (var dong in enc.GetString(File.ReadAllBytes(tep)).Split('\n'))
         {
-            var t = d2.Trim();
+            var t = dong.Trim();
             // Only a header equal to fn + muc + fO, ignoring case, switches collection on. Any
             // other header switches it off, and lines before the first header are ignored.
             if (t.StartsWith(Strings.fn()))
