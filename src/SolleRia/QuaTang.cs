@@ -161,7 +161,7 @@ public sealed class QuaTang : IDisposable
         Phien = null;
     }
 
-    private async Task<JsonElement> Send(HttpMethod cach, string q,
+    private async Task<JsonElement> Send(HttpMethod cach, string duong,
         Dictionary<string, object?>? than, bool dungPhien, CancellationToken huy)
     {
         // Fails locally with status 401 before any network traffic, the same way a server
@@ -171,8 +171,7 @@ public sealed class QuaTang : IDisposable
         {
             // The token is attached only for session calls, so a leftover Phien never leaks into
             // the login request.
-            JsonElement kq = await QuaTang.GoiApi(http, cach, string.Concat(goc, Localization.Strings.lU(), q), than, dungPhien ? Phien : null, huy).ConfigureAwait(false);
-            return kq;
+            return await QuaTang.GoiApi(http, cach, string.Concat(goc, Localization.Strings.lU(), duong), than, dungPhien ? Phien : null, huy).ConfigureAwait(false);
         }
         catch (LoiApi e) when (e.HttpStatus == 401 || e.Code == Localization.Strings.gn())
         {
@@ -257,8 +256,8 @@ public sealed class QuaTang : IDisposable
     }
 
     /// <summary>Trường chuỗi của đối tượng JSON, hoặc null.</summary>
-    internal static string? GetStringProperty(JsonElement v, string q)
-        => v.ValueKind == JsonValueKind.Object && v.TryGetProperty(q, out var t) && t.ValueKind == JsonValueKind.String
+    internal static string? GetStringProperty(JsonElement v, string khoa)
+        => v.ValueKind == JsonValueKind.Object && v.TryGetProperty(khoa, out var t) && t.ValueKind == JsonValueKind.String
             ? t.GetString() : null;
 
     /// <summary>Thêm ngôn ngữ vào URL khi đường dẫn (bỏ query/fragment) khớp hậu tố cần thêm.</summary>
