@@ -137,13 +137,12 @@ namespace SolleRia
             huyGop.CancelAfter(TimeSpan.FromSeconds(15));
             HttpResponseMessage phanHoi;
             try { phanHoi = await http.SendAsync(yeuCau, HttpCompletionOption.ResponseHeadersRead, huyGop.Token).ConfigureAwait(false); }
-            catch (HttpRequestException e) { return TaoLoi((Strings.ky() + e.Message)); }
+            catch (HttpRequestException e) { return TaoLoi(Strings.ky() + e.Message); }
             catch (OperationCanceledException) when (!huy.IsCancellationRequested)
             { return TaoLoi(Strings.kZ()); }
             using (phanHoi)
             {
-                TimeSpan tuoiToiDa = phanHoi.Headers.CacheControl?.MaxAge ?? HoiLaiMacDinh;
-                TimeSpan hanMoi = tuoiToiDa;
+                TimeSpan hanMoi = phanHoi.Headers.CacheControl?.MaxAge ?? HoiLaiMacDinh;
                 // Cache lifetime is max-age capped at one day, or five minutes when the response
                 // has none; e.g. max-age 172800 s becomes 1 day, while max-age 60 stays 60 s.
                 if (hanMoi > TimeSpan.FromDays(1)) hanMoi = TimeSpan.FromDays(1);
@@ -167,7 +166,7 @@ namespace SolleRia
                 // Only the two media types named by Strings.IN() and Strings.Im() pass; a response
                 // without a Content-Type gives null and fails.
                 if (loaiNoiDung != Strings.IN() && loaiNoiDung != Strings.Im())
-                    return TaoLoi((Strings.Lb() + loaiNoiDung));
+                    return TaoLoi(Strings.Lb() + loaiNoiDung);
                 // The declared length is checked early but may be missing; the read loop enforces
                 // the same cap on the bytes actually received.
                 if (phanHoi.Content.Headers.ContentLength > ToiDaByte)
