@@ -108,19 +108,19 @@ public static class SuKienMayChu
     /// </summary>
     public static async Task<Stream> Mo(HttpClient http, Uri u, CancellationToken huy)
     {
-        var y = new HttpRequestMessage(HttpMethod.Get, u);
-        y.Headers.Accept.ParseAdd("application/x-ndjson");
-        y.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
+        var yeuCau = new HttpRequestMessage(HttpMethod.Get, u);
+        yeuCau.Headers.Accept.ParseAdd("application/x-ndjson");
+        yeuCau.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
         HttpResponseMessage dap;
         // The linked source puts a 15 s cap on waiting for the response headers only; it is
         // disposed before the body is read, so the long-lived stream is bounded only by huy and
         // Doc's per-line timeout.
-        using (var hoChoHhet = CancellationTokenSource.CreateLinkedTokenSource(huy))
+        using (var hoChoHet = CancellationTokenSource.CreateLinkedTokenSource(huy))
         {
-            hoChoHhet.CancelAfter(15_000);  // chỉ giới hạn thời gian chờ phần đầu đáp
+            hoChoHet.CancelAfter(15_000);  // chỉ giới hạn thời gian chờ phần đầu đáp
             // ResponseHeadersRead returns as soon as the headers arrive, so the body can be
             // consumed as it streams in instead of being buffered whole.
-            dap = await http.SendAsync(y, HttpCompletionOption.ResponseHeadersRead, hoChoHhet.Token).ConfigureAwait(false);
+            dap = await http.SendAsync(yeuCau, HttpCompletionOption.ResponseHeadersRead, hoChoHet.Token).ConfigureAwait(false);
         }
         // A missing Content-Type gives an empty string, which fails the check; MediaType excludes
         // parameters such as charset, and the comparison ignores case.
@@ -132,7 +132,7 @@ public static class SuKienMayChu
             // message carries the status code and the content type, or a localized fallback when
             // the type is empty.
             dap.Dispose();
-            y.Dispose();
+            yeuCau.Dispose();
             throw new HttpRequestException($"{Localization.Strings.ME()}{ma}{Localization.Strings.BP()}{(kieu.Length > 0 ? kieu : Localization.Strings.Me())}{Localization.Strings.n()}");
         }
         // The caller owns the returned stream; Nghe disposes it through its using declaration.
