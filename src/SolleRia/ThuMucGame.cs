@@ -49,7 +49,7 @@ namespace SolleRia
                     bool la = false;
                     try
                     {
-                        string tep = Path.Combine(Goc, "Data", "Cache", ".lc-thu-muc-goc");
+                        string tep = Path.Combine(Goc, "Data", "Cache", TepDanhDauGoc);
                         if (File.Exists(tep))
                         {
                             string noi = File.ReadAllText(tep).Trim();
@@ -113,11 +113,11 @@ namespace SolleRia
             if (string.IsNullOrWhiteSpace(rel)) return null;
             string chuan = rel.Replace('/', '\\');
             if (chuan.StartsWith("\\") || chuan.Contains(":") || Path.IsPathRooted(chuan)) return null;
-            string[] tpl = chuan.Split('\\');
+            string[] doan = chuan.Split('\\');
             char[] cam = Path.GetInvalidFileNameChars();
             // Rejects empty segments (from a//b or a trailing slash), . and .., invalid file-name
             // characters, and segments ending in a space or dot.
-            if (tpl.Any(p => p.Length == 0 || p == "." || p == ".." || p.IndexOfAny(cam) >= 0 || p.EndsWith(" ") || p.EndsWith("."))) return null;
+            if (doan.Any(p => p.Length == 0 || p == "." || p == ".." || p.IndexOfAny(cam) >= 0 || p.EndsWith(" ") || p.EndsWith("."))) return null;
             string thuMucGoc = Path.GetFullPath(goc).TrimEnd('\\', '/');
             string duong = Path.GetFullPath(Path.Combine(thuMucGoc, chuan));
             // The separator in the prefix keeps the result strictly inside the root, so for root
