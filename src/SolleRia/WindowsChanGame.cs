@@ -29,7 +29,7 @@ public static class WindowsChanGame
     [DllImport("kernel32.dll")]
     static extern uint GetErrorMode();
     [DllImport("kernel32.dll")]
-    static extern uint SetErrorMode(uint b);
+    static extern uint SetErrorMode(uint uMode);
 
     public static bool LaMaThoat(uint ma)=>ma==ViPhamChinhSach||ma==ChuKyKhongHopLe;
     public static bool CanBaoTruoc(int?sac)=>sac==1;
@@ -37,8 +37,8 @@ public static class WindowsChanGame
     /// Matches a Win32Exception with one of three native error codes; any other exception, or null,
     /// gives false.
     /// </summary>
-    public static bool IsBlockedByPolicy(Exception ex)=>ex is Win32Exception b&&
-        (b.NativeErrorCode==4551||b.NativeErrorCode==577||b.NativeErrorCode==1260);
+    public static bool IsBlockedByPolicy(Exception ex)=>ex is Win32Exception loi&&
+        (loi.NativeErrorCode==4551||loi.NativeErrorCode==577||loi.NativeErrorCode==1260);
 
     public static int? DocSac()
     {
@@ -79,12 +79,12 @@ public static class WindowsChanGame
         lock(KhoaErrorMode)
         {
             // Error mode is a Windows setting; elsewhere (Mono) kernel32 is absent and it is left alone.
-            bool w=OperatingSystem.IsWindows();
-            uint cu=w?GetErrorMode():0;
-            if(w)SetErrorMode(cu|Im);
+            bool laWindows=OperatingSystem.IsWindows();
+            uint cu=laWindows?GetErrorMode():0;
+            if(laWindows)SetErrorMode(cu|Im);
             // The finally block restores the previous mode even when Start throws.
             try{return Process.Start(info);}
-            finally{if(w)SetErrorMode(cu);}
+            finally{if(laWindows)SetErrorMode(cu);}
         }
     }
 
