@@ -127,11 +127,11 @@ public static class GhiChuMayChu
         }
         if (ls?.Ban is not null)
         {
-            foreach (var j in ls.Ban)
+            foreach (var muc in ls.Ban)
             {
-                if (j is not null && theoBan.TryGetValue(j.PhienBan, out var ghi))
+                if (muc is not null && theoBan.TryGetValue(muc.PhienBan, out var ghi))
                 {
-                    j.GhiChuTrucTiep[nnChuan] = ghi;
+                    muc.GhiChuTrucTiep[nnChuan] = ghi;
                     dem++;
                 }
             }

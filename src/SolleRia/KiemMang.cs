@@ -80,9 +80,9 @@ public static class KiemMang
         return LoiMang.KhongMang;
     }
 
-    private static string SoCua(Exception b)
+    private static string SoCua(Exception ex)
     {
-        for (Exception? e = b; e != null; e = e.InnerException)
+        for (Exception? e = ex; e != null; e = e.InnerException)
             if (e is SocketException s)
                 return Localization.Strings.fn() + s.ErrorCode + Localization.Strings.Hh();
         return Localization.Strings.C();
