@@ -87,7 +87,7 @@ public static class SuKienMayChu
     /// <summary>
     /// Nhịp nối lại ngẫu nhiên; không truyền Random thì dùng Random.Shared.
     /// </summary>
-    public static int ChoNoiLaiMs(Random? r) => (r ?? Random.Shared).Next(1000, 30001);
+    public static int ChoNoiLaiMs(Random? r) => (r ?? Random.Shared).Next(GianItNhatMs, GianNhieuNhatMs + 1);
 
     /// <summary>
     /// Giải thân JSON của một tin; null nếu không có thân hoặc không giải được.
