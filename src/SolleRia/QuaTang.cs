@@ -171,7 +171,7 @@ public sealed class QuaTang : IDisposable
         {
             // The token is attached only for session calls, so a leftover Phien never leaks into
             // the login request.
-            return await QuaTang.GoiApi(http, cach, string.Concat(goc, Localization.Strings.lU(), duong), than, dungPhien ? Phien : null, huy).ConfigureAwait(false);
+            return await GoiApi(http, cach, string.Concat(goc, Localization.Strings.lU(), duong), than, dungPhien ? Phien : null, huy).ConfigureAwait(false);
         }
         catch (LoiApi e) when (e.HttpStatus == 401 || e.Code == Localization.Strings.gn())
         {
@@ -188,7 +188,7 @@ public sealed class QuaTang : IDisposable
     public static async Task<JsonElement> GoiApi(HttpClient http, HttpMethod cach, string url,
         object? than, string? phien, CancellationToken huy)
     {
-        url = QuaTang.NormalizeEndpoint(url);
+        url = NormalizeEndpoint(url);
         using var yc = new HttpRequestMessage(cach, url);
         if (phien is not null) yc.Headers.Authorization = new AuthenticationHeaderValue(Localization.Strings.lu(), phien);
         if (than is not null) yc.Content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(than))
