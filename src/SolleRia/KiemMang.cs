@@ -21,12 +21,12 @@ public static class KiemMang
     /// </summary>
     public static async Task<KetQuaThuMang> ThuTcp(string host, int cong, int choMs = DefaultTimeoutMs)
     {
-        var r = new KetQuaThuMang { May = host + Localization.Strings.Bl() + cong };
+        var kq = new KetQuaThuMang { May = host + Localization.Strings.Bl() + cong };
         if (string.IsNullOrWhiteSpace(host) || cong <= 0 || cong > 65535)
         {
-            r.Loai = LoiMang.KhongMang;
-            r.ChiTiet = NgonNgu.Translate(Localization.Strings.li());
-            return r;
+            kq.Loai = LoiMang.KhongMang;
+            kq.ChiTiet = NgonNgu.Translate(Localization.Strings.li());
+            return kq;
         }
         using var cts = new CancellationTokenSource(choMs);
         using var tcp = new TcpClient();
@@ -44,18 +44,18 @@ public static class KiemMang
                 throw new TimeoutException();
             }
             await task.ConfigureAwait(false);
-            r.Loai = LoiMang.Ok;
+            kq.Loai = LoiMang.Ok;
         }
         catch (Exception ex)
         {
-            r.Loai = PhanLoai(ex);
+            kq.Loai = PhanLoai(ex);
             // Timeouts report whole seconds by integer division, so 3000 gives 3 and 2500 gives 2.
             // Other errors put the socket code, if any, before the message.
-            r.ChiTiet = ex is OperationCanceledException or TimeoutException
+            kq.ChiTiet = ex is OperationCanceledException or TimeoutException
                 ? NgonNgu.Translate(Localization.Strings.lJ(), choMs / 1000)
                 : SoCua(ex) + ex.Message;
         }
-        return r;
+        return kq;
     }
 
     /// <summary>
