@@ -118,13 +118,13 @@ public sealed class CaiDatDoHoaForm : HopThoaiLC
 
         var dayNut = Scale(350);
         var viTri = Scale(16);
-        foreach (var (nhan, ma) in new[] { (Localization.Strings.fK(), gd.Chu(Localization.Strings.Jt())), (Localization.Strings.fk(), gd.Chu(Localization.Strings.JU())), (Localization.Strings.fL(), gd.Chu(Localization.Strings.Ju())), (Localization.Strings.C(), gd.Chu(Localization.Strings.JV())) })
+        foreach (var (maMau, chu) in new[] { (Localization.Strings.fK(), gd.Chu(Localization.Strings.Jt())), (Localization.Strings.fk(), gd.Chu(Localization.Strings.JU())), (Localization.Strings.fL(), gd.Chu(Localization.Strings.Ju())), (Localization.Strings.C(), gd.Chu(Localization.Strings.JV())) })
         {
-            var nut = TaoNut(ma, false, nhan == Localization.Strings.C() ? 90 : 74);
+            var nut = TaoNut(chu, false, maMau == Localization.Strings.C() ? 90 : 74);
             nut.Location = new Point(viTri, dayNut);
-            // The button whose label key equals Strings.C() applies whatever preset
+            // The button whose preset key equals Strings.C() applies whatever preset
             // GraphicsConfig.DeXuat returns; the others pass their own key.
-            nut.Click += (_, _) => SelectPreset(nhan == Localization.Strings.C() ? GraphicsConfig.DeXuat() : nhan);
+            nut.Click += (_, _) => SelectPreset(maMau == Localization.Strings.C() ? GraphicsConfig.DeXuat() : maMau);
             Than.Controls.Add(nut);
             viTri += nut.Width + Scale(8);
         }
