@@ -30,7 +30,7 @@ public sealed class DangNhapForm : HopThoaiLC
     /// </summary>
     private bool dangXuLy;
 
-    public DangNhapForm(GoiGiaoDien gd, QuaTang q, TrangThaiCai tt) : this(gd, q, tt, false)
+    public DangNhapForm(GoiGiaoDien gd, QuaTang qua, TrangThaiCai tt) : this(gd, qua, tt, false)
     {
     }
 
@@ -38,11 +38,11 @@ public sealed class DangNhapForm : HopThoaiLC
     /// dangKy picks both the window caption and the heading text; the public constructor always
     /// passes false.
     /// </summary>
-    internal DangNhapForm(GoiGiaoDien gd, QuaTang q, TrangThaiCai tt, bool dangKy) : base(gd,
+    internal DangNhapForm(GoiGiaoDien gd, QuaTang qua, TrangThaiCai tt, bool dangKy) : base(gd,
         gd.Chu(dangKy ? Strings.KV() : Strings.Ku()),
         new Size(440, 300))
     {
-        quaTang = q;
+        quaTang = qua;
         trangThai = tt;
         Panel panel = new Panel
         {
