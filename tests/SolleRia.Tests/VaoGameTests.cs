@@ -56,7 +56,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         using var hen = new System.Windows.Forms.Timer { Interval = 100 };
         hen.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<NhanQuaForm>().FirstOrDefault(d => d.Visible) is { } d && d.HasBackground?.IsCompleted != false && ++sau == 3) { lam(d); d.Close(); }
+            if (Application.OpenForms.OfType<NhanQuaForm>().FirstOrDefault(d => d.Visible) is { } d && d.BackgroundTask?.IsCompleted != false && ++sau == 3) { lam(d); d.Close(); }
         };
         hen.Start();
         f.Bam(S.aZ() + S.bH());
@@ -141,9 +141,9 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         using var f = CuaSo(Goc());
         // No embedded browser (WebView2 is absent under Mono), then no build and so no API address.
         Assert.StartsWith(S.aN() + "||" + S.Gz() + "|", Assert.Single(Bam(f, S.Cs(), "isBusy")));
-        Game.bkd = (u, t, p) => throw new InvalidOperationException();
+        Game.MoTrangNhungPhien = (u, t, p) => throw new InvalidOperationException();
         try { Assert.StartsWith(S.aN() + "||" + S.jZ() + "|", Assert.Single(Bam(f, S.Cs(), "isBusy"))); }
-        finally { Game.bkd = null; }
+        finally { Game.MoTrangNhungPhien = null; }
     }
 
     [Fact]
@@ -296,7 +296,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
         var nen = false;
         MoQua(f, _ => { });
         // The stand-in answers the second ask with 304 (AnhNenGiay 0).
-        MoQua(f, d => nen = ((HopThoaiLC)d).HasBackground);
+        MoQua(f, d => nen = d.HasBackground);
         Assert.True(nen);
     }
 
