@@ -1025,7 +1025,7 @@ public sealed partial class BoCapNhat
         using var buffer = new MemoryStream();
         // Runs synchronously without cancellation, because WritePacks calls this from a plain
         // loop.
-        TaiCoGioiHan.Chep(input, buffer, TaiCoGioiHan.GioiHan(m.KichThuoc, 256L * 1024 * 1024), CancellationToken.None).GetAwaiter().GetResult();
+        TaiCoGioiHan.Chep(input, buffer, TaiCoGioiHan.GioiHan(m.KichThuoc, TaiCoGioiHan.DongCoToiDa), CancellationToken.None).GetAwaiter().GetResult();
         var data = buffer.ToArray();
         if (!string.Equals(Hex(SHA256.HashData(data)), m.Sha256, StringComparison.OrdinalIgnoreCase) || m.KichThuoc > 0 && data.Length != m.KichThuoc)
             throw new InvalidDataException(NgonNgu.Translate(Strings.eI()));
@@ -1087,7 +1087,7 @@ public sealed partial class BoCapNhat
         int read;
         while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
         {
-            if (read > TaiCoGioiHan.GioiHan(expectedSize, 8L * 1024 * 1024 * 1024) - length)
+            if (read > TaiCoGioiHan.GioiHan(expectedSize, TaiCoGioiHan.TepGameToiDa) - length)
                 throw new InvalidDataException(NgonNgu.Translate(Strings.ei()));
             sha.AppendData(buffer, 0, read);
             output.Write(buffer, 0, read);

@@ -440,7 +440,7 @@ public sealed class BoTaiGame
                     huy.ThrowIfCancellationRequested();
                     // Stops before writing a chunk that would pass the TaiCoGioiHan.GioiHan limit
                     // for the declared size, so oversized data is never fully written.
-                    if (doc > TaiCoGioiHan.GioiHan(muc.KichThuoc, 8L * 1024 * 1024 * 1024) - daGhi)
+                    if (doc > TaiCoGioiHan.GioiHan(muc.KichThuoc, TaiCoGioiHan.TepGameToiDa) - daGhi)
                         throw new InvalidDataException(NgonNgu.Translate("Dữ liệu giải nén lớn hơn kích thước khai báo."));
                     bam.AppendData(dem, 0, doc);
                     ra.Write(dem, 0, doc);
@@ -493,9 +493,9 @@ public sealed class BoTaiGame
         // A leftover package of the wrong length is deleted before a fresh download.
         DeleteQuiet(tepNen);
         Uri u = KenhVa.Noi(manifestUri, muc.Tai);
-        long gioiHan = TaiCoGioiHan.GioiHan(muc.KichThuocNen, 8L * 1024 * 1024 * 1024);
+        long gioiHan = TaiCoGioiHan.GioiHan(muc.KichThuocNen, TaiCoGioiHan.TepGameToiDa);
         await Downloader.DownloadAsync(http, u, tepNen, muc.KichThuocNen, connectionGate, MaxConnections, MaxRetries, RetryDelayMs,
-            gioiHan, AddDownloaded, huy, 64L * 1024 * 1024, 24L * 1024 * 1024).ConfigureAwait(false);
+            gioiHan, AddDownloaded, huy, Downloader.NguongChia, Downloader.SegmentSize).ConfigureAwait(false);
     }
 
     /// <summary>

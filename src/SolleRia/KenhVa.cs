@@ -92,7 +92,7 @@ namespace SolleRia
                     return (T)(object)await ChuKyPhatHanh.Doc(http, diaChi, hoan.Token).ConfigureAwait(false);
                 if (typeof(T) == typeof(DayDu))
                     return (T)(object)await ChuKyPhatHanh.DocBoCai(http, diaChi, hoan.Token).ConfigureAwait(false);
-                var bytes = await TaiCoGioiHan.Tai(http, diaChi, 16L * 1024 * 1024, hoan.Token).ConfigureAwait(false);
+                var bytes = await TaiCoGioiHan.Tai(http, diaChi, TaiCoGioiHan.JsonToiDa, hoan.Token).ConfigureAwait(false);
                 return JsonSerializer.Deserialize<T>(bytes, JsonOptions);
             }
         }

@@ -720,12 +720,12 @@ public static class TuCapNhat
 
         // The size must lie between 0 and 268435456 bytes (256 MiB). A size of 0 is allowed and
         // turns off the length check below.
-        if (m.KichThuoc < 0 || m.KichThuoc > 268435456L)
+        if (m.KichThuoc < 0 || m.KichThuoc > TaiCoGioiHan.DongCoToiDa)
         {
             throw new InvalidDataException(NgonNgu.Translate("Update.EntrySize"));
         }
 
-        var du = await TaiCoGioiHan.Tai(http, uri, 268435456L, lk.Token).ConfigureAwait(false);
+        var du = await TaiCoGioiHan.Tai(http, uri, TaiCoGioiHan.DongCoToiDa, lk.Token).ConfigureAwait(false);
         // Only "gzip" or an empty value is accepted, and this check runs after the download.
         var coGzip = string.Equals(m.Nen, "gzip", StringComparison.OrdinalIgnoreCase);
         if (!coGzip && !string.IsNullOrEmpty(m.Nen))
@@ -739,7 +739,7 @@ public static class TuCapNhat
             using var ra = new MemoryStream();
             // Decompression is bounded by the declared size, or 256 MiB when none is given, and
             // uses the caller's token without the 10-minute limit.
-            await TaiCoGioiHan.Chep(rut, ra, m.KichThuoc > 0 ? m.KichThuoc : 268435456L, huy)
+            await TaiCoGioiHan.Chep(rut, ra, m.KichThuoc > 0 ? m.KichThuoc : TaiCoGioiHan.DongCoToiDa, huy)
                 .ConfigureAwait(false);
             du = ra.ToArray();
         }
