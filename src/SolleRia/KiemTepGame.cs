@@ -659,7 +659,7 @@ public sealed class KiemTepGame
                 }
                 baoCaoTep.ShaThucTe = BoCapNhat.Hex(SHA256.HashData(value.DocKiem(mucPck)));
                 // A pack entry is read whole, so its full size is credited at once.
-                onHashed?.Invoke((long)mucPck.Kich);
+                onHashed?.Invoke(mucPck.Kich);
             }
             else
             {

@@ -117,9 +117,8 @@ namespace SolleRia
             var g = GoiNgonNgu.FirstOrDefault(x => string.Equals(ChuanNn(x.Key), nn, StringComparison.Ordinal));
             // Skips null entries, LaPck entries, blank paths and any entry whose file name equals
             // Strings.ep(), whatever folder it sits in.
-            var e = (g.Value?.Tep ?? new List<MucTai>()).Where(x => x != null && !x.LaPck && !string.IsNullOrWhiteSpace(x.DuongDan)
+            return (g.Value?.Tep ?? new List<MucTai>()).Where(x => x != null && !x.LaPck && !string.IsNullOrWhiteSpace(x.DuongDan)
                 && !string.Equals(Path.GetFileName(x.DuongDan.Replace('\\', '/')), Strings.ep(), StringComparison.OrdinalIgnoreCase)).ToList();
-            return e;
         }
 
         List<MucTai> PlainFilesOf(string nn) =>

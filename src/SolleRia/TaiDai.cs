@@ -44,7 +44,7 @@ public static class Downloader
         if (ho_tro_chia)
             ho_tro_chia = await HoTro(http, u, huy).ConfigureAwait(false);
         if (ho_tro_chia)
-            soDoan = (int)Math.Min((long)soDaiToiDa, Math.Max(2L, (kichNen + daiMuc - 1) / daiMuc));
+            soDoan = (int)Math.Min(soDaiToiDa, Math.Max(2L, (kichNen + daiMuc - 1) / daiMuc));
 
         if (soDoan <= 1)
         {
