@@ -129,25 +129,25 @@ public sealed class KiemTepGame
 
         void Add(MucTai muc)
         {
-            // text is the file on disk, which is the archive for pack entries; text2 is the entry
-            // name inside the pack, or the same path for plain files. Backslashes become slashes
+            // duongTep is the file on disk, which is the archive for pack entries; duongMuc is the
+            // entry name inside the pack, or the same path for plain files. Backslashes become slashes
             // before any check.
-            string text = (muc.LaPck ? muc.Pck : muc.DuongDan)?.Replace('\\', '/');
-            string text2 = (muc.LaPck ? muc.Muc?.Replace('\\', '/') : text);
+            string duongTep = (muc.LaPck ? muc.Pck : muc.DuongDan)?.Replace('\\', '/');
+            string duongMuc = (muc.LaPck ? muc.Muc?.Replace('\\', '/') : duongTep);
             // Rejects ChiKhiThieu entries, paths without the EZ() prefix or refused by
             // DuongAnToan, empty or e()/eD() segments, paths containing any of three substrings,
             // LaTepMid files, the Hs() suffix, the fi() file name, SHA values that fail IsValidId,
             // and pack entries sized outside 0..16 MiB.
-            if (muc.ChiKhiThieu || text == null || !text.StartsWith(Localization.Strings.EZ(), StringComparison.OrdinalIgnoreCase) || ThuMucGame.DuongAnToan(Localization.Strings.Hq(), text) == null || text2 == null ||
-                text2.Split('/').Any(p => p.Length == 0 || p == Localization.Strings.e() || p == Localization.Strings.eD()) ||
-                text.IndexOf(Localization.Strings.HR(), StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf(Localization.Strings.Hr(), StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf(Localization.Strings.HS(), StringComparison.OrdinalIgnoreCase) >= 0 || Game.LaTepMid(text) || text.EndsWith(Localization.Strings.Hs(), StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileName(text), Localization.Strings.fi(), StringComparison.OrdinalIgnoreCase) ||
+            if (muc.ChiKhiThieu || duongTep == null || !duongTep.StartsWith(Localization.Strings.EZ(), StringComparison.OrdinalIgnoreCase) || ThuMucGame.DuongAnToan(Localization.Strings.Hq(), duongTep) == null || duongMuc == null ||
+                duongMuc.Split('/').Any(p => p.Length == 0 || p == Localization.Strings.e() || p == Localization.Strings.eD()) ||
+                duongTep.IndexOf(Localization.Strings.HR(), StringComparison.OrdinalIgnoreCase) >= 0 || duongTep.IndexOf(Localization.Strings.Hr(), StringComparison.OrdinalIgnoreCase) >= 0 || duongTep.IndexOf(Localization.Strings.HS(), StringComparison.OrdinalIgnoreCase) >= 0 || Game.LaTepMid(duongTep) || duongTep.EndsWith(Localization.Strings.Hs(), StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileName(duongTep), Localization.Strings.fi(), StringComparison.OrdinalIgnoreCase) ||
                 !MachineId.IsValidId(muc.Sha256?.ToLowerInvariant()) || (muc.LaPck && (muc.KichThuoc < 0 || muc.KichThuoc > 16777216)))
             {
                 return;
             }
             // A plain entry is dropped when the manifest also lists entries inside a pack at that
             // same path, so the archive is checked per entry rather than as a whole file.
-            if (!muc.LaPck && bv.Tep != null && bv.Tep.Any(m => m.LaPck && string.Equals(m.Pck?.Replace('\\', '/'), text, StringComparison.OrdinalIgnoreCase)))
+            if (!muc.LaPck && bv.Tep != null && bv.Tep.Any(m => m.LaPck && string.Equals(m.Pck?.Replace('\\', '/'), duongTep, StringComparison.OrdinalIgnoreCase)))
             {
                 return;
             }
@@ -203,7 +203,7 @@ public sealed class KiemTepGame
                 Interlocked.Exchange(ref completedCount, 0);
                 Interlocked.Exchange(ref doneBytes, 0L);
                 Interlocked.Exchange(ref totalBytes, items.Sum(SizeOf));
-                Dictionary<string, NpcEditor.DuLieu.PckArchive> dictionary = new(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, NpcEditor.DuLieu.PckArchive> goi = new(StringComparer.OrdinalIgnoreCase);
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 try
                 {
@@ -211,7 +211,7 @@ public sealed class KiemTepGame
                     {
                         huy.ThrowIfCancellationRequested();
                         string ma = KeyOf(muc);
-                        SoKiemTep.Dong fileInfo = ReadStamp(LocalPath(muc));
+                        SoKiemTep.Dong stamp = ReadStamp(LocalPath(muc));
                         long expected = SizeOf(muc);
                         long hashed = 0;
                         // Clamps credit to the manifest size, so a file larger than expected
@@ -219,24 +219,24 @@ public sealed class KiemTepGame
                         // two 64-byte chunks it credits 64, then 36.
                         Action<long> onHashed = delegate(long n)
                         {
-                            long num = Math.Min(n, expected - hashed);
-                            if (num > 0)
+                            long credit = Math.Min(n, expected - hashed);
+                            if (credit > 0)
                             {
-                                hashed += num;
-                                Interlocked.Add(ref doneBytes, num);
+                                hashed += credit;
+                                Interlocked.Add(ref doneBytes, credit);
                             }
                         };
                         FileReport baoCaoTep;
                         // A cached row is reused only when the stamp exists, the size and ticks
                         // match exactly and the stored SHA is well formed; no hashing happens and
                         // hashStarts is left unchanged.
-                        if (fileInfo != null && record.Muc.TryGetValue(ma, out var value) && value.Kich == fileInfo.Kich && value.Gio == fileInfo.Gio && MachineId.IsValidId(value.Sha))
+                        if (stamp != null && record.Muc.TryGetValue(ma, out var dong) && dong.Kich == stamp.Kich && dong.Gio == stamp.Gio && MachineId.IsValidId(dong.Sha))
                         {
-                            baoCaoTep = ReportFromRecord(muc, value.Sha);
+                            baoCaoTep = ReportFromRecord(muc, dong.Sha);
                         }
                         else
                         {
-                            baoCaoTep = HashAndRecord(muc, fileInfo, dictionary, huy, onHashed);
+                            baoCaoTep = HashAndRecord(muc, stamp, goi, huy, onHashed);
                         }
                         // Tops up whatever was not credited (cached rows, missing or short files),
                         // so each item advances doneBytes by exactly its expected size; with
@@ -317,10 +317,10 @@ public sealed class KiemTepGame
                 {
                     continue;
                 }
-                SoKiemTep.Dong fileInfo = ReadStamp(LocalPath(muc));
+                SoKiemTep.Dong stamp = ReadStamp(LocalPath(muc));
                 // The stamp taken before hashing is passed as truoc, so a file that changes while
                 // being hashed loses its record row. No progress callback is passed here.
-                FileReport ketQua = HashAndRecord(muc, fileInfo, goi, huy);
+                FileReport ketQua = HashAndRecord(muc, stamp, goi, huy);
                 lock (reports)
                 {
                     reports[ma] = ketQua;
@@ -328,7 +328,7 @@ public sealed class KiemTepGame
                 // Pack entries cost their manifest size and plain files their current size, at
                 // least 4096. For example, a budget of 10000 with files of 3000 and 8000 bytes
                 // drops to 5904 and then to -2096, which ends the loop.
-                nganSach -= Math.Max(4096L, muc.LaPck ? muc.KichThuoc : fileInfo?.Kich ?? 0);
+                nganSach -= Math.Max(4096L, muc.LaPck ? muc.KichThuoc : stamp?.Kich ?? 0);
                 if (dong.ElapsedMilliseconds >= saveIntervalMs)
                 {
                     SaveRecord();
@@ -557,13 +557,13 @@ public sealed class KiemTepGame
     /// </summary>
     private FileReport ReportFromRecord(MucTai muc, string sha)
     {
-        string value = muc.Sha256.ToLowerInvariant();
+        string kyVong = muc.Sha256.ToLowerInvariant();
         return new FileReport
         {
             DuongDan   = KeyOf(muc),
-            ShaKyVong  = value,
+            ShaKyVong  = kyVong,
             ShaThucTe  = sha,
-            TrangThai  = (string.Equals(sha, value, StringComparison.OrdinalIgnoreCase) ? Localization.Strings.Ho() : Localization.Strings.HP())
+            TrangThai  = (string.Equals(sha, kyVong, StringComparison.OrdinalIgnoreCase) ? Localization.Strings.Ho() : Localization.Strings.HP())
         };
     }
 
@@ -592,13 +592,13 @@ public sealed class KiemTepGame
         string ma = KeyOf(muc);
         hashedKeys.Add(ma);
         FileReport ketQua = HashFile(muc, goi, huy, onHashed);
-        SoKiemTep.Dong value = ReadStamp(LocalPath(muc));
-        if (ketQua.ShaThucTe != null && truoc != null && value != null && value.Kich == truoc.Kich && value.Gio == truoc.Gio)
+        SoKiemTep.Dong sau = ReadStamp(LocalPath(muc));
+        if (ketQua.ShaThucTe != null && truoc != null && sau != null && sau.Kich == truoc.Kich && sau.Gio == truoc.Gio)
         {
             record.Muc[ma] = new SoKiemTep.Dong
             {
-                Kich = value.Kich,
-                Gio  = value.Gio,
+                Kich = sau.Kich,
+                Gio  = sau.Gio,
                 Sha  = ketQua.ShaThucTe
             };
         }
@@ -622,10 +622,10 @@ public sealed class KiemTepGame
             ShaKyVong  = muc.Sha256.ToLowerInvariant(),
             TrangThai  = Localization.Strings.Hp()
         };
-        string text = LocalPath(muc);
+        string duong = LocalPath(muc);
         try
         {
-            if (!File.Exists(text))
+            if (!File.Exists(duong))
             {
                 baoCaoTep.TrangThai = Localization.Strings.HQ();
                 return baoCaoTep;
@@ -633,7 +633,7 @@ public sealed class KiemTepGame
 
             // Walks from the file up through its parent directories while the path is at least as
             // long as root.Goc, checking each level for a link.
-            for (string dd = text; dd != null && dd.Length >= root.Goc.Length; dd = Path.GetDirectoryName(dd))
+            for (string dd = duong; dd != null && dd.Length >= root.Goc.Length; dd = Path.GetDirectoryName(dd))
             {
                 if (IsReparsePoint(dd))
                 {
@@ -643,11 +643,11 @@ public sealed class KiemTepGame
 
             if (muc.LaPck)
             {
-                if (!goi.TryGetValue(text, out var value))
+                if (!goi.TryGetValue(duong, out var pck))
                 {
-                    goi[text] = value = NpcEditor.DuLieu.PckArchive.Open(text);
+                    goi[duong] = pck = NpcEditor.DuLieu.PckArchive.Open(duong);
                 }
-                NpcEditor.DuLieu.PackEntry mucPck = value.Find(muc.Muc);
+                NpcEditor.DuLieu.PackEntry mucPck = pck.Find(muc.Muc);
                 if (mucPck == null)
                 {
                     baoCaoTep.TrangThai = Localization.Strings.HQ();
@@ -657,23 +657,23 @@ public sealed class KiemTepGame
                 {
                     return baoCaoTep;
                 }
-                baoCaoTep.ShaThucTe = BoCapNhat.Hex(SHA256.HashData(value.DocKiem(mucPck)));
+                baoCaoTep.ShaThucTe = BoCapNhat.Hex(SHA256.HashData(pck.DocKiem(mucPck)));
                 // A pack entry is read whole, so its full size is credited at once.
                 onHashed?.Invoke(mucPck.Kich);
             }
             else
             {
-                using FileStream fileStream = new(text, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 65536, FileOptions.SequentialScan);
+                using FileStream fileStream = new(duong, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 65536, FileOptions.SequentialScan);
                 using IncrementalHash incrementalHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 byte[] buffer = new byte[65536];
-                int num;
-                while ((num = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                int read;
+                while ((read = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     // Cancellation is checked after each 64 KiB chunk; OperationCanceledException
                     // is not in the catch filter, so it leaves the method.
                     huy.ThrowIfCancellationRequested();
-                    incrementalHash.AppendData(buffer, 0, num);
-                    onHashed?.Invoke(num);
+                    incrementalHash.AppendData(buffer, 0, read);
+                    onHashed?.Invoke(read);
                 }
                 baoCaoTep.ShaThucTe = BoCapNhat.Hex(incrementalHash.GetHashAndReset());
             }
