@@ -414,15 +414,15 @@ public static class TuCapNhat
     public static int BoTepDongCo(IEnumerable<MucXoa> ds, string exeDangChay)
     {
         // A null list is treated as empty, and null items are skipped.
-        var ngoai = 0;
+        var dem = 0;
         foreach (var muc in ds ?? Enumerable.Empty<MucXoa>())
         {
-            var x = muc == null ? null : DichDongCo(exeDangChay, muc.DuongDan);
+            var dich = muc == null ? null : DichDongCo(exeDangChay, muc.DuongDan);
             // Paths resolve as for downloads, so "dong_co.exe" means the running EXE, and the
             // full-path check then skips it.
-            if (x == null
-                || string.Equals(Path.GetFullPath(x), Path.GetFullPath(exeDangChay), StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(x))
+            if (dich == null
+                || string.Equals(Path.GetFullPath(dich), Path.GetFullPath(exeDangChay), StringComparison.OrdinalIgnoreCase)
+                || !File.Exists(dich))
             {
                 continue;
             }
@@ -431,17 +431,17 @@ public static class TuCapNhat
             // the method, and a failed rename is neither counted nor reported.
             try
             {
-                File.Delete(x);
-                ngoai++;
+                File.Delete(dich);
+                dem++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // Đang bị khóa: đổi tên để dọn lần sau.
                 try
                 {
-                    XoaTepIm(x + DuoiCu);
-                    File.Move(x, x + DuoiCu);
-                    ngoai++;
+                    XoaTepIm(dich + DuoiCu);
+                    File.Move(dich, dich + DuoiCu);
+                    dem++;
                 }
                 catch (Exception)
                 {
@@ -450,7 +450,7 @@ public static class TuCapNhat
             }
         }
 
-        return ngoai;
+        return dem;
     }
 
     /// <summary>
@@ -768,10 +768,10 @@ public static class TuCapNhat
     {
         // The share flags let the file be hashed while other handles have it open for writing or
         // deleting.
-        using var tacGia = new FileStream(tep, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        using var luong = new FileStream(tep, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         // The lowercase output matters because DonBanSaoCu and ChepDe compare two results of this
         // method exactly.
-        return Convert.ToHexString(SHA256.HashData(tacGia)).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(luong)).ToLowerInvariant();
     }
 
     /// <summary>
