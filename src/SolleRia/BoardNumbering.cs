@@ -17,8 +17,8 @@ namespace SolleRia
         {
             // TrimStart strips every leading v or V. For example, " v1.2 " becomes "1.2", and "vv"
             // becomes "", which then falls back to the number.
-            var t = (tenBan ?? "").Trim().TrimStart('v', 'V');
-            return t.Length > 0 ? t : phienBan.ToString(CultureInfo.InvariantCulture);
+            var ten = (tenBan ?? "").Trim().TrimStart('v', 'V');
+            return ten.Length > 0 ? ten : phienBan.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>

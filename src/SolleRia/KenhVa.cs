@@ -66,7 +66,7 @@ namespace SolleRia
         /// <summary>Từ chối mọi yêu cầu không phải HTTPS.</summary>
         private sealed class HttpsOnlyHandler : DelegatingHandler
         {
-            public HttpsOnlyHandler(HttpMessageHandler b) : base(b) {}
+            public HttpsOnlyHandler(HttpMessageHandler inner) : base(inner) {}
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken huy)
             {
                 // Every outgoing request is checked, including absolute URIs built outside these
@@ -109,14 +109,14 @@ namespace SolleRia
             // the last address.
             for (int i = 0; ; i++)
             {
-                var ngay = cacDiaChi[i];
+                var diaChi = cacDiaChi[i];
                 try
                 {
                     // Each mirror gets 15 seconds instead of DocJson's default of 30.
                     var bv = await DocJson<ReleaseManifest>(http, cacDiaChi[i], huy, 15).ConfigureAwait(false);
-                    return new KeyValuePair<Uri, ReleaseManifest>(ngay, bv);
+                    return new KeyValuePair<Uri, ReleaseManifest>(diaChi, bv);
                 }
-                catch (Exception l) when (!(l is OperationCanceledException) || !huy.IsCancellationRequested)
+                catch (Exception ex) when (!(ex is OperationCanceledException) || !huy.IsCancellationRequested)
                 {
                     // The filter lets every failure through except a cancellation from the
                     // caller's own token, so a 15-second timeout counts as a mirror failure.
@@ -124,7 +124,7 @@ namespace SolleRia
                     var ke = i + 1 < cacDiaChi.Count ? cacDiaChi[i + 1] : null;
                     // baoLoi receives the failed address, the error, and the next address, or null
                     // when none is left. The rethrow keeps the original exception.
-                    baoLoi?.Invoke(cacDiaChi[i], l, ke);
+                    baoLoi?.Invoke(cacDiaChi[i], ex, ke);
                     if (ke == null) throw;
                 }
             }
