@@ -208,18 +208,18 @@ public sealed class BoTaiGame
         {
             // Shares the parallelism, retry and game-running settings so both kinds of package
             // behave alike.
-            var crc = new BoCapNhat(gameDir, http, manifestUri)
+            var boCapNhat = new BoCapNhat(gameDir, http, manifestUri)
             {
                 SongSong = SongSong,
                 SoLanThu = MaxRetries, ChoThuMs = RetryDelayMs,
                 GameDangChay = GameDangChay,
             };
-            crc.TienDo += ForwardProgress;
-            var thua = await crc.KiemMuc(goiPck, huy).ConfigureAwait(false);
+            boCapNhat.TienDo += ForwardProgress;
+            var thua = await boCapNhat.KiemMuc(goiPck, huy).ConfigureAwait(false);
             kq.DungSan += goiPck.Count - thua.Count;
             if (thua.Count > 0)
             {
-                var ketQua = await crc.TaiVaGhi(thua, huy).ConfigureAwait(false);
+                var ketQua = await boCapNhat.TaiVaGhi(thua, huy).ConfigureAwait(false);
                 kq.DaAp += ketQua.DaAp; kq.DaTai += ketQua.DaTai; kq.DungSan += ketQua.DungSan;
                 kq.Loi.AddRange(ketQua.Loi);
             }
@@ -261,22 +261,22 @@ public sealed class BoTaiGame
             // The verification stage totals only the bytes that will actually be hashed.
             BeginStage(VerifyLabel(), daChep.Sum(a => a.Key.KichThuoc), daChep.Count, 0);
             using (var dh = new System.Threading.Timer(_ => ReportProgress(), null, 250, 250))
-                foreach (var fH in daChep)
+                foreach (var tep in daChep)
                 {
                     huy.ThrowIfCancellationRequested();
-                    currentItem = fH.Key.DuongDan;
+                    currentItem = tep.Key.DuongDan;
                     string tong;
-                    try { tong = HashFile(fH.Value, huy); }
+                    try { tong = HashFile(tep.Value, huy); }
                     catch (IOException) { tong = null; }
                     GoiDaVa.Muc goiMuc;
-                    bool khop = string.Equals(tong, fH.Key.Sha256, StringComparison.OrdinalIgnoreCase);
+                    bool khop = string.Equals(tong, tep.Key.Sha256, StringComparison.OrdinalIgnoreCase);
                     // A hash matching GoiDaVa's record keeps the file, but only an exact manifest
                     // match adds it to daKhop.
                     bool khopGoi = !khop && tong != null
-                        && goi.TryGetValue((fH.Key.DuongDan ?? "").Replace('\\', '/'), out goiMuc)
+                        && goi.TryGetValue((tep.Key.DuongDan ?? "").Replace('\\', '/'), out goiMuc)
                         && string.Equals(tong, goiMuc.Sha256, StringComparison.OrdinalIgnoreCase);
-                    if (!khop && !khopGoi) dung.Add(fH.Key);
-                    else if (khop && daKhop != null) daKhop.Add(fH.Key);
+                    if (!khop && !khopGoi) dung.Add(tep.Key);
+                    else if (khop && daKhop != null) daKhop.Add(tep.Key);
                     Interlocked.Increment(ref doneItems);
                 }
             ReportProgress();
@@ -329,14 +329,14 @@ public sealed class BoTaiGame
         // block.
         using (var dh = new System.Threading.Timer(_ => ReportProgress(), null, 250, 250))
         using (var ss = connectionGate = new SemaphoreSlim(Math.Max(1, MaxConnections)))
-        using (var shr = new SemaphoreSlim(Math.Max(1, SongSong)))
+        using (var gioiHanNhom = new SemaphoreSlim(Math.Max(1, SongSong)))
         {
             await Task.WhenAll(nhom.Select(async p =>
             {
                 long kichThuoc = PackedSize(p[0]);
                 // A parallelism slot is taken first, then budget bytes; both are released in
                 // finally blocks.
-                await shr.WaitAsync(huy).ConfigureAwait(false);
+                await gioiHanNhom.WaitAsync(huy).ConfigureAwait(false);
                 try
                 {
                     try
@@ -363,7 +363,7 @@ public sealed class BoTaiGame
                         lock (kq.Loi) kq.Loi.Add(p[0].DuongDan + ": " + ex.Message);
                     }
                 }
-                finally { shr.Release(); }
+                finally { gioiHanNhom.Release(); }
             }).ToList()).ConfigureAwait(false);
         }
         ReportProgress();
@@ -377,9 +377,9 @@ public sealed class BoTaiGame
     static long PackedSize(MucTai m) => m.KichThuocNen <= 0 ? Math.Max(1, m.KichThuoc) : m.KichThuocNen;
 
     // Tải gói nén của nhóm, giải ra mục đầu tiên rồi chép sang các mục cùng hash.
-    async Task InstallGroupAsync(List<MucTai> p, CancellationToken huy)
+    async Task InstallGroupAsync(List<MucTai> nhom, CancellationToken huy)
     {
-        var nguon = p[0]; currentItem = nguon.DuongDan;
+        var nguon = nhom[0]; currentItem = nguon.DuongDan;
         // The package is named by its hash inside ThuMucTai, so an earlier complete download can
         // be reused.
         string tep = Path.Combine(gameDir.ThuMucTai, nguon.Sha256.ToLowerInvariant() + ".gz");
@@ -404,7 +404,7 @@ public sealed class BoTaiGame
         }
         DeleteQuiet(tep);
         // Chép bản vừa giải sang các mục cùng hash; dùng tệp tạm riêng của đích rồi đổi tại chỗ.
-        foreach (var dich in p.Skip(1))
+        foreach (var dich in nhom.Skip(1))
         {
             huy.ThrowIfCancellationRequested();
             string dichGoc = gameDir.DuongTep(dich.DuongDan);
@@ -473,7 +473,7 @@ public sealed class BoTaiGame
         // more files change.
         if (GameDangChay()) throw new GameDangMoException();
         // Clears the read-only attribute so the overwriting move is not refused.
-        if (File.Exists(dich)) { var a = File.GetAttributes(dich); if ((a & FileAttributes.ReadOnly) != 0) File.SetAttributes(dich, a & ~FileAttributes.ReadOnly); }
+        if (File.Exists(dich)) { var thuocTinh = File.GetAttributes(dich); if ((thuocTinh & FileAttributes.ReadOnly) != 0) File.SetAttributes(dich, thuocTinh & ~FileAttributes.ReadOnly); }
         File.Move(nguon, dich, true);
     }
 
@@ -600,15 +600,15 @@ public sealed class BoTaiGame
         {
             while (true)
             {
-                Task ch;
+                Task cho;
                 lock (gate)
                 {
                     if (used == 0 || used + soByte <= limit) { used += soByte; break; }
                     // The task is taken under the lock, so any later Release completes the task
                     // the caller waits on.
-                    ch = released.Task;
+                    cho = released.Task;
                 }
-                await ch.WaitAsync(huy).ConfigureAwait(false);
+                await cho.WaitAsync(huy).ConfigureAwait(false);
             }
         }
         public void Release(long soByte)
