@@ -44,49 +44,49 @@ namespace SolleRia
         public int Count => chungChi.Length;
 
         /// <summary>Giữ lại các chứng chỉ có vân tay nằm trong tập cho trước (không phân biệt hoa thường); không còn chứng chỉ nào thì trả null.</summary>
-        internal ChungChiGhim FilterByFingerprints(IEnumerable<string> b)
+        internal ChungChiGhim FilterByFingerprints(IEnumerable<string> vanTay)
         {
             // Null entries become Localization.Strings.C() before trimming, and the set is
             // lowercased and ordinal, so " AB12 " and "ab12" both match the fingerprint "ab12".
-            var c = new HashSet<string>((b ?? Enumerable.Empty<string>()).Select(t => (t ?? Localization.Strings.C()).Trim().ToLowerInvariant()), StringComparer.Ordinal);
-            return FilterByPredicate(c.Contains);
+            var tap = new HashSet<string>((vanTay ?? Enumerable.Empty<string>()).Select(t => (t ?? Localization.Strings.C()).Trim().ToLowerInvariant()), StringComparer.Ordinal);
+            return FilterByPredicate(tap.Contains);
         }
 
         /// <summary>Giữ lại các chứng chỉ có vân tay thỏa điều kiện; không còn chứng chỉ nào thì trả null.</summary>
-        internal ChungChiGhim FilterByPredicate(Func<string, bool> b)
+        internal ChungChiGhim FilterByPredicate(Func<string, bool> dieuKien)
         {
             // Hashes the same way as Fingerprints, so the predicate always receives lowercase hex.
             string VanTayHex(X509Certificate2 c) => Convert.ToHexString(SHA256.HashData(c.RawData)).ToLowerInvariant();
-            var c2 = chungChi.Where(d => b(VanTayHex(d))).ToArray();
+            var giu = chungChi.Where(d => dieuKien(VanTayHex(d))).ToArray();
             // Builds a new instance over the same certificate objects and leaves this one
             // unchanged.
-            return c2.Length > 0 ? new ChungChiGhim(c2) : null;
+            return giu.Length > 0 ? new ChungChiGhim(giu) : null;
         }
 
         /// <summary>Đọc tập ghim từ tệp/byte PEM (nhiều CERTIFICATE) hoặc DER. Null nếu không hợp lệ hoặc rỗng.</summary>
-        public static ChungChiGhim Doc(byte[] b)
+        public static ChungChiGhim Doc(byte[] du)
         {
-            if (b == null || b.Length == 0) return null;
-            var c = new List<X509Certificate2>();
+            if (du == null || du.Length == 0) return null;
+            var ds = new List<X509Certificate2>();
             // ASCII decoding only serves the marker test; the DER branch loads the original bytes,
             // not this string.
-            string d = System.Text.Encoding.ASCII.GetString(b);
+            string chu = System.Text.Encoding.ASCII.GetString(du);
             try
             {
-                if (d.Contains(Localization.Strings.FD()))
+                if (chu.Contains(Localization.Strings.FD()))
                 {
-                    var c2 = new X509Certificate2Collection();
+                    var tap = new X509Certificate2Collection();
                     // Every certificate block in the text is imported, so a bundle of root and
                     // server certificates yields several pins.
-                    c2.ImportFromPem(d.AsSpan());
-                    c.AddRange(c2.Cast<X509Certificate2>());
+                    tap.ImportFromPem(chu.AsSpan());
+                    ds.AddRange(tap.Cast<X509Certificate2>());
                 }
-                else c.Add(new X509Certificate2(b));
+                else ds.Add(new X509Certificate2(du));
             }
             catch (CryptographicException) { return null; }
             // A parse error gives null rather than an exception, and so does input with no
             // certificates, so the constructor's exception is never reached from here.
-            return c.Count > 0 ? new ChungChiGhim(c) : null;
+            return ds.Count > 0 ? new ChungChiGhim(ds) : null;
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace SolleRia
             var danhSach = new List<X509Certificate2>();
             // The platform's chain elements, including the server certificate itself, become extra
             // store entries for the rebuild.
-            if (chuoi != null) foreach (X509ChainElement b in chuoi.ChainElements) danhSach.Add(b.Certificate);
+            if (chuoi != null) foreach (X509ChainElement phanTu in chuoi.ChainElements) danhSach.Add(phanTu.Certificate);
             // A plain X509Certificate is wrapped in a new X509Certificate2 so it can be passed to
             // the chain builder.
             return XauChuoi(cc as X509Certificate2 ?? new X509Certificate2(cc), danhSach);
@@ -136,26 +136,26 @@ namespace SolleRia
         {
             // A null host gives no match; an ArgumentException from reading the name is reported
             // as no match.
-            try { string ten = may.GetNameInfo(X509NameType.DnsName, false); int d = host?.IndexOf('.') ?? -1; return host != null && (string.Equals(ten, host, StringComparison.OrdinalIgnoreCase) || ten != null && ten.StartsWith("*.") && d > 0 && string.Equals(ten.Substring(1), host.Substring(d), StringComparison.OrdinalIgnoreCase)); }
+            try { string ten = may.GetNameInfo(X509NameType.DnsName, false); int cham = host?.IndexOf('.') ?? -1; return host != null && (string.Equals(ten, host, StringComparison.OrdinalIgnoreCase) || ten != null && ten.StartsWith("*.") && cham > 0 && string.Equals(ten.Substring(1), host.Substring(cham), StringComparison.OrdinalIgnoreCase)); }
             catch (ArgumentException) { return false; }
         }
 
         /// <summary>Đọc các chứng chỉ + vân tay từ byte, KHÔNG tạo bộ ghim. Null nếu hỏng hoặc rỗng.</summary>
-        public static List<(string TenChuThe, string VanTay, bool LaGanh)> DocDeXem(byte[] b)
+        public static List<(string TenChuThe, string VanTay, bool LaGanh)> DocDeXem(byte[] du)
         {
-            if (b == null || b.Length == 0) return null;
+            if (du == null || du.Length == 0) return null;
             var ca = new List<X509Certificate2>();
             try
             {
                 // Detects PEM the same way as Doc, so both methods accept the same inputs.
-                string s = System.Text.Encoding.ASCII.GetString(b);
-                if (s.Contains(Localization.Strings.FD()))
+                string chu = System.Text.Encoding.ASCII.GetString(du);
+                if (chu.Contains(Localization.Strings.FD()))
                 {
-                    var c = new X509Certificate2Collection();
-                    c.ImportFromPem(s.AsSpan());
-                    ca.AddRange(c.Cast<X509Certificate2>());
+                    var tap = new X509Certificate2Collection();
+                    tap.ImportFromPem(chu.AsSpan());
+                    ca.AddRange(tap.Cast<X509Certificate2>());
                 }
-                else ca.Add(new X509Certificate2(b));
+                else ca.Add(new X509Certificate2(du));
             }
             catch (CryptographicException) { return null; }
             // Each tuple holds the simple subject name, the fingerprint in the same form as
