@@ -78,13 +78,13 @@ namespace SolleRia
         void IJsonOnDeserialized.OnDeserialized() { TepNen.AddRange(TakeCompressedFiles(Tep)); }
 
         /// <summary>Tách các mục nén khỏi danh sách và trả về chúng.</summary>
-        internal static List<MucTai> TakeCompressedFiles(List<MucTai> f)
+        internal static List<MucTai> TakeCompressedFiles(List<MucTai> ds)
         {
             // Entries with LaPck set are never taken, even if their path ends with the compressed
             // suffix, and a null path is compared as Strings.C().
-            var g = (f ?? new()).Where(x => !x.LaPck && (x.DuongDan ?? Strings.C()).EndsWith(Strings.Eq(), StringComparison.OrdinalIgnoreCase)).ToList();
-            foreach (var m in g) f.Remove(m);
-            return g;
+            var tepNen = (ds ?? new()).Where(x => !x.LaPck && (x.DuongDan ?? Strings.C()).EndsWith(Strings.Eq(), StringComparison.OrdinalIgnoreCase)).ToList();
+            foreach (var m in tepNen) ds.Remove(m);
+            return tepNen;
         }
         [JsonPropertyName("ngon_ngu")][JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
                             public Dictionary<string, GoiNgonNguVa> GoiNgonNgu            { get; set; }
@@ -114,10 +114,10 @@ namespace SolleRia
             if (nn == Strings.BF() || GoiNgonNgu == null) return new List<MucTai>();
             // Dictionary keys are normalized before comparing, so "EN" and "en" match; when no key
             // matches, Value is null and the result is an empty list.
-            var g = GoiNgonNgu.FirstOrDefault(x => string.Equals(ChuanNn(x.Key), nn, StringComparison.Ordinal));
+            var goi = GoiNgonNgu.FirstOrDefault(x => string.Equals(ChuanNn(x.Key), nn, StringComparison.Ordinal));
             // Skips null entries, LaPck entries, blank paths and any entry whose file name equals
             // Strings.ep(), whatever folder it sits in.
-            return (g.Value?.Tep ?? new List<MucTai>()).Where(x => x != null && !x.LaPck && !string.IsNullOrWhiteSpace(x.DuongDan)
+            return (goi.Value?.Tep ?? new List<MucTai>()).Where(x => x != null && !x.LaPck && !string.IsNullOrWhiteSpace(x.DuongDan)
                 && !string.Equals(Path.GetFileName(x.DuongDan.Replace('\\', '/')), Strings.ep(), StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
@@ -127,7 +127,7 @@ namespace SolleRia
         List<MucTai> CompressedFilesOf(string nn) =>
             MucCua(nn).Where(IsCompressed).ToList();
 
-        static bool IsCompressed(MucTai f) => (f.DuongDan ?? Strings.C()).EndsWith(Strings.Eq(), StringComparison.OrdinalIgnoreCase);
+        static bool IsCompressed(MucTai m) => (m.DuongDan ?? Strings.C()).EndsWith(Strings.Eq(), StringComparison.OrdinalIgnoreCase);
 
         public string ApDungNgonNgu(string chon)
         {
@@ -148,17 +148,17 @@ namespace SolleRia
         public static List<MucTai> Ghep(List<MucTai> goc, List<MucTai> phan)
         {
             if (phan == null || phan.Count == 0) return new(goc ?? new());
-            var d = new Dictionary<string, MucTai>(StringComparer.OrdinalIgnoreCase);
+            var theoDuong = new Dictionary<string, MucTai>(StringComparer.OrdinalIgnoreCase);
             // If phan has two entries with the same path, the later one wins.
-            foreach (var m in phan) d[NormalizePath(m.DuongDan)] = m;
+            foreach (var m in phan) theoDuong[NormalizePath(m.DuongDan)] = m;
             var kq = new List<MucTai>();
             var daThem = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // A LaPck base entry is dropped when phan has a path equal to its Pck value; a
             // repeated base path that phan replaces appears only once, through daThem.
             foreach (var m in goc ?? new())
-                if (m.LaPck) { if (!d.ContainsKey(NormalizePath(m.Pck))) kq.Add(m); }
-                else { var k = NormalizePath(m.DuongDan); if (d.TryGetValue(k, out var m2)) { if (daThem.Add(k)) kq.Add(m2); } else kq.Add(m); }
-            foreach (var kv in d) if (daThem.Add(kv.Key)) kq.Add(kv.Value);
+                if (m.LaPck) { if (!theoDuong.ContainsKey(NormalizePath(m.Pck))) kq.Add(m); }
+                else { var k = NormalizePath(m.DuongDan); if (theoDuong.TryGetValue(k, out var m2)) { if (daThem.Add(k)) kq.Add(m2); } else kq.Add(m); }
+            foreach (var kv in theoDuong) if (daThem.Add(kv.Key)) kq.Add(kv.Value);
             return kq;
         }
 
@@ -171,14 +171,14 @@ namespace SolleRia
             xoa = new List<MucXoa>();
             var nn = ChuanNn(tuNn); if (nn == NgonNguDuLieu) return;
             var bo = new HashSet<string>(PlainFilesOf(nn).Concat(PlainFilesOf(NgonNguDuLieu)).Select(x => NormalizePath(x.DuongDan)), StringComparer.OrdinalIgnoreCase);
-            var djc = new HashSet<string>((Tep ?? new()).Where(x => !x.LaPck).Select(x => NormalizePath(x.DuongDan)), StringComparer.OrdinalIgnoreCase);
+            var dangCo = new HashSet<string>((Tep ?? new()).Where(x => !x.LaPck).Select(x => NormalizePath(x.DuongDan)), StringComparer.OrdinalIgnoreCase);
             // kiem gets the current plain entries whose path belongs to either the tuNn pack or
             // the applied pack, because their content can differ between the two languages.
             foreach (var m in Tep ?? new()) if (!m.LaPck && bo.Contains(NormalizePath(m.DuongDan))) kiem.Add(m);
             // Files of the tuNn pack that are missing from the current Tep become deletions, and
             // TuBan int.MaxValue is passed on every one.
             foreach (var m in PlainFilesOf(nn))
-                if (!djc.Contains(NormalizePath(m.DuongDan))) xoa.Add(new MucXoa { DuongDan = m.DuongDan, TuBan = int.MaxValue });
+                if (!dangCo.Contains(NormalizePath(m.DuongDan))) xoa.Add(new MucXoa { DuongDan = m.DuongDan, TuBan = int.MaxValue });
         }
 
         /// <summary>
@@ -188,25 +188,25 @@ namespace SolleRia
         /// </summary>
         public List<KeyValuePair<string, string>> ShaTheoTieng(string duongDan)
         {
-            var d = NormalizePath(duongDan); var kv = new List<KeyValuePair<string, string>>();
+            var duong = NormalizePath(duongDan); var ds = new List<KeyValuePair<string, string>>();
             // Uses TepGoc when it has been saved so that the base hash is not replaced by an
             // overlay's hash.
-            var nen = (TepGoc ?? Tep ?? new()).FirstOrDefault(x => !x.LaPck && string.Equals(NormalizePath(x.DuongDan), d, StringComparison.OrdinalIgnoreCase));
-            if (!string.IsNullOrEmpty(nen?.Sha256)) kv.Add(new(Strings.BF(), nen.Sha256.ToLowerInvariant()));
+            var nen = (TepGoc ?? Tep ?? new()).FirstOrDefault(x => !x.LaPck && string.Equals(NormalizePath(x.DuongDan), duong, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrEmpty(nen?.Sha256)) ds.Add(new(Strings.BF(), nen.Sha256.ToLowerInvariant()));
             foreach (var nn in (GoiNgonNgu?.Keys ?? Enumerable.Empty<string>()).Select(ChuanNn).Distinct().ToList())
             {
                 if (nn == Strings.BF()) continue;
-                var m = MucCua(nn).FirstOrDefault(x => string.Equals(NormalizePath(x.DuongDan), d, StringComparison.OrdinalIgnoreCase));
-                if (!string.IsNullOrEmpty(m?.Sha256)) kv.Add(new(nn, m.Sha256.ToLowerInvariant()));
+                var m = MucCua(nn).FirstOrDefault(x => string.Equals(NormalizePath(x.DuongDan), duong, StringComparison.OrdinalIgnoreCase));
+                if (!string.IsNullOrEmpty(m?.Sha256)) ds.Add(new(nn, m.Sha256.ToLowerInvariant()));
             }
-            return kv;
+            return ds;
         }
 
         /// <summary>
         /// Example: "\\data\\x" becomes "data/x", so backslashes and a leading slash do not affect
         /// matching.
         /// </summary>
-        static string NormalizePath(string f) => (f ?? Strings.C()).Replace('\\', '/').TrimStart('/');
+        static string NormalizePath(string duong) => (duong ?? Strings.C()).Replace('\\', '/').TrimStart('/');
     }
 
     public sealed class GoiNgonNguVa { [JsonPropertyName("tep")] public List<MucTai> Tep { get; set; } = new(); }
