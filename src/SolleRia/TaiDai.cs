@@ -104,7 +104,7 @@ public static class Downloader
     }
 
     // Máy chủ có phản hồi 206 cho Range đầu tiên không (Range:0-0 → 206)?
-    private static async Task<bool> HoTro(HttpClient c, Uri u, CancellationToken huy)
+    private static async Task<bool> HoTro(HttpClient http, Uri u, CancellationToken huy)
     {
         try
         {
@@ -114,17 +114,17 @@ public static class Downloader
             rq.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(0, 0);
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(huy);
             cts.CancelAfter(TimeSpan.FromSeconds(15));
-            using var r = await c.SendAsync(rq, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+            using var phanHoi = await http.SendAsync(rq, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
             // Any failure, including the 15-second timeout, counts as no range support, so the
             // caller falls back to one stream.
-            return r.StatusCode == HttpStatusCode.PartialContent;
+            return phanHoi.StatusCode == HttpStatusCode.PartialContent;
         }
         catch (Exception) { return false; }
     }
 
     // ketNoi: semaphore giới hạn số HTTP GET đồng thời
     // tranKich: giới hạn kích thước khi không biết điểm kết thúc của đoạn
-    private static async Task TaiDoan(HttpClient c, Uri u, string dich, long bat, long ket, int soLanThu, int choThuMs, long tranKich,
+    private static async Task TaiDoan(HttpClient http, Uri u, string dich, long bat, long ket, int soLanThu, int choThuMs, long tranKich,
         Action<long> onByte, SemaphoreSlim ketNoi, CancellationToken huy, long kichKyVong = 0, Action<long> onMang = null)
     {
         // Expected length of this part. For example, bat = 4 and ket = 7 gives 4; with no end and
@@ -149,33 +149,33 @@ public static class Downloader
                 // Already complete: report the bytes not yet counted and return without sending a
                 // request.
                 if (kyVong >= 0 && co == kyVong) { onByte(co - kichHienTai); return; }
-                long d = bat + co;
+                long viTri = bat + co;
 
                 // Held for the whole body read, not just the request, and released in finally.
                 await ketNoi.WaitAsync(huy).ConfigureAwait(false);
                 try
                 {
                     using var rq = new HttpRequestMessage(HttpMethod.Get, u);
-                    if (ket >= 0) rq.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(d, ket);
-                    else if (d > 0) rq.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(d, null);
+                    if (ket >= 0) rq.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(viTri, ket);
+                    else if (viTri > 0) rq.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(viTri, null);
                     using var cts = CancellationTokenSource.CreateLinkedTokenSource(huy);
                     // Reset after every chunk read, so this acts as a 30-second inactivity limit
                     // rather than a total limit.
                     cts.CancelAfter(TimeSpan.FromSeconds(30));
-                    using var r = await c.SendAsync(rq, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
-                    if (r.StatusCode == HttpStatusCode.NotFound)
+                    using var phanHoi = await http.SendAsync(rq, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+                    if (phanHoi.StatusCode == HttpStatusCode.NotFound)
                         throw new KhoMatException(u.AbsolutePath);
-                    if (r.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                    if (phanHoi.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                     {
                         // Deleting the file makes the retry start at offset zero.
                         XoaTep(dich);   // Range lệch -> tải lại từ đầu
                         throw new IOException(NgonNgu.Translate(Localization.Strings.MJ()));
                     }
-                    r.EnsureSuccessStatusCode();
+                    phanHoi.EnsureSuccessStatusCode();
                     // Resume đoạn đã có: chỉ khi server trả 206.
-                    bool tiep_tuc = d > bat && r.StatusCode == HttpStatusCode.PartialContent;
+                    bool tiep_tuc = viTri > bat && phanHoi.StatusCode == HttpStatusCode.PartialContent;
                     // Máy chủ gửi cả tệp (200) cho đoạn có Range: KHÔNG append nhầm vào đoạn cũ - throw để thử lại
-                    if (r.StatusCode == HttpStatusCode.OK && (bat != 0 || ket >= 0))
+                    if (phanHoi.StatusCode == HttpStatusCode.OK && (bat != 0 || ket >= 0))
                         throw new IOException(NgonNgu.Translate(Localization.Strings.Mj()));
                     // Any response that is not a resume rewrites the file from zero.
                     if (!tiep_tuc) co = 0;
@@ -187,9 +187,9 @@ public static class Downloader
 
                     using var fs = new FileStream(dich, tiep_tuc ? FileMode.Append : FileMode.Create,
                         FileAccess.Write, FileShare.None, 64 * 1024);
-                    using var s = await r.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
-                    var m = new byte[64 * 1024]; int doc;
-                    while ((doc = await s.ReadAsync(m, 0, m.Length, cts.Token).ConfigureAwait(false)) > 0)
+                    using var luong = await phanHoi.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
+                    var dem = new byte[64 * 1024]; int doc;
+                    while ((doc = await luong.ReadAsync(dem, 0, dem.Length, cts.Token).ConfigureAwait(false)) > 0)
                     {
                         // In Append mode the position starts at the existing end, so this checks
                         // the whole file length. For example, kyVong = 4, position 3 and 2 bytes
@@ -198,7 +198,7 @@ public static class Downloader
                             throw new InvalidDataException(NgonNgu.Translate(Localization.Strings.MK()));
                         if (kyVong < 0 && fs.Position + doc > tranKich)
                             throw new InvalidDataException(NgonNgu.Translate(Localization.Strings.Mk()));
-                        await fs.WriteAsync(m, 0, doc, huy).ConfigureAwait(false);
+                        await fs.WriteAsync(dem, 0, doc, huy).ConfigureAwait(false);
                         onByte(doc);
                         onMang?.Invoke(doc);
                         kichHienTai += doc;
