@@ -71,10 +71,10 @@ public static class ChuKyPhatHanh
     /// https URI whose host is in hostKhac. Any other input, including null or blank, is returned
     /// unchanged.
     /// </summary>
-    public static string DoiHost(string? s, ICollection<string> hostKhac, Uri? dangDung)
+    public static string DoiHost(string? url, ICollection<string> hostKhac, Uri? dangDung)
     {
-        if (string.IsNullOrWhiteSpace(s) || hostKhac == null || hostKhac.Count == 0 || dangDung == null || !Uri.TryCreate(s.Trim(), UriKind.Absolute, out var a) || a.Scheme != Uri.UriSchemeHttps || !hostKhac.Contains(a.Host)) return s!;
-        return new UriBuilder(a) { Host = dangDung.Host }.Uri.AbsoluteUri;
+        if (string.IsNullOrWhiteSpace(url) || hostKhac == null || hostKhac.Count == 0 || dangDung == null || !Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || !hostKhac.Contains(uri.Host)) return url!;
+        return new UriBuilder(uri) { Host = dangDung.Host }.Uri.AbsoluteUri;
     }
 
     private static void RewriteFileHosts(IEnumerable<MucTai>? files, ICollection<string> hosts, Uri current)
