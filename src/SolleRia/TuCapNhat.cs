@@ -107,8 +107,8 @@ public static class TuCapNhat
 
         // The running EXE's ProductName decides which neighbouring EXEs count as copies. Without
         // one there is nothing to compare, so nothing is removed.
-        var chuViet = FileVersionInfo.GetVersionInfo(exeDangChay).ProductName;
-        if (string.IsNullOrEmpty(chuViet))
+        var sanPham = FileVersionInfo.GetVersionInfo(exeDangChay).ProductName;
+        if (string.IsNullOrEmpty(sanPham))
         {
             return 0;
         }
@@ -132,10 +132,10 @@ public static class TuCapNhat
             try
             {
                 // Chỉ xét bản có cùng tên sản phẩm với EXE đang chạy.
-                var chuTep = FileVersionInfo.GetVersionInfo(tep).ProductName;
+                var sanPhamTep = FileVersionInfo.GetVersionInfo(tep).ProductName;
                 // As the one exception to an exact match, a running "SolleRia" also treats
                 // "SolleRia.tach" as the same product.
-                if (chuTep != chuViet && !(chuViet == "SolleRia" && chuTep == "SolleRia.tach"))
+                if (sanPhamTep != sanPham && !(sanPham == "SolleRia" && sanPhamTep == "SolleRia.tach"))
                 {
                     continue;
                 }
