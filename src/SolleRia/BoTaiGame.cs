@@ -182,7 +182,7 @@ public sealed class BoTaiGame
         { kq.Loi.Add(NgonNgu.Translate("Manifest game rỗng hoặc chưa sẵn sàng.")); return kq; }
         var tep = BoCapNhat.DedupeItems(dayDu.Tep);
         // Every entry is checked before any disk work, and any error aborts the whole run.
-        foreach (var m in tep) { string l = KiemHopLe(m); if (l != null) kq.Loi.Add(NgonNgu.Translate("{0}: {1}", m.Ten, l)); }
+        foreach (var m in tep) { string loi = KiemHopLe(m); if (loi != null) kq.Loi.Add(NgonNgu.Translate("{0}: {1}", m.Ten, loi)); }
         if (kq.Loi.Count > 0) return kq;
         if (GameDangChay()) throw new GameDangMoException();
         // Entries for which Game.LaTepMid is true are left out of the disk scan and download set.

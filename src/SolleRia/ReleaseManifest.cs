@@ -157,7 +157,7 @@ namespace SolleRia
             // repeated base path that phan replaces appears only once, through daThem.
             foreach (var m in goc ?? new())
                 if (m.LaPck) { if (!theoDuong.ContainsKey(NormalizePath(m.Pck))) kq.Add(m); }
-                else { var k = NormalizePath(m.DuongDan); if (theoDuong.TryGetValue(k, out var m2)) { if (daThem.Add(k)) kq.Add(m2); } else kq.Add(m); }
+                else { var k = NormalizePath(m.DuongDan); if (theoDuong.TryGetValue(k, out var thay)) { if (daThem.Add(k)) kq.Add(thay); } else kq.Add(m); }
             foreach (var kv in theoDuong) if (daThem.Add(kv.Key)) kq.Add(kv.Value);
             return kq;
         }
