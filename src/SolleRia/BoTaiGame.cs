@@ -105,11 +105,11 @@ public sealed class BoTaiGame
     public BoTaiGame(ThuMucGame goc, HttpClient http, Uri dayDu)
     {
         this.gameDir = goc;
-        this.GameDangChay = IsRunningCandidates;
+        this.GameDangChay = IsGameRunning;
         this.http = http; this.manifestUri = dayDu;
     }
 
-    bool IsRunningCandidates() => Game.DangChay(gameDir);
+    bool IsGameRunning() => Game.DangChay(gameDir);
 
     static string VerifyLabel() => NgonNgu.Translate("Đang kiểm tra tóm game");
 
