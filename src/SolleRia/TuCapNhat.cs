@@ -107,8 +107,8 @@ public static class TuCapNhat
 
         // The running EXE's ProductName decides which neighbouring EXEs count as copies. Without
         // one there is nothing to compare, so nothing is removed.
-        var chuViet = FileVersionInfo.GetVersionInfo(exeDangChay).ProductName;
-        if (string.IsNullOrEmpty(chuViet))
+        var sanPham = FileVersionInfo.GetVersionInfo(exeDangChay).ProductName;
+        if (string.IsNullOrEmpty(sanPham))
         {
             return 0;
         }
@@ -132,10 +132,10 @@ public static class TuCapNhat
             try
             {
                 // Chỉ xét bản có cùng tên sản phẩm với EXE đang chạy.
-                var chuTep = FileVersionInfo.GetVersionInfo(tep).ProductName;
+                var sanPhamTep = FileVersionInfo.GetVersionInfo(tep).ProductName;
                 // As the one exception to an exact match, a running "SolleRia" also treats
                 // "SolleRia.tach" as the same product.
-                if (chuTep != chuViet && !(chuViet == "SolleRia" && chuTep == "SolleRia.tach"))
+                if (sanPhamTep != sanPham && !(sanPham == "SolleRia" && sanPhamTep == "SolleRia.tach"))
                 {
                     continue;
                 }
@@ -414,15 +414,15 @@ public static class TuCapNhat
     public static int BoTepDongCo(IEnumerable<MucXoa> ds, string exeDangChay)
     {
         // A null list is treated as empty, and null items are skipped.
-        var ngoai = 0;
+        var dem = 0;
         foreach (var muc in ds ?? Enumerable.Empty<MucXoa>())
         {
-            var x = muc == null ? null : DichDongCo(exeDangChay, muc.DuongDan);
+            var dich = muc == null ? null : DichDongCo(exeDangChay, muc.DuongDan);
             // Paths resolve as for downloads, so "dong_co.exe" means the running EXE, and the
             // full-path check then skips it.
-            if (x == null
-                || string.Equals(Path.GetFullPath(x), Path.GetFullPath(exeDangChay), StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(x))
+            if (dich == null
+                || string.Equals(Path.GetFullPath(dich), Path.GetFullPath(exeDangChay), StringComparison.OrdinalIgnoreCase)
+                || !File.Exists(dich))
             {
                 continue;
             }
@@ -431,17 +431,17 @@ public static class TuCapNhat
             // the method, and a failed rename is neither counted nor reported.
             try
             {
-                File.Delete(x);
-                ngoai++;
+                File.Delete(dich);
+                dem++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // Đang bị khóa: đổi tên để dọn lần sau.
                 try
                 {
-                    XoaTepIm(x + DuoiCu);
-                    File.Move(x, x + DuoiCu);
-                    ngoai++;
+                    XoaTepIm(dich + DuoiCu);
+                    File.Move(dich, dich + DuoiCu);
+                    dem++;
                 }
                 catch (Exception)
                 {
@@ -450,7 +450,7 @@ public static class TuCapNhat
             }
         }
 
-        return ngoai;
+        return dem;
     }
 
     /// <summary>
@@ -720,12 +720,12 @@ public static class TuCapNhat
 
         // The size must lie between 0 and 268435456 bytes (256 MiB). A size of 0 is allowed and
         // turns off the length check below.
-        if (m.KichThuoc < 0 || m.KichThuoc > 268435456L)
+        if (m.KichThuoc < 0 || m.KichThuoc > TaiCoGioiHan.DongCoToiDa)
         {
             throw new InvalidDataException(NgonNgu.Translate("Update.EntrySize"));
         }
 
-        var du = await TaiCoGioiHan.Tai(http, uri, 268435456L, lk.Token).ConfigureAwait(false);
+        var du = await TaiCoGioiHan.Tai(http, uri, TaiCoGioiHan.DongCoToiDa, lk.Token).ConfigureAwait(false);
         // Only "gzip" or an empty value is accepted, and this check runs after the download.
         var coGzip = string.Equals(m.Nen, "gzip", StringComparison.OrdinalIgnoreCase);
         if (!coGzip && !string.IsNullOrEmpty(m.Nen))
@@ -739,7 +739,7 @@ public static class TuCapNhat
             using var ra = new MemoryStream();
             // Decompression is bounded by the declared size, or 256 MiB when none is given, and
             // uses the caller's token without the 10-minute limit.
-            await TaiCoGioiHan.Chep(rut, ra, m.KichThuoc > 0 ? m.KichThuoc : 268435456L, huy)
+            await TaiCoGioiHan.Chep(rut, ra, m.KichThuoc > 0 ? m.KichThuoc : TaiCoGioiHan.DongCoToiDa, huy)
                 .ConfigureAwait(false);
             du = ra.ToArray();
         }
@@ -768,10 +768,10 @@ public static class TuCapNhat
     {
         // The share flags let the file be hashed while other handles have it open for writing or
         // deleting.
-        using var tacGia = new FileStream(tep, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        using var luong = new FileStream(tep, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         // The lowercase output matters because DonBanSaoCu and ChepDe compare two results of this
         // method exactly.
-        return Convert.ToHexString(SHA256.HashData(tacGia)).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(luong)).ToLowerInvariant();
     }
 
     /// <summary>
