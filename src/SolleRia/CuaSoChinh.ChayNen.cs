@@ -237,7 +237,7 @@ public sealed partial class CuaSoChinh : Form
 
         try
         {
-            UpdateHelper.ScanResult result = await Task.Run<UpdateHelper.ScanResult>(GetUpdateClient);
+            UpdateHelper.ScanResult result = await Task.Run<UpdateHelper.ScanResult>(ScanAtStart);
             AddFileEntries(result);
         }
         catch (Exception)

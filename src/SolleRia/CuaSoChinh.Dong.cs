@@ -1,6 +1,6 @@
 /*
  * The state that CuaSoChinh's update, check and launch steps hand to the work they start: each class
- * carries its owner window and the values one step gathered, and its A/a methods are that work.
+ * carries its owner window and the values one step gathered, and its methods are that work.
  */
 using System.Diagnostics;
 using System.Text.Json;
@@ -29,26 +29,26 @@ public sealed partial class CuaSoChinh
         }
     }
 
-    /// <summary>Repair: without a plan (abt) the whole update runs (A), else BoTaiGame runs the plan in mode abu (a).</summary>
+    /// <summary>Repair: without a Plan the whole update runs (RunUpdate), else BoTaiGame runs the Plan in Mode (RunPlan).</summary>
     private sealed class RepairWorkflow
     {
-        public CuaSoChinh abs; public DayDu abt; public CheDoTai abu;
-        public Task<KetQuaCapNhat> A(Action<TienDo> tienDo, CancellationToken huy) => abs.RunUpdateAsync(tienDo, huy);
-        public LocalizedText A(KetQuaCapNhat kq) => abs.BuildResultText(kq);
-        public async Task<KetQuaCapNhat> a(Action<TienDo> tienDo, CancellationToken huy)
+        public CuaSoChinh Owner; public DayDu Plan; public CheDoTai Mode;
+        public Task<KetQuaCapNhat> RunUpdate(Action<TienDo> tienDo, CancellationToken huy) => Owner.RunUpdateAsync(tienDo, huy);
+        public LocalizedText UpdateText(KetQuaCapNhat kq) => Owner.BuildResultText(kq);
+        public async Task<KetQuaCapNhat> RunPlan(Action<TienDo> tienDo, CancellationToken huy)
         {
-            var bo = new BoTaiGame(abs.GameFolder, abs.httpClient, abs.DownloadUri) { GameDangChay = () => Game.DangChay(abs.GameFolder) };
+            var bo = new BoTaiGame(Owner.GameFolder, Owner.httpClient, Owner.DownloadUri) { GameDangChay = () => Game.DangChay(Owner.GameFolder) };
             bo.TienDo += tienDo;
-            return (await bo.Chay(abt, abu, huy)).Key;
+            return (await bo.Chay(Plan, Mode, huy)).Key;
         }
-        public LocalizedText a(KetQuaCapNhat kq) => abs.BuildUpdateNotice(kq);
+        public LocalizedText PlanText(KetQuaCapNhat kq) => Owner.BuildUpdateNotice(kq);
     }
 
     /// <summary>Brings back missing package entries (Files) by name through the release's loose files.</summary>
     private sealed class ClientUpdater
     {
         public CuaSoChinh Owner; public ReleaseManifest Release; public TrangThaiCai InstallState; public List<string> Files;
-        public Task<KetQuaCapNhat> A(Action<TienDo> tienDo, CancellationToken huy)
+        public Task<KetQuaCapNhat> Restore(Action<TienDo> tienDo, CancellationToken huy)
         {
             var bo = new BoCapNhat(Owner.GameFolder, Owner.httpClient, Owner.BaseUri) { XinKhoa = Owner.DownloadChunkAsync };
             bo.TienDo += tienDo;

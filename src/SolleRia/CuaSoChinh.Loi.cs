@@ -283,7 +283,7 @@ public sealed partial class CuaSoChinh : Form
     }
     private void AddFileEntries(UpdateHelper.ScanResult kq)
     {
-        foreach (var l in kq.cgu)
+        foreach (var l in kq.Errors)
             LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()), l));
     }
     private string GhiCfgNgonNgu() { return CfgNgonNgu.WriteElementFile(GameFolder, NgonNgu.Hien) ? NgonNgu.Hien : null; }
@@ -447,9 +447,9 @@ public sealed class FeedItem
     public FeedItem(string tieuDe, string noiDung, string mau, string url = null) { TieuDe = tieuDe; NoiDung = noiDung; Mau = mau; Url = url; }
 }
 
-/// <summary>A scan of the game folder before launch: B the package entries missing, cgu the errors met.</summary>
+/// <summary>A scan of the game folder before launch: Missing the package entries missing, Errors the errors met.</summary>
 internal static class UpdateHelper
 {
-    internal sealed class ScanResult { public readonly List<string> B = new(), cgu = new(); }
-    internal static ScanResult A(ThuMucGame g) { var r = new ScanResult(); try { r.B.AddRange(PackageScanner.FindMissingEntries(g)); } catch (Exception e) { r.cgu.Add(e.Message); } return r; }
+    internal sealed class ScanResult { public readonly List<string> Missing = new(), Errors = new(); }
+    internal static ScanResult Scan(ThuMucGame g) { var r = new ScanResult(); try { r.Missing.AddRange(PackageScanner.FindMissingEntries(g)); } catch (Exception e) { r.Errors.Add(e.Message); } return r; }
 }

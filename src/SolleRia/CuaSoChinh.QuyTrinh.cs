@@ -156,17 +156,17 @@ public sealed partial class CuaSoChinh : Form
         // re-download.
         var che = HopThoaiLC.Chon(this, UiText, UiText.Chu(Localization.Strings.KA()), UiText.Chu(Localization.Strings.KB()), UiText.Chu(Localization.Strings.Kb()), UiText.Chu(Localization.Strings.KC())); if (che < 0) return;
         var workflow = new RepairWorkflow();
-        workflow.abs = this;
-        workflow.abt = UpdatePlan ?? await LoadFullManifestAsync();
+        workflow.Owner = this;
+        workflow.Plan = UpdatePlan ?? await LoadFullManifestAsync();
         // Without a ready plan that lists files, the alternate workflow path runs and no mode is
         // set.
-        if (workflow.abt == null || !workflow.abt.SanSang || workflow.abt.Tep == null || workflow.abt.Tep.Count == 0)
+        if (workflow.Plan == null || !workflow.Plan.SanSang || workflow.Plan.Tep == null || workflow.Plan.Tep.Count == 0)
         {
-            RunUpdateAsync(LocalizedText.Theo(Localization.Strings.Kc()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.A), new Func<KetQuaCapNhat, LocalizedText>(workflow.A), false);
+            RunUpdateAsync(LocalizedText.Theo(Localization.Strings.Kc()), workflow.RunUpdate, workflow.UpdateText, false);
             return;
         }
-        workflow.abu = che == 0 ? CheDoTai.SuaKy : CheDoTai.Cai;
-        RunUpdateAsync(LocalizedText.Theo(Localization.Strings.KA()), new Func<Action<TienDo>, CancellationToken, Task<KetQuaCapNhat>>(workflow.a), new Func<KetQuaCapNhat, LocalizedText>(workflow.a), false);
+        workflow.Mode = che == 0 ? CheDoTai.SuaKy : CheDoTai.Cai;
+        RunUpdateAsync(LocalizedText.Theo(Localization.Strings.KA()), workflow.RunPlan, workflow.PlanText, false);
     }
 
     private async Task<bool> WatchEarlyExitAsync(Process procGame, int? fallbackCode)

@@ -381,7 +381,7 @@ public sealed partial class CuaSoChinh : Form
                 RetryCount = missing.Count;
                 // At most twelve names are logged.
                 LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jU()), LocalizedText.Theo(Strings.Ko(), Timestamp(), string.Join(Strings.bV(), missing.Take(12)))));
-                await RunUpdateAsync(LocalizedText.Theo(Strings.KP()), updater.A, BuildFailureText, true);
+                await RunUpdateAsync(LocalizedText.Theo(Strings.KP()), updater.Restore, BuildFailureText, true);
                 List<string> stillMissing = PackageScanner.FindMissingEntries(GameFolder);
                 if (stillMissing.Count > 0)
                 {
@@ -392,13 +392,13 @@ public sealed partial class CuaSoChinh : Form
                 }
             }
         }
-        // GetUpdateHandle runs on a thread-pool thread so the UI stays responsive. Its results are
-        // logged before scan.B is checked for failures.
-        UpdateHelper.ScanResult scan = await Task.Run(() => GetUpdateHandle());
+        // ScanBeforeLaunch runs on a thread-pool thread so the UI stays responsive. Its results are
+        // logged before scan.Missing is checked for failures.
+        UpdateHelper.ScanResult scan = await Task.Run(() => ScanBeforeLaunch());
         AddFileEntries(scan);
-        if (scan.B.Count > 0)
+        if (scan.Missing.Count > 0)
         {
-            HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Kq()), UiText.Chu(Strings.KR(), string.Join(Strings.bV(), scan.B), Strings.Kr() + ErrorCodes.FormatErrors(scan.cgu)));
+            HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Kq()), UiText.Chu(Strings.KR(), string.Join(Strings.bV(), scan.Missing), Strings.Kr() + ErrorCodes.FormatErrors(scan.Errors)));
             return;
         }
         if (GhiCfgNgonNgu() == null)

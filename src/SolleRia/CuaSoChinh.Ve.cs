@@ -634,14 +634,14 @@ public sealed partial class CuaSoChinh : Form
         return LocalizedText.Theo(Strings.cg(), new object[] { ketQua.DaAp });
     }
 
-    private UpdateHelper.ScanResult GetUpdateHandle()
+    private UpdateHelper.ScanResult ScanBeforeLaunch()
     {
-        return UpdateHelper.A(GameFolder);
+        return UpdateHelper.Scan(GameFolder);
     }
 
-    private UpdateHelper.ScanResult GetUpdateClient()
+    private UpdateHelper.ScanResult ScanAtStart()
     {
-        return UpdateHelper.A(GameFolder);
+        return UpdateHelper.Scan(GameFolder);
     }
 
     private bool IsCurrentServer(Server may)
