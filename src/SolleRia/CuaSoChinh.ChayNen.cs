@@ -2,7 +2,7 @@
  * Runs the window's long background work and keeps its shared state consistent. An update runs on
  * a worker thread under a fresh cancellation source, reports progress through a callback, and
  * loops back while the game is still open. Once it ends, the window resets, then either closes or
- * reloads news. The manifest, server-note and news loads compare newsIndex before and after
+ * reloads news. The manifest, server-note and news loads compare sessionGeneration before and after
  * awaiting, so a stale response never overwrites newer state. StatusText doubles as the busy flag:
  * while it is non-null an update is running, and the idle disposer keeps waiting.
  */
@@ -124,7 +124,7 @@ public sealed partial class CuaSoChinh : Form
                         StatusText = null;
                         RefreshView();
                         MainText = LocalizedText.Theo(Strings.HT(), LocalizedText.Theo(Strings.jI(), title), Strings.jD());
-                        ButtonText = Strings.Cu();
+                        MainTextColor = Strings.Cu();
                         HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.jI(), title), UiText.Chu(Strings.ji(), ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null) + ErrorCodes.FormatErrors(errors)));
                     }
 
@@ -148,7 +148,7 @@ public sealed partial class CuaSoChinh : Form
             StatusText = null;
             RefreshView();
             MainText = LocalizedText.Theo(Strings.jJ(), LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null)));
-            ButtonText = Strings.Br();
+            MainTextColor = Strings.Br();
             // A stored errorText replaces the generic cancelled message. It is cleared first, so
             // it is shown only once, in a dialog.
             string error = errorText;
@@ -156,7 +156,7 @@ public sealed partial class CuaSoChinh : Form
             {
                 errorText = null;
                 MainText = LocalizedText.FromLiteral(error);
-                ButtonText = Strings.Cu();
+                MainTextColor = Strings.Cu();
                 HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.aY()), error);
             }
         }
@@ -165,7 +165,7 @@ public sealed partial class CuaSoChinh : Form
             StatusText = null;
             RefreshView();
             MainText = LocalizedText.Theo(Strings.jj(), title, LocalizedText.FromDelegate(() => ErrorCodes.FormatError(Strings.jc(), Strings.jD(), null) + ErrorCodes.FormatErrors(BoTaiGame.LayToanBoLoi(ex))));
-            ButtonText = Strings.Cu();
+            MainTextColor = Strings.Cu();
         }
         finally
         {
@@ -195,7 +195,7 @@ public sealed partial class CuaSoChinh : Form
     /// <summary>
     /// Polls every 120 ms, or sooner when the check finishes, and passes a never-decreasing value
     /// to SetFileCheckProgress. For example, readings of 40, 35 and 50 pass 40, 40 and 50. Any
-    /// failure returns false, and the finally block resets pendingTask and fallbackProgress either
+    /// failure returns false, and the finally block resets checkProgressText and fallbackProgress either
     /// way.
     /// </summary>
     private async Task<bool> RunQuickCheckAsync(KiemTepGame checker)
@@ -220,7 +220,7 @@ public sealed partial class CuaSoChinh : Form
         }
         finally
         {
-            pendingTask = null;
+            checkProgressText = null;
             fallbackProgress = -1.0;
             MarkDirty();
         }
@@ -247,9 +247,9 @@ public sealed partial class CuaSoChinh : Form
 
     private async Task<DayDu> LoadFullManifestAsync()
     {
-        // Taken before awaiting. If newsIndex has moved by the time the download ends, null is
+        // Taken before awaiting. If sessionGeneration has moved by the time the download ends, null is
         // returned and neither UpdatePlan nor FallbackText changes.
-        int generation = newsIndex;
+        int generation = sessionGeneration;
         DownloadUri = KenhVa.Noi(BaseUri, string.IsNullOrWhiteSpace(CurrentBuild?.BoCai) ? Strings.jK() : CurrentBuild.BoCai);
         if (DownloadUri == null)
         {
@@ -260,7 +260,7 @@ public sealed partial class CuaSoChinh : Form
         try
         {
             DayDu result = await BoTaiGame.DocDayDu(httpClient, DownloadUri, CancellationToken.None);
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return null;
             }
@@ -270,7 +270,7 @@ public sealed partial class CuaSoChinh : Form
         }
         catch (Exception ex)
         {
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return null;
             }
@@ -300,7 +300,7 @@ public sealed partial class CuaSoChinh : Form
         TraGhiChu result = await GhiChuMayChu.Doc(client, uri, CancellationToken.None);
         // The result is dropped if the generation moved, CurrentBuild was replaced, or the form
         // was disposed while waiting.
-        if (result == null || generation != newsIndex || !ReferenceEquals(build, CurrentBuild) || IsDisposed)
+        if (result == null || generation != sessionGeneration || !ReferenceEquals(build, CurrentBuild) || IsDisposed)
         {
             return;
         }
@@ -352,7 +352,7 @@ public sealed partial class CuaSoChinh : Form
         TraTinGm result = await TinGm.Doc(client, uri, CancellationToken.None);
         // Besides the generation and disposal checks, the news is discarded if the language
         // changed while the request was in flight.
-        if (result == null || generation != newsIndex || IsDisposed || language != NgonNgu.Hien)
+        if (result == null || generation != sessionGeneration || IsDisposed || language != NgonNgu.Hien)
         {
             return;
         }

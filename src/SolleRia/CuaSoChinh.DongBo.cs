@@ -4,7 +4,7 @@
  * that runs off the UI thread. SendFileReportsAsync posts file reports in small batches.
  * RefreshMachineInfoAsync sends the machine id and installed build, then applies the reply.
  * ScheduleRefresh and ScheduleThrottledCheck wait a random time and use a flag each to keep only
- * one call pending, while newsIndex works as a generation counter so that stale results are
+ * one call pending, while sessionGeneration works as a generation counter so that stale results are
  * dropped.
  */
 using System;
@@ -87,7 +87,7 @@ namespace SolleRia
             // The server and generation are captured before the await so that the reply can be
             // checked against them afterwards.
             Uri serverUri = apiUri;
-            int sessionId = newsIndex;
+            int sessionId = sessionGeneration;
 
             try
             {
@@ -98,9 +98,9 @@ namespace SolleRia
                     (GameFolder.CoGame && !GameFolder.LaThuMucGoc) ? GetInstalledBuild() : 0,
                     CancellationToken.None,
                     flags, code, detail);
-                // If newsIndex changed or apiUri was replaced while the request was in flight, the
+                // If sessionGeneration changed or apiUri was replaced while the request was in flight, the
                 // reply is treated as stale and nothing is applied.
-                if (sessionId != newsIndex || !ReferenceEquals(serverUri, apiUri))
+                if (sessionId != sessionGeneration || !ReferenceEquals(serverUri, apiUri))
                     return;
                 // Only a non-blank value that differs from the stored one is kept, trimmed. A
                 // failed save is ignored, and MarkDirty still runs.
@@ -151,7 +151,7 @@ namespace SolleRia
             if (checkScheduled)
                 return;
             checkScheduled = true;
-            int generation = newsIndex;
+            int generation = sessionGeneration;
 
             try
             {
@@ -167,7 +167,7 @@ namespace SolleRia
             }
 
             // A newer generation or a closed window discards this check.
-            if (generation != newsIndex || IsDisposed)
+            if (generation != sessionGeneration || IsDisposed)
                 return;
             await LoadNewsAsync(generation);
         }

@@ -16,7 +16,7 @@ namespace SolleRia;
 
 public sealed partial class CuaSoChinh : Form
 {
-    private GoiGiaoDien UiText, pendingPackage;
+    private GoiGiaoDien UiText, languageRegionPackage;
     private readonly ThuMucGame GameFolder;
     private readonly TrangThaiCai InstallState;
     private readonly ThamSo launchSettings;
@@ -28,9 +28,9 @@ public sealed partial class CuaSoChinh : Form
     private ServerEntry currentServer;
     private HttpClient httpClient;
     private Uri BaseUri, apiUri, DownloadUri;
-    private LocalizedText StatusText, MainText, DetailText, FallbackText, OverrideText, pendingTask, launchTask, noticeText;
+    private LocalizedText StatusText, MainText, DetailText, FallbackText, OverrideText, checkProgressText, launchTask, noticeText;
     private static string currentRegionId;
-    private string ButtonText = Strings.Cu(), focusedKey, pressedKey, errorText, pendingLanguage, rateLimitMessage;
+    private string MainTextColor = Strings.Cu(), focusedKey, pressedKey, errorText, pendingLanguage, rateLimitMessage;
     private readonly List<KeyValuePair<LocalizedText, LocalizedText>> LogEntries = new();
     private List<FeedItem> extraItems = new();
     private readonly List<FeedItem> newsItems = new();
@@ -38,12 +38,12 @@ public sealed partial class CuaSoChinh : Form
     private readonly Dictionary<string, Font> fontCache = new();
     private TienDo progress;
     private double fallbackProgress = -1d;
-    private bool HasDownload, IsUpdating, NetworkChecked, NetworkBlocked, IsRetrying, IsClosing;
-    private bool isRefreshing, isBusy, isFinished, isPaused, cancelRequested, checkScheduled;
+    private bool HasDownload, IsUpdating, NetworkChecked, NetworkBlocked, IsRetrying, IsLaunching;
+    private bool isDirty, isBusy, isFinished, isStartingCheck, cancelRequested, checkScheduled;
     private bool connected, hasPendingUpdate, PendingRefresh;
     private KetQuaThuMang networkResult;
-    private CancellationTokenSource Cancellation, UpdateCancellation, operationCancel, loadCancel = new();
-    private int newsIndex, contentHeight, RetryCount, GianTinGmMs = 30000;
+    private CancellationTokenSource Cancellation, SubscriptionCancellation, operationCancel, loadCancel = new();
+    private int sessionGeneration, contentHeight, RetryCount, GianTinGmMs = 30000;
     private float scrollOffset, scale = 1f;
     private long cooldownUntilTicks, rateLimitUntilTicks;
     private DateTime LastRefreshUtc;
@@ -55,7 +55,7 @@ public sealed partial class CuaSoChinh : Form
     private readonly Timer refreshTimer = new() { Interval = 60000 }, animationTimer = new() { Interval = 40 };
     private Task queue = Task.CompletedTask;
     /// <summary>Told of each text drawn, with its region id (tests and tools hook it).</summary>
-    internal static Action<string, string, Font, Rectangle, bool> DialogShower;
+    internal static Action<string, string, Font, Rectangle, bool> TextDrawn;
 
     public CuaSoChinh(ThamSo thamSo, ThuMucGame game, GoiGiaoDien goi, string exePath, List<string> notes)
     {
@@ -73,7 +73,7 @@ public sealed partial class CuaSoChinh : Form
         ClientSize = new Size((int)(goi.KichThuoc.Width * scale), (int)(goi.KichThuoc.Height * scale));
         MainText = LocalizedText.Theo(Strings.Be());
         refreshTimer.Tick += (s, e) => RefreshServerStatusAsync();
-        animationTimer.Tick += OnActivatedReload;
+        animationTimer.Tick += OnAnimationTick;
     }
 
     /// <summary>The saved language when the skin offers it, else the skin's first language.</summary>
@@ -113,8 +113,8 @@ public sealed partial class CuaSoChinh : Form
             MarkDirty();
             return;
         }
-        isRefreshing = false;
-        SaveScreenshot();
+        isDirty = false;
+        PresentFrame();
     }
 
     /// <summary>The hit key at p, the last one recorded winning where regions overlap.</summary>
@@ -260,7 +260,7 @@ public sealed partial class CuaSoChinh : Form
     private bool HasUrlLink(LienKetGd l) => !string.IsNullOrWhiteSpace(l?.Url);
     private bool IsSelectedMachine(ServerEntry m) => m.MaHieuLuc == InstallState.MayDangChon;
     private static string NewsTitle(FeedItem f) => f.TieuDe;
-    private static string ReportStatus(FileReport r) => r.DuongDan;
+    private static string ReportPath(FileReport r) => r.DuongDan;
     private static KeyValuePair<LocalizedText, LocalizedText> MakePair(LocalizedText a, LocalizedText b) => new(a, b);
     private static string Timestamp() => DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
     private string NormalizePath(string s) => s?.Replace(GameFolder.Goc, ".");
@@ -335,16 +335,16 @@ public sealed partial class CuaSoChinh : Form
     /// <summary>Listens to the release's event feed through the window's channel until StopSubscription cancels it.</summary>
     private void StartSubscription()
     {
-        UpdateCancellation?.Cancel();
-        var cts = UpdateCancellation = new CancellationTokenSource();
+        SubscriptionCancellation?.Cancel();
+        var cts = SubscriptionCancellation = new CancellationTokenSource();
         var u = KenhVa.Noi(BaseUri, CurrentBuild?.SuKien);
         if (httpClient is { } http && u != null)
             SuKienMayChu.Nghe(huy => SuKienMayChu.Mo(http, u, huy), t => OnServerEvent(cts, t), noi => OnSubscriptionStatus(cts, noi), cts.Token);
     }
     private void StopSubscription()
     {
-        UpdateCancellation?.Cancel();
-        UpdateCancellation = null;
+        SubscriptionCancellation?.Cancel();
+        SubscriptionCancellation = null;
         connected = false;
     }
     private void OnSubscriptionStatus(CancellationTokenSource cts, bool noi)

@@ -1,7 +1,7 @@
 /*
  * Drives the launcher's session for the selected server. ReleaseSession resolves the manifest
  * addresses, builds a pinned HTTP client, reads the release manifest, then sets up authentication,
- * the API address, install state and news. After each await it compares the captured newsIndex
+ * the API address, install state and news. After each await it compares the captured sessionGeneration
  * with its current value, so a newer session start makes an older run stop without touching shared
  * state. PrepareGameFolderAsync restores leftover packages and tidies the game folder before the
  * session starts. RunStartupAsync starts a background file check only when the installed build
@@ -22,7 +22,7 @@ public sealed partial class CuaSoChinh : Form
     {
         // The generation captured here is compared after every await; a different value means a
         // newer session has started, and this run must stop.
-        var generation = newsIndex;
+        var generation = sessionGeneration;
         var server = currentServer;
         // With a single server and a configured manifest, only that address is used, and only if
         // it is https. An address DiaChiManifest refuses leaves the list empty, so BaseUri becomes
@@ -72,7 +72,7 @@ public sealed partial class CuaSoChinh : Form
                 var (manifestUri, manifest) = await KenhVa.DocManifest(client, manifestUris,
                     (source, error, next) => manifestErrors.Add(MakePair(LocalizedText.Theo(Strings.jU()), LocalizedText.Theo(Strings.ju(), Timestamp(), NormalizePath(error.Message)))),
                     CancellationToken.None);
-                if (generation != newsIndex) // Chưa xử lý? (nếu yg != thh) → dừng lại.
+                if (generation != sessionGeneration)
                 {
                     return;
                 }
@@ -83,7 +83,7 @@ public sealed partial class CuaSoChinh : Form
             }
             catch (Exception error)
             {
-                if (generation != newsIndex)
+                if (generation != sessionGeneration)
                 {
                     return;
                 }
@@ -98,7 +98,7 @@ public sealed partial class CuaSoChinh : Form
                 return;
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -167,7 +167,7 @@ public sealed partial class CuaSoChinh : Form
                 return;
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -183,7 +183,7 @@ public sealed partial class CuaSoChinh : Form
                 Game.TaiThongBao(httpClient, GetNoticeUri()?.AbsoluteUri, GameFolder, UiText.MayChu.ThongBaoTep, 8);
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -192,7 +192,7 @@ public sealed partial class CuaSoChinh : Form
             // the generation is checked again.
             await Task.WhenAll(RefreshServerStatusAsync(), LoadHistoryAsync());
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -206,7 +206,7 @@ public sealed partial class CuaSoChinh : Form
                 await RunStartupAsync();
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -242,16 +242,16 @@ public sealed partial class CuaSoChinh : Form
         // A check starts only when no other check or startup is running, a client exists, the
         // build has a positive SoKy, the game is present, the installed build equals the manifest
         // build, no status is shown, loading is not cancelled and no language change is pending.
-        if (isPaused || gameCheck != null || httpClient == null || CurrentBuild == null || CurrentBuild.SoKy <= 0 || !GameFolder.CoGame ||
+        if (isStartingCheck || gameCheck != null || httpClient == null || CurrentBuild == null || CurrentBuild.SoKy <= 0 || !GameFolder.CoGame ||
             GetInstalledBuild() != CurrentBuild.PhienBan || StatusText != null || loadCancel.IsCancellationRequested ||
             BoCapNhat.CanDoiNgonNgu(CurrentBuild, InstallState))
         {
             return;
         }
 
-        // isPaused blocks re-entry while the plan is awaited, and the finally block always clears
+        // isStartingCheck blocks re-entry while the plan is awaited, and the finally block always clears
         // it.
-        isPaused = true;
+        isStartingCheck = true;
         try
         {
             var plan = UpdatePlan ?? await LoadFullManifestAsync();
@@ -275,7 +275,7 @@ public sealed partial class CuaSoChinh : Form
         }
         finally
         {
-            isPaused = false;
+            isStartingCheck = false;
         }
     }
 

@@ -1,7 +1,7 @@
 /*
  * Runs the launcher's main-window workflows: polling server status, launching the game through a
  * licensing session, watching for an early exit, offering repair and probing the game host. Async
- * results are dropped when newsIndex changes during an await, so a stale poll or probe cannot
+ * results are dropped when sessionGeneration changes during an await, so a stale poll or probe cannot
  * overwrite newer state. Launch checks its preconditions in order and stops at the first that
  * fails, showing a dialog. A validated session is kept in currentSession and reused by the next
  * launch while it still passes its check.
@@ -22,9 +22,9 @@ public sealed partial class CuaSoChinh : Form
 {
     private async Task RefreshServerStatusAsync()
     {
-        // The generation captured here is compared after each await, so if newsIndex changes
+        // The generation captured here is compared after each await, so if sessionGeneration changes
         // meanwhile the result is discarded.
-        var generation = newsIndex;
+        var generation = sessionGeneration;
         // The status path is the build's TrangThai when non-empty, else the server's when not
         // blank, else a default string; no build means no request.
         var statusUri = CurrentBuild == null ? null : KenhVa.Noi(BaseUri, !string.IsNullOrEmpty(CurrentBuild.TrangThai) ? CurrentBuild.TrangThai : string.IsNullOrWhiteSpace(currentServer?.TrangThai) ? Localization.Strings.hy() : currentServer.TrangThai);
@@ -35,11 +35,11 @@ public sealed partial class CuaSoChinh : Form
                 // A null body becomes an empty status; any failure is swallowed and the previous
                 // serverState stays.
                 var trangThai = await KenhVa.DocJson<TrangThaiMayChu>(httpClient, statusUri, CancellationToken.None, 15) ?? new TrangThaiMayChu();
-                if (generation == newsIndex) serverState = trangThai;
+                if (generation == sessionGeneration) serverState = trangThai;
             }
             catch (Exception) { }
         }
-        if (generation != newsIndex) return;
+        if (generation != sessionGeneration) return;
         // The timer is rescheduled even when no request was made or it failed, so polling
         // continues at a state-dependent interval.
         refreshTimer.Interval = NhipTheoTrangThai(serverState, connected);
@@ -141,7 +141,7 @@ public sealed partial class CuaSoChinh : Form
     {
         base.OnShown(e);
         // The base call runs first; notifications load only after the animation timer has started.
-        SaveScreenshot();
+        PresentFrame();
         animationTimer.Start();
         await PrepareGameFolderAsync();
     }
@@ -215,7 +215,7 @@ public sealed partial class CuaSoChinh : Form
         // The host and port come from the key and value of the pair, with 3000 passed to the
         // probe.
         var ketQua = await KiemMang.ThuTcp(mayGame.Key, mayGame.Value, 3000);
-        if (generation != newsIndex) return;
+        if (generation != sessionGeneration) return;
         networkResult = ketQua;
         NetworkChecked = false;
         LocalizedText? hanDem = null;

@@ -304,23 +304,23 @@ public sealed partial class CuaSoChinh : Form
     }
 
     /// <summary>
-    /// IsClosing serves as a reentrancy flag, so a second request while preparation runs is
+    /// IsLaunching serves as a reentrancy flag, so a second request while preparation runs is
     /// ignored. The finally block clears it even if preparation throws.
     /// </summary>
     private async void LaunchGame()
     {
-        if (IsClosing)
+        if (IsLaunching)
         {
             return;
         }
-        IsClosing = true;
+        IsLaunching = true;
         try
         {
             await PrepareGameAsync();
         }
         finally
         {
-            IsClosing = false;
+            IsLaunching = false;
             RefreshIfDue();
         }
     }

@@ -499,7 +499,7 @@ public sealed partial class CuaSoChinh : Form
     }
 
     /// <summary>
-    /// DialogShower is called with currentRegionId before drawing. Alignment values map as follows:
+    /// TextDrawn is called with currentRegionId before drawing. Alignment values map as follows:
     /// Strings.Cz() is Far, Strings.CT() is Near, anything else is Center.
     /// </summary>
     private static void DrawLabel(Graphics goc, string chu, Font font, Color mau, Rectangle khung,
@@ -507,7 +507,7 @@ public sealed partial class CuaSoChinh : Form
     {
         if (string.IsNullOrEmpty(chu))
             return;
-        DialogShower?.Invoke(currentRegionId, chu, font, khung, catDong);
+        TextDrawn?.Invoke(currentRegionId, chu, font, khung, catDong);
         using StringFormat phong = new(StringFormat.GenericTypographic);
         phong.Alignment = canNgang == Strings.Cz() ? StringAlignment.Far
             : canNgang == Strings.CT() ? StringAlignment.Near : StringAlignment.Center;
@@ -529,7 +529,7 @@ public sealed partial class CuaSoChinh : Form
     {
         if (string.IsNullOrEmpty(chu))
             return;
-        DialogShower?.Invoke(currentRegionId, chu, font, khung, false);
+        TextDrawn?.Invoke(currentRegionId, chu, font, khung, false);
         using StringFormat phong = new(StringFormat.GenericTypographic);
         phong.Alignment = canNgang == Strings.Cz() ? StringAlignment.Far
             : canNgang == Strings.CT() ? StringAlignment.Near : StringAlignment.Center;
@@ -593,14 +593,14 @@ public sealed partial class CuaSoChinh : Form
         return UiText;
     }
 
-    private void OnActivatedReload(object s, EventArgs e)
+    private void OnAnimationTick(object s, EventArgs e)
     {
-        // The flag is cleared before SaveScreenshot, so one refresh triggers at most one
-        // screenshot.
-        if (isRefreshing)
+        // The flag is cleared before PresentFrame, so one refresh triggers at most one
+        // frame.
+        if (isDirty)
         {
-            isRefreshing = false;
-            SaveScreenshot();
+            isDirty = false;
+            PresentFrame();
         }
     }
 

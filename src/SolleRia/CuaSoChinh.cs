@@ -1,7 +1,7 @@
 /*
  * Handles the launcher window's user interaction and drawing. Public setters take in build,
  * progress, network and event data, store it in fields and call RefreshView or MarkDirty. Server
- * changes go through SelectServer and ResetState2, which clear per-server state before the queue
+ * changes go through SelectServer and ResetServerState, which clear per-server state before the queue
  * runs again. Each frame is built by CaptureBitmap or VeKhung. DrawBackground paints the skin
  * background, and DrawRegions sends each visible region to a drawer by its kind and rebuilds
  * hitRegions. KhungBam and CacKhungBam therefore always describe the last drawn frame.
@@ -180,11 +180,11 @@ namespace SolleRia
         }
 
         /// <summary>
-        /// Passes the current newsIndex, which ResetState2 advances on every server change.
+        /// Passes the current sessionGeneration, which ResetServerState advances on every server change.
         /// </summary>
         public Task DocTinGmThu()
         {
-            return LoadNewsAsync(newsIndex);
+            return LoadNewsAsync(sessionGeneration);
         }
 
         /// <summary>
@@ -198,17 +198,17 @@ namespace SolleRia
         }
 
         /// <summary>
-        /// UpdateCancellation is created lazily on first use and shared by both handlers. Each
+        /// SubscriptionCancellation is created lazily on first use and shared by both handlers. Each
         /// argument is optional, and a null one skips its handler.
         /// </summary>
         public void DatSuKien(bool? noi, TinSuKien t)
         {
-            if (UpdateCancellation == null)
-                UpdateCancellation = new CancellationTokenSource();
+            if (SubscriptionCancellation == null)
+                SubscriptionCancellation = new CancellationTokenSource();
             if (noi.HasValue)
-                OnSubscriptionStatus(UpdateCancellation, noi.Value);
+                OnSubscriptionStatus(SubscriptionCancellation, noi.Value);
             if (t != null)
-                OnServerEvent(UpdateCancellation, t);
+                OnServerEvent(SubscriptionCancellation, t);
         }
 
         public bool SuKienDangNoi => connected;
@@ -248,7 +248,7 @@ namespace SolleRia
         public void DatToanVen(double? phan)
         {
             fallbackProgress = phan.GetValueOrDefault(-1d);
-            pendingTask = !phan.HasValue
+            checkProgressText = !phan.HasValue
                 ? null
                 : LocalizedText.Theo(Strings.CC(), new object[] { ((int)Math.Floor(phan.Value * 100d)).ToString(CultureInfo.InvariantCulture) });
             MarkDirty();
@@ -282,9 +282,9 @@ namespace SolleRia
         /// </summary>
         private LocalizedText GetCurrentInfo()
         {
-            if (pendingTask == null || StatusText != null)
+            if (checkProgressText == null || StatusText != null)
                 return DetailText ?? FallbackText ?? NetworkText();
-            return pendingTask;
+            return checkProgressText;
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace SolleRia
         private bool ShowMismatchReport(KiemTepGame check)
         {
             string message = UiText.Chu(Strings.Cc());
-            string[] files = check.BaoCaoLech().Select(ReportStatus).Take(8).ToArray();
+            string[] files = check.BaoCaoLech().Select(ReportPath).Take(8).ToArray();
             if (files.Length != 0)
                 message = message + Strings.CD() + string.Join(Strings.aX(), files);
             HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Cd()), message);
@@ -308,7 +308,7 @@ namespace SolleRia
         private void SetFileCheckProgress(double value)
         {
             fallbackProgress = Math.Max(0d, Math.Min(1d, value));
-            pendingTask = LocalizedText.Theo(Strings.CC(), new object[] { ((int)Math.Floor(fallbackProgress * 100d)).ToString(CultureInfo.InvariantCulture) });
+            checkProgressText = LocalizedText.Theo(Strings.CC(), new object[] { ((int)Math.Floor(fallbackProgress * 100d)).ToString(CultureInfo.InvariantCulture) });
             MarkDirty();
         }
 
@@ -321,7 +321,7 @@ namespace SolleRia
         {
             loadCancel.Cancel();
             gameCheck = null;
-            pendingTask = null;
+            checkProgressText = null;
             fallbackProgress = -1d;
             if (!keepClosed)
                 loadCancel = new CancellationTokenSource();
@@ -376,18 +376,18 @@ namespace SolleRia
             // The old subscription is stopped before the reset, and the queue is restarted without
             // awaiting it.
             StopSubscription();
-            ResetState2();
+            ResetServerState();
             MarkDirty();
             ProcessQueueAsync();
         }
 
         /// <summary>
-        /// Advances newsIndex, stops the refresh timer and cancels downloads. It then clears every
+        /// Advances sessionGeneration, stops the refresh timer and cancels downloads. It then clears every
         /// per-server field so nothing from the previous server is shown.
         /// </summary>
-        private void ResetState2()
+        private void ResetServerState()
         {
-            newsIndex++;
+            sessionGeneration++;
             refreshTimer.Stop();
             CancelDownloads(false);
             CurrentBuild = null;
@@ -414,7 +414,7 @@ namespace SolleRia
         }
 
         /// <summary>
-        /// Does nothing until DatKenhThu has supplied a client, and after ResetState2 has cleared
+        /// Does nothing until DatKenhThu has supplied a client, and after ResetServerState has cleared
         /// it.
         /// </summary>
         private void ReconnectIfNeeded()
@@ -425,11 +425,11 @@ namespace SolleRia
         }
 
         /// <summary>
-        /// Only sets isRefreshing. Nothing is drawn by this call itself.
+        /// Only sets isDirty. Nothing is drawn by this call itself.
         /// </summary>
         private void MarkDirty()
         {
-            isRefreshing = true;
+            isDirty = true;
         }
 
         public List<FeedItem> GetNews()
@@ -442,7 +442,7 @@ namespace SolleRia
         /// skipped before the handle exists or while minimized, and the bitmap is disposed after
         /// the update.
         /// </summary>
-        private void SaveScreenshot()
+        private void PresentFrame()
         {
             if (!IsHandleCreated || WindowState == FormWindowState.Minimized)
                 return;
@@ -603,9 +603,9 @@ namespace SolleRia
         {
             if (UiText.Vung1(Strings.bI()) != null)
                 return null;
-            if (ReferenceEquals(pendingPackage, UiText))
+            if (ReferenceEquals(languageRegionPackage, UiText))
                 return languageRegion;
-            pendingPackage = UiText;
+            languageRegionPackage = UiText;
             languageRegion = UiText.TaoVungNgonNgu();
             return languageRegion;
         }
@@ -852,7 +852,7 @@ namespace SolleRia
             if (id == Strings.CP())
             {
                 text = (OverrideText ?? MainText)?.ToString();
-                colorName = ButtonText;
+                colorName = MainTextColor;
             }
             else if (id == Strings.Cp())
             {

@@ -173,7 +173,7 @@ public class CuaSoChinhTests
     {
         using var f = CuaSo();
         var hien = new Dictionary<string, string>();
-        CuaSoChinh.DialogShower = (id, chu, _, _, _) => hien[id ?? ""] = chu;
+        CuaSoChinh.TextDrawn = (id, chu, _, _, _) => hien[id ?? ""] = chu;
         try
         {
             Dat(f, "OverrideText", LocalizedText.FromLiteral("chu ky lo han")); // as a refused signature window sets it
@@ -188,7 +188,7 @@ public class CuaSoChinhTests
             SolleRia.Tests.VaoGameTests.Cho(() => (Task)Goi(f, "LoadFullManifestAsync"));
             Assert.Equal(NgonNgu.Translate(S.jL(), loi.Message), hien[S.Cp()]);
         }
-        finally { CuaSoChinh.DialogShower = null; }
+        finally { CuaSoChinh.TextDrawn = null; }
     }
 
     [Fact]

@@ -99,7 +99,7 @@ public sealed class VaoGameTests(MayThay m) : IClassFixture<MayThay>
     });
 
     // The window's main button with no build loaded (the publisher key refuses the stand-in's manifest).
-    static List<string> VaoTuCuaSo(CuaSoChinh f) => Bam(f, S.aZ() + S.Bc(), "IsClosing");
+    static List<string> VaoTuCuaSo(CuaSoChinh f) => Bam(f, S.aZ() + S.Bc(), "IsLaunching");
 
     [Fact]
     public void VaoTuCuaSo_DungODieuKienHong_KhoaBiMayThayTuChoi()
