@@ -331,8 +331,7 @@ public sealed partial class CuaSoChinh : Form
 
         try
         {
-            LichSuBanVa result = await KenhVa.DocJson<LichSuBanVa>(httpClient, uri, CancellationToken.None, 15);
-            BuildHistory = result;
+            BuildHistory = await KenhVa.DocJson<LichSuBanVa>(httpClient, uri, CancellationToken.None, 15);
         }
         catch (Exception)
         {

@@ -106,10 +106,8 @@ public sealed partial class CuaSoChinh : Form
             CurrentBuild.ApDungNgonNgu(NgonNgu.Hien);
             GhiCfgNgonNgu();
             // A missing engine or UI version counts as 0.
-            var nullable = CurrentBuild.Launcher?.DongCo?.PhienBan;
-            var engineVersion = nullable ?? 0;
-            nullable = CurrentBuild.Launcher?.GiaoDien?.PhienBan;
-            var uiVersion = nullable ?? 0;
+            var engineVersion = CurrentBuild.Launcher?.DongCo?.PhienBan ?? 0;
+            var uiVersion = CurrentBuild.Launcher?.GiaoDien?.PhienBan ?? 0;
             var changed = false;
             // Stored versions are only ever lowered, never raised. For example, a stored engine
             // version of 5 and a manifest value of 3 give 3, which is saved; a manifest value of 7
@@ -222,7 +220,7 @@ public sealed partial class CuaSoChinh : Form
         {
             foreach (var item in new BoCapNhat(GameFolder, null, null).KhoiPhucGoiDo())
             {
-                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jt()), (LocalizedText)item));
+                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jt()), item));
             }
         }
 
@@ -387,7 +385,7 @@ public sealed partial class CuaSoChinh : Form
             HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Cd()),
                            UiText.Chu(Strings.jw(),
                                       string.Join(Strings.jX(),
-                                           remaining.Take(8).Select(item => $"{item.DuongDan}")) +
+                                           remaining.Take(8).Select(item => item.DuongDan)) +
                                       (remaining.Count > 8 ? Strings.jx() + (remaining.Count - 8) : Strings.C())));
             return false;
         }

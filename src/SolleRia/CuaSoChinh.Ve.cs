@@ -430,24 +430,24 @@ public sealed partial class CuaSoChinh : Form
             return;
         }
         // Selection comes from PickServer and is compared by reference in each row.
-        Server dangChon = PickServer(CurrentBuild.MayChu);
+        Server mayChon = PickServer(CurrentBuild.MayChu);
         int cao = (int)Math.Max(24, coChu * 2.1f);
         for (int y = khung.Y + 38, i = 0; i < may.Count && y + cao <= khung.Bottom - 4; i++, y += cao)
         {
             Rectangle noi = new(khung.X + 8, y, khung.Width - 16, cao - 3);
-            bool dangChon_ = ReferenceEquals(may[i], dangChon);
-            if (dangChon_ || focusedKey == Strings.az() + i)
+            bool dangChon = ReferenceEquals(may[i], mayChon);
+            if (dangChon || focusedKey == Strings.az() + i)
             {
                 using GraphicsPath duong = CreateRoundedPath(noi, 5);
-                using SolidBrush nenDong = new(dangChon_ ? Color.FromArgb(95, UiText.Mau(Strings.Co(), Strings.Bd()))
+                using SolidBrush nenDong = new(dangChon ? Color.FromArgb(95, UiText.Mau(Strings.Co(), Strings.Bd()))
                     : Color.FromArgb(28, 255, 255, 255));
                 goc.FillPath(nenDong, duong);
             }
             // Every row's dot uses the panel's status colour key passed in as mauDen.
             using (SolidBrush hop = new(UiText.Mau(mauDen, Strings.Bd())))
                 goc.FillEllipse(hop, noi.X + 8, noi.Y + noi.Height / 2 - 4, 8, 8);
-            DrawLabel(goc, NgonNgu.MachineName(may[i].Ten), GetFont(coChu, dangChon_),
-                UiText.Mau(dangChon_ ? Strings.Ci() : Strings.Bd(), Strings.Bd()),
+            DrawLabel(goc, NgonNgu.MachineName(may[i].Ten), GetFont(coChu, dangChon),
+                UiText.Mau(dangChon ? Strings.Ci() : Strings.Bd(), Strings.Bd()),
                 new Rectangle(noi.X + 22, noi.Y, noi.Width - 26, noi.Height),
                 Strings.CT(), null, true, Strings.Cj());
             hitRegions.Add(new KeyValuePair<Rectangle, string>(noi, Strings.az() + i));
@@ -473,9 +473,9 @@ public sealed partial class CuaSoChinh : Form
         khopChieuCao = true;
         if (string.IsNullOrEmpty(chu) || TextFits(goc, chu, font, khung, coGo))
             return font;
-        for (float coIng = coChu - 0.5f; coIng >= nhoNhat - 0.01f; coIng -= 0.5f)
+        for (float co = coChu - 0.5f; co >= nhoNhat - 0.01f; co -= 0.5f)
         {
-            font = GetFont(coIng, vung.Bold);
+            font = GetFont(co, vung.Bold);
             if (TextFits(goc, chu, font, khung, coGo))
                 return font;
         }

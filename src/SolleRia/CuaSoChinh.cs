@@ -152,7 +152,7 @@ namespace SolleRia
         /// </summary>
         public void DatTienDo(string viec, TienDo td)
         {
-            StatusText = (LocalizedText)viec;
+            StatusText = viec;
             progress = td;
             RefreshView();
         }
@@ -409,7 +409,7 @@ namespace SolleRia
             apiUri = null;
             DownloadUri = null;
             ResetState();
-            MainText = LocalizedText.Theo(Strings.Be(), Array.Empty<object>());
+            MainText = LocalizedText.Theo(Strings.Be());
             RefreshView();
         }
 
