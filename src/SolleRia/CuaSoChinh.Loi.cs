@@ -38,7 +38,7 @@ public sealed partial class CuaSoChinh : Form
     private readonly Dictionary<string, Font> fontCache = new();
     private TienDo progress;
     private double fallbackProgress = -1d;
-    private bool HasDownload, IsUpdating, NetworkChecked, NetworkBlocked, IsRetrying, IsLaunching;
+    private bool HasRelease, ReleaseMissing, NetworkChecked, NetworkBlocked, IsRetrying, IsLaunching;
     private bool isDirty, isBusy, isFinished, isStartingCheck, cancelRequested, checkScheduled;
     private bool connected, hasPendingUpdate, PendingRefresh;
     private KetQuaThuMang networkResult;

@@ -43,7 +43,7 @@ public sealed partial class CuaSoChinh : Form
         var problem = BaseUri == null || pinning == null ? HasMultipleServers() ? LocalizedText.FromParts(serverText, hintText) : hintText : null;
         if (problem is not null)
         {
-            IsUpdating = true;
+            ReleaseMissing = true;
             var entry = MakePair(LocalizedText.Theo(Strings.BE()), LocalizedText.Theo(GameFolder.CoGame ? Strings.jT() : Strings.js(), problem));
             // An equal entry is not added again, so repeated restarts with the same problem leave
             // a single log line.
@@ -88,7 +88,7 @@ public sealed partial class CuaSoChinh : Form
                     return;
                 }
                 LogEntries.AddRange(manifestErrors);
-                IsUpdating = true;
+                ReleaseMissing = true;
                 var signatureError = SignatureWindowException.Find(error);
                 // If a signature error appears in the exception, its text is built on demand in
                 // the current UI language; otherwise any earlier override is cleared.
@@ -139,7 +139,7 @@ public sealed partial class CuaSoChinh : Form
             // host.
             Game.MayChoPhep = BaseUri.Host;
             AuthSession.Initialize(KenhVa.Noi(BaseUri, CurrentBuild.LienKet?.DangKy), MachineId.GetOrCreateMachineId(InstallState));
-            HasDownload = true;
+            HasRelease = true;
             // The mandatory version is copied into the install state whenever it differs, whether
             // it went up or down.
             if (CurrentBuild.BanBatBuocMoiNhat != InstallState.BanBatBuoc)

@@ -150,7 +150,7 @@ public sealed partial class CuaSoChinh : Form
         else if (StatusText == null && fallbackProgress >= 0 && vung.Id == Strings.CU())
             tramChay = fallbackProgress;
         else
-            tramChay = StatusText == null && HasDownload && GameFolder.CoGame && !NeedsUpdate() ? 1.0 : 0.0;
+            tramChay = StatusText == null && HasRelease && GameFolder.CoGame && !NeedsUpdate() ? 1.0 : 0.0;
         // Clamping keeps out-of-range progress from drawing past the box or with negative widths.
         tramChay = Math.Max(0, Math.Min(1, tramChay));
         Rectangle khung = vung.Khung;
@@ -227,9 +227,9 @@ public sealed partial class CuaSoChinh : Form
                     ban.GhiChuHien, daCai ? Strings.Cr() : Strings.Co()));
             }
         }
-        // The placeholder text depends on IsUpdating, so the panel is never empty.
+        // The placeholder text depends on ReleaseMissing, so the panel is never empty.
         if (ds.Count == 0)
-            ds.Add(new FeedItem(UiText.Chu(IsUpdating ? Strings.CX() : Strings.Cw()), Strings.C(), Strings.Cx()));
+            ds.Add(new FeedItem(UiText.Chu(ReleaseMissing ? Strings.CX() : Strings.Cw()), Strings.C(), Strings.Cx()));
         return ds;
     }
 
@@ -356,13 +356,13 @@ public sealed partial class CuaSoChinh : Form
             UiText.Mau(Strings.Ci(), Strings.Bd()), new Rectangle(khung.X + 12, khung.Y + 6, khung.Width - 24, 24),
             Strings.CT(), null, true, Strings.Cj());
         string mauMay = serverState?.MayChu;
-        // While updating or with no current build, a fixed key is used. Otherwise MayChu chooses
+        // With the release missing or no current build, a fixed key is used. Otherwise MayChu chooses
         // among three keys, with Strings.BW() for any other value.
-        string mauDen = IsUpdating || CurrentBuild == null
+        string mauDen = ReleaseMissing || CurrentBuild == null
             ? Strings.Cx() : mauMay == Strings.Bw()
             ? Strings.Cu() : mauMay == Strings.BX()
             ? Strings.Br() : Strings.BW();
-        string chu = IsUpdating || CurrentBuild == null
+        string chu = ReleaseMissing || CurrentBuild == null
             ? Strings.cb() : UiText.Chu(mauMay == Strings.Bw()
             ? Strings.cB() : mauMay == Strings.BX()
             ? Strings.ca() : Strings.cA());
@@ -402,7 +402,7 @@ public sealed partial class CuaSoChinh : Form
             // Only the selected row shows live status colours; the other rows always use
             // Strings.Cx().
             string mauServer = !dangChon ? Strings.Cx()
-                : IsUpdating || CurrentBuild == null ? Strings.Cx()
+                : ReleaseMissing || CurrentBuild == null ? Strings.Cx()
                 : serverState?.MayChu == Strings.Bw() ? Strings.Cu()
                 : serverState?.MayChu == Strings.BX() ? Strings.Br()
                 : Strings.BW();

@@ -120,7 +120,7 @@ namespace SolleRia
         }
 
         /// <summary>
-        /// A null build means no build is known yet: HasDownload becomes false and IsUpdating true.
+        /// A null build means no build is known yet: HasRelease becomes false and ReleaseMissing true.
         /// A null tt is replaced by a fresh TrangThaiMayChu, so serverState is never null after
         /// this call.
         /// </summary>
@@ -131,8 +131,8 @@ namespace SolleRia
             bv?.ApDungNgonNgu(NgonNgu.Hien);
             serverState = tt ?? new TrangThaiMayChu();
             BuildHistory = ls;
-            HasDownload = bv != null;
-            IsUpdating = bv == null;
+            HasRelease = bv != null;
+            ReleaseMissing = bv == null;
             RefreshView();
         }
 
@@ -396,8 +396,8 @@ namespace SolleRia
             extraItems = new List<FeedItem>();
             UpdatePlan = null;
             FallbackText = null;
-            HasDownload = false;
-            IsUpdating = false;
+            HasRelease = false;
+            ReleaseMissing = false;
             OverrideText = null;
             networkResult = null;
             NetworkChecked = false;
