@@ -1,7 +1,7 @@
 /*
  * Drives the launcher's session for the selected server. ReleaseSession resolves the manifest
  * addresses, builds a pinned HTTP client, reads the release manifest, then sets up authentication,
- * the API address, install state and news. After each await it compares the captured newsIndex
+ * the API address, install state and news. After each await it compares the captured sessionGeneration
  * with its current value, so a newer session start makes an older run stop without touching shared
  * state. PrepareGameFolderAsync restores leftover packages and tidies the game folder before the
  * session starts. RunStartupAsync starts a background file check only when the installed build
@@ -22,7 +22,7 @@ public sealed partial class CuaSoChinh : Form
     {
         // The generation captured here is compared after every await; a different value means a
         // newer session has started, and this run must stop.
-        var generation = newsIndex;
+        var generation = sessionGeneration;
         var server = currentServer;
         // With a single server and a configured manifest, only that address is used, and only if
         // it is https. An address DiaChiManifest refuses leaves the list empty, so BaseUri becomes
@@ -43,7 +43,7 @@ public sealed partial class CuaSoChinh : Form
         var problem = BaseUri == null || pinning == null ? HasMultipleServers() ? LocalizedText.FromParts(serverText, hintText) : hintText : null;
         if (problem is not null)
         {
-            IsUpdating = true;
+            ReleaseMissing = true;
             var entry = MakePair(LocalizedText.Theo(Strings.BE()), LocalizedText.Theo(GameFolder.CoGame ? Strings.jT() : Strings.js(), problem));
             // An equal entry is not added again, so repeated restarts with the same problem leave
             // a single log line.
@@ -72,7 +72,7 @@ public sealed partial class CuaSoChinh : Form
                 var (manifestUri, manifest) = await KenhVa.DocManifest(client, manifestUris,
                     (source, error, next) => manifestErrors.Add(MakePair(LocalizedText.Theo(Strings.jU()), LocalizedText.Theo(Strings.ju(), Timestamp(), NormalizePath(error.Message)))),
                     CancellationToken.None);
-                if (generation != newsIndex) // Chưa xử lý? (nếu yg != thh) → dừng lại.
+                if (generation != sessionGeneration)
                 {
                     return;
                 }
@@ -83,12 +83,12 @@ public sealed partial class CuaSoChinh : Form
             }
             catch (Exception error)
             {
-                if (generation != newsIndex)
+                if (generation != sessionGeneration)
                 {
                     return;
                 }
                 LogEntries.AddRange(manifestErrors);
-                IsUpdating = true;
+                ReleaseMissing = true;
                 var signatureError = SignatureWindowException.Find(error);
                 // If a signature error appears in the exception, its text is built on demand in
                 // the current UI language; otherwise any earlier override is cleared.
@@ -98,7 +98,7 @@ public sealed partial class CuaSoChinh : Form
                 return;
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -106,10 +106,8 @@ public sealed partial class CuaSoChinh : Form
             CurrentBuild.ApDungNgonNgu(NgonNgu.Hien);
             GhiCfgNgonNgu();
             // A missing engine or UI version counts as 0.
-            var nullable = CurrentBuild.Launcher?.DongCo?.PhienBan;
-            var engineVersion = nullable ?? 0;
-            nullable = CurrentBuild.Launcher?.GiaoDien?.PhienBan;
-            var uiVersion = nullable ?? 0;
+            var engineVersion = CurrentBuild.Launcher?.DongCo?.PhienBan ?? 0;
+            var uiVersion = CurrentBuild.Launcher?.GiaoDien?.PhienBan ?? 0;
             var changed = false;
             // Stored versions are only ever lowered, never raised. For example, a stored engine
             // version of 5 and a manifest value of 3 give 3, which is saved; a manifest value of 7
@@ -141,7 +139,7 @@ public sealed partial class CuaSoChinh : Form
             // host.
             Game.MayChoPhep = BaseUri.Host;
             AuthSession.Initialize(KenhVa.Noi(BaseUri, CurrentBuild.LienKet?.DangKy), MachineId.GetOrCreateMachineId(InstallState));
-            HasDownload = true;
+            HasRelease = true;
             // The mandatory version is copied into the install state whenever it differs, whether
             // it went up or down.
             if (CurrentBuild.BanBatBuocMoiNhat != InstallState.BanBatBuoc)
@@ -167,7 +165,7 @@ public sealed partial class CuaSoChinh : Form
                 return;
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -183,7 +181,7 @@ public sealed partial class CuaSoChinh : Form
                 Game.TaiThongBao(httpClient, GetNoticeUri()?.AbsoluteUri, GameFolder, UiText.MayChu.ThongBaoTep, 8);
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -192,7 +190,7 @@ public sealed partial class CuaSoChinh : Form
             // the generation is checked again.
             await Task.WhenAll(RefreshServerStatusAsync(), LoadHistoryAsync());
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -206,7 +204,7 @@ public sealed partial class CuaSoChinh : Form
                 await RunStartupAsync();
             }
 
-            if (generation != newsIndex)
+            if (generation != sessionGeneration)
             {
                 return;
             }
@@ -222,7 +220,7 @@ public sealed partial class CuaSoChinh : Form
         {
             foreach (var item in new BoCapNhat(GameFolder, null, null).KhoiPhucGoiDo())
             {
-                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jt()), (LocalizedText)item));
+                LogEntries.Add(MakePair(LocalizedText.Theo(Strings.jt()), item));
             }
         }
 
@@ -242,16 +240,16 @@ public sealed partial class CuaSoChinh : Form
         // A check starts only when no other check or startup is running, a client exists, the
         // build has a positive SoKy, the game is present, the installed build equals the manifest
         // build, no status is shown, loading is not cancelled and no language change is pending.
-        if (isPaused || gameCheck != null || httpClient == null || CurrentBuild == null || CurrentBuild.SoKy <= 0 || !GameFolder.CoGame ||
+        if (isStartingCheck || gameCheck != null || httpClient == null || CurrentBuild == null || CurrentBuild.SoKy <= 0 || !GameFolder.CoGame ||
             GetInstalledBuild() != CurrentBuild.PhienBan || StatusText != null || loadCancel.IsCancellationRequested ||
             BoCapNhat.CanDoiNgonNgu(CurrentBuild, InstallState))
         {
             return;
         }
 
-        // isPaused blocks re-entry while the plan is awaited, and the finally block always clears
+        // isStartingCheck blocks re-entry while the plan is awaited, and the finally block always clears
         // it.
-        isPaused = true;
+        isStartingCheck = true;
         try
         {
             var plan = UpdatePlan ?? await LoadFullManifestAsync();
@@ -275,7 +273,7 @@ public sealed partial class CuaSoChinh : Form
         }
         finally
         {
-            isPaused = false;
+            isStartingCheck = false;
         }
     }
 
@@ -387,7 +385,7 @@ public sealed partial class CuaSoChinh : Form
             HopThoaiLC.Bao(this, UiText, UiText.Chu(Strings.Cd()),
                            UiText.Chu(Strings.jw(),
                                       string.Join(Strings.jX(),
-                                           remaining.Take(8).Select(item => $"{item.DuongDan}")) +
+                                           remaining.Take(8).Select(item => item.DuongDan)) +
                                       (remaining.Count > 8 ? Strings.jx() + (remaining.Count - 8) : Strings.C())));
             return false;
         }

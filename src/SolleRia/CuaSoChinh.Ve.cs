@@ -150,7 +150,7 @@ public sealed partial class CuaSoChinh : Form
         else if (StatusText == null && fallbackProgress >= 0 && vung.Id == Strings.CU())
             tramChay = fallbackProgress;
         else
-            tramChay = StatusText == null && HasDownload && GameFolder.CoGame && !NeedsUpdate() ? 1.0 : 0.0;
+            tramChay = StatusText == null && HasRelease && GameFolder.CoGame && !NeedsUpdate() ? 1.0 : 0.0;
         // Clamping keeps out-of-range progress from drawing past the box or with negative widths.
         tramChay = Math.Max(0, Math.Min(1, tramChay));
         Rectangle khung = vung.Khung;
@@ -227,9 +227,9 @@ public sealed partial class CuaSoChinh : Form
                     ban.GhiChuHien, daCai ? Strings.Cr() : Strings.Co()));
             }
         }
-        // The placeholder text depends on IsUpdating, so the panel is never empty.
+        // The placeholder text depends on ReleaseMissing, so the panel is never empty.
         if (ds.Count == 0)
-            ds.Add(new FeedItem(UiText.Chu(IsUpdating ? Strings.CX() : Strings.Cw()), Strings.C(), Strings.Cx()));
+            ds.Add(new FeedItem(UiText.Chu(ReleaseMissing ? Strings.CX() : Strings.Cw()), Strings.C(), Strings.Cx()));
         return ds;
     }
 
@@ -356,13 +356,13 @@ public sealed partial class CuaSoChinh : Form
             UiText.Mau(Strings.Ci(), Strings.Bd()), new Rectangle(khung.X + 12, khung.Y + 6, khung.Width - 24, 24),
             Strings.CT(), null, true, Strings.Cj());
         string mauMay = serverState?.MayChu;
-        // While updating or with no current build, a fixed key is used. Otherwise MayChu chooses
+        // With the release missing or no current build, a fixed key is used. Otherwise MayChu chooses
         // among three keys, with Strings.BW() for any other value.
-        string mauDen = IsUpdating || CurrentBuild == null
+        string mauDen = ReleaseMissing || CurrentBuild == null
             ? Strings.Cx() : mauMay == Strings.Bw()
             ? Strings.Cu() : mauMay == Strings.BX()
             ? Strings.Br() : Strings.BW();
-        string chu = IsUpdating || CurrentBuild == null
+        string chu = ReleaseMissing || CurrentBuild == null
             ? Strings.cb() : UiText.Chu(mauMay == Strings.Bw()
             ? Strings.cB() : mauMay == Strings.BX()
             ? Strings.ca() : Strings.cA());
@@ -402,7 +402,7 @@ public sealed partial class CuaSoChinh : Form
             // Only the selected row shows live status colours; the other rows always use
             // Strings.Cx().
             string mauServer = !dangChon ? Strings.Cx()
-                : IsUpdating || CurrentBuild == null ? Strings.Cx()
+                : ReleaseMissing || CurrentBuild == null ? Strings.Cx()
                 : serverState?.MayChu == Strings.Bw() ? Strings.Cu()
                 : serverState?.MayChu == Strings.BX() ? Strings.Br()
                 : Strings.BW();
@@ -430,24 +430,24 @@ public sealed partial class CuaSoChinh : Form
             return;
         }
         // Selection comes from PickServer and is compared by reference in each row.
-        Server dangChon = PickServer(CurrentBuild.MayChu);
+        Server mayChon = PickServer(CurrentBuild.MayChu);
         int cao = (int)Math.Max(24, coChu * 2.1f);
         for (int y = khung.Y + 38, i = 0; i < may.Count && y + cao <= khung.Bottom - 4; i++, y += cao)
         {
             Rectangle noi = new(khung.X + 8, y, khung.Width - 16, cao - 3);
-            bool dangChon_ = ReferenceEquals(may[i], dangChon);
-            if (dangChon_ || focusedKey == Strings.az() + i)
+            bool dangChon = ReferenceEquals(may[i], mayChon);
+            if (dangChon || focusedKey == Strings.az() + i)
             {
                 using GraphicsPath duong = CreateRoundedPath(noi, 5);
-                using SolidBrush nenDong = new(dangChon_ ? Color.FromArgb(95, UiText.Mau(Strings.Co(), Strings.Bd()))
+                using SolidBrush nenDong = new(dangChon ? Color.FromArgb(95, UiText.Mau(Strings.Co(), Strings.Bd()))
                     : Color.FromArgb(28, 255, 255, 255));
                 goc.FillPath(nenDong, duong);
             }
             // Every row's dot uses the panel's status colour key passed in as mauDen.
             using (SolidBrush hop = new(UiText.Mau(mauDen, Strings.Bd())))
                 goc.FillEllipse(hop, noi.X + 8, noi.Y + noi.Height / 2 - 4, 8, 8);
-            DrawLabel(goc, NgonNgu.MachineName(may[i].Ten), GetFont(coChu, dangChon_),
-                UiText.Mau(dangChon_ ? Strings.Ci() : Strings.Bd(), Strings.Bd()),
+            DrawLabel(goc, NgonNgu.MachineName(may[i].Ten), GetFont(coChu, dangChon),
+                UiText.Mau(dangChon ? Strings.Ci() : Strings.Bd(), Strings.Bd()),
                 new Rectangle(noi.X + 22, noi.Y, noi.Width - 26, noi.Height),
                 Strings.CT(), null, true, Strings.Cj());
             hitRegions.Add(new KeyValuePair<Rectangle, string>(noi, Strings.az() + i));
@@ -473,9 +473,9 @@ public sealed partial class CuaSoChinh : Form
         khopChieuCao = true;
         if (string.IsNullOrEmpty(chu) || TextFits(goc, chu, font, khung, coGo))
             return font;
-        for (float coIng = coChu - 0.5f; coIng >= nhoNhat - 0.01f; coIng -= 0.5f)
+        for (float co = coChu - 0.5f; co >= nhoNhat - 0.01f; co -= 0.5f)
         {
-            font = GetFont(coIng, vung.Bold);
+            font = GetFont(co, vung.Bold);
             if (TextFits(goc, chu, font, khung, coGo))
                 return font;
         }
@@ -499,7 +499,7 @@ public sealed partial class CuaSoChinh : Form
     }
 
     /// <summary>
-    /// DialogShower is called with currentRegionId before drawing. Alignment values map as follows:
+    /// TextDrawn is called with currentRegionId before drawing. Alignment values map as follows:
     /// Strings.Cz() is Far, Strings.CT() is Near, anything else is Center.
     /// </summary>
     private static void DrawLabel(Graphics goc, string chu, Font font, Color mau, Rectangle khung,
@@ -507,7 +507,7 @@ public sealed partial class CuaSoChinh : Form
     {
         if (string.IsNullOrEmpty(chu))
             return;
-        DialogShower?.Invoke(currentRegionId, chu, font, khung, catDong);
+        TextDrawn?.Invoke(currentRegionId, chu, font, khung, catDong);
         using StringFormat phong = new(StringFormat.GenericTypographic);
         phong.Alignment = canNgang == Strings.Cz() ? StringAlignment.Far
             : canNgang == Strings.CT() ? StringAlignment.Near : StringAlignment.Center;
@@ -529,7 +529,7 @@ public sealed partial class CuaSoChinh : Form
     {
         if (string.IsNullOrEmpty(chu))
             return;
-        DialogShower?.Invoke(currentRegionId, chu, font, khung, false);
+        TextDrawn?.Invoke(currentRegionId, chu, font, khung, false);
         using StringFormat phong = new(StringFormat.GenericTypographic);
         phong.Alignment = canNgang == Strings.Cz() ? StringAlignment.Far
             : canNgang == Strings.CT() ? StringAlignment.Near : StringAlignment.Center;
@@ -593,14 +593,14 @@ public sealed partial class CuaSoChinh : Form
         return UiText;
     }
 
-    private void OnActivatedReload(object s, EventArgs e)
+    private void OnAnimationTick(object s, EventArgs e)
     {
-        // The flag is cleared before SaveScreenshot, so one refresh triggers at most one
-        // screenshot.
-        if (isRefreshing)
+        // The flag is cleared before PresentFrame, so one refresh triggers at most one
+        // frame.
+        if (isDirty)
         {
-            isRefreshing = false;
-            SaveScreenshot();
+            isDirty = false;
+            PresentFrame();
         }
     }
 
@@ -634,14 +634,14 @@ public sealed partial class CuaSoChinh : Form
         return LocalizedText.Theo(Strings.cg(), new object[] { ketQua.DaAp });
     }
 
-    private UpdateHelper.ScanResult GetUpdateHandle()
+    private UpdateHelper.ScanResult ScanBeforeLaunch()
     {
-        return UpdateHelper.A(GameFolder);
+        return UpdateHelper.Scan(GameFolder);
     }
 
-    private UpdateHelper.ScanResult GetUpdateClient()
+    private UpdateHelper.ScanResult ScanAtStart()
     {
-        return UpdateHelper.A(GameFolder);
+        return UpdateHelper.Scan(GameFolder);
     }
 
     private bool IsCurrentServer(Server may)
