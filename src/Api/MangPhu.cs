@@ -109,7 +109,4 @@ namespace Api
             return false;
         }
     }
-
-    /// <summary>A five-part JSON body (Item1..Item5), as System.Tuple.</summary>
-    internal sealed class Tuple5<T1, T2, T3, T4, T5>(T1 a, T2 b, T3 c, T4 d, T5 e) : Tuple<T1, T2, T3, T4, T5>(a, b, c, d, e);
 }

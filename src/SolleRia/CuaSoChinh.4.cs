@@ -67,8 +67,8 @@ namespace SolleRia
                 // ends the loop, so the later chunks are skipped.
                 foreach (FileReport[] chunk in reports.Take(32).Chunk(4))
                 {
-                    Api.Tuple5<string, string, long, int, FileReport[]> payload =
-                        new Api.Tuple5<string, string, long, int, FileReport[]>(
+                    Tuple<string, string, long, int, FileReport[]> payload =
+                        new Tuple<string, string, long, int, FileReport[]>(
                             MachineId.GetOrCreateMachineId(InstallState),
                             checker.Phien, checker.Serial, checker.PhienBan, chunk);
                     await QuaTang.GoiApi(httpClient, HttpMethod.Post,

@@ -249,7 +249,7 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         Assert.False(kiem.AllMatched);
         // SendFileReportsAsync's post
         await QuaTang.GoiApi(http, HttpMethod.Post, new Uri(m.U("/api/"), Localization.Strings.jM()).AbsoluteUri,
-            new Api.Tuple5<string, string, long, int, FileReport[]>("may", kiem.Phien, kiem.Serial, kiem.PhienBan, bao.ToArray()), null, default);
+            new Tuple<string, string, long, int, FileReport[]>("may", kiem.Phien, kiem.Serial, kiem.PhienBan, bao.ToArray()), null, default);
         var kq = await new BoCapNhat(g, http, m.U("/ban/")).SuaTep(bv, tt, lech, default);
         Assert.True(kq.Xong, string.Join("\n", kq.Loi));
         await kiem.KiemNhanh(default);
