@@ -3,7 +3,7 @@
  * them. Initialize stores one immutable AuthEndpoint in a volatile field, and GetCurrent hands it
  * out. Callers pass that snapshot to both ShouldSendHeaders and AddAuthHeadersAsync, so both steps
  * see the same endpoint and token even if Initialize or Clear runs in between. Headers are only
- * attached when a snapshot exists, the method or system flag allows it, GameSession.A passes, and
+ * attached when a snapshot exists, the method or system flag allows it, GameSession.IsEmptyOrNone passes, and
  * the URI matches the HTTPS endpoint exactly.
  */
 using System;
@@ -41,9 +41,9 @@ namespace Api
         internal static void Initialize(Uri rut, string vanTayMay)
         {
             _current = rut == null ? null : new AuthEndpoint(rut, vanTayMay);
-            // The returned result is discarded; AddAuthHeadersAsync calls SettingsProvider.A()
+            // The returned result is discarded; AddAuthHeadersAsync calls SettingsProvider.GetHeadersAsync()
             // again and awaits it there.
-            if (rut != null) SettingsProvider.A();
+            if (rut != null) SettingsProvider.GetHeadersAsync();
         }
         internal static void Clear() => _current = null;
 
@@ -114,7 +114,7 @@ namespace Api
             // An invalid token only skips this header; the ticket header below can still be added.
             if (MachineId.IsValidId(b.Token))
                 req.Headers.TryAddWithoutValidation(Localization.Strings.Lo(), b.Token);
-            var headers = await SettingsProvider.A().ConfigureAwait(false);
+            var headers = await SettingsProvider.GetHeadersAsync().ConfigureAwait(false);
             var phieu = JoinValidHeaders(headers);
             if (phieu != null)
                 req.Headers.TryAddWithoutValidation(Localization.Strings.LP(), phieu);

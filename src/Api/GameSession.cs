@@ -434,7 +434,7 @@ namespace Api
             Invalidated = true;
         }
 
-        internal j ActivitySource { get; set; }
+        internal ActivitySource ActivitySource { get; set; }
 
         internal bool VpnDetected { get; set; }
 
@@ -632,8 +632,8 @@ namespace Api
             request.Headers.TryAddWithoutValidation(Strings.LR(), BuildSignatureHeader(current.Key, timestamp, request.Method.Method, request.RequestUri.PathAndQuery));
             request.Headers.TryAddWithoutValidation(Strings.Lr(), BuildId);
             // The same timestamp and key sign both the request and the activity header.
-            j.sp activity = ActivitySource?.b() ?? j.C();
-            request.Headers.TryAddWithoutValidation(Strings.LS(), SignActivity(current.Key, timestamp, activity.A, activity.chn, activity.a, VpnDetected ? 1 : 0));
+            ActivitySource.Reading activity = ActivitySource?.Read() ?? ActivitySource.Empty();
+            request.Headers.TryAddWithoutValidation(Strings.LS(), SignActivity(current.Key, timestamp, activity.Flag, activity.Total, activity.Count, VpnDetected ? 1 : 0));
         }
 
         /// <summary>
@@ -771,7 +771,7 @@ namespace Api
         /// </summary>
         private Task<bool> CheckVpnAsync()
         {
-            return HostReachability.A(Host);
+            return HostReachability.IsRoutedThroughVpnAsync(Host);
         }
 
         /// <summary>

@@ -34,24 +34,24 @@ namespace Api
         }
     }
 
-    /// <summary>Activity source for the signed activity header; without one the empty reading C() is signed.</summary>
-    internal class j
+    /// <summary>Activity source for the signed activity header; without one the empty reading Empty() is signed.</summary>
+    internal class ActivitySource
     {
-        internal struct sp { internal int A; internal long chn; internal int a; }
-        internal virtual sp b() => C();
-        internal static sp C() => default;
+        internal struct Reading { internal int Flag; internal long Total; internal int Count; }
+        internal virtual Reading Read() => Empty();
+        internal static Reading Empty() => default;
     }
 
     /// <summary>Header values that go with the ticket header; none are configured, so the map is empty.</summary>
     internal static class SettingsProvider
     {
-        internal static Task<Dictionary<string, string>> A() => Task.FromResult(new Dictionary<string, string>());
+        internal static Task<Dictionary<string, string>> GetHeadersAsync() => Task.FromResult(new Dictionary<string, string>());
     }
 
     internal static class HostReachability
     {
         /// <summary>True when the route to <paramref name="host"/> leaves through a PPP or tunnel interface (a VPN). A UDP connect only picks the route; nothing is sent.</summary>
-        internal static async Task<bool> A(string host)
+        internal static async Task<bool> IsRoutedThroughVpnAsync(string host)
         {
             try
             {
@@ -89,12 +89,12 @@ namespace Api
     internal static class NetworkChecker
     {
         /// <summary>Some network connection is up.</summary>
-        internal static bool a() => NetworkInterface.GetIsNetworkAvailable();
+        internal static bool IsAvailable() => NetworkInterface.GetIsNetworkAvailable();
 
         private static volatile bool coMang = true;
 
         /// <summary>Starts following the network state for the embedded browser windows.</summary>
-        internal static void Start() { coMang = a(); NetworkChange.NetworkAvailabilityChanged += (s, e) => coMang = e.IsAvailable; }
+        internal static void Start() { coMang = IsAvailable(); NetworkChange.NetworkAvailabilityChanged += (s, e) => coMang = e.IsAvailable; }
 
         internal static bool IsReady() => coMang;
 

@@ -57,7 +57,7 @@ public sealed partial class CuaSoChinh : Form
         {
             var vai = GetSession(baseUrl, certificate, useCache, false);
             if (vai == null) return null;
-            var headers = await SettingsProvider.A();
+            var headers = await SettingsProvider.GetHeadersAsync();
             try { return await vai.RequestLicenseKey(appId, headers, CancellationToken.None); }
             catch (LoiApi loi) when (loi.Code == Localization.Strings.gn()) { }
         }
@@ -88,16 +88,16 @@ public sealed partial class CuaSoChinh : Form
         // Environment.TickCount64 passes it.
         if (cooldownUntilTicks != 0 && Environment.TickCount64 < cooldownUntilTicks) { ShowCooldownDialog(); return; }
         if (rateLimitUntilTicks != 0 && Environment.TickCount64 < rateLimitUntilTicks) { HopThoaiLC.Bao(this, UiText, cauTieuDe, rateLimitMessage ?? UiText.Chu(Localization.Strings.aU())); return; }
-        if (!NetworkChecker.a()) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.jy())); return; }
+        if (!NetworkChecker.IsAvailable()) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.jy())); return; }
         var uriChoPhep = apiUri; var apiBase = BaseUri;
         if (uriChoPhep == null || currentServer == null || apiBase == null || string.IsNullOrEmpty(Game.MayChoPhep)) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.jZ())); return; }
         context.Certificate = PackageVerifier.SelectCertificate(CurrentBuild, apiBase, new GoiGiaoDien[] { UiText, PackageVerifier.LoadBundle(LauncherPath) }, currentServer, PackageVerifier.Disabled(), null, null);
         if (context.Certificate == null) { ReleaseSession(); HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.aU())); return; }
-        // When HostReachability.A reports true for the API host, launch stops here.
-        if (await HostReachability.A(apiBase.Host)) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.aT())); return; }
+        // When HostReachability.IsRoutedThroughVpnAsync reports true for the API host, launch stops here.
+        if (await HostReachability.IsRoutedThroughVpnAsync(apiBase.Host)) { HopThoaiLC.Bao(this, UiText, cauTieuDe, UiText.Chu(Localization.Strings.aT())); return; }
         context.Token = MachineId.GetOrCreateMachineId(InstallState);
         context.Key = InstallState.DongCo.ToString(CultureInfo.InvariantCulture);
-        context.Headers = await SettingsProvider.A();
+        context.Headers = await SettingsProvider.GetHeadersAsync();
         // BodyFactory is invoked on every attempt below, so each POST gets a freshly built body.
         context.BodyFactory = new Func<Dictionary<string, object>>(context.A);
         context.Address = uriChoPhep.GetLeftPart(UriPartial.Path);
