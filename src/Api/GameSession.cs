@@ -225,12 +225,12 @@ namespace Api
         }
 
         /// <summary>
-        /// HMAC-SHA256 keyed by m over n; a null n is hashed as empty input, so the result is
+        /// HMAC-SHA256 keyed by key over data; a null data is hashed as empty input, so the result is
         /// always 32 bytes.
         /// </summary>
-        internal static byte[] DeriveKey(byte[] m, byte[] n)
+        internal static byte[] DeriveKey(byte[] key, byte[] data)
         {
-            return HMACSHA256.HashData(m, n ?? Array.Empty<byte>());
+            return HMACSHA256.HashData(key, data ?? Array.Empty<byte>());
         }
 
         /// <summary>
@@ -238,75 +238,75 @@ namespace Api
         /// separator, returned as lowercase hex. Upper-casing makes a lowercase method sign the
         /// same as its uppercase form.
         /// </summary>
-        internal static string ComputeSignature(byte[] m, long n, string o, string p)
+        internal static string ComputeSignature(byte[] key, long timestamp, string method, string pathAndQuery)
         {
-            string text = n.ToString(System.Globalization.CultureInfo.InvariantCulture) + Strings.bB() + (o ?? Strings.C()).ToUpperInvariant() + Strings.bB() + p;
-            return ToHex(HMACSHA256.HashData(m, Encoding.UTF8.GetBytes(text)));
+            string message = timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture) + Strings.bB() + (method ?? Strings.C()).ToUpperInvariant() + Strings.bB() + pathAndQuery;
+            return ToHex(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(message)));
         }
 
         /// <summary>
         /// Prefixes the signature with its timestamp so the receiver can rebuild the signed text.
         /// </summary>
-        internal static string BuildSignatureHeader(byte[] m, long n, string o, string p)
+        internal static string BuildSignatureHeader(byte[] key, long timestamp, string method, string pathAndQuery)
         {
-            return n.ToString(System.Globalization.CultureInfo.InvariantCulture) + Strings.e() + ComputeSignature(m, n, o, p);
+            return timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture) + Strings.e() + ComputeSignature(key, timestamp, method, pathAndQuery);
         }
 
         /// <summary>
         /// Convert.FromHexString throws FormatException on odd length or non-hex text, before any
         /// key is derived. Both the raw and derived keys are zeroed even when signing throws.
         /// </summary>
-        internal static string SignWithHexKey(string m, byte[] n, long o, string p, string q)
+        internal static string SignWithHexKey(string hexKey, byte[] seed, long timestamp, string method, string pathAndQuery)
         {
-            byte[] array = Convert.FromHexString(m);
-            byte[] array2 = DeriveKey(array, n);
+            byte[] rawKey = Convert.FromHexString(hexKey);
+            byte[] key = DeriveKey(rawKey, seed);
             try
             {
-                return BuildSignatureHeader(array2, o, p, q);
+                return BuildSignatureHeader(key, timestamp, method, pathAndQuery);
             }
             finally
             {
-                CryptographicOperations.ZeroMemory(array);
-                CryptographicOperations.ZeroMemory(array2);
+                CryptographicOperations.ZeroMemory(rawKey);
+                CryptographicOperations.ZeroMemory(key);
             }
         }
 
         /// <summary>
         /// Joins five fields with the Strings.Bl separator. The two int flags become one of two
-        /// fixed strings (any nonzero counts as set), and negative counts are clamped, so o = -5 is
+        /// fixed strings (any nonzero counts as set), and negative counts are clamped, so total = -5 is
         /// written as 0.
         /// </summary>
-        internal static string FormatActivity(long m, int n, long o, int p, int q)
+        internal static string FormatActivity(long timestamp, int flag, long total, int count, int vpn)
         {
             System.Globalization.CultureInfo invariantCulture = System.Globalization.CultureInfo.InvariantCulture;
-            return m.ToString(invariantCulture) + Strings.Bl() + ((n != 0) ? Strings.gi() : Strings.ej()) + Strings.Bl() + Math.Max(0L, o).ToString(invariantCulture) + Strings.Bl() + Math.Max(0, p).ToString(invariantCulture) + Strings.Bl() + ((q != 0) ? Strings.gi() : Strings.ej());
+            return timestamp.ToString(invariantCulture) + Strings.Bl() + ((flag != 0) ? Strings.gi() : Strings.ej()) + Strings.Bl() + Math.Max(0L, total).ToString(invariantCulture) + Strings.Bl() + Math.Max(0, count).ToString(invariantCulture) + Strings.Bl() + ((vpn != 0) ? Strings.gi() : Strings.ej());
         }
 
-        internal static string SignActivity(byte[] m, long n, int o, long p, int q, int r)
+        internal static string SignActivity(byte[] key, long timestamp, int flag, long total, int count, int vpn)
         {
-            string text = FormatActivity(n, o, p, q, r);
+            string activity = FormatActivity(timestamp, flag, total, count, vpn);
             // The HMAC covers the timestamp plus the formatted text, tying the activity header to
             // the same timestamp as the request signature.
-            return text + Strings.e() + ToHex(HMACSHA256.HashData(m, Encoding.UTF8.GetBytes(n.ToString(System.Globalization.CultureInfo.InvariantCulture) + Strings.bB() + text)));
+            return activity + Strings.e() + ToHex(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture) + Strings.bB() + activity)));
         }
 
-        private static string ToHex(byte[] m)
+        private static string ToHex(byte[] bytes)
         {
-            return Convert.ToHexString(m).ToLowerInvariant();
+            return Convert.ToHexString(bytes).ToLowerInvariant();
         }
 
         /// <summary>
-        /// Accepts only absolute HTTPS URIs whose host equals n ignoring case and whose path
+        /// Accepts only absolute HTTPS URIs whose host equals host ignoring case and whose path
         /// exactly matches an entry of UpdatePaths. The path comparison is case-sensitive and the
         /// query is ignored.
         /// </summary>
-        internal static bool IsUpdateUri(Uri m, string n)
+        internal static bool IsUpdateUri(Uri uri, string host)
         {
-            if (m == null || !m.IsAbsoluteUri || m.Scheme != Uri.UriSchemeHttps || string.IsNullOrEmpty(n) || !m.Host.Equals(n, StringComparison.OrdinalIgnoreCase))
+            if (uri == null || !uri.IsAbsoluteUri || uri.Scheme != Uri.UriSchemeHttps || string.IsNullOrEmpty(host) || !uri.Host.Equals(host, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
-            return Array.IndexOf(UpdatePaths, m.AbsolutePath) >= 0;
+            return Array.IndexOf(UpdatePaths, uri.AbsolutePath) >= 0;
         }
 
         /// <summary>
@@ -315,41 +315,41 @@ namespace Api
         /// either exemption marker gives None, and a query with neither gives Normal. Example: that
         /// key present twice, once with Strings.gj and once with another value, is Strict.
         /// </summary>
-        internal static RateClass Classify(Uri m)
+        internal static RateClass Classify(Uri uri)
         {
-            bool num = false;
-            bool flag = false;
-            bool flag2 = false;
-            string[] array = (m?.Query ?? Strings.C()).TrimStart('?').Split('&', StringSplitOptions.None);
-            foreach (string text in array)
+            bool strict = false;
+            bool exemptValue = false;
+            bool exemptKey = false;
+            string[] pairs = (uri?.Query ?? Strings.C()).TrimStart('?').Split('&', StringSplitOptions.None);
+            foreach (string pair in pairs)
             {
-                if (text.Length == 0)
+                if (pair.Length == 0)
                 {
                     continue;
                 }
                 // A parameter without '=' is treated as a key with the Strings.C value.
-                int num2 = text.IndexOf('=');
-                string text2 = ((num2 >= 0) ? text.Substring(0, num2) : text);
-                string text3 = ((num2 >= 0) ? text.Substring(num2 + 1) : Strings.C());
-                if (text2 == Strings.gJ())
+                int equals = pair.IndexOf('=');
+                string key = ((equals >= 0) ? pair.Substring(0, equals) : pair);
+                string value = ((equals >= 0) ? pair.Substring(equals + 1) : Strings.C());
+                if (key == Strings.gJ())
                 {
-                    if (text3 == Strings.gj())
+                    if (value == Strings.gj())
                     {
-                        flag = true;
+                        exemptValue = true;
                     }
                     else
                     {
-                        num = true;
+                        strict = true;
                     }
                 }
-                else if (text2 == Strings.Cg() || text2 == Strings.gK())
+                else if (key == Strings.Cg() || key == Strings.gK())
                 {
-                    flag2 = true;
+                    exemptKey = true;
                 }
             }
-            if (!num)
+            if (!strict)
             {
-                if (!flag && !flag2)
+                if (!exemptValue && !exemptKey)
                 {
                     return RateClass.Normal;
                 }
@@ -358,12 +358,12 @@ namespace Api
             return RateClass.Strict;
         }
 
-        internal static bool IsEmptyOrNone(string m)
+        internal static bool IsEmptyOrNone(string value)
         {
             // Trims and lower-cases before comparing, so the two marker values match in any case
             // and with surrounding spaces.
-            string text = (m ?? Strings.C()).Trim().ToLowerInvariant();
-            return text.Length == 0 || text == Strings.gk() || text == Strings.gL();
+            string normalized = (value ?? Strings.C()).Trim().ToLowerInvariant();
+            return normalized.Length == 0 || normalized == Strings.gk() || normalized == Strings.gL();
         }
 
         /// <summary>
@@ -415,10 +415,10 @@ namespace Api
         /// With no AllowedOrigin every URI passes, including null. Otherwise scheme, host and any
         /// non-default port must match ignoring case.
         /// </summary>
-        internal bool IsAllowedOrigin(Uri m)
+        internal bool IsAllowedOrigin(Uri uri)
         {
-            string text = AllowedOrigin;
-            return text == null || (m != null && string.Equals(m.GetLeftPart(UriPartial.Authority), text, StringComparison.OrdinalIgnoreCase));
+            string origin = AllowedOrigin;
+            return origin == null || (uri != null && string.Equals(uri.GetLeftPart(UriPartial.Authority), origin, StringComparison.OrdinalIgnoreCase));
         }
 
         internal string Channel { get; set; }
@@ -447,11 +447,11 @@ namespace Api
         /// Installs CheckVpnAsync as the default VPN check. Tests or callers may replace VpnCheck
         /// before the first refresh.
         /// </summary>
-        internal GameSession(string m, string n, Func<CancellationToken, Task<JsonElement>> o)
+        internal GameSession(string buildId, string host, Func<CancellationToken, Task<JsonElement>> openSession)
         {
-            BuildId = m ?? Strings.C();
-            Host = n;
-            openSession = o;
+            BuildId = buildId ?? Strings.C();
+            Host = host;
+            this.openSession = openSession;
             VpnCheck = CheckVpnAsync;
         }
 
@@ -461,9 +461,9 @@ namespace Api
         /// Refresh point is 300 seconds before expiry, clamped to 30–1500. Examples: 1800 gives
         /// 1500, 600 gives 300, 120 gives 30.
         /// </summary>
-        internal static long RefreshAfterSeconds(int m)
+        internal static long RefreshAfterSeconds(int lifetimeSeconds)
         {
-            return Math.Max(30, Math.Min(1500, m - 300));
+            return Math.Max(MinRefreshAfterSeconds, Math.Min(MaxRefreshAfterSeconds, lifetimeSeconds - 300));
         }
 
         internal long RemainingSeconds()
@@ -481,23 +481,23 @@ namespace Api
         }
 
         /// <summary>
-        /// Reuse needs no blocking error or invalidation, at least o seconds left, the same host
-        /// ignoring case, and a matching certificate fingerprint. When q is set, the trimmed
+        /// Reuse needs no blocking error or invalidation, at least minSeconds left, the same host
+        /// ignoring case, and a matching certificate fingerprint. When matchChannel is set, the trimmed
         /// channels must also match ignoring case.
         /// </summary>
-        internal bool CanReuse(string m, ChungChiGhim n, long o = 120L, string p = null, bool q = false)
+        internal bool CanReuse(string host, ChungChiGhim certificate, long minSeconds = 120L, string channel = null, bool matchChannel = false)
         {
             LoiApi loiApi = LastError;
             // Blocking errors are 401, 426 and 429 responses plus the listed codes; the same codes
             // trigger the long backoff in RefreshCoreAsync.
-            bool flag = Invalidated || (loiApi != null && (loiApi.Code == Strings.gn() || loiApi.HttpStatus == 401 || loiApi.HttpStatus == 426 || loiApi.HttpStatus == 429 || loiApi.Code == Strings.aq() || loiApi.Code == Strings.aR() || loiApi.Code == Strings.an() || loiApi.Code == Strings.aQ()));
-            if (q && !string.Equals((p ?? Strings.C()).Trim(), (Channel ?? Strings.C()).Trim(), StringComparison.OrdinalIgnoreCase))
+            bool blocked = Invalidated || (loiApi != null && (loiApi.Code == Strings.gn() || loiApi.HttpStatus == 401 || loiApi.HttpStatus == 426 || loiApi.HttpStatus == 429 || loiApi.Code == Strings.aq() || loiApi.Code == Strings.aR() || loiApi.Code == Strings.an() || loiApi.Code == Strings.aQ()));
+            if (matchChannel && !string.Equals((channel ?? Strings.C()).Trim(), (Channel ?? Strings.C()).Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
-            if (!flag && RemainingSeconds() >= o && string.Equals(m, Host, StringComparison.OrdinalIgnoreCase))
+            if (!blocked && RemainingSeconds() >= minSeconds && string.Equals(host, Host, StringComparison.OrdinalIgnoreCase))
             {
-                return PackageVerifier.FingerprintsEqual(n, Certificate);
+                return PackageVerifier.FingerprintsEqual(certificate, Certificate);
             }
             return false;
         }
@@ -506,58 +506,58 @@ namespace Api
         /// Returns false without touching the current session when any required field is invalid,
         /// so a bad response leaves the old key in place.
         /// </summary>
-        internal bool ApplySession(JsonElement m)
+        internal bool ApplySession(JsonElement response)
         {
-            if (m.ValueKind != JsonValueKind.Object)
+            if (response.ValueKind != JsonValueKind.Object)
             {
                 return false;
             }
-            string text = QuaTang.GetStringProperty(m, Strings.gO());
-            string hex = QuaTang.GetStringProperty(m, Strings.go());
+            string token = QuaTang.GetStringProperty(response, Strings.gO());
+            string hex = QuaTang.GetStringProperty(response, Strings.go());
             // The key must be exactly 64 hex characters, giving a 32-byte value.
-            if (!IsValidToken(text) || hex == null || hex.Length != 64)
+            if (!IsValidToken(token) || hex == null || hex.Length != 64)
             {
                 return false;
             }
-            byte[] m2;
+            byte[] serverKey;
             try
             {
-                m2 = Convert.FromHexString(hex);
+                serverKey = Convert.FromHexString(hex);
             }
             catch (FormatException)
             {
                 return false;
             }
-            int num = 1800;
-            if (m.TryGetProperty(Strings.gP(), out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int result))
+            int lifetime = DefaultLifetimeSeconds;
+            if (response.TryGetProperty(Strings.gP(), out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int result))
             {
                 // A supplied lifetime is clamped to 120–86400 seconds; e.g. 30 becomes 120.
-                num = Math.Max(120, Math.Min(86400, result));
+                lifetime = Math.Max(120, Math.Min(86400, result));
             }
-            long num2 = 0L;
-            if (m.TryGetProperty(Strings.gp(), out value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var result2) && result2 > 0)
+            long clockOffset = 0L;
+            if (response.TryGetProperty(Strings.gp(), out value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var result2) && result2 > 0)
             {
                 // Only a positive server timestamp sets the offset; otherwise signatures use local
                 // time unchanged.
-                num2 = result2 - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                clockOffset = result2 - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             }
             // The stored key is the server key mixed with the embedded seed, and the raw server
             // bytes are zeroed straight away.
-            byte[] array = DeriveKey(m2, KeySeed);
-            CryptographicOperations.ZeroMemory(m2);
+            byte[] key = DeriveKey(serverKey, KeySeed);
+            CryptographicOperations.ZeroMemory(serverKey);
             SessionKey current = new SessionKey();
-            current.Token = text;
-            current.Key = array;
-            current.ClockOffset = num2;
+            current.Token = token;
+            current.Key = key;
+            current.ClockOffset = clockOffset;
             current.ObtainedAt = Clock();
-            current.LifetimeSeconds = num;
+            current.LifetimeSeconds = lifetime;
             // Publishing the finished object in one assignment means signers never see a
             // half-filled session.
             session = current;
-            string text2 = QuaTang.GetStringProperty(m, Strings.gQ());
-            if (!string.IsNullOrWhiteSpace(text2))
+            string updateUrl = QuaTang.GetStringProperty(response, Strings.gQ());
+            if (!string.IsNullOrWhiteSpace(updateUrl))
             {
-                UpdateUrl = text2.Trim();
+                UpdateUrl = updateUrl.Trim();
             }
             // Clearing LastError lets CanReuse accept the session again after an earlier failure.
             LastError = null;
@@ -568,17 +568,16 @@ namespace Api
         /// Accepts 1 to 4096 printable ASCII characters, '!' to '~', so a token cannot carry spaces
         /// or control characters into a header.
         /// </summary>
-        private static bool IsValidToken(string m)
+        private static bool IsValidToken(string token)
         {
-            if (string.IsNullOrEmpty(m) || m.Length > 4096)
+            if (string.IsNullOrEmpty(token) || token.Length > 4096)
             {
                 return false;
             }
-            string text = m;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < token.Length; i++)
             {
-                char c2 = text[i];
-                if (c2 < '!' || c2 > '~')
+                char c = token[i];
+                if (c < '!' || c > '~')
                 {
                     return false;
                 }
@@ -588,28 +587,28 @@ namespace Api
 
         /// <summary>
         /// The server-supplied UpdateUrl is used only if it parses as absolute and passes
-        /// IsUpdateUri for host n; otherwise the caller's default m is returned.
+        /// IsUpdateUri for host; otherwise the caller's defaultUrl is returned.
         /// </summary>
-        internal string ResolveUpdateUrl(string m, string n)
+        internal string ResolveUpdateUrl(string defaultUrl, string host)
         {
-            if (!string.IsNullOrWhiteSpace(UpdateUrl) && Uri.TryCreate(UpdateUrl, UriKind.Absolute, out var result) && IsUpdateUri(result, n))
+            if (!string.IsNullOrWhiteSpace(UpdateUrl) && Uri.TryCreate(UpdateUrl, UriKind.Absolute, out var result) && IsUpdateUri(result, host))
             {
                 return result.AbsoluteUri;
             }
-            return m;
+            return defaultUrl;
         }
 
         /// <summary>
         /// None, including any value not listed, completes at once without waiting.
         /// </summary>
-        internal Task ThrottleAsync(Uri m, CancellationToken n)
+        internal Task ThrottleAsync(Uri uri, CancellationToken cancellationToken)
         {
-            switch (Classify(m))
+            switch (Classify(uri))
             {
                 case RateClass.Strict:
-                    return strictLimiter.WaitTurnAsync(n);
+                    return strictLimiter.WaitTurnAsync(cancellationToken);
                 case RateClass.Normal:
-                    return normalLimiter.WaitTurnAsync(n);
+                    return normalLimiter.WaitTurnAsync(cancellationToken);
                 default:
                     return Task.CompletedTask;
             }
@@ -752,7 +751,7 @@ namespace Api
             LastError = loiApi;
             // Rate limiting, version rejection, VPN and the other listed codes back off 300000 ms;
             // any other failure retries after 60000 ms.
-            bool flag3 = loiApi.HttpStatus == 429 || loiApi.Code == Strings.aq() || loiApi.Code == Strings.aR() || loiApi.Code == Strings.an() || loiApi.Code == Strings.aQ() || loiApi.Code == Strings.ao() || loiApi.HttpStatus == 426;
+            bool longBackoff = loiApi.HttpStatus == 429 || loiApi.Code == Strings.aq() || loiApi.Code == Strings.aR() || loiApi.Code == Strings.an() || loiApi.Code == Strings.aQ() || loiApi.Code == Strings.ao() || loiApi.HttpStatus == 426;
             lock (sync)
             {
                 failedAt = Clock();
@@ -761,7 +760,7 @@ namespace Api
                 {
                     failedAt = 1L;
                 }
-                retryDelay = flag3 ? 300000 : 60000;
+                retryDelay = longBackoff ? LongRetryDelayMs : RetryDelayMs;
             }
             return false;
         }
