@@ -62,14 +62,14 @@ namespace Api
         /// </summary>
         private static string ChuanHoaDuongDan(Uri a) { string p = a.AbsolutePath; return p.Length <= 1 ? p : p.TrimEnd('/'); }
 
-        internal static bool ShouldSendHeaders(Uri rut, string httpMethod, bool hethong, string duyetDo, AuthEndpoint b)
+        internal static bool ShouldSendHeaders(Uri rut, string httpMethod, bool hethong, string duyetDo, AuthEndpoint snapshot)
         {
-            if (b == null) return false;
+            if (snapshot == null) return false;
             // Requests not flagged hethong must use the method returned by
             // Localization.Strings.Fd(), compared without regard to case.
             if (!hethong && !string.Equals(httpMethod, Localization.Strings.Fd(), StringComparison.OrdinalIgnoreCase)) return false;
             if (!GameSession.IsEmptyOrNone(duyetDo)) return false;
-            return IsSameEndpoint(rut, b.Endpoint);
+            return IsSameEndpoint(rut, snapshot.Endpoint);
         }
 
         /// <summary>
@@ -104,16 +104,16 @@ namespace Api
         private static readonly Regex TuVach = new Regex(Localization.Strings.Fi(), RegexOptions.CultureInvariant);
 
         /// <summary>Xóa rồi gắn lại header mã máy và header phiếu ngay trước khi gửi.</summary>
-        internal static async Task AddAuthHeadersAsync(HttpRequestMessage req, AuthEndpoint b)
+        internal static async Task AddAuthHeadersAsync(HttpRequestMessage req, AuthEndpoint snapshot)
         {
             // Both headers are removed before the null check, so a request resent after Clear goes
             // out without stale values.
             req.Headers.Remove(Localization.Strings.Lo());
             req.Headers.Remove(Localization.Strings.LP());
-            if (b == null) return;
+            if (snapshot == null) return;
             // An invalid token only skips this header; the ticket header below can still be added.
-            if (MachineId.IsValidId(b.Token))
-                req.Headers.TryAddWithoutValidation(Localization.Strings.Lo(), b.Token);
+            if (MachineId.IsValidId(snapshot.Token))
+                req.Headers.TryAddWithoutValidation(Localization.Strings.Lo(), snapshot.Token);
             var headers = await SettingsProvider.GetHeadersAsync().ConfigureAwait(false);
             var phieu = JoinValidHeaders(headers);
             if (phieu != null)
