@@ -202,7 +202,7 @@ namespace NpcEditor.DuLieu
                 // A new record starts zeroed and takes the GBK name from byte 0. The name is
                 // always under 260 bytes, so at least one zero byte follows it. The record then
                 // gets the same three fields.
-                for (int i=0;i<them.Count;i++){var ban=new byte[276];var ten=EncodeName(them[i].Key);Buffer.BlockCopy(ten,0,ban,0,ten.Length);WriteUInt32(ban,260,(uint)lechThem[i]);WriteUInt32(ban,264,(uint)them[i].Value.Length);WriteUInt32(ban,268,(uint)moiByDiem[i].Length);var khung=Frame(ban);ms.Write(khung, 0, khung.Length);}
+                for (int i=0;i<them.Count;i++){var ban=new byte[PckArchive.EntryHeaderSize];var ten=EncodeName(them[i].Key);Buffer.BlockCopy(ten,0,ban,0,ten.Length);WriteUInt32(ban,260,(uint)lechThem[i]);WriteUInt32(ban,264,(uint)them[i].Value.Length);WriteUInt32(ban,268,(uint)moiByDiem[i].Length);var khung=Frame(ban);ms.Write(khung, 0, khung.Length);}
                 danguc = ms.ToArray();
             }
             // The 280-byte footer is cloned from the old one. Only two fields change: the
@@ -211,14 +211,14 @@ namespace NpcEditor.DuLieu
             var codau = (byte[])goi.Footer.Clone();
             // duocSau is the new total size: the appended data, the directory and the footer, all
             // after the old end.
-            long duocSau = doLacho + danguc.Length + 280L;
+            long duocSau = doLacho + danguc.Length + PckArchive.FooterSize;
             // Offsets and the prefix size field are 32-bit, so the whole archive must stay within
             // uint.MaxValue.
             if (duocSau > uint.MaxValue) throw new NotSupportedException(Path.GetFileName(tepPck) + " đạt cận 4 GB của mục lục: kết thúc dải thư mục trước khi ghi thêm.");
             // duocSau - duocYen is the new length of the last part. It is checked against the part
             // limit before any file is opened.
             if (duocSau - duocYen > TranPhanHienTai) throw new NotSupportedException(Path.GetFileName(mucTieu) + " vượt mức tối đa của phần (" + (duocSau - duocYen).ToString("N0") + " byte). Gói này không thể nhận thêm: kết thúc dải thư mục trước khi ghi thêm.");
-            WriteUInt32(codau, 8, (uint)doLacho ^ 2828235874u);
+            WriteUInt32(codau, 8, (uint)doLacho ^ PckArchive.OffsetKey);
             WriteUInt32(codau, 272, (uint)(goi.Entries.Count + them.Count));
             FileStream ph = null, ph0 = null;
             // Both files are opened exclusively before the journal exists, so a lock held by
@@ -408,7 +408,7 @@ namespace NpcEditor.DuLieu
         internal static void WriteUInt32(byte[] b, int vi, uint s)
         { b[vi] = (byte)s; b[vi + 1] = (byte)(s >> 8); b[vi + 2] = (byte)(s >> 16); b[vi + 3] = (byte)(s >> 24); }
         static readonly byte[] DauLich = new byte[]{0x51,0x47,0x44,0x31};
-        static long TranPhanHienTai = 2147483392L;
+        static long TranPhanHienTai = TranPhan;
         /// <summary>
         /// Tests set FaultHook to pick the checkpoints where Write throws InjectedFault; null
         /// disables it.

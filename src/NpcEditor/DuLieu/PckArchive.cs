@@ -311,7 +311,7 @@ public sealed class PckArchive
 	{
 		// Only the first four of these 12 bytes are checked; all 12 are kept in Prefix.
 		var prefix = ReadRange(0L, 12);
-		if (BitConverter.ToUInt32(prefix, 0) != 1305093103u) {
+		if (BitConverter.ToUInt32(prefix, 0) != MagicHeader) {
 			string directoryName = Path.GetDirectoryName(FilePath);
 			string fileName = Path.GetFileName(FilePath);
 			// On a marker mismatch, the file name and neighbouring files only choose which of two
@@ -329,7 +329,7 @@ public sealed class PckArchive
 		var total = TotalSize();
 		// The footer is the final 280 bytes of the whole cluster, so it can span the last two
 		// parts.
-		var footer = ReadRange(total - 280, 280);
+		var footer = ReadRange(total - FooterSize, FooterSize);
 		Prefix = prefix;
 		Footer = footer;
 		// Footer layout: marker at 0, XOR-encoded index offset at 8, marker at 268, entry count at
@@ -341,8 +341,8 @@ public sealed class PckArchive
 				);
 		}
 
-		if (BitConverter.ToUInt32(footer, 0) != 4261281518u ||
-		    BitConverter.ToUInt32(footer, 268) != 4027432687u) {
+		if (BitConverter.ToUInt32(footer, 0) != FooterMagic ||
+		    BitConverter.ToUInt32(footer, 268) != TrailerMagic) {
 			throw new InvalidDataException(
 				Path.GetFileName(
 					FilePath
@@ -353,8 +353,8 @@ public sealed class PckArchive
 		var entryCount = BitConverter.ToInt32(footer, 272);
 		// XOR with OffsetKey recovers the absolute offset, which must lie after byte 0 and before
 		// the footer, since the index runs from there to the footer's start.
-		var indexOffset = BitConverter.ToUInt32(footer, 8) ^ 2828235874u;
-		if (indexOffset <= 0 || indexOffset >= total - 280 || entryCount < 0) {
+		var indexOffset = BitConverter.ToUInt32(footer, 8) ^ OffsetKey;
+		if (indexOffset <= 0 || indexOffset >= total - FooterSize || entryCount < 0) {
 			throw new InvalidDataException(
 				Path.GetFileName(
 					FilePath
@@ -363,7 +363,7 @@ public sealed class PckArchive
 		}
 
 		// The index is everything between its offset and the footer, read as one block.
-		var index = ReadRange(indexOffset, (int)(total - 280 - indexOffset));
+		var index = ReadRange(indexOffset, (int)(total - FooterSize - indexOffset));
 		// Entry names are decoded with Windows code page 936.
 		Encoding encoding = Encoding.GetEncoding(936);
 		var pos = 0;
@@ -394,16 +394,16 @@ public sealed class PckArchive
 
 			// A record shorter than 276 bytes holds a zlib-compressed header, which is inflated up
 			// to 276 bytes; otherwise the first 276 stored bytes are the header as is.
-			var header = size < 276
-				? Inflate(index, pos, size, 276)
-				: index.Skip(pos).Take(276).ToArray();
+			var header = size < EntryHeaderSize
+				? Inflate(index, pos, size, EntryHeaderSize)
+				: index.Skip(pos).Take(EntryHeaderSize).ToArray();
 			// Inflation that stops early yields a short header, which is rejected here before the
 			// fixed offsets below are read.
-			if (header.Length != 276) {
+			if (header.Length != EntryHeaderSize) {
 				throw new InvalidDataException(
 					Path.GetFileName(FilePath) + Strings.l() +
 					i + Strings.m() + header.Length +
-					Strings.N() + 276 + Strings.n()
+					Strings.N() + EntryHeaderSize + Strings.n()
 					);
 			}
 
