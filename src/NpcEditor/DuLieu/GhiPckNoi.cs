@@ -162,10 +162,10 @@ namespace NpcEditor.DuLieu
             }
             if (!kq.HasChanges) return kq;
             // — MỤC TIÊU: phần cuối, dữ liệu mới ghi nối vào sau.
-            int j = goi.Phan.Count - 1;
-            string mucTieu = goi.Phan[j];
+            int cuoi = goi.Phan.Count - 1;
+            string mucTieu = goi.Phan[cuoi];
             long lenMuc = new FileInfo(mucTieu).Length;
-            long duocYen = goi.TotalSize() - lenMuc;  // bytes từ đầu gói đến hết phần trước phần sửa
+            long kichTruoc = goi.TotalSize() - lenMuc;  // bytes từ đầu gói đến hết phần trước phần sửa
             var datChổ = new List<byte[]>();   // mọi bytes ghi bắt đầu tại lenMuc
             var lechByDich = new Dictionary<PackEntry, long>(); // mục -> offset mới
             var moiByDich = new Dictionary<PackEntry, byte[]>();
@@ -184,9 +184,9 @@ namespace NpcEditor.DuLieu
             {
                 byte[] r = Compress(e.Value); moiByDiem.Add(r); lechThem.Add(tru); datChổ.Add(r); tru += r.Length;
             }
-            // doLacho is where the new directory starts, right after the last appended block.
-            long doLacho = tru;
-            byte[] danguc;
+            // viTriMucLuc is where the new directory starts, right after the last appended block.
+            long viTriMucLuc = tru;
+            byte[] mucLuc;
             using (var ms = new MemoryStream())
             {
                 foreach (var m in goi.Entries)
@@ -203,28 +203,28 @@ namespace NpcEditor.DuLieu
                 // always under 260 bytes, so at least one zero byte follows it. The record then
                 // gets the same three fields.
                 for (int i=0;i<them.Count;i++){var ban=new byte[PckArchive.EntryHeaderSize];var ten=EncodeName(them[i].Key);Buffer.BlockCopy(ten,0,ban,0,ten.Length);WriteUInt32(ban,260,(uint)lechThem[i]);WriteUInt32(ban,264,(uint)them[i].Value.Length);WriteUInt32(ban,268,(uint)moiByDiem[i].Length);var khung=Frame(ban);ms.Write(khung, 0, khung.Length);}
-                danguc = ms.ToArray();
+                mucLuc = ms.ToArray();
             }
             // The 280-byte footer is cloned from the old one. Only two fields change: the
             // directory offset at byte 8, stored XOR a fixed constant, and the entry count at byte
             // 272.
-            var codau = (byte[])goi.Footer.Clone();
-            // duocSau is the new total size: the appended data, the directory and the footer, all
+            var duoi = (byte[])goi.Footer.Clone();
+            // kichMoi is the new total size: the appended data, the directory and the footer, all
             // after the old end.
-            long duocSau = doLacho + danguc.Length + PckArchive.FooterSize;
+            long kichMoi = viTriMucLuc + mucLuc.Length + PckArchive.FooterSize;
             // Offsets and the prefix size field are 32-bit, so the whole archive must stay within
             // uint.MaxValue.
-            if (duocSau > uint.MaxValue) throw new NotSupportedException(Path.GetFileName(tepPck) + " đạt cận 4 GB của mục lục: kết thúc dải thư mục trước khi ghi thêm.");
-            // duocSau - duocYen is the new length of the last part. It is checked against the part
+            if (kichMoi > uint.MaxValue) throw new NotSupportedException(Path.GetFileName(tepPck) + " đạt cận 4 GB của mục lục: kết thúc dải thư mục trước khi ghi thêm.");
+            // kichMoi - kichTruoc is the new length of the last part. It is checked against the part
             // limit before any file is opened.
-            if (duocSau - duocYen > TranPhanHienTai) throw new NotSupportedException(Path.GetFileName(mucTieu) + " vượt mức tối đa của phần (" + (duocSau - duocYen).ToString("N0") + " byte). Gói này không thể nhận thêm: kết thúc dải thư mục trước khi ghi thêm.");
-            WriteUInt32(codau, 8, (uint)doLacho ^ PckArchive.OffsetKey);
-            WriteUInt32(codau, 272, (uint)(goi.Entries.Count + them.Count));
+            if (kichMoi - kichTruoc > TranPhanHienTai) throw new NotSupportedException(Path.GetFileName(mucTieu) + " vượt mức tối đa của phần (" + (kichMoi - kichTruoc).ToString("N0") + " byte). Gói này không thể nhận thêm: kết thúc dải thư mục trước khi ghi thêm.");
+            WriteUInt32(duoi, 8, (uint)viTriMucLuc ^ PckArchive.OffsetKey);
+            WriteUInt32(duoi, 272, (uint)(goi.Entries.Count + them.Count));
             FileStream ph = null, ph0 = null;
             // Both files are opened exclusively before the journal exists, so a lock held by
             // another program fails here with nothing changed. When there is only one part, the
             // prefix is written through the same stream.
-            try { ph = Moph(mucTieu); if (j > 0) ph0 = Moph(goi.Phan[0]); }
+            try { ph = Moph(mucTieu); if (cuoi > 0) ph0 = Moph(goi.Phan[0]); }
             catch(Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { if(ph!=null)ph.Dispose(); throw new IOException(Path.GetFileName(tepPck)+" đang bị chương trình khác giữ: biên lai chưa được treo nên chưa có gì thay đổi. Thử lại sau; nếu vẫn vậy hãy đóng mọi chương trình/trình duyệt/máy ảo đọc ROM. "+ex.Message,ex); }
             string nhatky = NhatKy(tepPck);
             bool daChạm = false;
@@ -245,19 +245,19 @@ namespace NpcEditor.DuLieu
                         // checkpoint 2 lets tests stop in exactly this state.
                         if (i == 0) { ph.Flush(true); MaDungTuDong(2); }
                     }
-                    ph.Write(danguc, 0, danguc.Length); ph.Write(codau, 0, codau.Length); ph.Flush(true);
+                    ph.Write(mucLuc, 0, mucLuc.Length); ph.Write(duoi, 0, duoi.Length); ph.Flush(true);
                     MaDungTuDong(3);
                     // The new total size is written last, into bytes 4..7 of goi.Phan[0] (or the
                     // target part when there is one part). Until then, the prefix still shows the
                     // old size.
-                    var ui = ph0 ?? ph; var s = new byte[4]; WriteUInt32(s, 0, (uint)duocSau);
+                    var ui = ph0 ?? ph; var s = new byte[4]; WriteUInt32(s, 0, (uint)kichMoi);
                     ui.Seek(4, SeekOrigin.Begin); ui.Write(s, 0, 4); ui.Flush(true);
                     MaDungTuDong(4);
                 }
                 finally { ph.Dispose(); if (ph0 != null) ph0.Dispose(); }
                 // Verification runs after the streams close. Any InvalidDataException it throws
                 // falls into the handler below and triggers rollback.
-                KiemSauGhi(tepPck, goi, muc, them, duocSau);
+                KiemSauGhi(tepPck, goi, muc, them, kichMoi);
                 // Deleting the journal is the commit point: once it is gone, KhoiPhuc no longer
                 // undoes this write.
                 File.Delete(nhatky);
@@ -275,7 +275,7 @@ namespace NpcEditor.DuLieu
                 throw;
             }
             PckArchive.ClearCache(tepPck);
-            kq.PhanGhi = mucTieu; kq.KichMoi = duocSau; return kq;
+            kq.PhanGhi = mucTieu; kq.KichMoi = kichMoi; return kq;
         }
 
         // Điểm dừng thử nghiệm theo thứ tự ghi: 1 = đã có biên lai; 2 = khối dữ liệu
@@ -285,31 +285,31 @@ namespace NpcEditor.DuLieu
         /// FileShare.None keeps other programs out of the part for the whole write.
         /// </summary>
         static FileStream Moph(string duong) { return new FileStream(duong, FileMode.Open, FileAccess.ReadWrite, FileShare.None); }
-        static void KiemSauGhi(string tepGoi, PckArchive g, Dictionary<PackEntry,byte[]> muc, System.Collections.Generic.List<KeyValuePair<string,byte[]>> them, long len)
+        static void KiemSauGhi(string tepGoi, PckArchive goiCu, Dictionary<PackEntry,byte[]> muc, System.Collections.Generic.List<KeyValuePair<string,byte[]>> them, long len)
         {
-            var y = PckArchive.Open(tepGoi);
+            var goiMoi = PckArchive.Open(tepGoi);
             // The new size must match both the parsed TotalSize() and the prefix field, and prefix
             // bytes 0..3 and 8..11 must be unchanged.
-            if (y.TotalSize() != len || BitConverter.ToUInt32(y.Prefix, 4) != (uint)len)
-                throw new InvalidDataException("gói đã ghi " + y.TotalSize() + " nhưng yêu cầu " + len + "; phục hồi từ biên lai .ghi-do");
-            if (!y.Prefix.AsSpan(0, 4).SequenceEqual(g.Prefix.AsSpan(0, 4)) || !y.Prefix.AsSpan(8).SequenceEqual(g.Prefix.AsSpan(8)))
+            if (goiMoi.TotalSize() != len || BitConverter.ToUInt32(goiMoi.Prefix, 4) != (uint)len)
+                throw new InvalidDataException("gói đã ghi " + goiMoi.TotalSize() + " nhưng yêu cầu " + len + "; phục hồi từ biên lai .ghi-do");
+            if (!goiMoi.Prefix.AsSpan(0, 4).SequenceEqual(goiCu.Prefix.AsSpan(0, 4)) || !goiMoi.Prefix.AsSpan(8).SequenceEqual(goiCu.Prefix.AsSpan(8)))
                 throw new InvalidDataException("cờ byte và chỉ số đổi trong lần ghi; phục hồi từ biên lai .ghi-do");
-            if (y.Entries.Count != g.Entries.Count + them.Count)
-                throw new InvalidDataException("gói đã ghi có " + y.Entries.Count + " mục nhưng yêu cầu " + (g.Entries.Count + them.Count) + "; phục hồi từ biên lai .ghi-do");
+            if (goiMoi.Entries.Count != goiCu.Entries.Count + them.Count)
+                throw new InvalidDataException("gói đã ghi có " + goiMoi.Entries.Count + " mục nhưng yêu cầu " + (goiCu.Entries.Count + them.Count) + "; phục hồi từ biên lai .ghi-do");
             // Old entries must keep their names and order. Replaced entries must read back equal
             // to the new bytes, and every other record must be byte-identical to its old form.
-            for (int i = 0; i < g.Entries.Count; i++)
+            for (int i = 0; i < goiCu.Entries.Count; i++)
             {
-                var m = g.Entries[i]; var n = y.Entries[i];
+                var m = goiCu.Entries[i]; var n = goiMoi.Entries[i];
                 if (!string.Equals(m.DuongDan, n.DuongDan, StringComparison.Ordinal))
                     throw new InvalidDataException("gói đã ghi đổi mục " + i + " thành " + n.DuongDan + "; phục hồi từ biên lai .ghi-do");
                 byte[] b;
-                if (muc.TryGetValue(m, out b)) { if (n.Kich != b.Length || !y.DocKiem(n).AsSpan().SequenceEqual(b)) throw new InvalidDataException("gói đã ghi không giống dữ liệu mới của " + n.DuongDan + "; phục hồi từ biên lai .ghi-do"); }
+                if (muc.TryGetValue(m, out b)) { if (n.Kich != b.Length || !goiMoi.DocKiem(n).AsSpan().SequenceEqual(b)) throw new InvalidDataException("gói đã ghi không giống dữ liệu mới của " + n.DuongDan + "; phục hồi từ biên lai .ghi-do"); }
                 else if (!n.Header.AsSpan().SequenceEqual(m.Header)) throw new InvalidDataException("gói đã ghi đổi mục lục của " + n.DuongDan + "; phục hồi từ biên lai .ghi-do");
             }
             // New entries must follow the old ones in key order, with the requested names, sizes
             // and contents.
-            for (int i=0;i<them.Count;i++){var n=y.Entries[g.Entries.Count+i];if(!string.Equals(n.DuongDan,them[i].Key,StringComparison.Ordinal)||n.Kich!=them[i].Value.Length||!y.DocKiem(n).AsSpan().SequenceEqual(them[i].Value))throw new InvalidDataException("gói đã ghi không giống tệp mới "+them[i].Key+"; phục hồi từ biên lai .ghi-do");}
+            for (int i=0;i<them.Count;i++){var n=goiMoi.Entries[goiCu.Entries.Count+i];if(!string.Equals(n.DuongDan,them[i].Key,StringComparison.Ordinal)||n.Kich!=them[i].Value.Length||!goiMoi.DocKiem(n).AsSpan().SequenceEqual(them[i].Value))throw new InvalidDataException("gói đã ghi không giống tệp mới "+them[i].Key+"; phục hồi từ biên lai .ghi-do");}
         }
         //==================================================================
         //  BIÊN LAI: dấu QGD1, tên phần, độ dài cũ của phần, 12 byte đầu
@@ -374,20 +374,20 @@ namespace NpcEditor.DuLieu
             if (b.Length == 0 || b.Length >= 260) throw new ArgumentException("tên dài " + b.Length + " byte: " + ten);
             return b;
         }
-        internal static byte[] Compress(byte[] g)
+        internal static byte[] Compress(byte[] duLieu)
         {
             using (var ms = new MemoryStream())
             {
                 // The zlib stream is closed before ms is read so its final block is written;
                 // leaveOpen keeps ms usable afterwards.
-                using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(g, 0, g.Length);
+                using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(duLieu, 0, duLieu.Length);
                 // When zlib does not shrink the data, a copy of the raw bytes is returned instead,
                 // so the stored length then equals the original length.
-                if (ms.Length >= g.Length) return (byte[])g.Clone();
+                if (ms.Length >= duLieu.Length) return (byte[])duLieu.Clone();
                 var ảnh = ms.ToArray();
                 // Each compressed result is decompressed and compared before use, so a bad round
                 // trip fails before any file is touched.
-                if (!PckArchive.DecompressAll(ảnh, g.Length).AsSpan().SequenceEqual(g)) throw new InvalidDataException("nén rồi giải không khớp");
+                if (!PckArchive.DecompressAll(ảnh, duLieu.Length).AsSpan().SequenceEqual(duLieu)) throw new InvalidDataException("nén rồi giải không khớp");
                 return ảnh;
             }
         }
@@ -414,6 +414,6 @@ namespace NpcEditor.DuLieu
         /// disables it.
         /// </summary>
         internal static Func<int, bool> FaultHook = null;
-        sealed class InjectedFault : Exception { public InjectedFault(int m) : base("ghidonoi_d5_inject " + m) { } }
+        sealed class InjectedFault : Exception { public InjectedFault(int buoc) : base("ghidonoi_inject " + buoc) { } }
     }
 }
