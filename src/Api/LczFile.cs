@@ -170,19 +170,19 @@ namespace Api
                 aes.Key = key; aes.Mode = CipherMode.ECB; aes.Padding = PaddingMode.None;
                 using (var enc = aes.CreateEncryptor())
                 {
-                    long duoi = offset / 16;
-                    int doan = (int)(offset % 16);
-                    var counter = new byte[16]; var ks = new byte[16];
-                    int i = start, z = start + count;
-                    while (i < z)
+                    long block = offset / BlockSize;
+                    int doan = (int)(offset % BlockSize);
+                    var counter = new byte[BlockSize]; var ks = new byte[BlockSize];
+                    int i = start, end = start + count;
+                    while (i < end)
                     {
-                        BuildCounter(counter, iv, duoi);
-                        enc.TransformBlock(counter, 0, 16, ks, 0);
-                        for (; doan < 16 && i < z; doan++, i++)
+                        BuildCounter(counter, iv, block);
+                        enc.TransformBlock(counter, 0, BlockSize, ks, 0);
+                        for (; doan < BlockSize && i < end; doan++, i++)
                         {
                             data[i] ^= ks[doan];
                         }
-                        doan = 0; duoi++;
+                        doan = 0; block++;
                     }
                 }
             }
@@ -194,11 +194,11 @@ namespace Api
             // into the byte before it. The loop stops once no value or carry remains, and a carry
             // past byte 0 is dropped.
             Buffer.BlockCopy(iv, 0, counter, 0, 16);
-            ulong o = (ulong)block;
-            for (int p = 15; p >= 0 && o > 0; p--)
+            ulong rest = (ulong)block;
+            for (int i = 15; i >= 0 && rest > 0; i--)
             {
-                int q = counter[p] + (int)(o & 0xFF);
-                counter[p] = (byte)q; o = (o >> 8) + (uint)(q >> 8);
+                int sum = counter[i] + (int)(rest & 0xFF);
+                counter[i] = (byte)sum; rest = (rest >> 8) + (uint)(sum >> 8);
             }
         }
         public static void EncryptFile(string path, byte[] key, byte[] iv)
