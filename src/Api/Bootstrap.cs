@@ -132,5 +132,5 @@ internal bool ShowWebPageWithHandler(Uri link,string? title,GameSession session)
 /// Matches the native export's cdecl signature with two pointer-sized out parameters.
 /// GetWebViewVersion reads the first as an ANSI string.
 /// </summary>
-[UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate void NativeQueryDelegate(out nint p0,out nint p1);
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate void NativeQueryDelegate(out nint text,out nint extra);
 }}

@@ -60,28 +60,28 @@ internal static class Net48Compat
     static IEnumerable<byte[]> PemBlocks(string pem, string label)
     {
         string begin = "-----BEGIN " + label + "-----", end = "-----END " + label + "-----";
-        for (int a = pem.IndexOf(begin, StringComparison.Ordinal), b; a >= 0; a = pem.IndexOf(begin, b, StringComparison.Ordinal))
+        for (int start = pem.IndexOf(begin, StringComparison.Ordinal), stop; start >= 0; start = pem.IndexOf(begin, stop, StringComparison.Ordinal))
         {
-            b = pem.IndexOf(end, a, StringComparison.Ordinal);
-            if (b < 0) throw new CryptographicException("Unterminated PEM block");
+            stop = pem.IndexOf(end, start, StringComparison.Ordinal);
+            if (stop < 0) throw new CryptographicException("Unterminated PEM block");
             byte[] der;
-            try { der = Convert.FromBase64String(pem.Substring(a + begin.Length, b - a - begin.Length)); }
+            try { der = Convert.FromBase64String(pem.Substring(start + begin.Length, stop - start - begin.Length)); }
             catch (FormatException e) { throw new CryptographicException(e.Message, e); }
             yield return der;
         }
     }
 
     // One DER element with the expected tag at i; returns its content and moves i past it.
-    static byte[] Der(byte[] d, ref int i, byte tag)
+    static byte[] Der(byte[] data, ref int i, byte tag)
     {
-        if (i + 2 > d.Length || d[i++] != tag) throw new CryptographicException("Bad DER");
-        int n = d[i++];
-        if (n > 0x80) for (int c = n & 0x7f, m = n = 0; m < c; m++) n = n << 8 | d[i++];
-        if (n > d.Length - i) throw new CryptographicException("Bad DER");
-        var r = new byte[n];
-        Array.Copy(d, i, r, 0, n);
-        i += n;
-        return r;
+        if (i + 2 > data.Length || data[i++] != tag) throw new CryptographicException("Bad DER");
+        int length = data[i++];
+        if (length > 0x80) for (int lengthBytes = length & 0x7f, k = length = 0; k < lengthBytes; k++) length = length << 8 | data[i++];
+        if (length > data.Length - i) throw new CryptographicException("Bad DER");
+        var content = new byte[length];
+        Array.Copy(data, i, content, 0, length);
+        i += length;
+        return content;
     }
 
     extension(Aes aes)
