@@ -496,29 +496,29 @@ public sealed class PckArchive
 	///     Đọc mục (giải nén nếu cần).
 	/// </summary>
 	public byte[] Doc(
-		PackEntry m
+		PackEntry entry
 		)
 	{
-		var data = ReadRange(m.Offset, m.KichNen);
+		var data = ReadRange(entry.Offset, entry.KichNen);
 		// A stored size not below the original means the bytes are raw and returned unchanged.
-		if (m.KichNen >= m.Kich) {
+		if (entry.KichNen >= entry.Kich) {
 			return data;
 		}
 
 		// Inflates at most Kich bytes; a stream that ends sooner yields a shorter array without
 		// error, unlike DocKiem.
-		return Inflate(data, 0, data.Length, m.Kich);
+		return Inflate(data, 0, data.Length, entry.Kich);
 	}
 
 	/// <summary>
 	///     Đọc mục có kiểm tra: giải nén phải ra đúng Kich byte.
 	/// </summary>
 	public byte[] DocKiem(
-		PackEntry m
+		PackEntry entry
 		)
 	{
-		var data = ReadRange(m.Offset, m.KichNen);
-		if (m.KichNen >= m.Kich) {
+		var data = ReadRange(entry.Offset, entry.KichNen);
+		if (entry.KichNen >= entry.Kich) {
 			return data;
 		}
 
@@ -528,11 +528,11 @@ public sealed class PckArchive
 		// Inflates the whole stream with no cap, so any length other than Kich, longer or shorter,
 		// throws.
 		zLibStream.CopyTo(output);
-		if (output.Length != m.Kich) {
+		if (output.Length != entry.Kich) {
 			throw new InvalidDataException(
-				m.DuongDan + Strings.o() +
+				entry.DuongDan + Strings.o() +
 				output.Length +
-				Strings.P() + m.Kich + Strings.n()
+				Strings.P() + entry.Kich + Strings.n()
 				);
 		}
 
