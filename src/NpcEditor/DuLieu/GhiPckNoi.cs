@@ -224,7 +224,7 @@ namespace NpcEditor.DuLieu
             // Both files are opened exclusively before the journal exists, so a lock held by
             // another program fails here with nothing changed. When there is only one part, the
             // prefix is written through the same stream.
-            try { ph = Moph(mucTieu); if (cuoi > 0) ph0 = Moph(goi.Phan[0]); }
+            try { ph = MoPhan(mucTieu); if (cuoi > 0) ph0 = MoPhan(goi.Phan[0]); }
             catch(Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { if(ph!=null)ph.Dispose(); throw new IOException(Path.GetFileName(tepPck)+" đang bị chương trình khác giữ: biên lai chưa được treo nên chưa có gì thay đổi. Thử lại sau; nếu vẫn vậy hãy đóng mọi chương trình/trình duyệt/máy ảo đọc ROM. "+ex.Message,ex); }
             string nhatky = NhatKy(tepPck);
             bool daChạm = false;
@@ -284,7 +284,7 @@ namespace NpcEditor.DuLieu
         /// <summary>
         /// FileShare.None keeps other programs out of the part for the whole write.
         /// </summary>
-        static FileStream Moph(string duong) { return new FileStream(duong, FileMode.Open, FileAccess.ReadWrite, FileShare.None); }
+        static FileStream MoPhan(string duong) { return new FileStream(duong, FileMode.Open, FileAccess.ReadWrite, FileShare.None); }
         static void KiemSauGhi(string tepGoi, PckArchive goiCu, Dictionary<PackEntry,byte[]> muc, System.Collections.Generic.List<KeyValuePair<string,byte[]>> them, long len)
         {
             var goiMoi = PckArchive.Open(tepGoi);
