@@ -5,9 +5,7 @@
  * archive holding the last part's old length and the old prefix. KhoiPhuc uses that journal to cut
  * off the appended tail and restore the prefix, and Write runs it both before it starts and after
  * any failure. After writing, KiemSauGhi reopens the archive and compares every entry with what
- * was requested, so a mismatch also triggers rollback. The Api classes build and read LCZ
- * containers, which are an 80-byte header followed by Brotli data encrypted with AES in counter
- * mode, and the same keystream helper also re-encrypts whole files through a temporary copy.
+ * was requested, so a mismatch also triggers rollback.
  */
 using System;
 using System.Buffers;
@@ -24,7 +22,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using BrotliStream = BrotliSharpLib.BrotliStream;
 
 namespace NpcEditor.DuLieu
 {
@@ -165,10 +162,10 @@ namespace NpcEditor.DuLieu
             }
             if (!kq.HasChanges) return kq;
             // — MỤC TIÊU: phần cuối, dữ liệu mới ghi nối vào sau.
-            int j = goi.Phan.Count - 1;
-            string mucTieu = goi.Phan[j];
+            int cuoi = goi.Phan.Count - 1;
+            string mucTieu = goi.Phan[cuoi];
             long lenMuc = new FileInfo(mucTieu).Length;
-            long duocYen = goi.TotalSize() - lenMuc;  // bytes từ đầu gói đến hết phần trước phần sửa
+            long kichTruoc = goi.TotalSize() - lenMuc;  // bytes từ đầu gói đến hết phần trước phần sửa
             var datChổ = new List<byte[]>();   // mọi bytes ghi bắt đầu tại lenMuc
             var lechByDich = new Dictionary<PackEntry, long>(); // mục -> offset mới
             var moiByDich = new Dictionary<PackEntry, byte[]>();
@@ -187,9 +184,9 @@ namespace NpcEditor.DuLieu
             {
                 byte[] r = Compress(e.Value); moiByDiem.Add(r); lechThem.Add(tru); datChổ.Add(r); tru += r.Length;
             }
-            // doLacho is where the new directory starts, right after the last appended block.
-            long doLacho = tru;
-            byte[] danguc;
+            // viTriMucLuc is where the new directory starts, right after the last appended block.
+            long viTriMucLuc = tru;
+            byte[] mucLuc;
             using (var ms = new MemoryStream())
             {
                 foreach (var m in goi.Entries)
@@ -205,29 +202,29 @@ namespace NpcEditor.DuLieu
                 // A new record starts zeroed and takes the GBK name from byte 0. The name is
                 // always under 260 bytes, so at least one zero byte follows it. The record then
                 // gets the same three fields.
-                for (int i=0;i<them.Count;i++){var ban=new byte[276];var ten=EncodeName(them[i].Key);Buffer.BlockCopy(ten,0,ban,0,ten.Length);WriteUInt32(ban,260,(uint)lechThem[i]);WriteUInt32(ban,264,(uint)them[i].Value.Length);WriteUInt32(ban,268,(uint)moiByDiem[i].Length);var khung=Frame(ban);ms.Write(khung, 0, khung.Length);}
-                danguc = ms.ToArray();
+                for (int i=0;i<them.Count;i++){var ban=new byte[PckArchive.EntryHeaderSize];var ten=EncodeName(them[i].Key);Buffer.BlockCopy(ten,0,ban,0,ten.Length);WriteUInt32(ban,260,(uint)lechThem[i]);WriteUInt32(ban,264,(uint)them[i].Value.Length);WriteUInt32(ban,268,(uint)moiByDiem[i].Length);var khung=Frame(ban);ms.Write(khung, 0, khung.Length);}
+                mucLuc = ms.ToArray();
             }
             // The 280-byte footer is cloned from the old one. Only two fields change: the
             // directory offset at byte 8, stored XOR a fixed constant, and the entry count at byte
             // 272.
-            var codau = (byte[])goi.Footer.Clone();
-            // duocSau is the new total size: the appended data, the directory and the footer, all
+            var duoi = (byte[])goi.Footer.Clone();
+            // kichMoi is the new total size: the appended data, the directory and the footer, all
             // after the old end.
-            long duocSau = doLacho + danguc.Length + 280L;
+            long kichMoi = viTriMucLuc + mucLuc.Length + PckArchive.FooterSize;
             // Offsets and the prefix size field are 32-bit, so the whole archive must stay within
             // uint.MaxValue.
-            if (duocSau > uint.MaxValue) throw new NotSupportedException(Path.GetFileName(tepPck) + " đạt cận 4 GB của mục lục: kết thúc dải thư mục trước khi ghi thêm.");
-            // duocSau - duocYen is the new length of the last part. It is checked against the part
+            if (kichMoi > uint.MaxValue) throw new NotSupportedException(Path.GetFileName(tepPck) + " đạt cận 4 GB của mục lục: kết thúc dải thư mục trước khi ghi thêm.");
+            // kichMoi - kichTruoc is the new length of the last part. It is checked against the part
             // limit before any file is opened.
-            if (duocSau - duocYen > TranPhanHienTai) throw new NotSupportedException(Path.GetFileName(mucTieu) + " vượt mức tối đa của phần (" + (duocSau - duocYen).ToString("N0") + " byte). Gói này không thể nhận thêm: kết thúc dải thư mục trước khi ghi thêm.");
-            WriteUInt32(codau, 8, (uint)doLacho ^ 2828235874u);
-            WriteUInt32(codau, 272, (uint)(goi.Entries.Count + them.Count));
+            if (kichMoi - kichTruoc > TranPhanHienTai) throw new NotSupportedException(Path.GetFileName(mucTieu) + " vượt mức tối đa của phần (" + (kichMoi - kichTruoc).ToString("N0") + " byte). Gói này không thể nhận thêm: kết thúc dải thư mục trước khi ghi thêm.");
+            WriteUInt32(duoi, 8, (uint)viTriMucLuc ^ PckArchive.OffsetKey);
+            WriteUInt32(duoi, 272, (uint)(goi.Entries.Count + them.Count));
             FileStream ph = null, ph0 = null;
             // Both files are opened exclusively before the journal exists, so a lock held by
             // another program fails here with nothing changed. When there is only one part, the
             // prefix is written through the same stream.
-            try { ph = Moph(mucTieu); if (j > 0) ph0 = Moph(goi.Phan[0]); }
+            try { ph = MoPhan(mucTieu); if (cuoi > 0) ph0 = MoPhan(goi.Phan[0]); }
             catch(Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { if(ph!=null)ph.Dispose(); throw new IOException(Path.GetFileName(tepPck)+" đang bị chương trình khác giữ: biên lai chưa được treo nên chưa có gì thay đổi. Thử lại sau; nếu vẫn vậy hãy đóng mọi chương trình/trình duyệt/máy ảo đọc ROM. "+ex.Message,ex); }
             string nhatky = NhatKy(tepPck);
             bool daChạm = false;
@@ -248,19 +245,19 @@ namespace NpcEditor.DuLieu
                         // checkpoint 2 lets tests stop in exactly this state.
                         if (i == 0) { ph.Flush(true); MaDungTuDong(2); }
                     }
-                    ph.Write(danguc, 0, danguc.Length); ph.Write(codau, 0, codau.Length); ph.Flush(true);
+                    ph.Write(mucLuc, 0, mucLuc.Length); ph.Write(duoi, 0, duoi.Length); ph.Flush(true);
                     MaDungTuDong(3);
                     // The new total size is written last, into bytes 4..7 of goi.Phan[0] (or the
                     // target part when there is one part). Until then, the prefix still shows the
                     // old size.
-                    var ui = ph0 ?? ph; var s = new byte[4]; WriteUInt32(s, 0, (uint)duocSau);
+                    var ui = ph0 ?? ph; var s = new byte[4]; WriteUInt32(s, 0, (uint)kichMoi);
                     ui.Seek(4, SeekOrigin.Begin); ui.Write(s, 0, 4); ui.Flush(true);
                     MaDungTuDong(4);
                 }
                 finally { ph.Dispose(); if (ph0 != null) ph0.Dispose(); }
                 // Verification runs after the streams close. Any InvalidDataException it throws
                 // falls into the handler below and triggers rollback.
-                KiemSauGhi(tepPck, goi, muc, them, duocSau);
+                KiemSauGhi(tepPck, goi, muc, them, kichMoi);
                 // Deleting the journal is the commit point: once it is gone, KhoiPhuc no longer
                 // undoes this write.
                 File.Delete(nhatky);
@@ -278,7 +275,7 @@ namespace NpcEditor.DuLieu
                 throw;
             }
             PckArchive.ClearCache(tepPck);
-            kq.PhanGhi = mucTieu; kq.KichMoi = duocSau; return kq;
+            kq.PhanGhi = mucTieu; kq.KichMoi = kichMoi; return kq;
         }
 
         // Điểm dừng thử nghiệm theo thứ tự ghi: 1 = đã có biên lai; 2 = khối dữ liệu
@@ -287,32 +284,32 @@ namespace NpcEditor.DuLieu
         /// <summary>
         /// FileShare.None keeps other programs out of the part for the whole write.
         /// </summary>
-        static FileStream Moph(string duong) { return new FileStream(duong, FileMode.Open, FileAccess.ReadWrite, FileShare.None); }
-        static void KiemSauGhi(string tepGoi, PckArchive g, Dictionary<PackEntry,byte[]> muc, System.Collections.Generic.List<KeyValuePair<string,byte[]>> them, long len)
+        static FileStream MoPhan(string duong) { return new FileStream(duong, FileMode.Open, FileAccess.ReadWrite, FileShare.None); }
+        static void KiemSauGhi(string tepGoi, PckArchive goiCu, Dictionary<PackEntry,byte[]> muc, System.Collections.Generic.List<KeyValuePair<string,byte[]>> them, long len)
         {
-            var y = PckArchive.Open(tepGoi);
+            var goiMoi = PckArchive.Open(tepGoi);
             // The new size must match both the parsed TotalSize() and the prefix field, and prefix
             // bytes 0..3 and 8..11 must be unchanged.
-            if (y.TotalSize() != len || BitConverter.ToUInt32(y.Prefix, 4) != (uint)len)
-                throw new InvalidDataException("gói đã ghi " + y.TotalSize() + " nhưng yêu cầu " + len + "; phục hồi từ biên lai .ghi-do");
-            if (!y.Prefix.AsSpan(0, 4).SequenceEqual(g.Prefix.AsSpan(0, 4)) || !y.Prefix.AsSpan(8).SequenceEqual(g.Prefix.AsSpan(8)))
+            if (goiMoi.TotalSize() != len || BitConverter.ToUInt32(goiMoi.Prefix, 4) != (uint)len)
+                throw new InvalidDataException("gói đã ghi " + goiMoi.TotalSize() + " nhưng yêu cầu " + len + "; phục hồi từ biên lai .ghi-do");
+            if (!goiMoi.Prefix.AsSpan(0, 4).SequenceEqual(goiCu.Prefix.AsSpan(0, 4)) || !goiMoi.Prefix.AsSpan(8).SequenceEqual(goiCu.Prefix.AsSpan(8)))
                 throw new InvalidDataException("cờ byte và chỉ số đổi trong lần ghi; phục hồi từ biên lai .ghi-do");
-            if (y.Entries.Count != g.Entries.Count + them.Count)
-                throw new InvalidDataException("gói đã ghi có " + y.Entries.Count + " mục nhưng yêu cầu " + (g.Entries.Count + them.Count) + "; phục hồi từ biên lai .ghi-do");
+            if (goiMoi.Entries.Count != goiCu.Entries.Count + them.Count)
+                throw new InvalidDataException("gói đã ghi có " + goiMoi.Entries.Count + " mục nhưng yêu cầu " + (goiCu.Entries.Count + them.Count) + "; phục hồi từ biên lai .ghi-do");
             // Old entries must keep their names and order. Replaced entries must read back equal
             // to the new bytes, and every other record must be byte-identical to its old form.
-            for (int i = 0; i < g.Entries.Count; i++)
+            for (int i = 0; i < goiCu.Entries.Count; i++)
             {
-                var m = g.Entries[i]; var n = y.Entries[i];
+                var m = goiCu.Entries[i]; var n = goiMoi.Entries[i];
                 if (!string.Equals(m.DuongDan, n.DuongDan, StringComparison.Ordinal))
                     throw new InvalidDataException("gói đã ghi đổi mục " + i + " thành " + n.DuongDan + "; phục hồi từ biên lai .ghi-do");
                 byte[] b;
-                if (muc.TryGetValue(m, out b)) { if (n.Kich != b.Length || !y.DocKiem(n).AsSpan().SequenceEqual(b)) throw new InvalidDataException("gói đã ghi không giống dữ liệu mới của " + n.DuongDan + "; phục hồi từ biên lai .ghi-do"); }
+                if (muc.TryGetValue(m, out b)) { if (n.Kich != b.Length || !goiMoi.DocKiem(n).AsSpan().SequenceEqual(b)) throw new InvalidDataException("gói đã ghi không giống dữ liệu mới của " + n.DuongDan + "; phục hồi từ biên lai .ghi-do"); }
                 else if (!n.Header.AsSpan().SequenceEqual(m.Header)) throw new InvalidDataException("gói đã ghi đổi mục lục của " + n.DuongDan + "; phục hồi từ biên lai .ghi-do");
             }
             // New entries must follow the old ones in key order, with the requested names, sizes
             // and contents.
-            for (int i=0;i<them.Count;i++){var n=y.Entries[g.Entries.Count+i];if(!string.Equals(n.DuongDan,them[i].Key,StringComparison.Ordinal)||n.Kich!=them[i].Value.Length||!y.DocKiem(n).AsSpan().SequenceEqual(them[i].Value))throw new InvalidDataException("gói đã ghi không giống tệp mới "+them[i].Key+"; phục hồi từ biên lai .ghi-do");}
+            for (int i=0;i<them.Count;i++){var n=goiMoi.Entries[goiCu.Entries.Count+i];if(!string.Equals(n.DuongDan,them[i].Key,StringComparison.Ordinal)||n.Kich!=them[i].Value.Length||!goiMoi.DocKiem(n).AsSpan().SequenceEqual(them[i].Value))throw new InvalidDataException("gói đã ghi không giống tệp mới "+them[i].Key+"; phục hồi từ biên lai .ghi-do");}
         }
         //==================================================================
         //  BIÊN LAI: dấu QGD1, tên phần, độ dài cũ của phần, 12 byte đầu
@@ -377,20 +374,20 @@ namespace NpcEditor.DuLieu
             if (b.Length == 0 || b.Length >= 260) throw new ArgumentException("tên dài " + b.Length + " byte: " + ten);
             return b;
         }
-        internal static byte[] Compress(byte[] g)
+        internal static byte[] Compress(byte[] duLieu)
         {
             using (var ms = new MemoryStream())
             {
                 // The zlib stream is closed before ms is read so its final block is written;
                 // leaveOpen keeps ms usable afterwards.
-                using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(g, 0, g.Length);
+                using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(duLieu, 0, duLieu.Length);
                 // When zlib does not shrink the data, a copy of the raw bytes is returned instead,
                 // so the stored length then equals the original length.
-                if (ms.Length >= g.Length) return (byte[])g.Clone();
+                if (ms.Length >= duLieu.Length) return (byte[])duLieu.Clone();
                 var ảnh = ms.ToArray();
                 // Each compressed result is decompressed and compared before use, so a bad round
                 // trip fails before any file is touched.
-                if (!PckArchive.DecompressAll(ảnh, g.Length).AsSpan().SequenceEqual(g)) throw new InvalidDataException("nén rồi giải không khớp");
+                if (!PckArchive.DecompressAll(ảnh, duLieu.Length).AsSpan().SequenceEqual(duLieu)) throw new InvalidDataException("nén rồi giải không khớp");
                 return ảnh;
             }
         }
@@ -411,226 +408,12 @@ namespace NpcEditor.DuLieu
         internal static void WriteUInt32(byte[] b, int vi, uint s)
         { b[vi] = (byte)s; b[vi + 1] = (byte)(s >> 8); b[vi + 2] = (byte)(s >> 16); b[vi + 3] = (byte)(s >> 24); }
         static readonly byte[] DauLich = new byte[]{0x51,0x47,0x44,0x31};
-        static long TranPhanHienTai = 2147483392L;
+        static long TranPhanHienTai = TranPhan;
         /// <summary>
         /// Tests set FaultHook to pick the checkpoints where Write throws InjectedFault; null
         /// disables it.
         /// </summary>
         internal static Func<int, bool> FaultHook = null;
-        sealed class InjectedFault : Exception { public InjectedFault(int m) : base("ghidonoi_d5_inject " + m) { } }
-    }
-}
-namespace Api
-{
-    internal static class LczFile
-    {
-        /// <summary>
-        /// The decoded header fields; TagHex is the 32-byte field at offset 48, written as
-        /// lowercase hex.
-        /// </summary>
-        public sealed class LczHeader
-        { public int Version; public long OriginalLength; public byte[] Iv; public byte[] Tag; public string TagHex; }
-        public const string LczExtension = ".lcz";
-        public const long ChunkSize = 262144L;
-        public const double CompressionThreshold = 0.8;
-        /// <summary>
-        /// The header is fixed at 80 bytes, and writing uses Brotli quality 9 with a 24-bit window.
-        /// </summary>
-        const int HeaderSize = 80; const int BrotliQuality = 9; const int BrotliWindow = 24;
-        static readonly byte[] Magic = Encoding.ASCII.GetBytes("LCZ0");
-        static readonly byte[] TagContext = Encoding.ASCII.GetBytes("LCZA");
-        /// <summary>
-        /// Layout: magic at 0, Int32 version at 4, Int64 original length at 8, IV at 16, tag at 32,
-        /// and a 32-byte value at 48.
-        /// </summary>
-        public static LczHeader ReadHeader(Stream input)
-        {
-            var buf = new byte[HeaderSize];
-            int n = 0, read;
-            while (n < HeaderSize && (read = input.Read(buf, n, HeaderSize - n)) > 0) n += read;
-            // Returns null rather than throwing for short input, wrong magic or a negative length.
-            if (n < HeaderSize || buf[0] != Magic[0] || buf[1] != Magic[1] || buf[2] != Magic[2] || buf[3] != Magic[3]) return null;
-            var h = new LczHeader
-            {
-                Version = BitConverter.ToInt32(buf, 4),
-                OriginalLength = BitConverter.ToInt64(buf, 8),
-                Iv = new byte[16],
-                Tag = new byte[16]
-            };
-            Buffer.BlockCopy(buf, 16, h.Iv, 0, 16); Buffer.BlockCopy(buf, 32, h.Tag, 0, 16);
-            h.TagHex = Convert.ToHexString(buf, 48, 32).ToLowerInvariant();
-            if (h.OriginalLength < 0) return null;
-            return h;
-        }
-        /// <summary>
-        /// Reads the whole source into memory and compresses it, then encrypts the compressed bytes
-        /// with a counter keystream whose base is the tag.
-        /// </summary>
-        public static void WriteContainer(string source, string target, byte[] key, int version, byte[] iv, string tagHex)
-        {
-            var raw = File.ReadAllBytes(source);
-            var packed = CompressBrotli(raw);
-            var ctx = new byte[TagContext.Length + iv.Length];
-            Buffer.BlockCopy(TagContext, 0, ctx, 0, TagContext.Length);
-            Buffer.BlockCopy(iv, 0, ctx, TagContext.Length, iv.Length);
-            var tag = new byte[16];
-            // The tag is the first 16 bytes of HMAC-SHA256 under the key over the ASCII TagContext
-            // followed by the IV, so it depends on both.
-            Buffer.BlockCopy(HMACSHA256.HashData(key, ctx), 0, tag, 0, 16);
-            AesCtrCipher.Transform(key, tag, 0, packed, 0, packed.Length);
-            var header = new byte[HeaderSize];
-            Buffer.BlockCopy(Magic, 0, header, 0, 4);
-            BitConverter.TryWriteBytes(header.AsSpan(4), version);
-            BitConverter.TryWriteBytes(header.AsSpan(8), (long)raw.Length);
-            Buffer.BlockCopy(iv, 0, header, 16, 16); Buffer.BlockCopy(tag, 0, header, 32, 16);
-            // tagHex must be valid hex that decodes to at least 32 bytes; anything shorter makes
-            // the copy throw.
-            Buffer.BlockCopy(Convert.FromHexString(tagHex), 0, header, 48, 32);
-            using (var fs = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None))
-            { fs.Write(header, 0, HeaderSize); fs.Write(packed, 0, packed.Length); }
-        }
-        static byte[] CompressBrotli(byte[] data)
-        {
-            return BrotliSharpLib.Brotli.CompressBuffer(data, 0, data.Length, BrotliQuality, BrotliWindow);
-        }
-        /// <summary>
-        /// Expects input positioned just past the header. Data is first decrypted with the
-        /// tag-based keystream and Brotli-decoded. Each plaintext chunk is then XORed with a second
-        /// keystream based on the header IV, at its running offset.
-        /// </summary>
-        public static void Decompress(Stream input, LczHeader header, byte[] key, Stream output)
-        {
-            // The buffer holds plaintext, so it is cleared in the finally block even when decoding
-            // fails.
-            var buffer = new byte[1024 * 1024];
-            try
-            {
-                using (var brotli = new BrotliStream(new DecryptingStream(input, key, header.Tag), CompressionMode.Decompress))
-                {
-                    long total = 0;
-                    int read;
-                    while ((read = brotli.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        // The size check runs before writing, so output never receives more than
-                        // OriginalLength bytes. For example, with 10 bytes left, a 20-byte read
-                        // throws.
-                        if (read > header.OriginalLength - total) throw new InvalidDataException("vượt kích thước khai báo");
-                        AesCtrCipher.Transform(key, header.Iv, total, buffer, 0, read);
-                        output.Write(buffer, 0, read); total += read;
-                    }
-                    if (total != header.OriginalLength) throw new InvalidDataException("thiếu dữ liệu");
-                }
-            }
-            finally { Array.Clear(buffer, 0, buffer.Length); }
-        }
-        /// <summary>
-        /// A forward-only stream that XORs each read with the keystream at its own running
-        /// position. The position starts at 0 for the first byte it reads.
-        /// </summary>
-        sealed class DecryptingStream : Stream
-        {
-            readonly Stream inner;
-            readonly byte[] key;
-            readonly byte[] iv;
-            long position;
-            public DecryptingStream(Stream inner, byte[] key, byte[] iv)
-            {
-                this.inner = inner;
-                this.key = key;
-                this.iv = iv;
-            }
-            public override int Read(byte[] buffer, int offset, int count)
-            {
-                int read = inner.Read(buffer, offset, count);
-                if (read > 0)
-                {
-                    AesCtrCipher.Transform(key, iv, position, buffer, offset, read);
-                    position += read;
-                }
-                return read;
-            }
-            public override bool CanRead { get { return true; } }
-            public override bool CanSeek { get { return false; } }
-            public override bool CanWrite { get { return false; } }
-            public override long Length { get { throw new NotSupportedException(); } }
-            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-            public override void SetLength(long value) { throw new NotSupportedException(); }
-            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
-        }
-    }
-    internal static class AesCtrCipher
-    {
-        public const int BlockSize = 16;
-        /// <summary>
-        /// Applies the AES-256 counter-mode keystream to data[start..start+count) as if those bytes
-        /// began at the given stream offset; because it is a plain XOR, encrypting and decrypting
-        /// are the same call. Example: offset 20 gives block 1 and in-block index 4, so the first
-        /// 12 bytes use keystream bytes 4..15 of block 1, and block 2 then starts at index 0.
-        /// </summary>
-        public static void Transform(byte[] key, byte[] iv, long offset, byte[] data, int start, int count)
-        {
-            if (key == null || key.Length != 32) throw new ArgumentException("khóa LCZ phải 32 byte");
-            if (iv == null || iv.Length != 16) throw new ArgumentException("base-iv LCZ phải 16 byte");
-            using (var aes = Aes.Create())
-            {
-                // ECB mode without padding, applied to single 16-byte blocks, turns AES into the
-                // block function that encrypts each counter.
-                aes.Key = key; aes.Mode = CipherMode.ECB; aes.Padding = PaddingMode.None;
-                using (var enc = aes.CreateEncryptor())
-                {
-                    long duoi = offset / 16;
-                    int doan = (int)(offset % 16);
-                    var counter = new byte[16]; var ks = new byte[16];
-                    int i = start, z = start + count;
-                    while (i < z)
-                    {
-                        BuildCounter(counter, iv, duoi);
-                        enc.TransformBlock(counter, 0, 16, ks, 0);
-                        for (; doan < 16 && i < z; doan++, i++)
-                        {
-                            data[i] ^= ks[doan];
-                        }
-                        doan = 0; duoi++;
-                    }
-                }
-            }
-        }
-        // Bộ đếm = iv + số khối (cộng big-endian có nhớ).
-        static void BuildCounter(byte[] counter, byte[] iv, long block)
-        {
-            // Example: an IV ending in 0xFF plus block 1 gives 0x00 in the last byte and carries 1
-            // into the byte before it. The loop stops once no value or carry remains, and a carry
-            // past byte 0 is dropped.
-            Buffer.BlockCopy(iv, 0, counter, 0, 16);
-            ulong o = (ulong)block;
-            for (int p = 15; p >= 0 && o > 0; p--)
-            {
-                int q = counter[p] + (int)(o & 0xFF);
-                counter[p] = (byte)q; o = (o >> 8) + (uint)(q >> 8);
-            }
-        }
-        public static void EncryptFile(string path, byte[] key, byte[] iv)
-        {
-            // Writes the transformed copy to path plus .tmp and replaces the original only after
-            // both streams close. Running it twice with the same key and IV restores the original
-            // file.
-            string temp = path + ".tmp";
-            using (var src = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
-            using (var dst = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                var buffer = new byte[1024 * 1024];
-                long offset = 0;
-                int read;
-                while ((read = src.Read(buffer, 0, buffer.Length)) > 0)
-                {
-                    Transform(key, iv, offset, buffer, 0, read);
-                    dst.Write(buffer, 0, read);
-                    offset += read;
-                }
-            }
-            File.Move(temp, path, true);
-        }
+        sealed class InjectedFault : Exception { public InjectedFault(int buoc) : base("ghidonoi_inject " + buoc) { } }
     }
 }
