@@ -1,7 +1,7 @@
 /*
  * Small network helpers that GameSession, AuthSession and the main window call: a sliding-window
  * rate limiter, the activity source for the signed activity header, the settings header map, the
- * VPN check, pin comparison, the network-available check and the file report body.
+ * VPN check, pin comparison and the network-available check.
  */
 using System.Diagnostics;
 using System.Net;
