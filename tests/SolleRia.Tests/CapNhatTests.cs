@@ -286,7 +286,7 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
         using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, ts.DongKhoiDongLai()) { UseShellExecute = false, WorkingDirectory = lc }))
             p.WaitForExit();
         Assert.Equal(ts.DongKhoiDongLai().Replace("\"", ""), File.ReadAllText(Path.Combine(lc, "da-chay")).Trim());
-        // The next start (Program) removes what the swap left.
+        // The next start (Bootstrap.Main) removes what the swap left.
         TuCapNhat.DonBanCu(lc, lc);
         Assert.Empty(Directory.GetFileSystemEntries(lc, "*" + TuCapNhat.DuoiCu, SearchOption.AllDirectories));
     }
