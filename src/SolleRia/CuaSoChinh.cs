@@ -241,7 +241,7 @@ namespace SolleRia
         public List<string> TieuDeTin => BuildMessageItems().Select(NewsTitle).ToList();
 
         /// <summary>
-        /// A null fraction clears the pending task and sets fallbackProgress to -1. Otherwise the
+        /// A null fraction clears checkProgressText and sets fallbackProgress to -1. Otherwise the
         /// percentage is floored: 0.437 becomes "43". Unlike SetFileCheckProgress, no clamping is
         /// done, so 1.2 becomes "120".
         /// </summary>
