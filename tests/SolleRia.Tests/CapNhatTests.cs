@@ -10,7 +10,8 @@ public sealed class CapNhatTests(MayThay m) : IClassFixture<MayThay>, IDisposabl
 {
     readonly ThuMucGame g = new(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
     readonly List<TienDo> tienDo = [];
-    public void Dispose() { PckArchive.ClearCache(); if (Directory.Exists(g.Goc)) Directory.Delete(g.Goc, true); }
+    // A window's file check may still write its record here after a test ends; the delete is tried again until it holds.
+    public void Dispose() { PckArchive.ClearCache(); for (var i = 0; Directory.Exists(g.Goc); i++) try { Directory.Delete(g.Goc, true); } catch (IOException) when (i < 50) { Thread.Sleep(100); } }
 
     // A published version n: files by relative path; a value of byte[][] is a one-or-more-entry PCK archive.
     void Ban(int n, Dictionary<string, object> tep)
